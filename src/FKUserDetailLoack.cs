@@ -1,0 +1,16 @@
+using Model;
+using Model.FaceLock;
+using Model.Image;
+using System.Collections.Concurrent;
+
+namespace BLL
+{
+    /// <summary>
+    /// Shared busy flag with its lock object for the visitor detail pass.
+    /// </summary>
+    public static class FKUserDetailLoack
+    {
+        public static object objLock = new object();
+        public static bool Processing = false;
+    }
+}
