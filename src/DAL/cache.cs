@@ -1,0 +1,30 @@
+using System.Configuration;
+using System.Data.SqlClient;
+using DBUtility;
+
+namespace DAL
+{
+    /// <summary>
+    /// 缓存与配置: the mode and database names, and the device and employee look-ups.
+    /// </summary>
+    public static partial class cache
+    {
+        /// <summary>1 工地, 2 独立, 3 单企业, 4 集团 (one database per tenant)</summary>
+        public static string GetSiteAndAttendance()
+        {
+            return ConfigurationManager.AppSettings["SiteAndAttendance"] ?? "";
+        }
+
+        /// <summary>The connection's own database (modes 1 and 2).</summary>
+        public static string GetDBName()
+        {
+            return new SqlConnectionStringBuilder(DbHelperSQL.connectionString).InitialCatalog;
+        }
+
+        /// <summary>"[db].dbo." for a tenant database, "" for the connection's database.</summary>
+        internal static string DBPrefix(string dbName)
+        {
+            return string.IsNullOrEmpty(dbName) ? "" : "[" + dbName.Replace("]", "]]") + "].dbo.";
+        }
+    }
+}
