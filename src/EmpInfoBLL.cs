@@ -1,9 +1,8 @@
 using DBUtility;
 using LTP.Common;
 using Model;
-using Model.AccessLog;
+using static Model.AccessLog;
 using Model.ObmebexCy;
-using Model.yfCallback;
 using System;
 using System.Collections.Generic;
 using System.Data;

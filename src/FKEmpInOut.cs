@@ -1,8 +1,6 @@
 using System;
-using Model.GalsaVia_Model;
 using Model;
 using DBUtility;
-using Model.Image;
 
 namespace BLL
 {

@@ -1,6 +1,4 @@
 using Model;
-using Model.FaceLock;
-using Model.Image;
 using System.Collections.Concurrent;
 
 namespace BLL

@@ -8,12 +8,7 @@ using LTP.Common;
 using Newtonsoft.Json;
 using DAL;
 using System.Configuration;
-using BLL.PostFaceWS;
 using Model;
-using RestSharp;
-using BLL.FaceSDK;
-using DBUtility.Log;
-using Model.DataStruc;
 
 
 namespace BLL

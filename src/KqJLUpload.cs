@@ -376,7 +376,7 @@ namespace BLL
                                             DBUtility.DbHelperSQL.ExecuteSql(sql);
                                             b = true;//表示考勤记录已经写入一条
                                         }
-                                        if (mac.InSchool.Equals("1"))
+                                        if (mac.InSchool == 1)
                                         {
                                             sql = string.Format("UPDATE [" + mac.DBName + "].dbo.EmpInfo SET " +
                                                 "inout='{0}',lasttime='{1}' WHERE Kaoqinhao='{2}' and lasttime<'{1}'", mac.inout, SqlValue(model.recog_time), SqlValue(model.user_id));
@@ -391,7 +391,7 @@ namespace BLL
                                         sql = string.Format(sql, SqlValue(model.recog_time), mac.machine_sn, SqlValue(model.user_id), "Machines", EmpId, mac.inout);
                                         DBUtility.DbHelperSQL.ExecuteSql(sql);
 
-                                        if (mac.InSchool.Equals("1"))
+                                        if (mac.InSchool == 1)
                                         {
                                             sql = string.Format("UPDATE [" + mac.DBName + "].dbo.EmpInfo SET " +
                                                 "inout='{0}',lasttime='{1}' WHERE Kaoqinhao='{2}'  and lasttime<'{1}'", mac.inout, SqlValue(model.recog_time), SqlValue(model.user_id));

@@ -35,9 +35,9 @@ namespace BLL
 
                 if (SiteAndAttendance == "3" || SiteAndAttendance == "4")
                 {
-                    ProCallBackQJ = string.Format(" exec [{0}].dbo.P_CallBackQJ", _mac.DBName);
+                    ProCallBackQJ = string.Format("[{0}].dbo.P_CallBackQJ", _mac.DBName);
                 }
-                DbHelperSQL.RunProcedure("P_CallBackQJ", pars, out ret);
+                DbHelperSQL.RunProcedure(ProCallBackQJ, pars, out ret);
                 ttsModContent = pars[1].Value.ToString();
                 displayModContent = pars[2].Value.ToString();
                 open = bool.Parse(pars[3].Value.ToString());

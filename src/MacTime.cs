@@ -127,6 +127,7 @@ namespace BLL
                         }
                         break;
                 }
+                DBUtility.DbHelperSQL.ExecuteSql(sqlCNTtime);
             }
             catch (Exception ex)
             {

@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Data;
 using System.Data.SqlClient;
 using DBUtility;
 
@@ -25,6 +26,36 @@ namespace DAL
         internal static string DBPrefix(string dbName)
         {
             return string.IsNullOrEmpty(dbName) ? "" : "[" + dbName.Replace("]", "]]") + "].dbo.";
+        }
+    
+        /// <summary>
+        /// 工地人员: the site's valid employee with this attendance number (outputs kept when none).
+        /// </summary>
+        public static void GetGongDiEmp(int DeptID, string Kaoqinhao, ref int EmpId, ref string Shenfenzheng, ref string Name)
+        {
+            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Shenfenzheng,Name FROM EmpInfo WHERE DeptID=@DeptID AND Kaoqinhao=@Kaoqinhao AND Status=1",
+                new SqlParameter("@DeptID", DeptID), new SqlParameter("@Kaoqinhao", Kaoqinhao ?? "")).Tables[0];
+            if (dt.Rows.Count == 1)
+            {
+                EmpId = int.Parse(dt.Rows[0]["EmpId"].ToString());
+                Shenfenzheng = dt.Rows[0]["Shenfenzheng"].ToString();
+                Name = dt.Rows[0]["Name"].ToString();
+            }
+        }
+
+        /// <summary>
+        /// 工地人员 by name: the site's one valid employee so named, with ID number and attendance number.
+        /// </summary>
+        public static void GetGongDiEmpByName(int DeptID, string Name, ref int EmpId, ref string Shenfenzheng, ref string Kaoqinhao)
+        {
+            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Shenfenzheng,Kaoqinhao FROM EmpInfo WHERE DeptID=@DeptID AND Name=@Name AND Status=1",
+                new SqlParameter("@DeptID", DeptID), new SqlParameter("@Name", Name ?? "")).Tables[0];
+            if (dt.Rows.Count == 1)
+            {
+                EmpId = int.Parse(dt.Rows[0]["EmpId"].ToString());
+                Shenfenzheng = dt.Rows[0]["Shenfenzheng"].ToString();
+                Kaoqinhao = dt.Rows[0]["Kaoqinhao"].ToString();
+            }
         }
     }
 }

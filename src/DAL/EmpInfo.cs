@@ -1,0 +1,9 @@
+namespace DAL
+{
+    /// <summary>
+    /// 数据访问类: EmpInfo (人员)
+    /// </summary>
+    public class EmpInfo
+    {
+    }
+}
