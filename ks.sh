@@ -1,23 +1,43 @@
 #!/usr/bin/env bash
-# ks.sh test  : builds everything, starts the SQL Server stand-in, runs all tests, stops it.
-# ks.sh start : builds, starts the SQL Server stand-in (unless KS_SQL=external) and the program.
+# ks.sh test  : builds everything, starts the SQL Server stand-in on a fresh folder, runs all tests.
+# ks.sh start : builds, starts the SQL Server stand-in (db/create.sql, main.sql, tenant.sql loaded
+#               into a fresh data/sql) and then the program; Ctrl+C stops both.
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-SQLPORT=${KS_SQLPORT:-14330}
-DATA=${KS_DATA:-data}
+SQLPORT=14330
+SQLSERVER=stubs/SqlServer/bin/Release/net10.0/SqlServer.dll
 
 build() {
+  dotnet build stubs/SqlServer/SqlServer.csproj -c Release -nologo -v q -clp:ErrorsOnly
   dotnet build tests/BLL.Tests.csproj -nologo -v q -clp:ErrorsOnly
+}
+
+# sqlserver DATA-FOLDER SCRIPT... : starts the stand-in and waits until it answers
+sqlserver() {
+  local data=$1; shift
+  rm -rf "$data"; mkdir -p "$data"
+  local args=()
+  for s in "$@"; do args+=(--script "$s"); done
+  dotnet "$SQLSERVER" --port $SQLPORT --data "$data" --user sa --password 'KsData#2024' "${args[@]}" > "$data/server.log" 2>&1 &
+  SQLPID=$!
+  trap 'kill $SQLPID 2>/dev/null || true' EXIT
+  for _ in $(seq 1 100); do
+    (echo > /dev/tcp/127.0.0.1/$SQLPORT) 2>/dev/null && return 0
+    kill -0 $SQLPID 2>/dev/null || { cat "$data/server.log"; exit 1; }
+    sleep 0.2
+  done
+  echo "SQL Server stand-in did not start" >&2; exit 1
 }
 
 case "${1:-}" in
   test)
     build
+    sqlserver data/test-sql db/create.sql
     out=$(mktemp)
     set +e
     mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-      tests/bin/Debug/net48/BLL.Tests.dll -noshadow -xml "$out" "${@:2}"
+      tests/bin/Debug/net48/BLL.Tests.dll -noshadow -parallel none -xml "$out" "${@:2}"
     rc=$?
     set -e
     python3 - "$out" <<'PY'
@@ -29,8 +49,9 @@ PY
     ;;
   start)
     build
+    sqlserver data/sql db/create.sql db/main.sql db/tenant.sql
     cd KSDataSync/bin/Debug/net48
-    exec mono KSDataSync.exe
+    mono KSDataSync.exe
     ;;
   *)
     echo "usage: ks.sh test|start" >&2; exit 2 ;;

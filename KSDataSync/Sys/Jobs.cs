@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Threading;
 using BLL;
 
@@ -16,7 +17,11 @@ namespace KSDataSync.Sys
 
         public static void Start()
         {
-            Every("LogManageTime", 10, FlushLog);
+            Every("LogManageTime", 10, 1, FlushLog);
+            Every("KqJLDealTime", 5, 60, DealKqJl);
+            Every("MacTime", 5, 60, UpdateConTime);
+            Every("EmpListTime", 60, 1, LoadEmpLists);
+            Every("FKUserDetailTime", 30, 1, SaveVisitorPhotos);
         }
 
         public static void Stop()
@@ -25,12 +30,12 @@ namespace KSDataSync.Sys
             timers.Clear();
         }
 
-        /// <summary>Runs job every appSettings[key] seconds (default when unset).</summary>
-        private static void Every(string key, int defaultSeconds, Action job)
+        /// <summary>Runs job every appSettings[key] units of unitSeconds (default when unset).</summary>
+        private static void Every(string key, int defaultValue, int unitSeconds, Action job)
         {
-            int seconds;
-            if (!int.TryParse(ConfigurationManager.AppSettings[key], out seconds) || seconds <= 0) seconds = defaultSeconds;
-            timers.Add(new Timer(_ => job(), null, seconds * 1000, seconds * 1000));
+            int value;
+            if (!int.TryParse(ConfigurationManager.AppSettings[key], out value) || value <= 0) value = defaultValue;
+            timers.Add(new Timer(_ => job(), null, value * unitSeconds * 1000, value * unitSeconds * 1000));
         }
 
         /// <summary>Runs job unless the previous run still holds the flag.</summary>
@@ -51,6 +56,33 @@ namespace KSDataSync.Sys
         {
             Guarded(LogManageLoack.objLock, () => LogManageLoack.Processing, v => LogManageLoack.Processing = v,
                 () => LogManage.WriteLog(AppDomain.CurrentDomain.BaseDirectory));
+        }
+    
+        /// <summary>Moves the temporary attendance and photo rows of each database that had records.</summary>
+        public static void DealKqJl()
+        {
+            Guarded(KqJLDealLoack.objLock, () => KqJLDealLoack.Processing, v => KqJLDealLoack.Processing = v, KqJLDeal.DealKqJl);
+        }
+
+        /// <summary>Writes the last contact time of the devices that called in.</summary>
+        public static void UpdateConTime()
+        {
+            Guarded(MacTimeLoack.objLock, () => MacTimeLoack.Processing, v => MacTimeLoack.Processing = v, MacTime.UpdateConTime);
+        }
+
+        /// <summary>Refreshes the attendance-number map of each database that had records (EmpInfo.GetEmpID).</summary>
+        public static void LoadEmpLists()
+        {
+            foreach (string db in KqJLDeal.dicDB.Keys.ToList())
+            {
+                EmpInfo.GetDBEmpList(new Model.LTPCache { DBName = db });
+            }
+        }
+
+        /// <summary>Saves the queued visitor ID photos (FKUserDetail.WriteData).</summary>
+        public static void SaveVisitorPhotos()
+        {
+            Guarded(FKUserDetailLoack.objLock, () => FKUserDetailLoack.Processing, v => FKUserDetailLoack.Processing = v, FKUserDetail.WriteData);
         }
     }
 }

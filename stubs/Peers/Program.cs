@@ -1,0 +1,27 @@
+// Starts the stand-ins of the outside hosts on 127.0.0.1 for a run of the program by hand:
+// mono Peers.exe [folder]   (the terminal photo server serves folder/terminal)
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Peers
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            string folder = args.Length > 0 ? args[0] : "data/peers";
+            HrWeb hr = new HrWeb(18080);
+            new PhotoServer(8090, Path.Combine(folder, "terminal"));
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090");
+            while (true)
+            {
+                Thread.Sleep(1000);
+                while (hr.Photos.TryDequeue(out HrWeb.Photo p))
+                {
+                    Console.WriteLine("HR web: photo of employee " + p.EmpId + " (" + p.Base64.Length + " chars) from " + p.ECode);
+                }
+            }
+        }
+    }
+}
