@@ -34,12 +34,14 @@ namespace KSDataSync
     {
         public void Start()
         {
+            Sys.HttpFront.Start();
             Sys.Jobs.Start();
         }
 
         public void Stop()
         {
             Sys.Jobs.Stop();
+            Sys.HttpFront.Stop();
         }
 
         public override object InitializeLifetimeService()
