@@ -36,6 +36,8 @@ namespace KSDataSync
         {
             Sys.HttpFront.Start();
             Sys.Jobs.Start();
+            new Thread(BLL.Alvotix.WSService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.Alvotix.WSFleckService.StartListening) { IsBackground = true }.Start();
         }
 
         public void Stop()

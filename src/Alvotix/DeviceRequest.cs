@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 
 using Model.Alvotix.CallBack;
 using DAL;
-using Model.Alvotix.GroupResult;
+using Root = Model.Alvotix.RegisterResult.Root;
 
 namespace BLL.Alvotix
 {
@@ -17,7 +17,6 @@ namespace BLL.Alvotix
             string result = "";
             try
             {
-                Model.GetRequest modelGetRequest = new Model.GetRequest();
                 Model.LTPCache ltpCache = cache.GetCache(ret.openSecret.sn);
                 if (ltpCache != null)
                 {
@@ -123,7 +122,6 @@ namespace BLL.Alvotix
             string result = "";
             try
             {
-                Model.GetRequest modelGetRequest = new Model.GetRequest();
                 
                 Model.LTPCache ltpCache = cache.GetCache(ret.openSecret.sn);
                 if (ltpCache != null)
@@ -260,7 +258,6 @@ namespace BLL.Alvotix
                 if (flag)
                 {
                     #region//ping
-                    Model.GetRequest modelGetRequest = new Model.GetRequest();
                     Model.LTPCache ltpCache = cache.GetCache(ret.openSecret.sn);
                     if (ltpCache != null)
                     {
