@@ -239,3 +239,128 @@ BEGIN
     RETURN 0
 END
 GO
+-- 食堂 (canteen). 消费卡: YE 现金余额, BZYE 补助余额, CardLevel = cyCardClass.ID, Status 0 正常 1 挂失 2 注销
+CREATE TABLE cyCard (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    CardName varchar(50) NOT NULL, Empid int NOT NULL, YE decimal(18,2) NOT NULL DEFAULT 0, BZYE decimal(18,2) NOT NULL DEFAULT 0,
+    CardLevel int NOT NULL DEFAULT 1, Status int NOT NULL DEFAULT 0
+)
+GO
+-- 卡类: for meal N (C00N) the fixed price djeN (0 = the terminal's amount), the surcharge wbdkjeN, the count
+-- limit CCCSLimitN and the price formula djeNGs of a second and later purchase; wbyxjc 未报餐允许就餐,
+-- zk 折扣 (10 = none); limits: DCXE 单次金额, RXE 日金额, RXCS 日次数 (0 = none), ZDYE 最低余额
+CREATE TABLE cyCardClass (
+    ID int PRIMARY KEY, Name nvarchar(50) NULL,
+    dje1 decimal(18,2) NOT NULL DEFAULT 0, dje2 decimal(18,2) NOT NULL DEFAULT 0, dje3 decimal(18,2) NOT NULL DEFAULT 0, dje4 decimal(18,2) NOT NULL DEFAULT 0,
+    wbdkje1 decimal(18,2) NOT NULL DEFAULT 0, wbdkje2 decimal(18,2) NOT NULL DEFAULT 0, wbdkje3 decimal(18,2) NOT NULL DEFAULT 0, wbdkje4 decimal(18,2) NOT NULL DEFAULT 0,
+    CCCSLimit1 int NOT NULL DEFAULT 0, CCCSLimit2 int NOT NULL DEFAULT 0, CCCSLimit3 int NOT NULL DEFAULT 0, CCCSLimit4 int NOT NULL DEFAULT 0,
+    dje1Gs nvarchar(500) NULL, dje2Gs nvarchar(500) NULL, dje3Gs nvarchar(500) NULL, dje4Gs nvarchar(500) NULL,
+    wbyxjc bit NOT NULL DEFAULT 1, zk decimal(4,2) NOT NULL DEFAULT 10,
+    DCXE decimal(18,2) NOT NULL DEFAULT 0, RXE decimal(18,2) NOT NULL DEFAULT 0, RXCS int NOT NULL DEFAULT 0, ZDYE decimal(18,2) NOT NULL DEFAULT 0
+)
+GO
+-- 餐次: XH C001..C004 from KSSJ to JSSJ ('HH:mm:ss')
+CREATE TABLE cyCanCi (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    XH varchar(10) NOT NULL, Name nvarchar(20) NULL, KSSJ varchar(8) NOT NULL, JSSJ varchar(8) NOT NULL
+)
+GO
+-- 消费机: JH 机号 and its fee rule: admin_pwd 签名密钥, groups 可消费卡类 (comma-separated),
+-- repeat_face_time seconds in which a card's second purchase is refused (0 = none)
+CREATE TABLE cyDEVICE (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    JH int NOT NULL, machine_sn varchar(50) NOT NULL, admin_pwd varchar(50) NULL, groups varchar(200) NULL,
+    repeat_face_time int NOT NULL DEFAULT 0
+)
+GO
+-- 报餐: the employee booked meal cc on bcrq ('yyyy-MM-dd'), je 预扣金额
+CREATE TABLE cyBC (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    EmpID int NOT NULL, cc varchar(10) NOT NULL, bcrq varchar(10) NOT NULL, je decimal(18,2) NOT NULL DEFAULT 0
+)
+GO
+-- 账单: type 1 消费, 2 补助, 3 充值, 4 账户退款, 5 消餐退款, 7 扣错退款, 8 发卡; je 金额 (元), YE the card's
+-- balance after it, cc the meal of a purchase, jh the terminal's 机号
+CREATE TABLE cyBill (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    CardName varchar(50) NOT NULL, Empid int NOT NULL, type int NOT NULL, je decimal(18,2) NOT NULL, YE decimal(18,2) NULL,
+    rq datetime NOT NULL, cc varchar(10) NULL, jh int NULL, machine_sn varchar(50) NULL, recId int NULL, wallet int NULL,
+    isonline nvarchar(20) NULL, out_trade_id varchar(64) NULL, czyID int NULL, addtime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- recent bills (here all of them)
+CREATE VIEW cyBill1Days AS SELECT * FROM cyBill
+GO
+-- the terminals' records as they were sent
+CREATE TABLE cyBill_Mac (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    emp_id varchar(50) NULL, je decimal(18,2) NULL, fen int NULL, machine_sn varchar(50) NULL, order_type int NULL, recId int NULL,
+    rq datetime NULL, online bit NULL, out_trade_id varchar(64) NULL, addtime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- 系统参数 by group
+CREATE TABLE SysParam (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    GroupID int NOT NULL, ParamName varchar(50) NOT NULL, ParamValue nvarchar(200) NULL
+)
+GO
+-- 消费校验 of a bill (@Type as in cyBill, @PayType 0 both wallets, 1 现金, 2 补助): 0 allowed, 1 余额不足, 2 挂失,
+-- 3 注销, 4 单次消费金额已上限, 5 日消费金额上限, 6 消费次数已上限, 7 卡已到达最低余额, 8 规定时间内重复消费,
+-- 9 未在餐次时间, 10 未报餐不允许就餐, 11 五分钟内重复充值, 12 五分钟内重复补助
+CREATE PROCEDURE P_CyBillSm_Valid
+    @CardName varchar(50), @Fee decimal(18,2), @MacID varchar(50), @Type int, @PayType int, @MacStream int, @Jyrq datetime, @CzyID int
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @empid int, @status int, @level int, @ye decimal(18,2), @cc varchar(10), @day datetime, @n int, @sum decimal(18,2)
+    SELECT @empid = Empid, @status = Status, @level = CardLevel,
+           @ye = CASE @PayType WHEN 1 THEN YE WHEN 2 THEN BZYE ELSE YE + BZYE END
+    FROM cyCard WHERE CardName = @CardName
+    IF @status = 1 RETURN 2
+    IF @status = 2 RETURN 3
+    IF @Type IN (2, 3) AND EXISTS (SELECT 1 FROM cyBill WHERE CardName = @CardName AND type = @Type AND je = @Fee AND rq > DATEADD(MINUTE, -5, @Jyrq))
+        RETURN CASE @Type WHEN 3 THEN 11 ELSE 12 END
+    IF @Type <> 1 RETURN 0
+    SELECT @cc = XH FROM cyCanCi WHERE KSSJ <= CONVERT(varchar(8), @Jyrq, 108) AND JSSJ >= CONVERT(varchar(8), @Jyrq, 108)
+    IF @cc IS NULL RETURN 9
+    IF EXISTS (SELECT 1 FROM cyCardClass WHERE ID = @level AND wbyxjc = 0)
+       AND NOT EXISTS (SELECT 1 FROM cyBC WHERE EmpID = @empid AND cc = @cc AND bcrq = CONVERT(varchar(10), @Jyrq, 120)) RETURN 10
+    IF @ye < @Fee RETURN 1
+    IF EXISTS (SELECT 1 FROM cyCardClass WHERE ID = @level AND @ye - @Fee < ZDYE) RETURN 7
+    IF EXISTS (SELECT 1 FROM cyCardClass WHERE ID = @level AND DCXE > 0 AND @Fee > DCXE) RETURN 4
+    SET @day = CONVERT(varchar(10), @Jyrq, 120)
+    SELECT @n = COUNT(*), @sum = ISNULL(SUM(je), 0) FROM cyBill WHERE CardName = @CardName AND type = 1 AND rq >= @day AND rq < DATEADD(DAY, 1, @day)
+    IF EXISTS (SELECT 1 FROM cyCardClass WHERE ID = @level AND RXE > 0 AND @sum + @Fee > RXE) RETURN 5
+    IF EXISTS (SELECT 1 FROM cyCardClass WHERE ID = @level AND RXCS > 0 AND @n >= RXCS) RETURN 6
+    IF EXISTS (SELECT 1 FROM cyBill b JOIN cyDEVICE d ON d.machine_sn = @MacID
+               WHERE b.CardName = @CardName AND b.type = 1 AND b.rq <= @Jyrq AND b.rq > DATEADD(SECOND, -d.repeat_face_time, @Jyrq)) RETURN 8
+    RETURN 0
+END
+GO
+-- 记账: checks the bill with P_CyBillSm_Valid (returning its status), then books it and takes a purchase
+-- from the card (@Wallet 0: 补助 first, then 现金) or adds a top-up (补助 wallet 2, else 现金)
+CREATE PROCEDURE P_CyBillSm
+    @CardName varchar(50), @Fee decimal(18,2), @MacID varchar(50), @Type int, @Wallet int, @RecId int, @Jyrq datetime,
+    @IsOnline nvarchar(20), @OutTradeId varchar(64), @CzyID int
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @st int, @bz decimal(18,2)
+    EXEC @st = P_CyBillSm_Valid @CardName, @Fee, @MacID, @Type, @Wallet, 0, @Jyrq, @CzyID
+    IF @st <> 0 RETURN @st
+    IF @Type = 1
+    BEGIN
+        SELECT @bz = CASE @Wallet WHEN 1 THEN 0 WHEN 2 THEN @Fee ELSE CASE WHEN BZYE < @Fee THEN BZYE ELSE @Fee END END
+        FROM cyCard WHERE CardName = @CardName
+        UPDATE cyCard SET BZYE = BZYE - @bz, YE = YE - (@Fee - @bz) WHERE CardName = @CardName
+    END
+    ELSE IF @Wallet = 2 OR @Type = 2 UPDATE cyCard SET BZYE = BZYE + @Fee WHERE CardName = @CardName
+    ELSE UPDATE cyCard SET YE = YE + @Fee WHERE CardName = @CardName
+    INSERT INTO cyBill (CardName, Empid, type, je, YE, rq, cc, jh, machine_sn, recId, wallet, isonline, out_trade_id, czyID)
+    SELECT CardName, Empid, @Type, @Fee, YE + BZYE, @Jyrq,
+           (SELECT XH FROM cyCanCi WHERE @Type = 1 AND KSSJ <= CONVERT(varchar(8), @Jyrq, 108) AND JSSJ >= CONVERT(varchar(8), @Jyrq, 108)),
+           (SELECT JH FROM cyDEVICE WHERE machine_sn = @MacID), @MacID, @RecId, @Wallet, @IsOnline, @OutTradeId, @CzyID
+    FROM cyCard WHERE CardName = @CardName
+    RETURN 0
+END
+GO

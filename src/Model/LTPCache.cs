@@ -26,5 +26,9 @@ namespace Model
         public string DBName { get; set; }
         /// <summary>"[DBName].dbo.", or null when DBName is empty</summary>
         public string DBNameStr { get; set; }
+        /// <summary>消费机 (cyDEVICE), null for other devices</summary>
+        public Model.ObmebexCy.cyDEVICE smCyDEVICE { get; set; }
+        /// <summary>消费机的收费规则</summary>
+        public Model.ObmebexCy.smCyFaceFeeRule smCyFaceFeeRule { get; set; }
     }
 }

@@ -306,7 +306,7 @@ namespace BLL.ObmebexCy
                                                 Model.ObmebexCy.Records model = new Model.ObmebexCy.Records();
                                                 model.account_id = obj.@params.pay_code.ToString();
                                                 model.consume_mode = obj.@params.consume_mode;
-                                                model.consume_money = (decimal)intLastPay;
+                                                model.consume_money = obj.@params.consume_mode == 3 ? (decimal)intLastPay : fen;//onlineCard 按原金额重新计算
                                                 model.discount_money = "0";
                                                 model.emp_id = cardInfo.Kaoqinhao;
                                                 model.end_time = obj.@params.sign_time;

@@ -1,5 +1,4 @@
 using Model.ObmebexCy;
-using Model.ZKEM;
 using Model;
 using System;
 using System.Collections.Generic;
@@ -7,9 +6,6 @@ using DBUtility;
 using DAL.ObmebexCy;
 using LTP.Common;
 using Newtonsoft.Json;
-using RestSharp;
-using OpenSM.SM2;
-using static BLL.ObmebexCy.GetDataHelp;
 using static DBUtility.Util;
 
 namespace BLL.ObmebexCy

@@ -1,5 +1,4 @@
 using Model.ObmebexCy;
-using Model.Tables;
 using System;
 using System.Collections.Generic;
 using System.Data;
