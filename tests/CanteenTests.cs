@@ -69,8 +69,8 @@ namespace BLL.Tests
 
         private static string Terminal(string sn)
         {
-            TestDb.Device(sn, devTypeUse: "11");
-            Exec("INSERT INTO [E1001].dbo.cyDEVICE(JH,machine_sn,admin_pwd,groups) VALUES(1,@sn,'pwd','1,2,4')", new SqlParameter("@sn", sn));
+            int jh = TestDb.Device(sn, devTypeUse: "11").ID;
+            Exec("INSERT INTO [E1001].dbo.cyDEVICE(JH,machine_sn,admin_pwd,groups) VALUES(@jh,@sn,'pwd','1,2,4')", new SqlParameter("@jh", jh), new SqlParameter("@sn", sn));
             return sn;
         }
 
