@@ -41,7 +41,10 @@ public static class Program
             Console.WriteLine($"ran {f}");
         }
         var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
+        foreach (var sig in new[] { System.Runtime.InteropServices.PosixSignal.SIGTERM, System.Runtime.InteropServices.PosixSignal.SIGINT })
+            System.Runtime.InteropServices.PosixSignalRegistration.Create(sig, _ => { listener.Stop(); Environment.Exit(0); });
         Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{port}, data in {data}");
         while (true)
         {
@@ -206,7 +209,7 @@ class TdsConnection
         while (!r.End)
         {
             string name; int nl = r.U16();
-            if (nl == 0xFFFF) { int id = r.U16(); name = id == 10 ? "sp_executesql" : id == 12 ? "sp_prepexec" : "proc#" + id; }
+            if (nl == 0xFFFF) { int id = r.U16(); name = id switch { 10 => "sp_executesql", 11 => "sp_prepare", 12 => "sp_execute", 13 => "sp_prepexec", 15 => "sp_unprepare", _ => "proc#" + id }; }
             else name = r.Chars(nl);
             r.U16(); // option flags
             var ps = new List<RpcParam>();
@@ -225,9 +228,9 @@ class TdsConnection
     }
 }
 
-class RpcParam { public string Name; public byte Status; public TdsType Type; public object Value; public bool IsOutput => (Status & 1) != 0; }
+public class RpcParam { public string Name; public byte Status; public TdsType Type; public object Value; public bool IsOutput => (Status & 1) != 0; }
 
-class TdsReader
+public class TdsReader
 {
     readonly byte[] b; int o;
     public TdsReader(byte[] b, int o) { this.b = b; this.o = o; }
@@ -242,7 +245,7 @@ class TdsReader
 }
 
 /// <summary>A TDS wire type: reads parameter values sent by the client and writes result/return values.</summary>
-class TdsType
+public class TdsType
 {
     public byte Code; public int MaxLen; public byte Prec, Scale; public byte[] Collation;
     public bool Plp => MaxLen == 0xFFFF && (Code == 0xA5 || Code == 0xA7 || Code == 0xE7 || Code == 0xAD || Code == 0xAF || Code == 0xEF);
@@ -457,7 +460,7 @@ class TdsType
 }
 
 /// <summary>Builds one reply: a stream of TDS tokens. DONE tokens get the MORE bit except the last.</summary>
-class TokenWriter
+public class TokenWriter
 {
     readonly MemoryStream ms = new(); readonly BinaryWriter w;
     long lastDonePos = -1; public string FirstError;
