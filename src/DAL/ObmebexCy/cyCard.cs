@@ -21,20 +21,20 @@ namespace DAL.ObmebexCy
         /// <summary>The employee's card, null when none (flag: the callers pass 0).</summary>
         public Model.ObmebexCy.cyCard GetModelByEmpID(int empid, int flag)
         {
-            return GetModel("c.Empid=@v", empid);
+            return Select("c.Empid=@v", empid);
         }
 
         public Model.ObmebexCy.cyCard GetModelByKaoqinhao(string kaoqinhao, int flag)
         {
-            return GetModel("e.Kaoqinhao=@v", kaoqinhao ?? "");
+            return Select("e.Kaoqinhao=@v", kaoqinhao ?? "");
         }
 
         public Model.ObmebexCy.cyCard GetModel(string cardName, int flag)
         {
-            return GetModel("c.CardName=@v", cardName ?? "");
+            return Select("c.CardName=@v", cardName ?? "");
         }
 
-        private Model.ObmebexCy.cyCard GetModel(string where, object value)
+        private Model.ObmebexCy.cyCard Select(string where, object value)
         {
             string p = cache.DBPrefix(dbName);
             DataTable dt = DbHelperSQL.Query("SELECT TOP 1 c.CardName,c.Empid,c.YE,c.BZYE,c.CardLevel,e.Kaoqinhao,e.Name,e.DeptID FROM " + p + "cyCard c JOIN "
