@@ -116,7 +116,7 @@ namespace BLL {
                     Image img = Image.FromStream(Mystream);
                     if (File.Exists(imgpath))
                         File.Delete(imgpath);
-                    img.Save(imgpath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    using (FileStream fs = File.Create(imgpath)) img.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
                     img.Dispose();
                     imgURL = relativedPath;
                 }

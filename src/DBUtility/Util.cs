@@ -16,14 +16,20 @@ namespace DBUtility
         /// <summary>人事网站地址 (no trailing "/")</summary>
         public static string BSUrl = ConfigurationManager.AppSettings["BSUrl"] ?? "";
         /// <summary>人事网站物理路径</summary>
-        public static string BSPath = ConfigurationManager.AppSettings["BSPath"] ?? "";
+        public static string BSPath = SitePath(ConfigurationManager.AppSettings["BSPath"]);
         /// <summary>考勤照片根目录</summary>
-        public static string HRServerPhotoPath = ConfigurationManager.AppSettings["HRServerPhotoPath"] ?? "";
+        public static string HRServerPhotoPath = SitePath(ConfigurationManager.AppSettings["HRServerPhotoPath"]);
         /// <summary>1 工地, 3 会议/多库, 4 多租户, other 单公司</summary>
         public static string SiteAndAttendance = ConfigurationManager.AppSettings["SiteAndAttendance"] ?? "";
         public static string WebCustom = ConfigurationManager.AppSettings["WebCustom"] ?? "";
         public static bool WriteDebugLog = ConfigurationManager.AppSettings["WriteDebugLog"] == "1";
         public static bool Watermark = ConfigurationManager.AppSettings["Watermark"] == "1";
+
+        /// <summary>A folder setting; a relative one is taken under the site's folder.</summary>
+        private static string SitePath(string folder)
+        {
+            return string.IsNullOrEmpty(folder) ? "" : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder);
+        }
     
         /// <summary>
         /// Saves a base64 picture as fullPath (creating dir); the path, or null when the text is
