@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Data.SqlClient;
-using System.Diagnostics;
-using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using BLL.Alvotix;
@@ -14,59 +12,25 @@ using Xunit;
 
 namespace BLL.Tests
 {
-    /// <summary>
-    /// The running program (KSDataSync.exe) with its two Alvotix servers, and per server a device
-    /// of tenant E1001 (registered through Enterprise and vv_machines), a pending open-door
-    /// command and an employee whose card is the QR code.
-    /// </summary>
-    public class AlvotixProgram : IDisposable
+    /// <summary>Terminals on the two Alvotix servers of the running program, each a device of E1001.</summary>
+    public class AlvotixTests : IClassFixture<ProgramProcess>
     {
-        private readonly Process program;
-
-        public AlvotixProgram()
-        {
-            TestDb.Ensure();
-            DbHelperSQL.ExecuteSql("IF NOT EXISTS(SELECT 8 FROM dbo.Enterprise WHERE DBName='E1001') INSERT INTO dbo.Enterprise(Code,DBName) VALUES('CE1001','E1001')");
-            try { DbHelperSQL.ExecuteSql("CREATE VIEW vv_machines AS SELECT 'E1001' AS db_name, m.* FROM [E1001].dbo.Machines m"); }
-            catch (SqlException) { } // made by another class
-            foreach (string port in new[] { "8443", "8440" })
-            {
-                TestDb.Device("AV-" + port);
-                TestDb.Employee(TestDb.Tenant, "AV" + port, "澎思" + port, card: "7700" + port);
-                DbHelperSQL.ExecuteSql("INSERT INTO [E1001].dbo.MachineOperComm(machine_sn,CommandNum) VALUES(@sn,201)", new SqlParameter("@sn", "AV-" + port));
-            }
-            string exe = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48", "KSDataSync.exe");
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            program = Process.Start(psi);
-            foreach (int port in new[] { 8443, 8440 })
-            {
-                for (int i = 0; ; i++)
-                {
-                    try { using (new TcpClient("127.0.0.1", port)) break; }
-                    catch (SocketException) when (i < 300 && !program.HasExited) { Thread.Sleep(200); }
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            if (!program.HasExited) program.Kill();
-        }
-    }
-
-    public class AlvotixTests : IClassFixture<AlvotixProgram>
-    {
-        /// <summary>A terminal connected to the server on this port.</summary>
+        /// <summary>A terminal (a new device sn) connected to the server on this port.</summary>
         private sealed class Terminal : IDisposable
         {
             private readonly WebSocket ws;
             private readonly BlockingCollection<string> replies = new BlockingCollection<string>();
             public readonly string Sn;
 
-            public Terminal(int port)
+            public Terminal(int port, string sn)
             {
-                Sn = "AV-" + port;
+                Sn = sn;
+                TestDb.Device(sn);
+                for (int i = 0; ; i++)
+                {
+                    try { using (new TcpClient("127.0.0.1", port)) break; }
+                    catch (SocketException) when (i < 100) { Thread.Sleep(100); }
+                }
                 ws = new WebSocket("ws://127.0.0.1:" + port + "/");
                 ws.OnMessage += (s, e) => replies.Add(e.Data);
                 ws.Connect();
@@ -90,8 +54,10 @@ namespace BLL.Tests
         [InlineData(8440)]
         public void TerminalRegistersReceivesTheOpenDoorCommandAndOpensWithItsQrCode(int port)
         {
-            using (var t = new Terminal(port))
+            using (var t = new Terminal(port, "AV-" + port))
             {
+                TestDb.Employee(TestDb.Tenant, "AV" + port, "澎思" + port, card: "7700" + port);
+                DbHelperSQL.ExecuteSql("INSERT INTO [E1001].dbo.MachineOperComm(machine_sn,CommandNum) VALUES(@sn,201)", new SqlParameter("@sn", t.Sn));
                 var reg = t.Call("register");
                 Assert.Equal(0, (int)reg["errcode"]);
                 Assert.Equal("r-register", (string)reg["headers"]["req_id"]);
@@ -117,7 +83,7 @@ namespace BLL.Tests
         [Fact]
         public void BadSignIsRefusedAndAnUnknownCardDoesNotOpen()
         {
-            using (var t = new Terminal(8443))
+            using (var t = new Terminal(8443, "AV-ERR"))
             {
                 var reg = t.Call("register", sign: "bad");
                 Assert.Equal((int)Model.Alvotix.CallBack.EnuCode.InvalidSign, (int)reg["errcode"]);
