@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # ks.sh test  : builds everything, starts the SQL Server stand-in on a fresh folder, runs all tests.
-# ks.sh start : builds, starts the SQL Server stand-in (db/create.sql, main.sql, tenant.sql loaded
+# ks.sh start : builds, starts the SQL Server stand-in (db/create.sql, main.sql, tenant.sql and the
+#               example tenant E1001 loaded
 #               into a fresh data/sql) and then the program; Ctrl+C stops both.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -49,7 +50,7 @@ PY
     ;;
   start)
     build
-    sqlserver data/sql db/create.sql db/main.sql db/tenant.sql
+    sqlserver data/sql db/create.sql db/main.sql db/tenant.sql db/example.sql db/tenant.sql db/vv_machines.sql
     cd KSDataSync/bin/Debug/net48
     mono KSDataSync.exe
     ;;

@@ -11,7 +11,7 @@ namespace BLL.Tests
     /// <summary>
     /// The databases the tests use, made from db/*.sql on the server of the program's
     /// connection string: the main database (with the tenant tables, for the single-database
-    /// modes) and the tenant E1001.
+    /// modes) and the example tenant E1001 with its Enterprise row and vv_machines.
     /// </summary>
     public static class TestDb
     {
@@ -27,8 +27,9 @@ namespace BLL.Tests
                 string main = new SqlConnectionStringBuilder(DbHelperSQL.connectionString).InitialCatalog;
                 Run(main, "db/main.sql");
                 Run(main, "db/tenant.sql");
-                DbHelperSQL.ExecuteSql("CREATE DATABASE " + Tenant);
+                Run(main, "db/example.sql");
                 Run(Tenant, "db/tenant.sql");
+                Run(main, "db/vv_machines.sql");
                 made = true;
             }
         }
@@ -58,7 +59,7 @@ namespace BLL.Tests
             string prefix = db == "" ? "" : "[" + db + "].dbo.";
             int id = Convert.ToInt32(DbHelperSQL.GetSingle("INSERT INTO " + prefix + "Machines(machine_sn,Area,devType,devTypeUse,inout) VALUES(@sn,'1',0,@use,@inout); SELECT SCOPE_IDENTITY()",
                 new SqlParameter("@sn", sn), new SqlParameter("@use", devTypeUse), new SqlParameter("@inout", inout)));
-            return new Model.LTPCache { ID = id, machine_sn = sn, DBName = db, DBNameStr = db == "" ? null : prefix, DeptID = 1, Area = "1", inout = inout, devTypeUse = devTypeUse, CustomCode = db == "" ? null : "C" + db };
+            return new Model.LTPCache { ID = id, machine_sn = sn, DBName = db, DBNameStr = db == "" ? null : prefix, DeptID = 1, Area = "1", inout = inout, devTypeUse = devTypeUse, CustomCode = db == "" ? null : "C1001" };
         }
 
         /// <summary>An employee of the database; returns its EmpId.</summary>

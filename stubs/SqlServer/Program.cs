@@ -31,15 +31,15 @@ public static class Program
         Directory.CreateDirectory(data);
         var server = new Server(Path.GetFullPath(data), user, password);
         server.EnsureDatabase("master");
-        foreach (var f in scripts)
-        {
-            var s = new Session(server, "master");
-            var sink = new TokenWriter();
-            s.ExecuteBatchText(File.ReadAllText(f), sink, true);
-            if (sink.FirstError != null) { Console.Error.WriteLine($"{f}: {sink.FirstError}"); return 1; }
-            s.Dispose();
-            Console.WriteLine($"ran {f}");
-        }
+        // the scripts run one after another in one session, as sqlcmd -i a.sql,b.sql does
+        using (var s = new Session(server, "master"))
+            foreach (var f in scripts)
+            {
+                var sink = new TokenWriter();
+                s.ExecuteBatchText(File.ReadAllText(f), sink, true);
+                if (sink.FirstError != null) { Console.Error.WriteLine($"{f}: {sink.FirstError}"); return 1; }
+                Console.WriteLine($"ran {f}");
+            }
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
