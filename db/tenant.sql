@@ -17,6 +17,7 @@ CREATE TABLE Machines (
     usercount int NULL,
     edition varchar(100) NULL,
     CNTTimes datetime NULL,
+    bindinglock varchar(20) NULL,
     Deleted int NOT NULL DEFAULT 0
 )
 GO
@@ -87,13 +88,32 @@ CREATE TABLE MachineOperComm (
     OperTime datetime NULL
 )
 GO
--- who is on which device
+-- who is on which device (face locks: IC = key code, comid = command, isstate > 0 active, -1 removed)
 CREATE TABLE MachineEmp (
     ID int IDENTITY(1,1) PRIMARY KEY,
     machine_sn varchar(50) NOT NULL,
     EmpID int NULL,
     Kaoqinhao varchar(50) NULL,
+    MacEmpName nvarchar(50) NULL,
+    DeptID int NULL,
+    IC varchar(50) NULL,
+    IdCard varchar(50) NULL,
+    hasface int NULL,
+    comid int NULL,
+    face_template nvarchar(max) NULL,
+    isstate int NOT NULL DEFAULT 1,
     AddTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- messages pushed by face locks (CreateTime as the lock sent it)
+CREATE TABLE BackMachine (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    MsyTypeID int NOT NULL,
+    MsyTypeName nvarchar(50) NULL,
+    DeviceCode varchar(50) NOT NULL,
+    CreateTime varchar(50) NULL,
+    Content nvarchar(max) NULL,
+    MsgId varchar(100) NULL
 )
 GO
 -- attendance records as devices send them, and as P_KqJLDeal keeps them

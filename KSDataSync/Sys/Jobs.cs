@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Linq;
 using System.Threading;
 using BLL;
+using BLL.FaceLock;
 
 namespace KSDataSync.Sys
 {
@@ -22,6 +23,7 @@ namespace KSDataSync.Sys
             Every("MacTime", 5, 60, UpdateConTime);
             Every("EmpListTime", 60, 1, LoadEmpLists);
             Every("FKUserDetailTime", 30, 1, SaveVisitorPhotos);
+            Every("FaceLockTime", 60, 1, FaceLockRound);
         }
 
         public static void Stop()
@@ -83,6 +85,14 @@ namespace KSDataSync.Sys
         public static void SaveVisitorPhotos()
         {
             Guarded(FKUserDetailLoack.objLock, () => FKUserDetailLoack.Processing, v => FKUserDetailLoack.Processing = v, FKUserDetail.WriteData);
+        }
+
+        /// <summary>One face-lock key-sync round (bind locks, register and delete pending keys) with the lock cloud of the settings.</summary>
+        public static void FaceLockRound()
+        {
+            Guarded(TaskLock.FaceLockLk.objLock, () => TaskLock.FaceLockLk.Processing, v => TaskLock.FaceLockLk.Processing = v,
+                () => new TaskLock().SetTask(ConfigurationManager.AppSettings["FaceLockUrl"], ConfigurationManager.AppSettings["DeptId"],
+                    ConfigurationManager.AppSettings["FaceLockToken"], DAL.cache.GetSiteAndAttendance()));
         }
     }
 }

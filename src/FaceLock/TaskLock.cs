@@ -1,9 +1,6 @@
 using DBUtility;
 using Model;
 using Model.FaceLock;
-using Model.FaceUser;
-using Model.Image;
-using Model.GalsaVia_Model;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -14,6 +11,7 @@ using System.Threading;
 
 namespace BLL.FaceLock
 {
+    using AccessLog = Model.AccessLog;
     /// <summary>
     /// Runs one sync pass over the face locks held in the "Face_Locks" cache, queuing each lock's
     /// work on the thread pool and waiting for all of it.
@@ -235,7 +233,7 @@ namespace BLL.FaceLock
                                 {
                                     //去绑定锁
                                     errTxt = "";
-                                    var blocks = Locks.BindLock(macSn, ip, TaskLock.BDeptId, BStoken, out errTxt);
+                                    var blocks = Locks.BindLock(macSn, ip, TaskLock.BDeptId, BStoken, ref errTxt);
 
                                     // An empty error text is the only success signal from the lock
                                     // service calls here.
@@ -272,7 +270,7 @@ namespace BLL.FaceLock
                                         {
                                             try
                                             {
-                                                var rdata = Locks.RegKey(macSn, ip, dtRegKeys[j], BStoken, out errTxt);
+                                                errTxt = ""; var rdata = Locks.RegKey(macSn, ip, dtRegKeys[j], BStoken, ref errTxt);
                                                 BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "注册钥匙参数：" + Newtonsoft.Json.JsonConvert.SerializeObject(dtRegKeys[j]));
                                                 if (string.IsNullOrEmpty(errTxt))
                                                 {
@@ -304,7 +302,7 @@ namespace BLL.FaceLock
                                                                         mymacSn = mylockemp.Rows[0]["machine_sn"].ToString();
 
                                                                         var delobj = new Model.FaceLock.Delquery() { deleteType = 2, keyCode = int.Parse(mylockemp.Rows[0]["IC"].ToString()) };
-                                                                        var delrdata = Locks.DelKey(mymacSn, ip, delobj, BStoken, out errTxt);
+                                                                        var delrdata = Locks.DelKey(mymacSn, ip, delobj, BStoken, ref errTxt);
 
                                                                         BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "删除钥匙编号：" + mylockemp.Rows[0]["IC"].ToString() + "成功");
 
@@ -352,7 +350,7 @@ namespace BLL.FaceLock
                                                                         mymacSn = mylockemp.Rows[0]["machine_sn"].ToString();
 
                                                                         var delobj = new Model.FaceLock.Delquery() { deleteType = 2, keyCode = int.Parse(mylockemp.Rows[0]["IC"].ToString()) };
-                                                                        var delrdata = Locks.DelKey(mymacSn, ip, delobj, BStoken, out errTxt);
+                                                                        var delrdata = Locks.DelKey(mymacSn, ip, delobj, BStoken, ref errTxt);
 
                                                                         BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "删除钥匙编号：" + mylockemp.Rows[0]["IC"].ToString() + "成功");
 
@@ -408,7 +406,7 @@ namespace BLL.FaceLock
                                         {
                                             try
                                             {
-                                                var rdata = Locks.DelKey(macSn, ip, dtDeleteKeys[j], BStoken, out errTxt);
+                                                errTxt = ""; var rdata = Locks.DelKey(macSn, ip, dtDeleteKeys[j], BStoken, ref errTxt);
                                                 // Here success is any whitespace-only error text,
                                                 // where the registrations above require an empty
                                                 // one.
