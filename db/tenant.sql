@@ -17,6 +17,11 @@ CREATE TABLE Machines (
     usercount int NULL,
     edition varchar(100) NULL,
     CNTTimes datetime NULL,
+    -- device settings (AI box channels are inserted with them)
+    ConnectType int NULL, MachineNumber nvarchar(50) NULL, ProduceKind int NULL, AUTODEL int NULL, ErrorDelay int NULL,
+    Delay int NULL, ResLogDay int NULL, ResLogDelCount int NULL, ResLogCount int NULL, TransTimes nvarchar(100) NULL,
+    TransInterval int NULL, TransFlag int NULL, Realtime int NULL, Encrypt int NULL, UserStamp int NULL, TempStamp int NULL,
+    webport int NULL, webport_bianface int NULL,
     Deleted int NOT NULL DEFAULT 0
 )
 GO
@@ -363,4 +368,30 @@ BEGIN
     FROM cyCard WHERE CardName = @CardName
     RETURN 0
 END
+GO
+-- device products (AI box channels: Name 'AI.YS盒子通道')
+CREATE TABLE MachinesProduct (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    Name nvarchar(100) NOT NULL
+)
+GO
+-- AI box alarms (AI.YS, BRINEZA, MegVii) with their snapshots under the HR web's /Resources/AI
+CREATE TABLE AIAlarm (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    DeptID int NULL, MachineID int NULL, CheckTime datetime NULL, AlarmType nvarchar(100) NULL, DataID nvarchar(200) NULL,
+    AlarmPicture1 nvarchar(300) NULL, AlarmPicture2 nvarchar(300) NULL, AddTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- face records of MegVii AI boxes (SourceTable EmpInfo: EmpId is an employee, FKInfo: a visitor)
+CREATE TABLE AISnapRec (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    DeptID int NULL, MachineID int NULL, AreaID int NULL, EmpId int NULL, temperature decimal(5,1) NULL, CheckTime datetime NULL,
+    Name nvarchar(50) NULL, photoname nvarchar(200) NULL, photopath nvarchar(300) NULL, SourceTable varchar(50) NULL
+)
+GO
+-- visitors and their visits
+CREATE TABLE FKInfo (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    Name nvarchar(50) NULL, Shenfenzheng varchar(50) NULL, DeptID int NULL, StartTime datetime NULL, EndTime datetime NULL
+)
 GO

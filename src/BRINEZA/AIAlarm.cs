@@ -1,15 +1,11 @@
-using BLL.Common;
-using DAL.Attendance;
 using DAL.YSAI;
 using Model;
-using Model.Attendance;
 using Model.YSAI;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using static BLL.Common.BaseMethod;
 using static Model.YSAI.ClassItemEventRptInfo;
 
 namespace BLL.BRINEZA
@@ -165,7 +161,7 @@ namespace BLL.BRINEZA
                 {
                     Setcache();
                     SaveSn(sn);
-                    return list.Where(c => c.machine_sn.Equals(sn)).FirstOrDefault();
+                    return ((List<LTPCache>)LTP.Common.DataCache.GetCache(Macdata)).Where(c => c.machine_sn.Equals(sn)).FirstOrDefault();
                 }
             }
             else

@@ -22,6 +22,10 @@ namespace Model
         public string EnableFk { get; set; }
         public string CustomCode { get; set; }
         public string SiteAndAttendance { get; set; }
+        /// <summary>连接时间 "yyyy-MM-dd HH:mm" (AI box channels)</summary>
+        public string ConnTime { get; set; }
+        /// <summary>访客驻留地址 (meltetor build)</summary>
+        public int FKZYAddress { get; set; }
         /// <summary>租户数据库名</summary>
         public string DBName { get; set; }
         /// <summary>"[DBName].dbo.", or null when DBName is empty</summary>

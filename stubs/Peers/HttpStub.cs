@@ -13,6 +13,8 @@ namespace Peers
     {
         private readonly HttpListener listener = new HttpListener();
         public readonly int Port;
+        /// <summary>The headers of the request being answered.</summary>
+        protected NameValueCollection Headers;
 
         protected HttpStub(int port)
         {
@@ -35,6 +37,7 @@ namespace Peers
                 try
                 {
                     string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    Headers = ctx.Request.Headers;
                     Answer(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, ctx.Request.QueryString, body,
                         out int status, out string contentType, out byte[] response);
                     ctx.Response.StatusCode = status;

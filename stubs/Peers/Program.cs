@@ -13,7 +13,8 @@ namespace Peers
             string folder = args.Length > 0 ? args[0] : "data/peers";
             HrWeb hr = new HrWeb(18080);
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090");
+            new BrinezaBox(18081);
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, BRINEZA box API :18081");
             while (true)
             {
                 Thread.Sleep(1000);
