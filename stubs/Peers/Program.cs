@@ -14,7 +14,8 @@ namespace Peers
             HrWeb hr = new HrWeb(18080);
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
             new FaceLockCloud(18092, "Basic a3MtbG9jazprcy1sb2NrLXNlY3JldA=="); // FaceLockUrl, FaceLockToken of Web.config
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092");
+            new BrinezaBox(18081);
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092, BRINEZA box API :18081");
             while (true)
             {
                 Thread.Sleep(1000);
