@@ -36,6 +36,7 @@ namespace KSDataSync
         {
             Sys.HttpFront.Start();
             Sys.Jobs.Start();
+            new Thread(BLL.Ralsatia.WSService.StartListening) { IsBackground = true }.Start();
         }
 
         public void Stop()

@@ -7,6 +7,7 @@ using DBUtility;
 
 namespace BLL.Ralsatia
 {
+    using AccessLog = Model.AccessLog;
     public class DevRequest
     {
 
@@ -44,11 +45,11 @@ namespace BLL.Ralsatia
                 }
             }
             method = Jmethod.method;
-            DBUtility.LogManage.WriteLog11("websocket 接收的JSON", userMsg);
+            LogManage.WriteLog11("websocket 接收的JSON", userMsg);
             switch (method)
             {
                 case "test":
-                    DBUtility.LogManage.WriteLog11("websocket数据接收", "websocket运行正常");
+                    LogManage.WriteLog11("websocket数据接收", "websocket运行正常");
                     break;
                 //设备注册
                 case "registerDevice":
@@ -72,6 +73,12 @@ namespace BLL.Ralsatia
                     break;
                 case "uploadRecords":
                     uploadRecords(userMsg, ref retJson);
+                    break;
+                case "getPersonsById":
+                    getPersonsById(userMsg, ref retJson);
+                    break;
+                case "loadPersonInfo":
+                    loadPersonInfo(userMsg, ref retJson);
                     break;
 
             }
@@ -210,7 +217,7 @@ namespace BLL.Ralsatia
                 //获取数据库时间
                 KqJLDeal.AddDBTime(mac);
 
-                DAL.Ralsatia.GetRequest ya = new GetRequest(mac);
+                DAL.Ralsatia.GetRequest ya = new DAL.Ralsatia.GetRequest(mac);
                 retJson = ya.GetStartdev(mac.machine_sn);
                 if (string.IsNullOrWhiteSpace(retJson))
                 {

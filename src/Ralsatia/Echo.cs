@@ -1,5 +1,3 @@
-using DAL.Sys;
-using Model.Sys;
 using System;
 using System.Linq;
 using System.Text;
@@ -7,14 +5,11 @@ using WebSocketSharp;
 using WebSocketSharp.Server;
 using System.IO.Compression;
 using System.Runtime.Serialization.Json;
-using BLL.Sys;
 using Newtonsoft.Json.Linq;
 using Model.MegVii;
-using Model.ZWDX;
 using Newtonsoft.Json;
 using DBUtility;
 using LTP.Common;
-using BLL.Sys.cache;
 
 namespace BLL.Ralsatia
 {
@@ -34,7 +29,7 @@ namespace BLL.Ralsatia
             string recType = "";
             string source = "";
             string retStr = "";
-            string deviceSN = "";
+            string deviceSN = (Context.QueryString["sn"] ?? "").Trim('/');
             // Ping frames carry no text, so this flag keeps them out of the line parsing below.
             if (e.IsPing)
             {
@@ -50,6 +45,12 @@ namespace BLL.Ralsatia
             }
             if (!string.IsNullOrWhiteSpace(msg))
                 LogManage.WriteLog11("RALSATIA-收到设备", msg);
+            if (evetType != "ping")
+            {
+                DevRequest.DevHeart(msg, ref retStr);
+                if (retStr != "") Send(retStr);
+                return;
+            }
             Model.MegVii.Mwebsocket info = new Model.MegVii.Mwebsocket();
             if (!string.IsNullOrWhiteSpace(msg))
             {
@@ -135,13 +136,11 @@ namespace BLL.Ralsatia
 
 
             /*响应*/
-            if (this.ConnectionState != WebSocketSharp.WebSocketState.Open || this.Sessions.IDs.Count() == 0)
+            if (this.State != WebSocketSharp.WebSocketState.Open || this.Sessions.IDs.Count() == 0)
             {
                 return;
             }
-            // This takes the first id in the whole session list, which is not necessarily the
-            // session that sent this message.
-            var deviceId = this.Sessions.IDs.FirstOrDefault().ToString();
+            var deviceId = this.ID;
             /*构造响应*/
             string typeName = "";
             try

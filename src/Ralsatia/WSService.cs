@@ -1,14 +1,7 @@
-using DAL.WebAPI;
-using Model.Sys;
-using Model.WebAPI;
 using System;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
-using BLL.Sys;
-using BLL.Sys.Cache;
-using KSDataSync.Sys;
-using BLL.Sys.cache;
 using Newtonsoft.Json;
 using System.Configuration;
 using BLL.Ralsatia;
@@ -22,7 +15,7 @@ namespace BLL.Ralsatia
         /// <summary>
         /// 设备端口
         /// </summary>
-        public static int port = ConfigurationManager.AppSettings["WSMegViiPort"] == null ? 8444 : int.Parse(ConfigurationManager.AppSettings["WSMegViiPort"].ToString());
+        public static int port = ConfigurationManager.AppSettings["WSRalsatiaPort"] == null ? 8445 : int.Parse(ConfigurationManager.AppSettings["WSRalsatiaPort"].ToString());
 
         public static string WSServiceUrl = ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : ConfigurationManager.AppSettings["WSServiceUrl"].ToString();
 
@@ -50,9 +43,7 @@ namespace BLL.Ralsatia
         {
             try
             {
-                // The listen address and port are written here and do not come from the port or
-                // WSServiceUrl settings above.
-                var wssv = new WebSocketServer($"ws://192.168.200.7:8445");
+                var wssv = new WebSocketServer($"ws://{WSServiceUrl}:{port}");
                 wssv.Log.Level = LogLevel.Trace;
                 //建立websocket路由,服务器端接收设备端数据  
                 wssv.AddWebSocketService<Echo>("/api", s =>
@@ -101,7 +92,7 @@ namespace BLL.Ralsatia
             //web client
             try
             {
-                using (var ws = new WebSocket($"ws://192.168.200.7:8445/api"))
+                using (var ws = new WebSocket($"ws://{WSServiceUrl}:{port}/api"))
                 {
 
                     ws.Connect();
