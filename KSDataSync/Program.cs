@@ -38,6 +38,7 @@ namespace KSDataSync
             Sys.Jobs.Start();
             new Thread(BLL.Alvotix.WSService.StartListening) { IsBackground = true }.Start();
             new Thread(BLL.Alvotix.WSFleckService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.Ralsatia.WSService.StartListening) { IsBackground = true }.Start();
         }
 
         public void Stop()
