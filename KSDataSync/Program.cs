@@ -36,6 +36,7 @@ namespace KSDataSync
         {
             Sys.HttpFront.Start();
             Sys.Jobs.Start();
+            Sys.Servers.Start();
         }
 
         public void Stop()

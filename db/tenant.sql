@@ -93,7 +93,14 @@ CREATE TABLE MachineEmp (
     machine_sn varchar(50) NOT NULL,
     EmpID int NULL,
     Kaoqinhao varchar(50) NULL,
-    AddTime datetime NOT NULL DEFAULT GETDATE()
+    AddTime datetime NOT NULL DEFAULT GETDATE(),
+    MacEmpName nvarchar(50) NULL,
+    IC varchar(50) NULL,
+    IdCard varchar(50) NULL,
+    DeptID int NULL,
+    hasface int NULL,
+    comid int NULL,
+    face_template nvarchar(max) NULL
 )
 GO
 -- attendance records as devices send them, and as P_KqJLDeal keeps them

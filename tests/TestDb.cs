@@ -29,6 +29,9 @@ namespace BLL.Tests
                 Run(main, "db/tenant.sql");
                 DbHelperSQL.ExecuteSql("CREATE DATABASE " + Tenant);
                 Run(Tenant, "db/tenant.sql");
+                // the device registry of modes 3 and 4 (DAL.cache.GetCache): the tenant and a view over its devices
+                DbHelperSQL.ExecuteSql("INSERT INTO dbo.Enterprise(Code,DBName) VALUES(@code,@db)", new SqlParameter("@code", "C" + Tenant), new SqlParameter("@db", Tenant));
+                DbHelperSQL.ExecuteSql("CREATE VIEW vv_machines AS SELECT '" + Tenant + "' AS db_name, m.* FROM [" + Tenant + "].dbo.Machines m");
                 made = true;
             }
         }

@@ -36,9 +36,9 @@ namespace BLL.MegVii
                 hand = "ping";
             }
             string str = e.Data;
-            if (this.QueryString["sn"] != null)
+            if (this.Context.QueryString["sn"] != null)
             {
-                sn = this.QueryString["sn"].ToString().Trim('/');
+                sn = this.Context.QueryString["sn"].ToString().Trim('/');
             }
             if (string.IsNullOrWhiteSpace(sn)||str=="test")
             {
@@ -118,7 +118,7 @@ namespace BLL.MegVii
                     }
                 }
             }
-            if (this.ConnectionState != WebSocketState.Open)
+            if (this.State != WebSocketState.Open)
             {
                 return;
             }

@@ -29,7 +29,7 @@ namespace BLL.MegVii
             {
                 
                 var wssv = new WebSocketServer(string.Format("ws://{0}:{1}", WSServiceUrl, port));
-                wssv.Log.Level = LogLevel.None;
+                wssv.Log.Level = LogLevel.Fatal;
 
                 wssv.AddWebSocketService<Echo>(@"/api/websocket", s =>
                 {
