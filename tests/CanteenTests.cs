@@ -22,10 +22,6 @@ namespace BLL.Tests
         public ProgramProcess()
         {
             TestDb.Ensure();
-            if (TestDb.Rows("SELECT ID FROM Enterprise WHERE DBName=@d", new SqlParameter("@d", TestDb.Tenant)).Rows.Count == 0)
-                DbHelperSQL.ExecuteSql("INSERT INTO Enterprise(Code,DBName) VALUES(@c,@d)", new SqlParameter("@c", "C" + TestDb.Tenant), new SqlParameter("@d", TestDb.Tenant));
-            try { DbHelperSQL.ExecuteSql("CREATE VIEW vv_machines AS SELECT 'E1001' AS db_name, m.* FROM [E1001].dbo.Machines m"); }
-            catch (SqlException) { }
             ProcessStartInfo psi = new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48"), UseShellExecute = false };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             process = Process.Start(psi);

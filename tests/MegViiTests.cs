@@ -5,46 +5,46 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using BLL.MegVii;
-using KSDataSync.Sys;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using Xunit;
 
 namespace BLL.Tests
 {
-    /// <summary>The MegVii websocket server as the program starts it (Host.Start → Servers.Start).</summary>
-    public class MegViiServer
+    /// <summary>The program run as a process, with its MegVii websocket server listening.</summary>
+    public class MegViiProgram : ProgramProcess
     {
-        public MegViiServer()
+        public const string Url = "ws://127.0.0.1:8444/api/websocket?sn=";
+
+        public MegViiProgram()
         {
-            TestDb.Ensure();
-            Servers.Start();
             for (int i = 0; i < 100; i++)
             {
-                try { using (new TcpClient(WSService.WSServiceUrl, WSService.port)) return; }
+                try { using (new TcpClient("127.0.0.1", 8444)) return; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
         }
     }
 
     /// <summary>The tests play a MegVii terminal: HTTP messages in frames, prefixed "random&amp;".</summary>
-    public class MegViiTests : IClassFixture<MegViiServer>
+    public class MegViiTests : IClassFixture<MegViiProgram>
     {
         private sealed class Terminal : IDisposable
         {
             private readonly WebSocket ws;
             private readonly BlockingCollection<string> got = new BlockingCollection<string>();
-            private readonly string sn;
+            private DateTime due;
 
             public Terminal(string sn)
             {
-                this.sn = sn;
-                ws = new WebSocket(string.Format("ws://{0}:{1}/api/websocket?sn={2}", WSService.WSServiceUrl, WSService.port, sn));
+                ws = new WebSocket(MegViiProgram.Url + sn);
                 ws.OnMessage += (s, e) => got.Add(e.IsBinary ? Encoding.UTF8.GetString(e.RawData) : e.Data);
                 ws.Connect();
                 Assert.Contains("{\"random\":4711}", Call(4711, "POST /api/auth/random HTTP/1.1", "{\"serial_no\":\"" + sn + "\"}"));
                 Assert.Contains("\"session_id\":\"" + DBUtility.Util.GetMD5LowerCode(sn) + "\"", Call(4711, "POST /api/auth/login HTTP/1.1", "{\"serial_no\":\"" + sn + "\",\"password\":\"p\"}"));
+                ws.Ping("ping");
+                Assert.Equal("\n\0\0\0", Next());
+                due = DateTime.Now.AddSeconds(10.5);
             }
 
             public void Send(int random, string line, string json)
@@ -73,11 +73,11 @@ namespace BLL.Tests
                 return m;
             }
 
-            /// <summary>A ping once the server's 10 s ping and 15 s command spacing have passed; the frame it answers.</summary>
+            /// <summary>A ping once the server's spacing has passed (10 s between pings that fetch commands, 15 s after a command); the frame it answers.</summary>
             public string Ping()
             {
-                MegViiLock.dicSn_PingPong[sn] = DateTime.Now.AddSeconds(-11);
-                if (MegViiLock.dicSnComid.ContainsKey(sn)) MegViiLock.dicSnComid[sn].dealTime = DateTime.Now.AddSeconds(-16);
+                if (due > DateTime.Now) Thread.Sleep(due - DateTime.Now);
+                due = DateTime.Now.AddSeconds(15.5);
                 ws.Ping("ping");
                 return Next();
             }
@@ -128,7 +128,7 @@ namespace BLL.Tests
                 t.Send(comid, "HTTP/1.1 201 Created", "");
                 Assert.Equal(new object[] { 1, "执行成功" }, Result(comid));
             }
-            var emps = TestDb.Rows("SELECT EmpID,MacEmpName FROM [E1001].dbo.MachineEmp WHERE machine_sn='MV-1' AND Kaoqinhao='MV001'");
+            var emps = TestDb.Rows("SELECT EmpID FROM [E1001].dbo.MachineEmp WHERE machine_sn='MV-1' AND Kaoqinhao='MV001'");
             Assert.Equal(emp, emps.Rows.Cast<System.Data.DataRow>().Single()["EmpID"]);
         }
 
@@ -157,25 +157,27 @@ namespace BLL.Tests
         }
 
         [Fact]
-        public void ExistingPersonIsUpdatedAndAFailedCommandKeepsTheTerminalsError()
+        public void AFailedCommandKeepsTheTerminalsErrorAndAnExistingPersonIsUpdated()
         {
             TestDb.Device("MV-3");
-            int emp = TestDb.Employee(TestDb.Tenant, "MV301", "旷视丙");
-            int add = Command("MV-3", 105, emp);
+            TestDb.Device("MV-4");
             int del = Command("MV-3", 106, TestDb.Employee(TestDb.Tenant, "MV302", "旷视丁"));
-            using (var t = new Terminal("MV-3"))
+            int add = Command("MV-4", 105, TestDb.Employee(TestDb.Tenant, "MV401", "旷视丙"));
+            using (var t3 = new Terminal("MV-3"))
+            using (var t4 = new Terminal("MV-4"))
             {
-                string frame = t.Ping();
+                string frame = t3.Ping();
                 Assert.StartsWith(del + "&DELETE /api/persons/item/MV302 HTTP/1.1\r\n", frame);
-                t.Send(del, "HTTP/1.1 404 Not Found", "{\"errors\":[{\"error_code\":20,\"detail\":\"person not found\"}]}");
+                t3.Send(del, "HTTP/1.1 404 Not Found", "{\"errors\":[{\"error_code\":20,\"detail\":\"person not found\"}]}");
                 Assert.Equal(new object[] { -100, "person not found" }, Result(del));
 
-                Assert.Equal(add, Comid(t.Ping()));
-                frame = t.Call(add, "HTTP/1.1 400 Bad Request", "{\"errors\":[{\"error_code\":34,\"detail\":\"person exists\"}]}");
-                Assert.StartsWith(add + "&PUT /api/persons/item/MV301 HTTP/1.1\r\n", frame);
-                t.Send(add, "HTTP/1.1 200 OK", Body(frame).ToString(Newtonsoft.Json.Formatting.None));
+                Assert.Equal(add, Comid(t4.Ping()));
+                frame = t4.Call(add, "HTTP/1.1 400 Bad Request", "{\"errors\":[{\"error_code\":34,\"detail\":\"person exists\"}]}");
+                Assert.StartsWith(add + "&PUT /api/persons/item/MV401 HTTP/1.1\r\n", frame);
+                t4.Send(add, "HTTP/1.1 200 OK", Body(frame).ToString(Newtonsoft.Json.Formatting.None));
                 Assert.Equal(new object[] { 1, "执行成功" }, Result(add));
             }
+            Assert.Equal(1, TestDb.Rows("SELECT 1 FROM [E1001].dbo.MachineEmp WHERE machine_sn='MV-4' AND Kaoqinhao='MV401'").Rows.Count);
         }
     }
 }
