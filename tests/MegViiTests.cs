@@ -58,10 +58,10 @@ namespace BLL.Tests
                 return Next();
             }
 
-            public string Next(int ms = 10000)
+            public string Next()
             {
                 string m;
-                Assert.True(got.TryTake(out m, ms), "the server did not answer");
+                Assert.True(got.TryTake(out m, 10000), "the server did not answer");
                 return m;
             }
 
