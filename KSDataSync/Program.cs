@@ -36,7 +36,9 @@ namespace KSDataSync
         {
             Sys.HttpFront.Start();
             Sys.Jobs.Start();
-            Sys.Servers.Start();
+            new Thread(BLL.Alvotix.WSService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.Alvotix.WSFleckService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.MegVii.WSService.StartListening) { IsBackground = true }.Start();
         }
 
         public void Stop()

@@ -17,6 +17,12 @@ CREATE TABLE Machines (
     usercount int NULL,
     edition varchar(100) NULL,
     CNTTimes datetime NULL,
+    bindinglock varchar(20) NULL,
+    -- device settings (AI box channels are inserted with them)
+    ConnectType int NULL, MachineNumber nvarchar(50) NULL, ProduceKind int NULL, AUTODEL int NULL, ErrorDelay int NULL,
+    Delay int NULL, ResLogDay int NULL, ResLogDelCount int NULL, ResLogCount int NULL, TransTimes nvarchar(100) NULL,
+    TransInterval int NULL, TransFlag int NULL, Realtime int NULL, Encrypt int NULL, UserStamp int NULL, TempStamp int NULL,
+    webport int NULL, webport_bianface int NULL,
     Deleted int NOT NULL DEFAULT 0
 )
 GO
@@ -87,20 +93,32 @@ CREATE TABLE MachineOperComm (
     OperTime datetime NULL
 )
 GO
--- who is on which device
+-- who is on which device (face locks: IC = key code, comid = command, isstate > 0 active, -1 removed)
 CREATE TABLE MachineEmp (
     ID int IDENTITY(1,1) PRIMARY KEY,
     machine_sn varchar(50) NOT NULL,
     EmpID int NULL,
     Kaoqinhao varchar(50) NULL,
-    AddTime datetime NOT NULL DEFAULT GETDATE(),
     MacEmpName nvarchar(50) NULL,
+    DeptID int NULL,
     IC varchar(50) NULL,
     IdCard varchar(50) NULL,
-    DeptID int NULL,
     hasface int NULL,
     comid int NULL,
-    face_template nvarchar(max) NULL
+    face_template nvarchar(max) NULL,
+    isstate int NOT NULL DEFAULT 1,
+    AddTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- messages pushed by face locks (CreateTime as the lock sent it)
+CREATE TABLE BackMachine (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    MsyTypeID int NOT NULL,
+    MsyTypeName nvarchar(50) NULL,
+    DeviceCode varchar(50) NOT NULL,
+    CreateTime varchar(50) NULL,
+    Content nvarchar(max) NULL,
+    MsgId varchar(100) NULL
 )
 GO
 -- attendance records as devices send them, and as P_KqJLDeal keeps them
@@ -370,4 +388,30 @@ BEGIN
     FROM cyCard WHERE CardName = @CardName
     RETURN 0
 END
+GO
+-- device products (AI box channels: Name 'AI.YS盒子通道')
+CREATE TABLE MachinesProduct (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    Name nvarchar(100) NOT NULL
+)
+GO
+-- AI box alarms (AI.YS, BRINEZA, MegVii) with their snapshots under the HR web's /Resources/AI
+CREATE TABLE AIAlarm (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    DeptID int NULL, MachineID int NULL, CheckTime datetime NULL, AlarmType nvarchar(100) NULL, DataID nvarchar(200) NULL,
+    AlarmPicture1 nvarchar(300) NULL, AlarmPicture2 nvarchar(300) NULL, AddTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- face records of MegVii AI boxes (SourceTable EmpInfo: EmpId is an employee, FKInfo: a visitor)
+CREATE TABLE AISnapRec (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    DeptID int NULL, MachineID int NULL, AreaID int NULL, EmpId int NULL, temperature decimal(5,1) NULL, CheckTime datetime NULL,
+    Name nvarchar(50) NULL, photoname nvarchar(200) NULL, photopath nvarchar(300) NULL, SourceTable varchar(50) NULL
+)
+GO
+-- visitors and their visits
+CREATE TABLE FKInfo (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    Name nvarchar(50) NULL, Shenfenzheng varchar(50) NULL, DeptID int NULL, StartTime datetime NULL, EndTime datetime NULL
+)
 GO

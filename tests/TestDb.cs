@@ -11,7 +11,7 @@ namespace BLL.Tests
     /// <summary>
     /// The databases the tests use, made from db/*.sql on the server of the program's
     /// connection string: the main database (with the tenant tables, for the single-database
-    /// modes) and the tenant E1001.
+    /// modes) and the example tenant E1001 with its Enterprise row and vv_machines.
     /// </summary>
     public static class TestDb
     {
@@ -24,14 +24,18 @@ namespace BLL.Tests
             lock (typeof(TestDb))
             {
                 if (made) return;
+                // Mono, outside a hosted domain: the first use of HttpRuntime (DataCache) swaps in the ASP.NET
+                // configuration system, which loses this domain's settings; keep the one that reads them.
+                var cs = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                object client = cs.GetValue(null);
+                System.Web.HttpRuntime.Cache.Remove("");
+                cs.SetValue(null, client);
                 string main = new SqlConnectionStringBuilder(DbHelperSQL.connectionString).InitialCatalog;
                 Run(main, "db/main.sql");
                 Run(main, "db/tenant.sql");
-                DbHelperSQL.ExecuteSql("CREATE DATABASE " + Tenant);
+                Run(main, "db/example.sql");
                 Run(Tenant, "db/tenant.sql");
-                // the device registry of modes 3 and 4 (DAL.cache.GetCache): the tenant and a view over its devices
-                DbHelperSQL.ExecuteSql("INSERT INTO dbo.Enterprise(Code,DBName) VALUES(@code,@db)", new SqlParameter("@code", "C" + Tenant), new SqlParameter("@db", Tenant));
-                DbHelperSQL.ExecuteSql("CREATE VIEW vv_machines AS SELECT '" + Tenant + "' AS db_name, m.* FROM [" + Tenant + "].dbo.Machines m");
+                Run(main, "db/vv_machines.sql");
                 made = true;
             }
         }
@@ -61,7 +65,7 @@ namespace BLL.Tests
             string prefix = db == "" ? "" : "[" + db + "].dbo.";
             int id = Convert.ToInt32(DbHelperSQL.GetSingle("INSERT INTO " + prefix + "Machines(machine_sn,Area,devType,devTypeUse,inout) VALUES(@sn,'1',0,@use,@inout); SELECT SCOPE_IDENTITY()",
                 new SqlParameter("@sn", sn), new SqlParameter("@use", devTypeUse), new SqlParameter("@inout", inout)));
-            return new Model.LTPCache { ID = id, machine_sn = sn, DBName = db, DBNameStr = db == "" ? null : prefix, DeptID = 1, Area = "1", inout = inout, devTypeUse = devTypeUse, CustomCode = db == "" ? null : "C" + db };
+            return new Model.LTPCache { ID = id, machine_sn = sn, DBName = db, DBNameStr = db == "" ? null : prefix, DeptID = 1, Area = "1", inout = inout, devTypeUse = devTypeUse, CustomCode = db == "" ? null : "C1001" };
         }
 
         /// <summary>An employee of the database; returns its EmpId.</summary>
