@@ -39,6 +39,7 @@ namespace KSDataSync
             new Thread(BLL.Alvotix.WSService.StartListening) { IsBackground = true }.Start();
             new Thread(BLL.Alvotix.WSFleckService.StartListening) { IsBackground = true }.Start();
             new Thread(BLL.Ralsatia.WSService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.MegVii.WSService.StartListening) { IsBackground = true }.Start();
         }
 
         public void Stop()
