@@ -17,7 +17,11 @@ CREATE TABLE Machines (
     usercount int NULL,
     edition varchar(100) NULL,
     CNTTimes datetime NULL,
-    Deleted int NOT NULL DEFAULT 0
+    Deleted int NOT NULL DEFAULT 0,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE(),
+    -- WO cloud sync: -1 new, 0 added, 1 updated, 2 deleted; time of the last push
+    UP_Status_WO int NOT NULL DEFAULT -1,
+    UP_Time_WO datetime NULL
 )
 GO
 CREATE TABLE EmpInfo (
@@ -52,13 +56,25 @@ CREATE TABLE EmpInfo (
     inout int NULL,
     lasttime datetime NULL,
     UpdateTime datetime NOT NULL DEFAULT GETDATE(),
-    OAUpdateTime datetime NULL
+    OAUpdateTime datetime NULL,
+    ShoujiHaoma varchar(20) NULL,
+    EmpPhotoNow nvarchar(300) NULL,
+    M19 nvarchar(20) NULL,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE(),
+    -- WO cloud sync: status as in Machines, person guid, failed pushes and the last error
+    UP_Status_WO int NOT NULL DEFAULT -1,
+    UP_Time_WO datetime NULL,
+    UP_GuID_WO varchar(36) NULL,
+    UP_Times_WO int NOT NULL DEFAULT 0,
+    UP_Error_WO nvarchar(150) NULL
 )
 GO
 CREATE TABLE RsEmpPhoto (
     ID int IDENTITY(1,1) PRIMARY KEY,
     EmpID int NOT NULL,
-    PhotoPath nvarchar(300) NULL
+    PhotoPath nvarchar(300) NULL,
+    ByteData varbinary(max) NULL,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE()
 )
 GO
 CREATE TABLE AccessLog (
@@ -84,7 +100,11 @@ CREATE TABLE MachineOperComm (
     OperSing int NOT NULL DEFAULT 0,
     remark nvarchar(500) NULL,
     AddTime datetime NOT NULL DEFAULT GETDATE(),
-    OperTime datetime NULL
+    OperTime datetime NULL,
+    MachineID int NULL,
+    EmpName nvarchar(50) NULL,
+    TimeID int NULL,
+    CreaterTime datetime NOT NULL DEFAULT GETDATE()
 )
 GO
 -- who is on which device
@@ -93,7 +113,47 @@ CREATE TABLE MachineEmp (
     machine_sn varchar(50) NOT NULL,
     EmpID int NULL,
     Kaoqinhao varchar(50) NULL,
-    AddTime datetime NOT NULL DEFAULT GETDATE()
+    AddTime datetime NOT NULL DEFAULT GETDATE(),
+    MacEmpName nvarchar(50) NULL,
+    IC varchar(50) NULL,
+    IdCard varchar(50) NULL,
+    DeptID int NULL,
+    hasface varchar(10) NULL
+)
+GO
+CREATE TABLE DeptInfo (
+    DeptID int NOT NULL PRIMARY KEY,
+    DeptName nvarchar(100) NULL,
+    Deleted int NOT NULL DEFAULT 0
+)
+GO
+-- cards and verification modes of the employees
+CREATE TABLE MachineUser (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    EmpId int NOT NULL,
+    EmpCard varchar(50) NULL,
+    yzfs varchar(20) NULL,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- access time periods (MachineOperComm.TimeID)
+CREATE TABLE wmAcTime (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    bTime1 datetime NULL, eTime1 datetime NULL, bTime2 datetime NULL, eTime2 datetime NULL, bTime3 datetime NULL, eTime3 datetime NULL
+)
+GO
+-- switches, e.g. SysType 5 'Mac_HSUpload' = '1': the tenant is synced with the WO cloud
+CREATE TABLE SysParam (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    SysType int NOT NULL,
+    ParaName varchar(50) NOT NULL,
+    ParaValue nvarchar(200) NULL
+)
+GO
+-- canteen companies (Machines.PZNO)
+CREATE TABLE cyQiYu (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    QyNO varchar(50) NOT NULL
 )
 GO
 -- attendance records as devices send them, and as P_KqJLDeal keeps them

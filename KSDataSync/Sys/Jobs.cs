@@ -4,6 +4,8 @@ using System.Configuration;
 using System.Linq;
 using System.Threading;
 using BLL;
+using BLL.WO;
+using DBUtility;
 
 namespace KSDataSync.Sys
 {
@@ -22,6 +24,8 @@ namespace KSDataSync.Sys
             Every("MacTime", 5, 60, UpdateConTime);
             Every("EmpListTime", 60, 1, LoadEmpLists);
             Every("FKUserDetailTime", 30, 1, SaveVisitorPhotos);
+            Every("WOTaskTime", 30, 1, WOTask);
+            Every("WOOpenDoorTime", 5, 1, WOOpenDoor);
         }
 
         public static void Stop()
@@ -83,6 +87,35 @@ namespace KSDataSync.Sys
         public static void SaveVisitorPhotos()
         {
             Guarded(FKUserDetailLoack.objLock, () => FKUserDetailLoack.Processing, v => FKUserDetailLoack.Processing = v, FKUserDetail.WriteData);
+        }
+
+        /// <summary>WO cloud round of each tenant (YunModel.SetTask): devices, people and photos, webhook, device commands.</summary>
+        public static void WOTask()
+        {
+            Guarded(YunModelLock.objLock, () => YunModelLock.Processing, v => YunModelLock.Processing = v, () => WO().SetTask(WOToken()));
+        }
+
+        /// <summary>WO cloud remote door openings of each tenant (YunModel.SetOpenTask).</summary>
+        public static void WOOpenDoor()
+        {
+            Guarded(YunOpenDoorLock.objLock, () => YunOpenDoorLock.Processing, v => YunOpenDoorLock.Processing = v, () => WO().SetOpenTask(WOToken()));
+        }
+
+        private static string Setting(string key)
+        {
+            return ConfigurationManager.AppSettings[key] ?? "";
+        }
+
+        /// <summary>The rounds with the WO settings; the photo path (mode 1) is the HR site's folder, where EmpPhotoNow points.</summary>
+        private static YunModel WO()
+        {
+            return new YunModel(Setting("yf_AppKey"), Setting("yf_AppSecret"), Setting("yf_AppId"), Util.BSPath, Util.SiteAndAttendance, Setting("yf_Url1"), Setting("yf_Url2"), Setting("yf_Url3"));
+        }
+
+        /// <summary>The WO token (kept 6 hours by WOBLL), "" when the cloud refuses.</summary>
+        private static string WOToken()
+        {
+            return new WOBLL(Setting("yf_AppKey"), Setting("yf_AppSecret"), Setting("yf_AppId"), Util.BSPath, Util.SiteAndAttendance).token;
         }
     }
 }

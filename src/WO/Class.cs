@@ -5,7 +5,6 @@ using System.Net;
 using System.Web;
 using System.Threading;
 using System.Collections;
-using Model.WO;
 
 namespace BLL.WO
 {

@@ -106,7 +106,7 @@ namespace BLL.WO
                     string rID = da.Rows[i]["id"].ToString();
                     string name = da.Rows[i]["name"].ToString();
                     string tag = da.Rows[i]["tag"].ToString();
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/recType/1", this.yf_AppId, name);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/recType/1", this.yf_AppId, name);
                     try
                     {
                         string body = string.Format("{{\"name\":\"{0}\",\"tag\":\"{1}\"}}", name, tag);
@@ -188,7 +188,7 @@ namespace BLL.WO
                     string rID = da.Rows[i]["id"].ToString();
                     string name = da.Rows[i]["name"].ToString();
                     string tag = da.Rows[i]["tag"].ToString();
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}", this.yf_AppId, name);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}", this.yf_AppId, name);
                     try
                     {
                         string body = string.Format("{{\"name\":\"{0}\",\"recType\":\"1\",\"tag\":\"{1}\"}}", name, tag);
@@ -259,7 +259,7 @@ namespace BLL.WO
                     string rID = da.Rows[i]["id"].ToString();
                     string name = da.Rows[i]["name"].ToString();
                     string tag = da.Rows[i]["tag"].ToString();
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}", this.yf_AppId, name);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}", this.yf_AppId, name);
                     try
                     {
                         string body = "";
@@ -327,7 +327,7 @@ namespace BLL.WO
                 for (int i = 0; i < da.Rows.Count; i++)
                 {
                     sn = da.Rows[i]["machine_sn"].ToString();
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/onlineState?deviceKeys={1}", this.yf_AppId, sn.ToString());
+                    url = string.Format(Util.WOUrl + "/v1/{0}/device/onlineState?deviceKeys={1}", this.yf_AppId, sn.ToString());
                     try
                     {
                         r = this.GetData(url, this.token);
@@ -369,7 +369,7 @@ namespace BLL.WO
             bool isEnable = false;
             try
             {
-                string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/enable", this.yf_AppId, name);
+                string url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/enable", this.yf_AppId, name);
                 string body = "";
                 string r = this.PostData(url, "PUT", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(r);
@@ -402,7 +402,7 @@ namespace BLL.WO
             bool isEnable = false;
             try
             {
-                string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/disable", this.yf_AppId, name);
+                string url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/disable", this.yf_AppId, name);
                 string body = "";
                 string r = this.PostData(url, "PUT", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(r);
@@ -462,7 +462,7 @@ namespace BLL.WO
                     string sign = "";
                     string timestamp = "";
                     this.GenSign(ref sign, ref timestamp);
-                    string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/auth", this.yf_AppId);
+                    string url = string.Format(Util.WOUrl + "/v1/{0}/auth", this.yf_AppId);
                     Encoding encoding = Encoding.UTF8;
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                     httpWebRequest.Method = "GET";
@@ -477,7 +477,7 @@ namespace BLL.WO
                         responseText = streamReader.ReadToEnd();
                     }
                     ReturnObj ret = JsonConvert.DeserializeObject<ReturnObj>(responseText);
-                    if (ret != null)
+                    if (ret != null && ret.result == 1)
                     {
                         token = ret.data;
                         // This is an absolute six-hour expiry with no sliding window. After that,
@@ -731,7 +731,7 @@ namespace BLL.WO
                         }
                     }
 
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person", this.yf_AppId);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/person", this.yf_AppId);
                     try
                     {
                         string body = string.Format("{{\"cardNo\":\"{0}\",\"name\":\"{1}\",\"phone\":\"{2}\",\"tag\":\"{3}\",\"idCardNo\":\"{4}\"}}"
@@ -799,7 +799,7 @@ namespace BLL.WO
         public bool DeleteOne(string name, string tag, string guid)
         {
             bool isdel = false;
-            string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person?personGuids={1}", this.yf_AppId, guid);
+            string url = string.Format(Util.WOUrl + "/v1/{0}/person?personGuids={1}", this.yf_AppId, guid);
 
             try
             {
@@ -839,7 +839,7 @@ namespace BLL.WO
                 for (int i = 0; i < da.Rows.Count; i++)
                 {
                     string guid = da.Rows[i]["guidd"].ToString();
-                    string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person?personGuids={1}", this.yf_AppId, guid);
+                    string url = string.Format(Util.WOUrl + "/v1/{0}/person?personGuids={1}", this.yf_AppId, guid);
                     string body = "";
                     string r = this.PostData(url, "DELETE", body, this.token);
                     ReturnObjInfo<EmpData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<EmpData>>(r);
@@ -929,7 +929,7 @@ namespace BLL.WO
                         }
                     }
 
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person/{1}", this.yf_AppId, guid);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/person/{1}", this.yf_AppId, guid);
                     try
                     {
                         string body = string.Format("{{\"cardNo\":\"{0}\",\"name\":\"{1}\",\"phone\":\"{2}\",\"tag\":\"{3}\",\"idCardNo\":\"{4}\"}}"
@@ -1092,7 +1092,7 @@ namespace BLL.WO
                             faceData = (byte[])da.Rows[i]["face"];
                         }
                     }
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person/{1}", this.yf_AppId, guid);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/person/{1}", this.yf_AppId, guid);
                     try
                     {
                         string body = string.Format("{{\"cardNo\":\"{0}\",\"name\":\"{1}\",\"phone\":\"{2}\",\"tag\":\"{3}\",\"idCardNo\":\"{4}\"}}"
@@ -1246,7 +1246,7 @@ namespace BLL.WO
                     string tag = da.Rows[i]["tag"].ToString();
                     string guid = da.Rows[i]["guid"].ToString();
 
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person?personGuids={1}", this.yf_AppId, guid);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/person?personGuids={1}", this.yf_AppId, guid);
                     try
                     {
                         string body = "";
@@ -1337,7 +1337,7 @@ namespace BLL.WO
             EmpQueryObj.Root eqRet = null;
             try
             {
-                string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person/{1}", this.yf_AppId, personGuid);
+                string url = string.Format(Util.WOUrl + "/v1/{0}/person/{1}", this.yf_AppId, personGuid);
                 string r = this.GetData(url, this.token);
                 eqRet = JsonConvert.DeserializeObject<EmpQueryObj.Root>(r);
                 // eqRet is null when the body cannot be parsed, and the catch then logs it.
@@ -1414,7 +1414,7 @@ namespace BLL.WO
                         return isAccess;
                     }
                 }
-                string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/face", this.yf_AppId);
+                string url = string.Format(Util.WOUrl + "/v1/{0}/face", this.yf_AppId);
                 string body = string.Format("{{\"base64\":\"{0}\",\"personGuid\":\"{1}\",\"url\":\"{2}\"}}", photoBase64, personGuid, "");
                 string r = this.PostData(url, "POST", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(r);
@@ -1494,7 +1494,7 @@ namespace BLL.WO
             bool isAccess = false;
             try
             {
-                string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/face/{1}?personGuid={2}", this.yf_AppId, faceGuid, personGuid);
+                string url = string.Format(Util.WOUrl + "/v1/{0}/face/{1}?personGuid={2}", this.yf_AppId, faceGuid, personGuid);
                 string r = this.PostData(url, "DELETE", "", this.token);
                 ReturnObjInfo<EmpData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<EmpData>>(r);
                 if (ret.result == 1)
@@ -1530,7 +1530,7 @@ namespace BLL.WO
             bool isAccess = false;
             try
             {
-                string url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/face/{1}?personGuid={2}", this.yf_AppId, faceGuid, personGuid);
+                string url = string.Format(Util.WOUrl + "/v1/{0}/face/{1}?personGuid={2}", this.yf_AppId, faceGuid, personGuid);
                 string r = this.PostData(url, "DELETE", "", this.token);
                 ReturnObjInfo<EmpData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<EmpData>>(r);
                 if (ret.result == 1)
@@ -2011,7 +2011,7 @@ namespace BLL.WO
             int comid = int.Parse(dr["comid"].ToString());
             uid = dr["name"].ToString();
             face_template = dr["personGuid"].ToString().Trim();
-            url1 = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/person/{2}/type/{3}",
+            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
                     this.yf_AppId, sn, face_template, 1);
             try
             {
@@ -2097,7 +2097,7 @@ namespace BLL.WO
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format("https://wo-api.uni-ubi.com/v1/{0}/recognition/retry", this.yf_AppId);
+            url1 = string.Format(Util.WOUrl + "/v1/{0}/recognition/retry", this.yf_AppId);
             try
             {
                 System.Collections.Generic.Dictionary<string, string> br = new System.Collections.Generic.Dictionary<string, string>();
@@ -2144,7 +2144,7 @@ namespace BLL.WO
             int comid = int.Parse(dr["comid"].ToString());
             uid = dr["name"].ToString();
             face_template = dr["personGuid"].ToString();
-            url1 = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/person/{2}/type/{3}",
+            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
                     this.yf_AppId, sn, face_template, 1);
             try
             {
@@ -2186,7 +2186,7 @@ namespace BLL.WO
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/person/type/1"
+            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/type/1"
                 , this.yf_AppId, sn);
             try
             {
@@ -2255,7 +2255,7 @@ namespace BLL.WO
             {
                 try
                 {
-                    url1 = string.Format("https://wo-api.uni-ubi.com/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
+                    url1 = string.Format(Util.WOUrl + "/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
                         this.yf_AppId, sn, i, index);
                     result = this.GetData(url1, this.token);
                     WOBLL.DevEmpInfo.Root ret = JsonConvert.DeserializeObject<WOBLL.DevEmpInfo.Root>(result);
@@ -2329,6 +2329,7 @@ namespace BLL.WO
                                 // The Idcard column receives the value the lookup wrote into
                                 // face_template, not the ID card number read from the platform.
                                 _GetDevsUser.Idcard = face_template;
+                                _GetDevsUser.ic = ic;
 
                                 if (this.SiteAndAttendance.Equals("1"))
                                 {
@@ -2393,7 +2394,7 @@ namespace BLL.WO
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/restart"
+            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/restart"
                 , this.yf_AppId, sn);
             try
             {
@@ -2440,19 +2441,18 @@ namespace BLL.WO
                 string body = "{\"type\":1}";
                 string retData = "";
 
-                gwzl = string.Format("https://wo-api.uni-ubi.com/v1/{0}/device/{1}/interactive",
+                gwzl = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/interactive",
                     this.yf_AppId, sn);
                 try
                 {
                     // Only open-door commands created within the last 60 seconds are sent. For
-                    // example, a command created 90 s ago is marked -100. The return ends the
-                    // whole pass, so the rows after it stay at OperSing=0 until the next call.
+                    // example, a command created 90 s ago is marked -100.
                     iniTime = System.DateTime.Now.AddSeconds(-60);
                     comTime = System.DateTime.Parse(da.Rows[i]["CreaterTime"].ToString());
                     if (comTime < iniTime)
                     {
                         this.Updata(-100, comid, "开门指令已超时60秒");
-                        return;
+                        continue;
                     }
                     retData = this.PostData(gwzl, "POST", body, this.token);
                     ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(retData);
@@ -3669,7 +3669,7 @@ namespace BLL.WO
                 if (this.token == "") throw new Exception("令牌获取失败");
                 try
                 {
-                    url = string.Format("https://wo-api.uni-ubi.com/v1/{0}/webhook/{1}", this.yf_AppId, type);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/webhook/{1}", this.yf_AppId, type);
                     body = string.Format("{{\"url\":\"{0}\"}}", urlBack);
                     responseText = this.PostData(url, "PUT", body, this.token);
                     WOBLL.ReturnObjInfo<WOBLL.EmpData> ret = JsonConvert.DeserializeObject<WOBLL.ReturnObjInfo<WOBLL.EmpData>>(responseText);

@@ -13,7 +13,8 @@ namespace Peers
             string folder = args.Length > 0 ? args[0] : "data/peers";
             HrWeb hr = new HrWeb(18080);
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090");
+            new WOCloud(18091, "ks-app", "ks-app-key", "ks-app-secret");
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, WO cloud :18091");
             while (true)
             {
                 Thread.Sleep(1000);
