@@ -2,10 +2,10 @@ namespace DBUtility
 {
     public static partial class Util
     {
-        /// <summary>云帆加密: the MD5 digest of the UTF-8 text as hex (the WO cloud's sign, device tokens).</summary>
+        /// <summary>MD5 of the UTF-8 text, upper-case hex.</summary>
         public static string YFEncode(string str)
         {
-            return GetMD5LowerCode(str);
+            return GetMD5LowerCode(str).ToUpper();
         }
     }
 }
