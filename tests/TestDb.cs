@@ -24,6 +24,12 @@ namespace BLL.Tests
             lock (typeof(TestDb))
             {
                 if (made) return;
+                // Mono, outside a hosted domain: the first use of HttpRuntime (DataCache) swaps in the ASP.NET
+                // configuration system, which loses this domain's settings; keep the one that reads them.
+                var cs = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                object client = cs.GetValue(null);
+                System.Web.HttpRuntime.Cache.Remove("");
+                cs.SetValue(null, client);
                 string main = new SqlConnectionStringBuilder(DbHelperSQL.connectionString).InitialCatalog;
                 Run(main, "db/main.sql");
                 Run(main, "db/tenant.sql");

@@ -114,8 +114,9 @@ namespace Peers
                     JArray faces = (JArray)owner["faces"];
                     if (faces.Count >= 3) return Fail("PP_EXP-3029", "more than 3 face for a admit");
                     string faceGuid = Guid.NewGuid().ToString("N");
-                    faces.Add(new JObject { ["guid"] = faceGuid, ["personGuid"] = owner["guid"], ["faceUrl"] = "http://127.0.0.1:" + Port + "/face/" + faceGuid + ".jpg", ["base64"] = b["base64"] });
-                    return Ok(faceGuid);
+                    JObject newFace = new JObject { ["guid"] = faceGuid, ["personGuid"] = owner["guid"], ["faceUrl"] = "http://127.0.0.1:" + Port + "/face/" + faceGuid + ".jpg", ["base64"] = b["base64"] };
+                    faces.Add(newFace);
+                    return Ok(newFace);
                 case "DELETE face/2":
                     JToken face = Persons.Values.SelectMany(o => o["faces"]).FirstOrDefault(f => (string)f["guid"] == key);
                     if (face == null) return Fail("WO_EXP-400", "face not exist");
