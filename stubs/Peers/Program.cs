@@ -15,7 +15,8 @@ namespace Peers
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
             new FaceLockCloud(18092, "Basic a3MtbG9jazprcy1sb2NrLXNlY3JldA=="); // FaceLockUrl, FaceLockToken of Web.config
             new BrinezaBox(18081);
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092, BRINEZA box API :18081");
+            new WOCloud(18091, "ks-app", "ks-app-key", "ks-app-secret");
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092, BRINEZA box API :18081, WO cloud :18091");
             while (true)
             {
                 Thread.Sleep(1000);
