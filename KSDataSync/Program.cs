@@ -36,6 +36,7 @@ namespace KSDataSync
         {
             Sys.HttpFront.Start();
             Sys.Jobs.Start();
+            Sys.CarPark.Start();
         }
 
         public void Stop()

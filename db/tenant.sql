@@ -239,3 +239,42 @@ BEGIN
     RETURN 0
 END
 GO
+-- car parks: the plates of EmpInfo (CpTcpServer adds its UP_* sync columns itself)
+ALTER TABLE EmpInfo ADD M19 nvarchar(50) NULL, ShoujiHaoma varchar(50) NULL, chepaitype nvarchar(20) NULL, chepai_1 nvarchar(20) NULL, chepai_2 nvarchar(20) NULL
+GO
+-- dictionary; car parks are GroupName 'ParkType' (CategoryCode = parkid, M3 = token)
+CREATE TABLE AllCategory (
+    CategoryID int IDENTITY(1,1) PRIMARY KEY,
+    CategoryCode varchar(50) NULL, CategoryName nvarchar(100) NULL, GroupName varchar(50) NULL, M3 varchar(200) NULL,
+    deleted int NOT NULL DEFAULT 0
+)
+GO
+-- who may park where (ParkTypeIDS, comma separated), until when
+CREATE TABLE tb_iocar_emp (
+    EmpID int NOT NULL PRIMARY KEY, ParkTypeIDS varchar(200) NULL, ParkTypeNames nvarchar(200) NULL, EndDate datetime NULL,
+    Remark nvarchar(200) NULL, UpdateTime datetime NULL, Flag int NULL, XFTime datetime NULL
+)
+GO
+-- car-park commands: CommandNum 101/104 add, 103/105 delete; OperSing 0 pending, 1 done, -100 failed
+CREATE TABLE tb_iocar_cmd (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    EmpID int NULL, EmpName nvarchar(50) NULL, HasAdd int NULL, CommandNum varchar(10) NOT NULL, park_id int NULL, park_code varchar(50) NULL,
+    Start_date datetime NULL, End_date datetime NULL, Chepai nvarchar(20) NULL, OperSing int NOT NULL DEFAULT 0, remark nvarchar(500) NULL,
+    AddTime datetime NOT NULL DEFAULT GETDATE(), OperTime datetime NULL
+)
+GO
+-- car passages (nodeflag 0 inside, 1 left) with their pictures
+CREATE TABLE tb_iocar_history (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    WebSerId varchar(50) NULL, ioTime datetime NULL, nodeflag int NULL, ImgName nvarchar(200) NULL, ImgUrl nvarchar(300) NULL
+)
+GO
+-- Bisen cloud entries and exits, one row per visit, with the prebuilt requests to the cloud
+CREATE TABLE t_carInOutBefore (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    inID varchar(50) NULL, outID varchar(50) NULL, inLaneId varchar(50) NULL, outLaneId varchar(50) NULL, parkingId varchar(50) NULL,
+    plateNumber nvarchar(20) NULL, token varchar(200) NULL, inTime datetime NULL, outTime datetime NULL, addtime1 datetime NULL, addtime2 datetime NULL,
+    paySuccessUrl varchar(300) NULL, paySuccessJson nvarchar(1000) NULL, queryFeeUrl varchar(300) NULL, queryFeeJson nvarchar(1000) NULL,
+    gateControlUrl varchar(300) NULL, gateControlJson nvarchar(1000) NULL, inPicUrl varchar(500) NULL, outPicUrl varchar(500) NULL
+)
+GO

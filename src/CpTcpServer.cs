@@ -151,6 +151,7 @@ namespace BLL
                     try
                     {
                         length = sokClient.Receive(data);//将接收到的数据存入到输入  arr中
+                        if (length == 0) throw new SocketException((int)SocketError.ConnectionReset); //客户端已断开
                     }
                     catch (Exception ex)
                     {
@@ -308,6 +309,7 @@ namespace BLL
                                     sql = @"update {0}EmpInfo set UP_Status_chepai_1 = -2 ,{1}=-2 where {4} = '{3}'";
                                     sql = string.Format(sql, dbNameStr, col_status, col_updatetime, SqlText(chepaiDevice_whitelist_sync.car_number), callSoft);
                                 }
+                                if (!isCheChangs) sql = System.Text.RegularExpressions.Regex.Replace(sql, @"UP_Status_chepai_\d\s*=\s*-?\d+\s*,", ""); //默认模式下{col_status}就是该列，SQL Server不允许重复赋值
                                 DBUtility.DbHelperSQL.ExecuteSql(sql);
 
                             }
@@ -342,6 +344,7 @@ namespace BLL
                                     sql = @"update {0}EmpInfo set UP_Status_chepai_2 =-2, {1}=-2 where {4} = '{3}'";
                                     sql = string.Format(sql, dbNameStr, col_status2, col_updatetime2, SqlText(chepaiDevice_whitelist_sync.car_number), callSoft2);
                                 }
+                                if (!isCheChangs) sql = System.Text.RegularExpressions.Regex.Replace(sql, @"UP_Status_chepai_\d\s*=\s*-?\d+\s*,", ""); //默认模式下{col_status}就是该列，SQL Server不允许重复赋值
                                 DBUtility.DbHelperSQL.ExecuteSql(sql);
                             }
 
@@ -383,6 +386,7 @@ namespace BLL
                         if (heartbeatTime < DateTime.Now)
                         {
                             Model.parking.heartbeat chepaiDevice_heartbeat = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.heartbeat>(((object)jo).ToString());
+                            LTP.Common.DataCache.SetCache(mySession.GetIpPort(), chepaiDevice_heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
 
                             //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                             //dbNameStr会影响发送心跳包
@@ -511,7 +515,7 @@ namespace BLL
                     }
                     catch (Exception ex)
                     {
-                        LogManage.WriteLog("添加人员到佳顺车辆系统：异常，" + ex.Message);
+                        LogManage.WriteLog("JS车牌", "添加人员到佳顺车辆系统：异常，" + ex.Message);
                     }
                     finally
                     {
@@ -526,7 +530,7 @@ namespace BLL
             }
             else
             {
-                LogManage.WriteLog("添加人员到佳顺车辆系统任务正在运行请勿重复操作");
+                LogManage.WriteLog("JS车牌", "添加人员到佳顺车辆系统任务正在运行请勿重复操作");
             }
         }
 
@@ -608,7 +612,7 @@ namespace BLL
                                 //操作类型： 添加为 1 ，修改为 2 ，删除为 3  查询为4
                                 .Append("\"operate_type\": 3,")
                                 //车牌号
-                                .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\",")
+                                .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\"")
                                 .Append("}");
 
                         }
@@ -623,7 +627,7 @@ namespace BLL
                                 //操作类型： 添加为 1 ，修改为 2 ，删除为 3  查询为4
                                 .Append("\"operate_type\": 3,")
                                 //车牌号
-                                .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\",")
+                                .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\"")
                                 .Append("}");
 
                             sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());

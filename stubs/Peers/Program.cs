@@ -1,5 +1,6 @@
 // Starts the stand-ins of the outside hosts on 127.0.0.1 for a run of the program by hand:
-// mono Peers.exe [folder]   (the terminal photo server serves folder/terminal)
+// mono Peers.exe [folder [parkid]]   (the terminal photo server serves folder/terminal, the car
+// park's picture server folder/carpark; with a parkid a JiaShun car park connects to the program)
 using System;
 using System.IO;
 using System.Threading;
@@ -13,10 +14,15 @@ namespace Peers
             string folder = args.Length > 0 ? args[0] : "data/peers";
             HrWeb hr = new HrWeb(18080);
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090");
-            while (true)
+            new SnapshotServer(8091, Path.Combine(folder, "carpark"));
+            JiaShunPark park = args.Length > 1 ? new JiaShunPark(18010, args[1]) : null;
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, car-park pictures :8091" + (park == null ? "" : ", car park " + args[1] + " -> :18010"));
+            park?.Send("checkKey");
+            for (int n = 0; ; n++)
             {
                 Thread.Sleep(1000);
+                if (park != null && n % 10 == 0) park.Send("heartbeat");
+                while (park != null && park.Received.TryTake(out var m)) Console.WriteLine("car park received: " + m.ToString(Newtonsoft.Json.Formatting.None));
                 while (hr.Photos.TryDequeue(out HrWeb.Photo p))
                 {
                     Console.WriteLine("HR web: photo of employee " + p.EmpId + " (" + p.Base64.Length + " chars) from " + p.ECode);

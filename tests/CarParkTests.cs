@@ -1,0 +1,225 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DBUtility;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Peers;
+using Xunit;
+
+namespace BLL.Tests
+{
+    /// <summary>The program started as a process (mono KSDataSync.exe), with car park P1 of tenant CE1001.</summary>
+    public class RunningProgram : IDisposable
+    {
+        private readonly Process process;
+
+        public RunningProgram()
+        {
+            CarPark.Park("P1");
+            string dir = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48");
+            process = Process.Start(new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = dir, UseShellExecute = false });
+            Assert.True(CarPark.Until(() => { using (new TcpClient("127.0.0.1", 18010)) return true; }, 60), "the program did not open its car-park port");
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+
+    /// <summary>Car parks through the running program: the JiaShun TCP server and the Bisen handler.</summary>
+    public class CarParkProgramTests : IClassFixture<RunningProgram>
+    {
+        [Fact]
+        public void CarParkIsAuthenticatedAndOnAHeartbeatGetsItsWhitelistWhileExpiredEntriesAreDeleted()
+        {
+            string parkid = "P1-CE1001";
+            int emp = CarPark.Car("车主甲", "闽A10001", parkid, DateTime.Today.AddYears(1), 1, 0);
+            int gone = CarPark.Car("访客乙", "闽A10002", parkid, DateTime.Today.AddDays(-1), 0, 1);
+            using (JiaShunPark park = new JiaShunPark(18010, parkid))
+            {
+                park.Send("checkKey");
+                Assert.Equal("认证成功", (string)park.Next("checkKey", 10000)["message"]);
+                CarPark.Heartbeat(park);
+                Assert.True(CarPark.Until(() => (int)CarPark.Emp(emp)["UP_Status_chepai_1"] == 1 && (int)CarPark.Emp(gone)["UP_Status_chepai_1"] == 0, 30));
+                Assert.Equal(park.Whitelist["闽A10001"], CarPark.Emp(emp)["UP_Id_chepai_1"]);
+                Assert.False(park.Whitelist.ContainsKey("闽A10002"));
+            }
+        }
+
+        [Fact]
+        public void BisenEntryAndExitAreMergedIntoOneRowOnceEvenWhenRepeated()
+        {
+            var entry = new { data = new { id = "IN-1", inLaneId = 11, inTime = "2024-05-01 08:00:00", parkingId = "B1", plateNumber = "浙A88888", token = "tk" } };
+            var exit = new { data = new { id = "OUT-1", outLaneId = 12, outTime = "2024-05-01 18:30:00", parkingId = "B1", plateNumber = "浙A88888", token = "tk" } };
+            foreach (object e in new object[] { entry, entry, exit, exit })
+            {
+                Assert.Equal(0, (int)Post(e == entry ? "carInBefore" : "carOutBefore", e)["code"]);
+            }
+            Assert.Equal(0, (int)Post("carInOutBeforePic", new { id = "OUT-1", picUrl = "http://127.0.0.1:8091/out.jpg" })["code"]);
+            Assert.Equal("未找到该记录", (string)Post("carInOutBeforePic", new { id = "NONE", picUrl = "x" })["msg"]);
+            DataTable rows = TestDb.Rows("SELECT * FROM [E1001].dbo.t_carInOutBefore WHERE plateNumber=N'浙A88888'");
+            Assert.Equal(1, rows.Rows.Count);
+            DataRow r = rows.Rows[0];
+            Assert.Equal(new object[] { "IN-1", "OUT-1", new DateTime(2024, 5, 1, 18, 30, 0), "http://127.0.0.1:8091/out.jpg" }, new[] { r["inID"], r["outID"], r["outTime"], r["outPicUrl"] });
+            Assert.Equal(Util.BisenUrl + "/insideOpen/api/device/gateControl", r["gateControlUrl"]);
+            Assert.Equal("12", (string)JObject.Parse(r["gateControlJson"].ToString())["laneId"]);
+        }
+
+        private static JObject Post(string api, object body)
+        {
+            using (WebClient client = new WebClient { Encoding = System.Text.Encoding.UTF8 })
+            {
+                return JObject.Parse(client.UploadString("http://127.0.0.1:18000/bisen/" + api + "?code=CE1001", JsonConvert.SerializeObject(body)));
+            }
+        }
+    }
+
+    /// <summary>The car-park rules in this process: a server of its own, the command-table mode, the tables.</summary>
+    public class CarParkTests
+    {
+        private static readonly Lazy<CpTcpServer> server = new Lazy<CpTcpServer>(() => { CpTcpServer s = new CpTcpServer(); s.OpenServer(18011); return s; });
+
+        [Fact]
+        public void CommandTableModePushesEmployeesAndVisitorsAndTheRepliesCloseTheCommands()
+        {
+            CpTcpServer s = server.Value;
+            int parkId = CarPark.Park("P2");
+            string parkid = "P2-CE1001";
+            int emp = TestDb.Employee(TestDb.Tenant, "CP201", "车主丙");
+            int vis = TestDb.Employee(TestDb.Tenant, "CP202", "访客丁", fk: 1);
+            int add = Cmd(emp, "101", parkId, parkid, "闽B20001", null), del = Cmd(vis, "103", parkId, parkid, "闽B20002", null), late = Cmd(vis, "101", parkId, parkid, "闽B20003", DateTime.Today.AddDays(-1));
+            Func<int, DataRow> cmd = id => TestDb.Rows("SELECT OperSing,remark FROM [E1001].dbo.tb_iocar_cmd WHERE ID=@id", new SqlParameter("@id", id)).Rows[0];
+            Util.ChepaiUpType = 2;
+            try
+            {
+                using (JiaShunPark park = new JiaShunPark(18011, parkid))
+                {
+                    CarPark.Heartbeat(park, s);
+                    Assert.True(CarPark.Until(() => (int)cmd(add)["OperSing"] == 1 && (int)cmd(del)["OperSing"] == -100, 30));
+                    JObject[] pushes = park.Received.ToArray();
+                    Assert.Equal(new[] { "whitelist_sync 3 闽B20001", "whitelist_sync 1 闽B20001", "visitor_sync 3 闽B20002" },
+                        pushes.Where(m => m["uuid"] != null).Select(m => m["service"] + " " + m["operate_type"] + " " + m["car_number"]));
+                    Assert.Equal(add.ToString(), (string)pushes.First(m => m["uuid"] != null)["uuid"]);
+                }
+            }
+            finally
+            {
+                Util.ChepaiUpType = 1;
+            }
+            Assert.Equal("删除固定车失败,card_id 不存在", cmd(del)["remark"]);
+            Assert.Equal(new object[] { -100, "访客时间已过" }, cmd(late).ItemArray);
+        }
+
+        [Fact]
+        public void CheckKeyRefusesAnUnknownCarParkAndAParkIdWithoutTenant()
+        {
+            CarPark.Park("P2");
+            CpTcpServer s = server.Value;
+            foreach (var c in new[] { new[] { "P9-CE1001", "认证失败，无此车场" }, new[] { "P2", "认证失败，云模式账套有误" } })
+            {
+                using (JiaShunPark park = new JiaShunPark(18011, c[0]))
+                {
+                    park.Send("checkKey");
+                    JObject reply = park.Next("checkKey", 10000);
+                    Assert.Equal(1, (int)reply["result_code"]);
+                    Assert.Equal(c[1], (string)reply["message"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void PermissionTableCallsAndSnapshotSavedForTheRecord()
+        {
+            TestDb.Ensure();
+            tb_iocar_emp bll = new tb_iocar_emp();
+            DateTime now = new DateTime(2024, 6, 1, 9, 0, 0);
+            bll.Add(new Model.tb_iocar_emp { EmpID = 9001, ParkTypeIDS = "P1,P2", ParkTypeNames = "一号,二号", EndDate = now.AddYears(1), UpdateTime = now, XFTime = now });
+            Model.tb_iocar_emp m = bll.GetModel(9001);
+            m.Remark = "续费";
+            Assert.True(bll.Exists(9001) && bll.Update(m) && bll.UpdateStatus(1, "P2"));
+            Assert.Equal(1, bll.GetXFData("P2", "2024-05-01").Rows.Count);
+            m = bll.GetModelList("EmpID=9001").Single();
+            Assert.Equal(new object[] { "续费", 1 }, new object[] { m.Remark, m.Flag });
+            Assert.True(bll.Delete(m.EmpID, m.ParkTypeIDS, m.ParkTypeNames, m.EndDate, m.Remark, m.UpdateTime, m.Flag, m.XFTime));
+            Assert.False(bll.Exists(9001));
+
+            tb_iocar_history.Instance.Add(new Model.tb_iocar_history { WebSerId = "R7001-1", ioTime = DateTime.Now, nodeflag = 0 }, "E1001.dbo.");
+            string served = Path.Combine(TestDb.Root, "data", "test-carpark"), error = "", missing = "";
+            using (new SnapshotServer(8091, served))
+            {
+                File.WriteAllBytes(Path.Combine(served, "snap.jpg"), Convert.FromBase64String(TestDb.Jpeg()));
+                tb_iocar_history.Instance.AddPic("R7001", "P1", (int)Model.ParkingRecodeFlag.出口操作, "http://127.0.0.1:8091/snap.jpg", "E1001.dbo.", ref error);
+                tb_iocar_history.Instance.AddPic("R7999", "P1", (int)Model.ParkingRecodeFlag.出口操作, "http://127.0.0.1:8091/snap.jpg", "E1001.dbo.", ref missing);
+            }
+            Assert.Equal("", error);
+            Assert.Equal("图片上传失败，未找到该记录", missing);
+            string url = TestDb.Rows("SELECT ImgUrl FROM [E1001].dbo.tb_iocar_history WHERE WebSerId='R7001-1'").Rows[0][0].ToString();
+            Assert.Equal("\\Resources\\RsEmpPhoto\\ParkingPhoto\\P1\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\P1_R7001_0.jpg", url);
+            Assert.True(File.Exists(Util.BSPath + url.Replace('\\', '/')));
+        }
+
+        private static int Cmd(int empId, string command, int parkId, string parkCode, string plate, DateTime? end)
+        {
+            return Convert.ToInt32(DbHelperSQL.GetSingle("INSERT INTO [E1001].dbo.tb_iocar_cmd(EmpID,CommandNum,park_id,park_code,Chepai,End_date) VALUES(@e,@c,@p,@pc,@n,@end); SELECT SCOPE_IDENTITY()",
+                new SqlParameter("@e", empId), new SqlParameter("@c", command), new SqlParameter("@p", parkId), new SqlParameter("@pc", parkCode), new SqlParameter("@n", plate), new SqlParameter("@end", (object)end ?? DBNull.Value)));
+        }
+    }
+
+    /// <summary>Car-park data of tenant E1001 (Enterprise code CE1001) and waits.</summary>
+    public static class CarPark
+    {
+        /// <summary>The car park (AllCategory ParkType) with this code; its CategoryID.</summary>
+        public static int Park(string code)
+        {
+            TestDb.Ensure();
+            DbHelperSQL.ExecuteSql("IF NOT EXISTS(SELECT 1 FROM dbo.Enterprise WHERE Code='CE1001') INSERT INTO dbo.Enterprise(Code,DBName) VALUES('CE1001','E1001')");
+            return Convert.ToInt32(DbHelperSQL.GetSingle("IF NOT EXISTS(SELECT 1 FROM [E1001].dbo.AllCategory WHERE CategoryCode=@c) INSERT INTO [E1001].dbo.AllCategory(CategoryCode,GroupName) VALUES(@c,'ParkType'); SELECT CategoryID FROM [E1001].dbo.AllCategory WHERE CategoryCode=@c",
+                new SqlParameter("@c", code)));
+        }
+
+        /// <summary>A person with a plate allowed into the car park until end; its EmpId.</summary>
+        public static int Car(string name, string plate, string parkid, DateTime end, int status, int fk)
+        {
+            string today = DateTime.Today.ToString("yyyy-MM-dd");
+            int id = TestDb.Employee(TestDb.Tenant, plate, name, fk: fk, m15: "同意", m6: today, m8: today);
+            DbHelperSQL.ExecuteSql("UPDATE [E1001].dbo.EmpInfo SET chepai_1=@n,Status=@s WHERE EmpId=@e; INSERT INTO [E1001].dbo.tb_iocar_emp(EmpID,ParkTypeIDS,EndDate,UpdateTime) VALUES(@e,@p,@end,GETDATE())",
+                new SqlParameter("@n", plate), new SqlParameter("@s", status), new SqlParameter("@e", id), new SqlParameter("@p", parkid), new SqlParameter("@end", end));
+            return id;
+        }
+
+        public static DataRow Emp(int id)
+        {
+            return TestDb.Rows("SELECT * FROM [E1001].dbo.EmpInfo WHERE EmpId=@e", new SqlParameter("@e", id)).Rows[0];
+        }
+
+        /// <summary>Sends heartbeats until one is answered (the server answers one each 4 s), once no push round runs.</summary>
+        public static void Heartbeat(JiaShunPark park, CpTcpServer inProcess = null)
+        {
+            Assert.True(Until(() => inProcess == null || !CpTcpServerLock.Processing, 60));
+            Assert.True(Until(() => { park.Send("heartbeat"); return park.Next("checkKey", 1000) != null; }, 15));
+        }
+
+        /// <summary>Polls the condition (exceptions count as false) for up to the seconds.</summary>
+        public static bool Until(Func<bool> condition, int seconds)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
+            {
+                try
+                {
+                    if (condition()) return true;
+                }
+                catch (Exception) { }
+            }
+            return false;
+        }
+    }
+}
