@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,36 +14,23 @@ using Xunit;
 
 namespace BLL.Tests
 {
-    /// <summary>The program started as a process (mono KSDataSync.exe), with car park P1 of tenant CE1001.</summary>
-    public class RunningProgram : IDisposable
+    /// <summary>Car parks through the running program: the JiaShun TCP server and the Bisen handler.</summary>
+    public class CarParkProgramTests : IClassFixture<ProgramProcess>
     {
-        private readonly Process process;
-
-        public RunningProgram()
+        public CarParkProgramTests()
         {
             CarPark.Park("P1");
-            string dir = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48");
-            process = Process.Start(new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = dir, UseShellExecute = false });
-            Assert.True(CarPark.Until(() => { using (new TcpClient("127.0.0.1", 18010)) return true; }, 60), "the program did not open its car-park port");
         }
 
-        public void Dispose()
-        {
-            process.Kill();
-            process.WaitForExit();
-        }
-    }
-
-    /// <summary>Car parks through the running program: the JiaShun TCP server and the Bisen handler.</summary>
-    public class CarParkProgramTests : IClassFixture<RunningProgram>
-    {
         [Fact]
         public void CarParkIsAuthenticatedAndOnAHeartbeatGetsItsWhitelistWhileExpiredEntriesAreDeleted()
         {
-            string parkid = "P1-CE1001";
+            string parkid = "P1-C1001";
             int emp = CarPark.Car("车主甲", "闽A10001", parkid, DateTime.Today.AddYears(1), 1, 0);
             int gone = CarPark.Car("访客乙", "闽A10002", parkid, DateTime.Today.AddDays(-1), 0, 1);
-            using (JiaShunPark park = new JiaShunPark(18010, parkid))
+            JiaShunPark park = null;
+            Assert.True(CarPark.Until(() => (park = new JiaShunPark(18010, parkid)) != null, 20), "the program's car-park port is not open");
+            using (park)
             {
                 park.Send("checkKey");
                 Assert.Equal("认证成功", (string)park.Next("checkKey", 10000)["message"]);
@@ -76,9 +62,9 @@ namespace BLL.Tests
 
         private static JObject Post(string api, object body)
         {
-            using (WebClient client = new WebClient { Encoding = System.Text.Encoding.UTF8 })
+            using (WebClient client = new WebClient { Encoding = System.Text.Encoding.UTF8, Proxy = null })
             {
-                return JObject.Parse(client.UploadString("http://127.0.0.1:18000/bisen/" + api + "?code=CE1001", JsonConvert.SerializeObject(body)));
+                return JObject.Parse(client.UploadString("http://127.0.0.1:18000/bisen/" + api + "?code=C1001", JsonConvert.SerializeObject(body)));
             }
         }
     }
@@ -93,7 +79,7 @@ namespace BLL.Tests
         {
             CpTcpServer s = server.Value;
             int parkId = CarPark.Park("P2");
-            string parkid = "P2-CE1001";
+            string parkid = "P2-C1001";
             int emp = TestDb.Employee(TestDb.Tenant, "CP201", "车主丙");
             int vis = TestDb.Employee(TestDb.Tenant, "CP202", "访客丁", fk: 1);
             int add = Cmd(emp, "101", parkId, parkid, "闽B20001", null), del = Cmd(vis, "103", parkId, parkid, "闽B20002", null), late = Cmd(vis, "101", parkId, parkid, "闽B20003", DateTime.Today.AddDays(-1));
@@ -124,7 +110,7 @@ namespace BLL.Tests
         {
             CarPark.Park("P2");
             CpTcpServer s = server.Value;
-            foreach (var c in new[] { new[] { "P9-CE1001", "认证失败，无此车场" }, new[] { "P2", "认证失败，云模式账套有误" } })
+            foreach (var c in new[] { new[] { "P9-C1001", "认证失败，无此车场" }, new[] { "P2", "认证失败，云模式账套有误" } })
             {
                 using (JiaShunPark park = new JiaShunPark(18011, c[0]))
                 {
@@ -174,14 +160,13 @@ namespace BLL.Tests
         }
     }
 
-    /// <summary>Car-park data of tenant E1001 (Enterprise code CE1001) and waits.</summary>
+    /// <summary>Car-park data of tenant E1001 (Enterprise code C1001, parkid "code-C1001") and waits.</summary>
     public static class CarPark
     {
         /// <summary>The car park (AllCategory ParkType) with this code; its CategoryID.</summary>
         public static int Park(string code)
         {
             TestDb.Ensure();
-            DbHelperSQL.ExecuteSql("IF NOT EXISTS(SELECT 1 FROM dbo.Enterprise WHERE Code='CE1001') INSERT INTO dbo.Enterprise(Code,DBName) VALUES('CE1001','E1001')");
             return Convert.ToInt32(DbHelperSQL.GetSingle("IF NOT EXISTS(SELECT 1 FROM [E1001].dbo.AllCategory WHERE CategoryCode=@c) INSERT INTO [E1001].dbo.AllCategory(CategoryCode,GroupName) VALUES(@c,'ParkType'); SELECT CategoryID FROM [E1001].dbo.AllCategory WHERE CategoryCode=@c",
                 new SqlParameter("@c", code)));
         }
