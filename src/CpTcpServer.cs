@@ -309,7 +309,7 @@ namespace BLL
                                     sql = @"update {0}EmpInfo set UP_Status_chepai_1 = -2 ,{1}=-2 where {4} = '{3}'";
                                     sql = string.Format(sql, dbNameStr, col_status, col_updatetime, SqlText(chepaiDevice_whitelist_sync.car_number), callSoft);
                                 }
-                                if (!isCheChangs) sql = System.Text.RegularExpressions.Regex.Replace(sql, @"UP_Status_chepai_\d\s*=\s*-?\d+\s*,", ""); //默认模式下{col_status}就是该列，SQL Server不允许重复赋值
+                                if (!isCheChangs) sql = new System.Text.RegularExpressions.Regex(@"UP_Status_chepai_\d\s*=\s*-?\d+\s*,").Replace(sql, "", 1); //默认模式下{col_status}就是该列，SQL Server不允许重复赋值
                                 DBUtility.DbHelperSQL.ExecuteSql(sql);
 
                             }
@@ -344,7 +344,7 @@ namespace BLL
                                     sql = @"update {0}EmpInfo set UP_Status_chepai_2 =-2, {1}=-2 where {4} = '{3}'";
                                     sql = string.Format(sql, dbNameStr, col_status2, col_updatetime2, SqlText(chepaiDevice_whitelist_sync.car_number), callSoft2);
                                 }
-                                if (!isCheChangs) sql = System.Text.RegularExpressions.Regex.Replace(sql, @"UP_Status_chepai_\d\s*=\s*-?\d+\s*,", ""); //默认模式下{col_status}就是该列，SQL Server不允许重复赋值
+                                if (!isCheChangs) sql = new System.Text.RegularExpressions.Regex(@"UP_Status_chepai_\d\s*=\s*-?\d+\s*,").Replace(sql, "", 1); //默认模式下{col_status}就是该列，SQL Server不允许重复赋值
                                 DBUtility.DbHelperSQL.ExecuteSql(sql);
                             }
 

@@ -1,10 +1,10 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using DBUtility;
 using Newtonsoft.Json;
@@ -28,9 +28,7 @@ namespace BLL.Tests
             string parkid = "P1-C1001";
             int emp = CarPark.Car("车主甲", "闽A10001", parkid, DateTime.Today.AddYears(1), 1, 0);
             int gone = CarPark.Car("访客乙", "闽A10002", parkid, DateTime.Today.AddDays(-1), 0, 1);
-            JiaShunPark park = null;
-            Assert.True(CarPark.Until(() => (park = new JiaShunPark(18010, parkid)) != null, 20), "the program's car-park port is not open");
-            using (park)
+            using (JiaShunPark park = CarPark.Connect(18010, parkid))
             {
                 park.Send("checkKey");
                 Assert.Equal("认证成功", (string)park.Next("checkKey", 10000)["message"]);
@@ -38,6 +36,21 @@ namespace BLL.Tests
                 Assert.True(CarPark.Until(() => (int)CarPark.Emp(emp)["UP_Status_chepai_1"] == 1 && (int)CarPark.Emp(gone)["UP_Status_chepai_1"] == 0, 30));
                 Assert.Equal(park.Whitelist["闽A10001"], CarPark.Emp(emp)["UP_Id_chepai_1"]);
                 Assert.False(park.Whitelist.ContainsKey("闽A10002"));
+            }
+        }
+
+        [Fact]
+        public void CheckKeyRefusesAnUnknownCarParkAndAParkIdWithoutTenant()
+        {
+            foreach (var c in new[] { new[] { "P9-C1001", "认证失败，无此车场" }, new[] { "P1", "认证失败，云模式账套有误" } })
+            {
+                using (JiaShunPark park = CarPark.Connect(18010, c[0]))
+                {
+                    park.Send("checkKey");
+                    JObject reply = park.Next("checkKey", 10000);
+                    Assert.Equal(1, (int)reply["result_code"]);
+                    Assert.Equal(c[1], (string)reply["message"]);
+                }
             }
         }
 
@@ -69,59 +82,72 @@ namespace BLL.Tests
         }
     }
 
-    /// <summary>The car-park rules in this process: a server of its own, the command-table mode, the tables.</summary>
-    public class CarParkTests
+    /// <summary>
+    /// A second program, from a copy of the program's folder whose settings push from the command
+    /// table (ChepaiUpType 2) on TCP port 18011 (HTTP 18001).
+    /// </summary>
+    public class CommandTableProgram : IDisposable
     {
-        private static readonly Lazy<CpTcpServer> server = new Lazy<CpTcpServer>(() => { CpTcpServer s = new CpTcpServer(); s.OpenServer(18011); return s; });
+        private readonly Process process;
 
+        public CommandTableProgram()
+        {
+            TestDb.Ensure();
+            string from = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48"), dir = Path.Combine(TestDb.Root, "data", "test-program-cmd");
+            foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(dir + f.Substring(from.Length)));
+                File.Copy(f, dir + f.Substring(from.Length), true);
+            }
+            string config = Path.Combine(dir, "Web.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("\"ChepaiUpType\" value=\"1\"", "\"ChepaiUpType\" value=\"2\"")
+                .Replace("\"CpTcpPort\" value=\"18010\"", "\"CpTcpPort\" value=\"18011\"").Replace("\"HttpPort\" value=\"18000\"", "\"HttpPort\" value=\"18001\""));
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = dir, UseShellExecute = false };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process = Process.Start(psi);
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+
+    public class CarParkCommandTableTests : IClassFixture<CommandTableProgram>
+    {
         [Fact]
         public void CommandTableModePushesEmployeesAndVisitorsAndTheRepliesCloseTheCommands()
         {
-            CpTcpServer s = server.Value;
             int parkId = CarPark.Park("P2");
             string parkid = "P2-C1001";
             int emp = TestDb.Employee(TestDb.Tenant, "CP201", "车主丙");
             int vis = TestDb.Employee(TestDb.Tenant, "CP202", "访客丁", fk: 1);
             int add = Cmd(emp, "101", parkId, parkid, "闽B20001", null), del = Cmd(vis, "103", parkId, parkid, "闽B20002", null), late = Cmd(vis, "101", parkId, parkid, "闽B20003", DateTime.Today.AddDays(-1));
             Func<int, DataRow> cmd = id => TestDb.Rows("SELECT OperSing,remark FROM [E1001].dbo.tb_iocar_cmd WHERE ID=@id", new SqlParameter("@id", id)).Rows[0];
-            Util.ChepaiUpType = 2;
-            try
+            using (JiaShunPark park = CarPark.Connect(18011, parkid))
             {
-                using (JiaShunPark park = new JiaShunPark(18011, parkid))
-                {
-                    CarPark.Heartbeat(park, s);
-                    Assert.True(CarPark.Until(() => (int)cmd(add)["OperSing"] == 1 && (int)cmd(del)["OperSing"] == -100, 30));
-                    JObject[] pushes = park.Received.ToArray();
-                    Assert.Equal(new[] { "whitelist_sync 3 闽B20001", "whitelist_sync 1 闽B20001", "visitor_sync 3 闽B20002" },
-                        pushes.Where(m => m["uuid"] != null).Select(m => m["service"] + " " + m["operate_type"] + " " + m["car_number"]));
-                    Assert.Equal(add.ToString(), (string)pushes.First(m => m["uuid"] != null)["uuid"]);
-                }
-            }
-            finally
-            {
-                Util.ChepaiUpType = 1;
+                CarPark.Heartbeat(park);
+                Assert.True(CarPark.Until(() => (int)cmd(add)["OperSing"] == 1 && (int)cmd(del)["OperSing"] == -100 && (int)cmd(late)["OperSing"] == -100, 30));
+                JObject[] pushes = park.Received.ToArray();
+                Assert.Equal(new[] { "whitelist_sync 3 闽B20001", "whitelist_sync 1 闽B20001", "visitor_sync 3 闽B20002" },
+                    pushes.Where(m => m["uuid"] != null).Select(m => m["service"] + " " + m["operate_type"] + " " + m["car_number"]));
+                Assert.Equal(add.ToString(), (string)pushes.First(m => m["uuid"] != null)["uuid"]);
             }
             Assert.Equal("删除固定车失败,card_id 不存在", cmd(del)["remark"]);
             Assert.Equal(new object[] { -100, "访客时间已过" }, cmd(late).ItemArray);
         }
 
-        [Fact]
-        public void CheckKeyRefusesAnUnknownCarParkAndAParkIdWithoutTenant()
+        private static int Cmd(int empId, string command, int parkId, string parkCode, string plate, DateTime? end)
         {
-            CarPark.Park("P2");
-            CpTcpServer s = server.Value;
-            foreach (var c in new[] { new[] { "P9-C1001", "认证失败，无此车场" }, new[] { "P2", "认证失败，云模式账套有误" } })
-            {
-                using (JiaShunPark park = new JiaShunPark(18011, c[0]))
-                {
-                    park.Send("checkKey");
-                    JObject reply = park.Next("checkKey", 10000);
-                    Assert.Equal(1, (int)reply["result_code"]);
-                    Assert.Equal(c[1], (string)reply["message"]);
-                }
-            }
+            return Convert.ToInt32(DbHelperSQL.GetSingle("INSERT INTO [E1001].dbo.tb_iocar_cmd(EmpID,CommandNum,park_id,park_code,Chepai,End_date) VALUES(@e,@c,@p,@pc,@n,@end); SELECT SCOPE_IDENTITY()",
+                new SqlParameter("@e", empId), new SqlParameter("@c", command), new SqlParameter("@p", parkId), new SqlParameter("@pc", parkCode), new SqlParameter("@n", plate), new SqlParameter("@end", (object)end ?? DBNull.Value)));
         }
+    }
 
+    /// <summary>The car-park tables, in this process.</summary>
+    public class CarParkTableTests
+    {
         [Fact]
         public void PermissionTableCallsAndSnapshotSavedForTheRecord()
         {
@@ -152,12 +178,6 @@ namespace BLL.Tests
             Assert.Equal("\\Resources\\RsEmpPhoto\\ParkingPhoto\\P1\\" + DateTime.Now.ToString("yyyy-MM-dd") + "\\P1_R7001_0.jpg", url);
             Assert.True(File.Exists(Util.BSPath + url.Replace('\\', '/')));
         }
-
-        private static int Cmd(int empId, string command, int parkId, string parkCode, string plate, DateTime? end)
-        {
-            return Convert.ToInt32(DbHelperSQL.GetSingle("INSERT INTO [E1001].dbo.tb_iocar_cmd(EmpID,CommandNum,park_id,park_code,Chepai,End_date) VALUES(@e,@c,@p,@pc,@n,@end); SELECT SCOPE_IDENTITY()",
-                new SqlParameter("@e", empId), new SqlParameter("@c", command), new SqlParameter("@p", parkId), new SqlParameter("@pc", parkCode), new SqlParameter("@n", plate), new SqlParameter("@end", (object)end ?? DBNull.Value)));
-        }
     }
 
     /// <summary>Car-park data of tenant E1001 (Enterprise code C1001, parkid "code-C1001") and waits.</summary>
@@ -186,10 +206,17 @@ namespace BLL.Tests
             return TestDb.Rows("SELECT * FROM [E1001].dbo.EmpInfo WHERE EmpId=@e", new SqlParameter("@e", id)).Rows[0];
         }
 
-        /// <summary>Sends heartbeats until one is answered (the server answers one each 4 s), once no push round runs.</summary>
-        public static void Heartbeat(JiaShunPark park, CpTcpServer inProcess = null)
+        /// <summary>A JiaShun car park connected to the program's port (waiting until it is open).</summary>
+        public static JiaShunPark Connect(int port, string parkid)
         {
-            Assert.True(Until(() => inProcess == null || !CpTcpServerLock.Processing, 60));
+            JiaShunPark park = null;
+            Assert.True(Until(() => (park = new JiaShunPark(port, parkid)) != null, 60), "the program's car-park port is not open");
+            return park;
+        }
+
+        /// <summary>Sends heartbeats until one is answered (the server answers one each 4 s).</summary>
+        public static void Heartbeat(JiaShunPark park)
+        {
             Assert.True(Until(() => { park.Send("heartbeat"); return park.Next("checkKey", 1000) != null; }, 15));
         }
 

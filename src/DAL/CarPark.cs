@@ -122,15 +122,16 @@ namespace DAL
         /// <summary>Sets the picture of the record(s) with this WebSerId.</summary>
         public void UpdateImage(Model.tb_iocar_history model, string dbNameStr)
         {
-            DbHelperSQL.ExecuteSql("UPDATE " + dbNameStr + "tb_iocar_history SET ImgName=@ImgName,ImgUrl=@ImgUrl WHERE WebSerId=@WebSerId", Parameters(model));
+            DbHelperSQL.ExecuteSql("UPDATE " + dbNameStr + "tb_iocar_history SET ImgName=@ImgName,ImgUrl=@ImgUrl WHERE WebSerId=@WebSerId", 
+                new SqlParameter("@ImgName", model.ImgName), new SqlParameter("@ImgUrl", model.ImgUrl), new SqlParameter("@WebSerId", model.WebSerId));
         }
 
         private static SqlParameter[] Parameters(Model.tb_iocar_history m)
         {
             return new[]
             {
-                new SqlParameter("@ID", m.ID), new SqlParameter("@WebSerId", (object)m.WebSerId ?? DBNull.Value), new SqlParameter("@ioTime", m.ioTime),
-                new SqlParameter("@nodeflag", m.nodeflag), new SqlParameter("@ImgName", (object)m.ImgName ?? DBNull.Value), new SqlParameter("@ImgUrl", (object)m.ImgUrl ?? DBNull.Value)
+                new SqlParameter("@ID", m.ID), new SqlParameter("@WebSerId", m.WebSerId), new SqlParameter("@ioTime", m.ioTime),
+                new SqlParameter("@nodeflag", m.nodeflag), new SqlParameter("@ImgName", m.ImgName), new SqlParameter("@ImgUrl", m.ImgUrl)
             };
         }
     }
@@ -172,7 +173,7 @@ namespace DAL.PkModel
         public void Updata(int status, string cmdId, string message)
         {
             DbHelperSQL.ExecuteSql("UPDATE " + dbNameStr + "tb_iocar_cmd SET OperSing=@OperSing,remark=@remark,OperTime=GETDATE() WHERE ID=@ID",
-                new SqlParameter("@OperSing", status), new SqlParameter("@remark", (object)message ?? DBNull.Value), new SqlParameter("@ID", Convert.ToInt32(cmdId)));
+                new SqlParameter("@OperSing", status), new SqlParameter("@remark", message), new SqlParameter("@ID", Convert.ToInt32(cmdId)));
         }
     }
 }

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -54,16 +53,36 @@ namespace Peers
             return null;
         }
 
+        /// <summary>Splits what arrives into whole JSON objects (they come without delimiters).</summary>
         private void Read()
         {
-            JsonTextReader reader = new JsonTextReader(new StreamReader(stream, Encoding.UTF8)) { SupportMultipleContent = true };
+            Decoder utf8 = Encoding.UTF8.GetDecoder();
+            byte[] bytes = new byte[65536];
+            char[] chars = new char[65536];
+            StringBuilder text = new StringBuilder();
+            int depth = 0, n;
+            bool quoted = false, escaped = false;
             try
             {
-                while (reader.Read())
+                while ((n = stream.Read(bytes, 0, bytes.Length)) > 0)
                 {
-                    JObject m = JObject.Load(reader);
-                    if (m["operate_type"] != null) Answer(m);
-                    Received.Add(m);
+                    int count = utf8.GetChars(bytes, 0, n, chars, 0);
+                    for (int i = 0; i < count; i++)
+                    {
+                        char c = chars[i];
+                        text.Append(c);
+                        if (escaped) escaped = false;
+                        else if (quoted) { escaped = c == '\\'; quoted = c != '"'; }
+                        else if (c == '"') quoted = true;
+                        else if (c == '{') depth++;
+                        else if (c == '}' && --depth == 0)
+                        {
+                            JObject m = JObject.Parse(text.ToString());
+                            text.Clear();
+                            if (m["operate_type"] != null) Answer(m);
+                            Received.Add(m);
+                        }
+                    }
                 }
             }
             catch (Exception) { }

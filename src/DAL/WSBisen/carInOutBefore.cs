@@ -64,7 +64,7 @@ namespace DAL.WSBisen
         public bool UpdateImage(Model.WSBisen.get_carInOutBeforePic model)
         {
             return DbHelperSQL.ExecuteSql("UPDATE " + prefix + "t_carInOutBefore SET inPicUrl=@picUrl WHERE inID=@id; UPDATE " + prefix + "t_carInOutBefore SET outPicUrl=@picUrl WHERE outID=@id",
-                new SqlParameter("@id", model.id ?? ""), new SqlParameter("@picUrl", (object)model.picUrl ?? DBNull.Value)) > 0;
+                new SqlParameter("@id", model.id ?? ""), new SqlParameter("@picUrl", model.picUrl)) > 0;
         }
 
         private static SqlParameter[] Parameters(Model.WSBisen.t_carInOutBefore model)
