@@ -36,6 +36,10 @@ namespace KSDataSync
         {
             Sys.HttpFront.Start();
             Sys.Jobs.Start();
+            new Thread(BLL.Alvotix.WSService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.Alvotix.WSFleckService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.Ralsatia.WSService.StartListening) { IsBackground = true }.Start();
+            new Thread(BLL.MegVii.WSService.StartListening) { IsBackground = true }.Start();
             Sys.CarPark.Start();
         }
 

@@ -16,10 +16,14 @@ namespace DBUtility
             return bflag ? ((long)ts.TotalSeconds).ToString() : ((long)ts.TotalMilliseconds).ToString();
         }
 
-        /// <summary>Local time of a Unix time in seconds (10 digits) or milliseconds (13).</summary>
+        /// <summary>
+        /// Local time of a Unix time in seconds (10 digits) or milliseconds (13), or of a date
+        /// text such as "2024-01-02 08:30:00".
+        /// </summary>
         public static DateTime GetTime(string timeStamp)
         {
-            long t = long.Parse(timeStamp);
+            long t;
+            if (!long.TryParse(timeStamp, out t)) return DateTime.Parse(timeStamp);
             DateTime start = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return (timeStamp.Length > 10 ? start.AddMilliseconds(t) : start.AddSeconds(t)).ToLocalTime();
         }

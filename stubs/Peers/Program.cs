@@ -14,9 +14,11 @@ namespace Peers
             string folder = args.Length > 0 ? args[0] : "data/peers";
             HrWeb hr = new HrWeb(18080);
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
+            new FaceLockCloud(18092, "Basic a3MtbG9jazprcy1sb2NrLXNlY3JldA=="); // FaceLockUrl, FaceLockToken of Web.config
+            new BrinezaBox(18081);
             new SnapshotServer(8091, Path.Combine(folder, "carpark"));
             JiaShunPark park = args.Length > 1 ? new JiaShunPark(18010, args[1]) : null;
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, car-park pictures :8091" + (park == null ? "" : ", car park " + args[1] + " -> :18010"));
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092, BRINEZA box API :18081, car-park pictures :8091" + (park == null ? "" : ", car park " + args[1] + " -> :18010"));
             park?.Send("checkKey");
             for (int n = 0; ; n++)
             {
