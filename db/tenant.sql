@@ -413,6 +413,8 @@ GO
 CREATE TABLE FKInfo (
     ID int IDENTITY(1,1) PRIMARY KEY,
     Name nvarchar(50) NULL, Shenfenzheng varchar(50) NULL, DeptID int NULL, StartTime datetime NULL, EndTime datetime NULL
+)
+GO
 -- car parks: the plates of EmpInfo (CpTcpServer adds its UP_* sync columns itself)
 ALTER TABLE EmpInfo ADD M19 nvarchar(50) NULL, ShoujiHaoma varchar(50) NULL, chepaitype nvarchar(20) NULL, chepai_1 nvarchar(20) NULL, chepai_2 nvarchar(20) NULL
 GO
