@@ -40,6 +40,7 @@ namespace KSDataSync
             new Thread(BLL.Alvotix.WSFleckService.StartListening) { IsBackground = true }.Start();
             new Thread(BLL.Ralsatia.WSService.StartListening) { IsBackground = true }.Start();
             new Thread(BLL.MegVii.WSService.StartListening) { IsBackground = true }.Start();
+            Sys.CarPark.Start();
         }
 
         public void Stop()
