@@ -18,3 +18,24 @@ CREATE TABLE Machines_sn (
     AddTime datetime NOT NULL DEFAULT GETDATE()
 )
 GO
+-- device areas (Machines.Area holds the ID) and visitor registrations that ID-card gates check
+CREATE TABLE MachineArea (
+    ID int PRIMARY KEY,
+    AreaName nvarchar(100) NOT NULL,
+    ParentID int NULL
+)
+GO
+CREATE TABLE FkVisit (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    Name nvarchar(50) NULL,
+    Shenfenzheng varchar(50) NOT NULL,
+    Kaoqinhao varchar(50) NULL,
+    EmpID varchar(50) NULL,
+    StartTime datetime NOT NULL,
+    EndTime datetime NOT NULL,
+    AuditState varchar(10) NULL,
+    IsAuth bit NOT NULL DEFAULT 0,
+    AreaName nvarchar(100) NULL,
+    FkState varchar(10) NULL
+)
+GO

@@ -52,7 +52,10 @@ CREATE TABLE EmpInfo (
     inout int NULL,
     lasttime datetime NULL,
     UpdateTime datetime NOT NULL DEFAULT GETDATE(),
-    OAUpdateTime datetime NULL
+    OAUpdateTime datetime NULL,
+    -- 工地: epidemic report flag (1 reported) and mobile number
+    SJCS varchar(10) NULL,
+    MobileNo nvarchar(50) NULL
 )
 GO
 CREATE TABLE RsEmpPhoto (

@@ -12,7 +12,7 @@ namespace BLL
 {
     public class JKM
     {
-        private static string rootUrl = "http://jkm-api.example";
+        private static string rootUrl = ConfigurationManager.AppSettings["JKMRootUrl"] ?? "http://jkm-api.example";
         private  static string E7HRJKMUrl = ConfigurationManager.AppSettings["E7HRJKMUrl"] == null ? "http://hr-portal.example/Api/JKMToken.ashx" : ConfigurationManager.AppSettings["E7HRJKMUrl"].ToString();
         #region  基本函数
         /// <summary>

@@ -3,6 +3,7 @@ using DBUtility;
 using LTP.Common;
 using Model;
 using Model.velvaRo;
+using Model.yfCallback;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
@@ -48,13 +49,13 @@ namespace BLL.velvaRo
                         if (interType == 1)
                         {
                             int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username);
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
                             if (jdtype > 0)
                                 empid = jdtype.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -81,7 +82,7 @@ namespace BLL.velvaRo
                                     jkmSFZ.userMobile = mac.machine_sn;
                                     VilidZT(jkmSFZ, out retJKM);
                                 }
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -191,14 +192,14 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 ret.displayModColor = EnumColor.green.ToString();
                                 if (empid!="")
                                 {
-                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                     EJKM = EnumJKM.LM;
                                     ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                     ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -334,13 +335,13 @@ namespace BLL.velvaRo
                             if (interType == 1)
                             {
                                 int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username);
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
                                 if (jdtype > 0)
                                     empid = jdtype.ToString();
                             }
                             else
                             {
-                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
                             }
                             idcard = info.idNumber;
                             if (!string.IsNullOrEmpty(empid))
@@ -462,7 +463,7 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                                    EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
                                 }
                                 if (!string.IsNullOrEmpty(empid))
                                 {
@@ -728,13 +729,13 @@ namespace BLL.velvaRo
                         if (interType == 1)//采集工地员工
                         {
                             int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username);
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
                             if (jdtype > 0)
                                 empid = jdtype.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -761,7 +762,7 @@ namespace BLL.velvaRo
                                     jkmSFZ.userMobile = mac.machine_sn;
                                     VilidZT(jkmSFZ, out retJKM);
                                 }
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -859,7 +860,7 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                            EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -877,7 +878,7 @@ namespace BLL.velvaRo
                                 ret.displayModColor = EnumColor.green.ToString();
                                 if (empid != "")
                                 {
-                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                     EJKM = EnumJKM.LM;
                                     ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                     ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1019,13 +1020,13 @@ namespace BLL.velvaRo
                             if (interType == 1)//采集工地员工
                             {
                                 int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username);
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
                                 if (jdtype > 0)
                                     empid = jdtype.ToString();
                             }
                             else
                             {
-                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -1040,7 +1041,7 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                     if (healthInfo.qrCodeStatus != "00")
                                     {
                                         ret.displayModColor = EnumColor.red.ToString();
@@ -1123,7 +1124,7 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -1144,7 +1145,7 @@ namespace BLL.velvaRo
                                     ret.displayModColor = EnumColor.green.ToString();
                                     if (empid != "")
                                     {
-                                        KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                        KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                         EJKM = EnumJKM.LM;
                                         ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                         ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1221,13 +1222,13 @@ namespace BLL.velvaRo
                         if (interType == 1)//采集工地员工
                         {
                             int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username);
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
                             if (jdtype > 0)
                                 empid = jdtype.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -1244,14 +1245,12 @@ namespace BLL.velvaRo
                                 ret.name = username;
                                 if (idcard.Length == 15)
                                 {
-                                    idcard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 7, 3, "*");
-                                    ret.idCard = idcard;
+                                    ret.idCard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 7, 3, "*");
 
                                 }
                                 else if (idcard.Length >= 18)
                                 {
-                                    idcard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 9, 3, "*");
-                                    ret.idCard = idcard;
+                                    ret.idCard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 9, 3, "*");
                                 }
                                 jkmSFZ.userName = username;
                                 jkmSFZ.userIdCard = idcard;
@@ -1267,7 +1266,7 @@ namespace BLL.velvaRo
                                 }
 
 
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -1312,7 +1311,7 @@ namespace BLL.velvaRo
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
-                            LogManage.WriteLog11(AccessLog.AllLogType.健康码日志.ToString(), string.Format("非法用户,禁止通行-callbackHealthFJM-{0}:{1}", mac.machine_sn,body));
+                            LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("非法用户,禁止通行-callbackHealthFJM-{0}:{1}", mac.machine_sn,body));
                         }
                     }
                 }
@@ -1335,14 +1334,12 @@ namespace BLL.velvaRo
                     ret.name = username;
                     if (idcard.Length == 15)
                     {
-                        idcard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 7, 3, "*");
-                        ret.idCard = idcard;
+                        ret.idCard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 7, 3, "*");
 
                     }
                     else if (idcard.Length >= 18)
                     {
-                        idcard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 9, 3, "*");
-                        ret.idCard = idcard;
+                        ret.idCard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 9, 3, "*");
                     }
 
                     if (string.IsNullOrEmpty(data.idNumber))
@@ -1390,7 +1387,7 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
 
                                 //说明不在员工列表之间查看1遍历访客列表
                                 if (string.IsNullOrEmpty(empid))
@@ -1405,7 +1402,7 @@ namespace BLL.velvaRo
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 ret.displayModColor = EnumColor.green.ToString();
-                                KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                 EJKM = EnumJKM.LM;
                                 ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                 ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1504,13 +1501,13 @@ namespace BLL.velvaRo
                         if (interType == 1)//采集工地员工
                         {
                             int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username);
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
                             if (jdtype > 0)
                                 empid = jdtype.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, out empid, out kaoqinhao, out idcard, out username, out IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
                         }
                         if (IsNJRY)
                         {
@@ -1537,7 +1534,7 @@ namespace BLL.velvaRo
                             jkmSFZ.userName = username;
                             jkmSFZ.userIdCard = idcard;
                             jkmSFZ.checkTemperature = info.temperature;
-                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
 
                             ret.displayModColor = EnumColor.green.ToString();
                             ret.ttsModContent = string.Format("{0},请通行", username);
@@ -1552,7 +1549,7 @@ namespace BLL.velvaRo
                             ret.ttsModContent = string.Format("非法用户,禁止通行");
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
-                            LogManage.WriteLog11(AccessLog.AllLogType.健康码日志.ToString(), string.Format("非法用户,禁止通行-callbackHealthFJM-{0}:{1}", mac.machine_sn, body));
+                            LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("非法用户,禁止通行-callbackHealthFJM-{0}:{1}", mac.machine_sn, body));
                         }
 
                     }
@@ -1721,7 +1718,7 @@ namespace BLL.velvaRo
                                 {
                                     ret.ttsModContent = string.Format("身份证登记有误");
                                     ret.displayModContent = "身份证登记有误";
-                                    LogManage.WriteLog11(AccessLog.AllLogType.健康码日志.ToString(), string.Format("身份证登记有误-{0}:{1},body:{2} ", data.name, data.idNumber, body));
+                                    LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("身份证登记有误-{0}:{1},body:{2} ", data.name, data.idNumber, body));
                                 }
                                 else
                                 {
@@ -1850,7 +1847,7 @@ namespace BLL.velvaRo
                                             jkmSFZ.userMobile = mac.machine_sn;
                                             VilidZT(jkmSFZ, out retJKM);
                                         }
-                                        KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                        KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                         if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                         {
                                             ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -1977,7 +1974,7 @@ namespace BLL.velvaRo
                                         ret.displayModColor = EnumColor.green.ToString();
                                         if (empid != "")
                                         {
-                                            KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                             EJKM = EnumJKM.LM;
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2136,9 +2133,9 @@ namespace BLL.velvaRo
                                         }
                                         else
                                         {
-                                            if (flag)
+                                            if (flag && retJKM.healthCode == 1 && retJKM.code == 99)
                                             {
-                                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                                 ret.displayModColor = EnumColor.green.ToString();
                                                 ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                                 ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2157,7 +2154,7 @@ namespace BLL.velvaRo
                                                 ret.ttsModContent = string.Format("校验失败,禁止通行", new object[0]);
                                                 ret.displayModContent = string.Format("校验失败禁止通行", new object[0]);
                                                 ret.isOpenRelay = false;
-                                                LogManage.WriteLog(AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
+                                                LogManage.WriteLog(Model.AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
                                             }
 
                                         }
@@ -2252,7 +2249,7 @@ namespace BLL.velvaRo
                                     {
                                         if (retJKM.healthCode == 1 && retJKM.code == 99)
                                         {
-                                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, out jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                             ret.displayModColor = EnumColor.green.ToString();
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2309,7 +2306,7 @@ namespace BLL.velvaRo
                                         ret.ttsModContent = string.Format("校验失败,禁止通行", new object[0]);
                                         ret.displayModContent = string.Format("校验失败禁止通行", new object[0]);
                                         ret.isOpenRelay = false;
-                                        LogManage.WriteLog(AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
+                                        LogManage.WriteLog(Model.AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
                                     }
 
                                 }

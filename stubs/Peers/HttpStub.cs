@@ -22,6 +22,9 @@ namespace Peers
             new Thread(Loop) { IsBackground = true }.Start();
         }
 
+        /// <summary>The headers of the request being answered.</summary>
+        protected NameValueCollection Headers { get; private set; }
+
         /// <summary>Answers one request: status code, content type and body.</summary>
         protected abstract void Answer(string method, string path, NameValueCollection query, string body, out int status, out string contentType, out byte[] response);
 
@@ -34,6 +37,7 @@ namespace Peers
                 catch (Exception) { return; }
                 try
                 {
+                    Headers = ctx.Request.Headers;
                     string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
                     Answer(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, ctx.Request.QueryString, body,
                         out int status, out string contentType, out byte[] response);

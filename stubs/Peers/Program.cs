@@ -13,7 +13,8 @@ namespace Peers
             string folder = args.Length > 0 ? args[0] : "data/peers";
             HrWeb hr = new HrWeb(18080);
             new PhotoServer(8090, Path.Combine(folder, "terminal"));
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090");
+            new HealthCodes(18090, "0123456789abcdeffedcba9876543210", "00112233445566778899aabbccddeeff");
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, health codes :18090 (everyone green)");
             while (true)
             {
                 Thread.Sleep(1000);

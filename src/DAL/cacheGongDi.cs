@@ -1,0 +1,51 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using DBUtility;
+
+namespace DAL
+{
+    public static partial class cache
+    {
+        /// <summary>工地人员 with the epidemic-report flag SJCS ("1" 已上报) and MobileNo; 0 and "" when none.</summary>
+        public static void GetGongDiEmp(int DeptID, string Kaoqinhao, out int EmpId, out string Shenfenzheng, out string Name, out string SJCS, out string MobileNo)
+        {
+            DataRow dr = GongDiEmp(DeptID, "Kaoqinhao", Kaoqinhao);
+            EmpId = dr == null ? 0 : Convert.ToInt32(dr["EmpId"]);
+            Shenfenzheng = Col(dr, "Shenfenzheng");
+            Name = Col(dr, "Name");
+            SJCS = Col(dr, "SJCS");
+            MobileNo = Col(dr, "MobileNo");
+        }
+
+        /// <summary>工地人员 by ID number: EmpId, Gonghao, Kaoqinhao and Name; 0 and "" when none.</summary>
+        public static void GetGongDiEmpByShenFenzheng(int DeptID, string Shenfenzheng, out int EmpId, out string Gonghao, out string Kaoqinhao, out string Name)
+        {
+            GetGongDiEmpByShenFenzheng(DeptID, Shenfenzheng, out EmpId, out Gonghao, out Kaoqinhao, out Name, out string SJCS, out string MobileNo);
+        }
+
+        public static void GetGongDiEmpByShenFenzheng(int DeptID, string Shenfenzheng, out int EmpId, out string Gonghao, out string Kaoqinhao, out string Name, out string SJCS, out string MobileNo)
+        {
+            DataRow dr = GongDiEmp(DeptID, "Shenfenzheng", Shenfenzheng);
+            EmpId = dr == null ? 0 : Convert.ToInt32(dr["EmpId"]);
+            Gonghao = Col(dr, "Gonghao");
+            Kaoqinhao = Col(dr, "Kaoqinhao");
+            Name = Col(dr, "Name");
+            SJCS = Col(dr, "SJCS");
+            MobileNo = Col(dr, "MobileNo");
+        }
+
+        /// <summary>The site's one valid employee whose column (Kaoqinhao or Shenfenzheng) has this value.</summary>
+        private static DataRow GongDiEmp(int DeptID, string column, string value)
+        {
+            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Gonghao,Kaoqinhao,Shenfenzheng,Name,SJCS,MobileNo FROM EmpInfo WHERE DeptID=@DeptID AND " + column + "=@v AND Status=1",
+                new SqlParameter("@DeptID", DeptID), new SqlParameter("@v", value ?? "")).Tables[0];
+            return dt.Rows.Count == 1 ? dt.Rows[0] : null;
+        }
+
+        private static string Col(DataRow dr, string column)
+        {
+            return dr == null ? "" : dr[column].ToString();
+        }
+    }
+}
