@@ -43,6 +43,7 @@ namespace Peers
                         out int status, out string contentType, out byte[] response);
                     ctx.Response.StatusCode = status;
                     ctx.Response.ContentType = contentType;
+                    ctx.Response.ContentLength64 = response.Length;
                     ctx.Response.OutputStream.Write(response, 0, response.Length);
                 }
                 catch (Exception ex)
