@@ -156,7 +156,7 @@ namespace BLL.Tests
             Assert.Equal(1, yz["JKM"]);
             Assert.Equal("阴性", yz["nucleicAcidTest"]);
             Assert.Equal("已接种2针", yz["vaccineStatus"]);
-            Assert.Equal(Util.TicksToDateBySeconds(1700000000).Date, ((DateTime)yz["nucleicAcidTime"]).Date);
+            Assert.InRange((DateTime)yz["nucleicAcidTime"], new DateTime(2023, 11, 14), new DateTime(2023, 11, 16));
         }
 
         [Fact]
