@@ -60,7 +60,7 @@ namespace BLL.Tests
             for (int i = 0; ; i++)
             {
                 try { using (new TcpClient("127.0.0.1", 18000)) break; }
-                catch (SocketException) when (i < 150) { Thread.Sleep(200); }
+                catch (SocketException) when (i < 150 && !program.HasExited) { Thread.Sleep(200); }
             }
         }
 

@@ -10,12 +10,12 @@ namespace DAL
         /// <summary>工地人员 with the epidemic-report flag SJCS ("1" 已上报) and MobileNo; 0 and "" when none.</summary>
         public static void GetGongDiEmp(int DeptID, string Kaoqinhao, out int EmpId, out string Shenfenzheng, out string Name, out string SJCS, out string MobileNo)
         {
-            DataRow dr = GongDiEmp(DeptID, "Kaoqinhao", Kaoqinhao);
+            DataRow dr = GongDiEmpRow(DeptID, "Kaoqinhao", Kaoqinhao);
             EmpId = dr == null ? 0 : Convert.ToInt32(dr["EmpId"]);
-            Shenfenzheng = Col(dr, "Shenfenzheng");
-            Name = Col(dr, "Name");
-            SJCS = Col(dr, "SJCS");
-            MobileNo = Col(dr, "MobileNo");
+            Shenfenzheng = GongDiCol(dr, "Shenfenzheng");
+            Name = GongDiCol(dr, "Name");
+            SJCS = GongDiCol(dr, "SJCS");
+            MobileNo = GongDiCol(dr, "MobileNo");
         }
 
         /// <summary>工地人员 by ID number: EmpId, Gonghao, Kaoqinhao and Name; 0 and "" when none.</summary>
@@ -26,24 +26,24 @@ namespace DAL
 
         public static void GetGongDiEmpByShenFenzheng(int DeptID, string Shenfenzheng, out int EmpId, out string Gonghao, out string Kaoqinhao, out string Name, out string SJCS, out string MobileNo)
         {
-            DataRow dr = GongDiEmp(DeptID, "Shenfenzheng", Shenfenzheng);
+            DataRow dr = GongDiEmpRow(DeptID, "Shenfenzheng", Shenfenzheng);
             EmpId = dr == null ? 0 : Convert.ToInt32(dr["EmpId"]);
-            Gonghao = Col(dr, "Gonghao");
-            Kaoqinhao = Col(dr, "Kaoqinhao");
-            Name = Col(dr, "Name");
-            SJCS = Col(dr, "SJCS");
-            MobileNo = Col(dr, "MobileNo");
+            Gonghao = GongDiCol(dr, "Gonghao");
+            Kaoqinhao = GongDiCol(dr, "Kaoqinhao");
+            Name = GongDiCol(dr, "Name");
+            SJCS = GongDiCol(dr, "SJCS");
+            MobileNo = GongDiCol(dr, "MobileNo");
         }
 
         /// <summary>The site's one valid employee whose column (Kaoqinhao or Shenfenzheng) has this value.</summary>
-        private static DataRow GongDiEmp(int DeptID, string column, string value)
+        private static DataRow GongDiEmpRow(int DeptID, string column, string value)
         {
             DataTable dt = DbHelperSQL.Query("SELECT EmpId,Gonghao,Kaoqinhao,Shenfenzheng,Name,SJCS,MobileNo FROM EmpInfo WHERE DeptID=@DeptID AND " + column + "=@v AND Status=1",
                 new SqlParameter("@DeptID", DeptID), new SqlParameter("@v", value ?? "")).Tables[0];
             return dt.Rows.Count == 1 ? dt.Rows[0] : null;
         }
 
-        private static string Col(DataRow dr, string column)
+        private static string GongDiCol(DataRow dr, string column)
         {
             return dr == null ? "" : dr[column].ToString();
         }
