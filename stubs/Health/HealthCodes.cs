@@ -6,13 +6,14 @@
 //   /Api/JKMToken.ashx, /v1/jkm            JKM token service (E7HRJKMUrl) and look-up (JKMRootUrl, JKM.cs)
 // A person's colour comes from the ID number sent (or found in the QR text after its last ':'):
 // numbers put into Red or Yellow answer red or yellow, any other number green, none an error.
+// (No System.Web here: in a test process it would swap the configuration to a missing web.config.)
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Crypto;
@@ -86,8 +87,10 @@ namespace Peers
                     reply = Token(JObject.Parse(body));
                     break;
                 case "/v1/jkm":
-                    NameValueCollection form = HttpUtility.ParseQueryString(body);
-                    string id = form["idcard"] ?? IdOfQr(form["qrstr"]), col = Colour(id);
+                    Dictionary<string, string> form = new Dictionary<string, string>();
+                    foreach (string[] kv in body.Split('&').Select(f => f.Split('=')))
+                        form[Uri.UnescapeDataString(kv[0])] = kv.Length > 1 ? Uri.UnescapeDataString(kv[1].Replace('+', ' ')) : "";
+                    string id = form.ContainsKey("idcard") ? form["idcard"] : IdOfQr(form.ContainsKey("qrstr") ? form["qrstr"] : null), col = Colour(id);
                     reply = !tokens.ContainsKey(Headers["Authorization"] ?? "") ? new JObject { ["status"] = 401, ["success"] = false, ["idcard"] = "", ["Msg"] = "令牌无效" }.ToString()
                         : new JObject { ["status"] = col == null ? 400 : 200, ["success"] = col != null, ["idcard"] = id ?? "",
                             ["Msg"] = col == null ? "无身份证号" : col == "green" ? "绿码" : col == "yellow" ? "黄码" : "红码" }.ToString();
