@@ -2,12 +2,9 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using DBUtility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -17,33 +14,21 @@ using Xunit;
 namespace BLL.Tests
 {
     /// <summary>
-    /// The running program (mode 4, devices of E1001 through vv_machines) with its clock set to the
-    /// given hour (TZ) and, when asked, the health-code stand-in; people, site staff and visits.
+    /// The running program with its clock set to the given hour (TZ) and, when asked, the
+    /// health-code stand-in; people, site staff and visits.
     /// </summary>
-    public abstract class JKMProgram : IDisposable
+    public abstract class JKMProgram : RunningProgram
     {
         public const string G = "350102199001011111", Y = "350102199001012222", R = "350102199001013333", V1 = "350102199001014444", V2 = "350102199001015555";
         public readonly HealthCodes Health;
-        private readonly Process program;
+        private static bool seeded;
 
-        protected JKMProgram(int hour, bool health)
+        protected JKMProgram(int hour, bool health) : base(Zone(hour))
         {
-            TestDb.Ensure();
-            if (TestDb.Rows("SELECT ID FROM Enterprise WHERE DBName='E1001'").Rows.Count == 0)
+            lock (typeof(JKMProgram))
             {
-                Sql("INSERT INTO Enterprise(Code,DBName) VALUES('CE1001','E1001')");
-                Sql("CREATE VIEW vv_machines AS SELECT 'E1001' AS db_name, m.* FROM [E1001].dbo.Machines m");
-                TestDb.Employee(TestDb.Tenant, "JK01", "绿甲", idNumber: G);
-                TestDb.Employee(TestDb.Tenant, "JK02", "黄乙", idNumber: Y);
-                TestDb.Employee(TestDb.Tenant, "JK03", "红丙", idNumber: R);
-                Sql("INSERT INTO EmpInfo(DeptID,Kaoqinhao,Name,Shenfenzheng,Status,SJCS,MobileNo) VALUES(0,'SD01',N'工地甲',@g,1,'1',''),(0,'SD02',N'工地乙',@y,1,'0',N'请先上报'),(0,'SD03',N'工地丙',@r,1,'1','')",
-                    new SqlParameter("@g", G), new SqlParameter("@y", Y), new SqlParameter("@r", R));
-                Sql("INSERT INTO MachineArea(ID,AreaName,ParentID) VALUES(901,N'一号厂区',NULL),(902,N'东门',901)");
-                Sql("INSERT INTO Machines(machine_sn,Area) VALUES('JKM-BS','902')");
-                Sql("INSERT INTO FkVisit(Name,Shenfenzheng,Kaoqinhao,EmpID,StartTime,EndTime,AuditState,IsAuth,AreaName,FkState) VALUES(N'访客丁',@v1,'FK01','',@s,@e,'1',1,N'一号厂区','1'),(N'访客戊',@v2,'FK02','',@s,@e,'1',1,N'一号厂区','0')",
-                    new SqlParameter("@v1", V1), new SqlParameter("@v2", V2), new SqlParameter("@s", DateTime.Now.AddDays(-2)), new SqlParameter("@e", DateTime.Now.AddDays(2)));
-                TestDb.Device("JKM-BS");
-                Sql("UPDATE [E1001].dbo.Machines SET EnableFk='1' WHERE machine_sn='JKM-BS'");
+                if (!seeded) Seed();
+                seeded = true;
             }
             if (health)
             {
@@ -51,17 +36,30 @@ namespace BLL.Tests
                 Health.Yellow[Y] = true;
                 Health.Red[R] = true;
             }
+            WaitFor(18000);
+        }
+
+        /// <summary>The zone Etc/GMT-k whose clock shows the hour now.</summary>
+        private static string Zone(int hour)
+        {
             int k = ((hour - DateTime.UtcNow.Hour) % 24 + 24) % 24;
             if (k > 14) k -= 24;
-            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48", "KSDataSync.exe")) { UseShellExecute = false, WorkingDirectory = TestDb.Root };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["TZ"] = k == 0 ? "Etc/GMT" : (k > 0 ? "Etc/GMT-" : "Etc/GMT+") + Math.Abs(k);
-            program = Process.Start(psi);
-            for (int i = 0; ; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", 18000)) break; }
-                catch (SocketException) when (i < 150 && !program.HasExited) { Thread.Sleep(200); }
-            }
+            return k == 0 ? "Etc/GMT" : (k > 0 ? "Etc/GMT-" : "Etc/GMT+") + Math.Abs(k);
+        }
+
+        private static void Seed()
+        {
+            TestDb.Employee(TestDb.Tenant, "JK01", "绿甲", idNumber: G);
+            TestDb.Employee(TestDb.Tenant, "JK02", "黄乙", idNumber: Y);
+            TestDb.Employee(TestDb.Tenant, "JK03", "红丙", idNumber: R);
+            Sql("INSERT INTO EmpInfo(DeptID,Kaoqinhao,Name,Shenfenzheng,Status,SJCS,MobileNo) VALUES(0,'SD01',N'工地甲',@g,1,'1',''),(0,'SD02',N'工地乙',@y,1,'0',N'请先上报'),(0,'SD03',N'工地丙',@r,1,'1','')",
+                new SqlParameter("@g", G), new SqlParameter("@y", Y), new SqlParameter("@r", R));
+            Sql("INSERT INTO MachineArea(ID,AreaName,ParentID) VALUES(901,N'一号厂区',NULL),(902,N'东门',901)");
+            Sql("INSERT INTO Machines(machine_sn,Area) VALUES('JKM-BS','902')");
+            Sql("INSERT INTO FkVisit(Name,Shenfenzheng,Kaoqinhao,EmpID,StartTime,EndTime,AuditState,IsAuth,AreaName,FkState) VALUES(N'访客丁',@v1,'FK01','',@s,@e,'1',1,N'一号厂区','1'),(N'访客戊',@v2,'FK02','',@s,@e,'1',1,N'一号厂区','0')",
+                new SqlParameter("@v1", V1), new SqlParameter("@v2", V2), new SqlParameter("@s", DateTime.Now.AddDays(-2)), new SqlParameter("@e", DateTime.Now.AddDays(2)));
+            TestDb.Device("JKM-BS");
+            Sql("UPDATE [E1001].dbo.Machines SET EnableFk='1' WHERE machine_sn='JKM-BS'");
         }
 
         private static void Sql(string sql, params SqlParameter[] p)
@@ -103,10 +101,9 @@ namespace BLL.Tests
             return TestDb.Rows("SELECT " + columns + " FROM " + table + " WHERE machine_sn=@sn ORDER BY ID", new SqlParameter("@sn", sn));
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            program.Kill();
-            program.WaitForExit();
+            base.Dispose();
             if (Health != null) Health.Dispose();
         }
     }

@@ -22,9 +22,17 @@ namespace Model
         public string EnableFk { get; set; }
         public string CustomCode { get; set; }
         public string SiteAndAttendance { get; set; }
+        /// <summary>连接时间 "yyyy-MM-dd HH:mm" (AI box channels)</summary>
+        public string ConnTime { get; set; }
+        /// <summary>访客驻留地址 (meltetor build)</summary>
+        public int FKZYAddress { get; set; }
         /// <summary>租户数据库名</summary>
         public string DBName { get; set; }
         /// <summary>"[DBName].dbo.", or null when DBName is empty</summary>
         public string DBNameStr { get; set; }
+        /// <summary>消费机 (cyDEVICE), null for other devices</summary>
+        public Model.ObmebexCy.cyDEVICE smCyDEVICE { get; set; }
+        /// <summary>消费机的收费规则</summary>
+        public Model.ObmebexCy.smCyFaceFeeRule smCyFaceFeeRule { get; set; }
     }
 }

@@ -37,8 +37,8 @@ namespace Peers
                 catch (Exception) { return; }
                 try
                 {
-                    Headers = ctx.Request.Headers;
                     string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    Headers = ctx.Request.Headers;
                     Answer(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, ctx.Request.QueryString, body,
                         out int status, out string contentType, out byte[] response);
                     ctx.Response.StatusCode = status;
