@@ -23,7 +23,11 @@ CREATE TABLE Machines (
     Delay int NULL, ResLogDay int NULL, ResLogDelCount int NULL, ResLogCount int NULL, TransTimes nvarchar(100) NULL,
     TransInterval int NULL, TransFlag int NULL, Realtime int NULL, Encrypt int NULL, UserStamp int NULL, TempStamp int NULL,
     webport int NULL, webport_bianface int NULL,
-    Deleted int NOT NULL DEFAULT 0
+    Deleted int NOT NULL DEFAULT 0,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE(),
+    -- WO cloud sync: -1 new, 0 added, 1 updated, 2 deleted; time of the last push
+    UP_Status_WO int NOT NULL DEFAULT -1,
+    UP_Time_WO datetime NULL
 )
 GO
 CREATE TABLE EmpInfo (
@@ -59,15 +63,26 @@ CREATE TABLE EmpInfo (
     lasttime datetime NULL,
     UpdateTime datetime NOT NULL DEFAULT GETDATE(),
     OAUpdateTime datetime NULL,
-    -- 工地: epidemic report flag (1 reported) and mobile number
-    SJCS varchar(10) NULL,
-    MobileNo nvarchar(50) NULL
+    ShoujiHaoma varchar(20) NULL,
+    EmpPhotoNow nvarchar(300) NULL,
+    M19 nvarchar(20) NULL,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE(),
+    -- WO cloud sync: status as in Machines, person guid, failed pushes and the last error
+    UP_Status_WO int NOT NULL DEFAULT -1,
+    UP_Time_WO datetime NULL,
+    UP_GuID_WO varchar(36) NULL,
+    UP_Times_WO int NOT NULL DEFAULT 0,
+    UP_Error_WO nvarchar(150) NULL,
+    -- 工地: epidemic report flag (1 reported)
+    SJCS varchar(10) NULL
 )
 GO
 CREATE TABLE RsEmpPhoto (
     ID int IDENTITY(1,1) PRIMARY KEY,
     EmpID int NOT NULL,
-    PhotoPath nvarchar(300) NULL
+    PhotoPath nvarchar(300) NULL,
+    ByteData varbinary(max) NULL,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE()
 )
 GO
 CREATE TABLE AccessLog (
@@ -93,7 +108,11 @@ CREATE TABLE MachineOperComm (
     OperSing int NOT NULL DEFAULT 0,
     remark nvarchar(500) NULL,
     AddTime datetime NOT NULL DEFAULT GETDATE(),
-    OperTime datetime NULL
+    OperTime datetime NULL,
+    MachineID int NULL,
+    EmpName nvarchar(50) NULL,
+    TimeID int NULL,
+    CreaterTime datetime NOT NULL DEFAULT GETDATE()
 )
 GO
 -- who is on which device (face locks: IC = key code, comid = command, isstate > 0 active, -1 removed)
@@ -111,6 +130,41 @@ CREATE TABLE MachineEmp (
     face_template nvarchar(max) NULL,
     isstate int NOT NULL DEFAULT 1,
     AddTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+CREATE TABLE DeptInfo (
+    DeptID int NOT NULL PRIMARY KEY,
+    DeptName nvarchar(100) NULL,
+    Deleted int NOT NULL DEFAULT 0
+)
+GO
+-- cards and verification modes of the employees
+CREATE TABLE MachineUser (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    EmpId int NOT NULL,
+    EmpCard varchar(50) NULL,
+    yzfs varchar(20) NULL,
+    ModifyTime datetime NOT NULL DEFAULT GETDATE()
+)
+GO
+-- access time periods (MachineOperComm.TimeID)
+CREATE TABLE wmAcTime (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    bTime1 datetime NULL, eTime1 datetime NULL, bTime2 datetime NULL, eTime2 datetime NULL, bTime3 datetime NULL, eTime3 datetime NULL
+)
+GO
+-- switches, e.g. SysType 5 'Mac_HSUpload' = '1': the tenant is synced with the WO cloud
+CREATE TABLE SysParam (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    SysType int NOT NULL,
+    ParaName varchar(50) NOT NULL,
+    ParaValue nvarchar(200) NULL
+)
+GO
+-- canteen companies (Machines.PZNO)
+CREATE TABLE cyQiYu (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    QyNO varchar(50) NOT NULL
 )
 GO
 -- messages pushed by face locks (CreateTime as the lock sent it)
@@ -324,12 +378,6 @@ CREATE TABLE cyBill_Mac (
     ID int IDENTITY(1,1) PRIMARY KEY,
     emp_id varchar(50) NULL, je decimal(18,2) NULL, fen int NULL, machine_sn varchar(50) NULL, order_type int NULL, recId int NULL,
     rq datetime NULL, online bit NULL, out_trade_id varchar(64) NULL, addtime datetime NOT NULL DEFAULT GETDATE()
-)
-GO
--- 系统参数 by group
-CREATE TABLE SysParam (
-    ID int IDENTITY(1,1) PRIMARY KEY,
-    GroupID int NOT NULL, ParamName varchar(50) NOT NULL, ParamValue nvarchar(200) NULL
 )
 GO
 -- 消费校验 of a bill (@Type as in cyBill, @PayType 0 both wallets, 1 现金, 2 补助): 0 allowed, 1 余额不足, 2 挂失,

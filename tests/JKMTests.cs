@@ -52,7 +52,7 @@ namespace BLL.Tests
             TestDb.Employee(TestDb.Tenant, "JK01", "绿甲", idNumber: G);
             TestDb.Employee(TestDb.Tenant, "JK02", "黄乙", idNumber: Y);
             TestDb.Employee(TestDb.Tenant, "JK03", "红丙", idNumber: R);
-            Sql("INSERT INTO EmpInfo(DeptID,Kaoqinhao,Name,Shenfenzheng,Status,SJCS,MobileNo) VALUES(0,'SD01',N'工地甲',@g,1,'1',''),(0,'SD02',N'工地乙',@y,1,'0',N'请先上报'),(0,'SD03',N'工地丙',@r,1,'1','')",
+            Sql("INSERT INTO EmpInfo(DeptID,Kaoqinhao,Name,Shenfenzheng,Status,SJCS,ShoujiHaoma) VALUES(0,'SD01',N'工地甲',@g,1,'1',''),(0,'SD02',N'工地乙',@y,1,'0','13800000002'),(0,'SD03',N'工地丙',@r,1,'1','')",
                 new SqlParameter("@g", G), new SqlParameter("@y", Y), new SqlParameter("@r", R));
             Sql("INSERT INTO MachineArea(ID,AreaName,ParentID) VALUES(901,N'一号厂区',NULL),(902,N'东门',901)");
             Sql("INSERT INTO Machines(machine_sn,Area) VALUES('JKM-BS','902')");
@@ -222,7 +222,7 @@ namespace BLL.Tests
             TestDb.Device("JK-SJ");
             Refused(p.Post("sn=JK-SJ&check=ValidSJFYFace", JKMProgram.Face("SD01")), "仅限工地模式");
             Assert.True((bool)p.Post("sn=JK-SJ&check=ValidSJFYFace&mode=1", JKMProgram.Face("SD01"))["isOpenRelay"]);
-            Refused(p.Post("sn=JK-SJ&check=ValidSJFYFace&mode=1", JKMProgram.Face("SD02")), "请先上报");
+            Refused(p.Post("sn=JK-SJ&check=ValidSJFYFace&mode=1", JKMProgram.Face("SD02")), "13800000002");
             Assert.Equal("SD01", JKMProgram.Rows("KqJLLS_temp", "JK-SJ", "BadgeNumber").Rows[0][0]);
         }
 

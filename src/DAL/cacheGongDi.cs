@@ -7,7 +7,7 @@ namespace DAL
 {
     public static partial class cache
     {
-        /// <summary>工地人员 with the epidemic-report flag SJCS ("1" 已上报) and MobileNo; 0 and "" when none.</summary>
+        /// <summary>工地人员 with the epidemic-report flag SJCS ("1" 已上报) and MobileNo (ShoujiHaoma); 0 and "" when none.</summary>
         public static void GetGongDiEmp(int DeptID, string Kaoqinhao, out int EmpId, out string Shenfenzheng, out string Name, out string SJCS, out string MobileNo)
         {
             DataRow dr = GongDiEmpRow(DeptID, "Kaoqinhao", Kaoqinhao);
@@ -38,7 +38,7 @@ namespace DAL
         /// <summary>The site's one valid employee whose column (Kaoqinhao or Shenfenzheng) has this value.</summary>
         private static DataRow GongDiEmpRow(int DeptID, string column, string value)
         {
-            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Gonghao,Kaoqinhao,Shenfenzheng,Name,SJCS,MobileNo FROM EmpInfo WHERE DeptID=@DeptID AND " + column + "=@v AND Status=1",
+            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Gonghao,Kaoqinhao,Shenfenzheng,Name,SJCS,ShoujiHaoma AS MobileNo FROM EmpInfo WHERE DeptID=@DeptID AND " + column + "=@v AND Status=1",
                 new SqlParameter("@DeptID", DeptID), new SqlParameter("@v", value ?? "")).Tables[0];
             return dt.Rows.Count == 1 ? dt.Rows[0] : null;
         }

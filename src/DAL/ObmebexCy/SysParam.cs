@@ -8,7 +8,7 @@ using LTP.Common;
 namespace DAL.ObmebexCy
 {
     /// <summary>
-    /// 数据访问类: SysParam (系统参数 by group)
+    /// 数据访问类: SysParam (系统参数 by SysType)
     /// </summary>
     public class SysParam
     {
@@ -27,10 +27,10 @@ namespace DAL.ObmebexCy
             if (map == null)
             {
                 map = new Dictionary<string, string>();
-                foreach (DataRow dr in DbHelperSQL.Query("SELECT ParamName,ParamValue FROM " + cache.DBPrefix(dbName) + "SysParam WHERE GroupID=@g",
+                foreach (DataRow dr in DbHelperSQL.Query("SELECT ParaName,ParaValue FROM " + cache.DBPrefix(dbName) + "SysParam WHERE SysType=@g",
                     new SqlParameter("@g", groupID)).Tables[0].Rows)
                 {
-                    map[dr["ParamName"].ToString()] = dr["ParamValue"].ToString();
+                    map[dr["ParaName"].ToString()] = dr["ParaValue"].ToString();
                 }
                 DataCache.SetCache(key, map, DateTime.Now.AddSeconds(60), TimeSpan.Zero);
             }
