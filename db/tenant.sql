@@ -72,7 +72,9 @@ CREATE TABLE EmpInfo (
     UP_Time_WO datetime NULL,
     UP_GuID_WO varchar(36) NULL,
     UP_Times_WO int NOT NULL DEFAULT 0,
-    UP_Error_WO nvarchar(150) NULL
+    UP_Error_WO nvarchar(150) NULL,
+    -- 工地: epidemic report flag (1 reported)
+    SJCS varchar(10) NULL
 )
 GO
 CREATE TABLE RsEmpPhoto (

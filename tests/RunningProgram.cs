@@ -17,7 +17,10 @@ namespace BLL.Tests
     {
         private readonly Process process;
 
-        public RunningProgram()
+        public RunningProgram() : this(null) { }
+
+        /// <summary>With the clock of the time zone tz (e.g. "Etc/GMT-8") when given.</summary>
+        protected RunningProgram(string tz)
         {
             TestDb.Ensure();
             DbHelperSQL.ExecuteSql("IF NOT EXISTS(SELECT 1 FROM dbo.Enterprise WHERE DBName='E1001') INSERT INTO dbo.Enterprise(Code,DBName) VALUES('CE1001','E1001')");
@@ -26,6 +29,7 @@ namespace BLL.Tests
             string exe = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48", "KSDataSync.exe");
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = TestDb.Root, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (tz != null) psi.EnvironmentVariables["TZ"] = tz;
             process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
@@ -43,7 +47,7 @@ namespace BLL.Tests
             throw new TimeoutException("KSDataSync does not listen on " + port);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (!process.HasExited) process.Kill();
             process.WaitForExit();

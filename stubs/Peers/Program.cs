@@ -17,9 +17,10 @@ namespace Peers
             new FaceLockCloud(18092, "Basic a3MtbG9jazprcy1sb2NrLXNlY3JldA=="); // FaceLockUrl, FaceLockToken of Web.config
             new BrinezaBox(18081);
             new WOCloud(18091, "ks-app", "ks-app-key", "ks-app-secret");
+            new HealthCodes(18090, "0123456789abcdeffedcba9876543210", "00112233445566778899aabbccddeeff");
             new SnapshotServer(8091, Path.Combine(folder, "carpark"));
             JiaShunPark park = args.Length > 1 ? new JiaShunPark(18010, args[1]) : null;
-            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092, BRINEZA box API :18081, WO cloud :18091, car-park pictures :8091" + (park == null ? "" : ", car park " + args[1] + " -> :18010"));
+            Console.WriteLine("stand-ins: HR web :18080, terminal photos :8090, face-lock cloud :18092, BRINEZA box API :18081, WO cloud :18091, health codes :18090 (everyone green), car-park pictures :8091" + (park == null ? "" : ", car park " + args[1] + " -> :18010"));
             park?.Send("checkKey");
             for (int n = 0; ; n++)
             {
