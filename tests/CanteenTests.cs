@@ -14,26 +14,9 @@ using Xunit;
 
 namespace BLL.Tests
 {
-    /// <summary>The program run as a process (mode 4, tenant E1001 listed in Enterprise), answering on its HTTP front.</summary>
-    public class ProgramProcess : IDisposable
+    public class CanteenTests : IClassFixture<ProgramProcess>
     {
-        private readonly Process process;
-
-        public ProgramProcess()
-        {
-            TestDb.Ensure();
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48"), UseShellExecute = false };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            process = Process.Start(psi);
-            for (int i = 0; i < 300; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", 18000)) return; }
-                catch (SocketException) { Thread.Sleep(200); }
-            }
-            throw new TimeoutException("the program does not answer on port 18000");
-        }
-
-        public static JObject Post(object request)
+        private static JObject Post(object request)
         {
             using (WebClient wc = new WebClient { Encoding = Encoding.UTF8, Proxy = null })
             {
@@ -41,15 +24,6 @@ namespace BLL.Tests
             }
         }
 
-        public void Dispose()
-        {
-            process.Kill();
-            process.WaitForExit();
-        }
-    }
-
-    public class CanteenTests : IClassFixture<ProgramProcess>
-    {
         private static readonly DateTime Noon = DateTime.Today.AddHours(12);
 
         public CanteenTests()
@@ -86,7 +60,7 @@ namespace BLL.Tests
         private static JObject Ask(string sn, string api, string payCode, int fen, DateTime at, string tradeId = "")
         {
             string ts = Util.GetTimeStamp(at);
-            return ProgramProcess.Post(new
+            return Post(new
             {
                 api, serialno = sn, time = ts, noncestr = "12345678", sign = "", transaction_id = "T" + ts, version = "5.0", wallet_consume_mode = 0,
                 @params = new { pay_code = payCode, amount = fen.ToString(), trade_id = tradeId, consume_mode = 0, like_id = 0, pay_mode = 0, sign_time = ts }
@@ -128,7 +102,7 @@ namespace BLL.Tests
             };
             for (int i = 0; i < 2; i++)
             {
-                JObject reply = ProgramProcess.Post(beat);
+                JObject reply = Post(beat);
                 Assert.Equal(new[] { 1, 2 }, reply["records"].Select(r => (int)r["id"]));
                 Assert.Equal(55m, Balance(emp));
             }

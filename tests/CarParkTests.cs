@@ -86,31 +86,23 @@ namespace BLL.Tests
     /// A second program, from a copy of the program's folder whose settings push from the command
     /// table (ChepaiUpType 2) on TCP port 18011 (HTTP 18001).
     /// </summary>
-    public class CommandTableProgram : IDisposable
+    public class CommandTableProgram : ProgramProcess
     {
-        private readonly Process process;
+        public CommandTableProgram() : base(null, Copy(), 18001) { }
 
-        public CommandTableProgram()
+        private static string Copy()
         {
             TestDb.Ensure();
-            string from = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48"), dir = Path.Combine(TestDb.Root, "data", "test-program-cmd");
-            foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            string dir = Path.Combine(TestDb.Root, "data", "test-program-cmd");
+            foreach (string f in Directory.GetFiles(Folder, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(dir + f.Substring(from.Length)));
-                File.Copy(f, dir + f.Substring(from.Length), true);
+                Directory.CreateDirectory(Path.GetDirectoryName(dir + f.Substring(Folder.Length)));
+                File.Copy(f, dir + f.Substring(Folder.Length), true);
             }
             string config = Path.Combine(dir, "Web.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("\"ChepaiUpType\" value=\"1\"", "\"ChepaiUpType\" value=\"2\"")
                 .Replace("\"CpTcpPort\" value=\"18010\"", "\"CpTcpPort\" value=\"18011\"").Replace("\"HttpPort\" value=\"18000\"", "\"HttpPort\" value=\"18001\""));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = dir, UseShellExecute = false };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            process = Process.Start(psi);
-        }
-
-        public void Dispose()
-        {
-            process.Kill();
-            process.WaitForExit();
+            return dir;
         }
     }
 

@@ -65,24 +65,11 @@ namespace BLL.Tests
         {
             Lock("FL-P1");
             string json = JsonConvert.SerializeObject(new { msgType = 1809, msgid = "m-1", deviceCode = "FL-P1", createTime = 1700000000, content = new { userFlag = 5, openType = 1 } });
-            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48", "KSDataSync.exe")) { UseShellExecute = false, WorkingDirectory = TestDb.Root };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process program = Process.Start(psi))
+            using (new ProgramProcess())
+            using (WebClient wc = new WebClient { Encoding = Encoding.UTF8 })
             {
-                try
-                {
-                    for (int i = 0; ; i++)
-                    {
-                        try { using (new TcpClient("127.0.0.1", 18000)) break; }
-                        catch (SocketException) when (i < 150) { Thread.Sleep(200); }
-                    }
-                    using (WebClient wc = new WebClient { Encoding = Encoding.UTF8 })
-                    {
-                        Assert.Equal("{\"result\":true,\"msg\":\"\"}", wc.UploadString("http://127.0.0.1:18000/FaceLock.ashx", json));
-                        Assert.Equal("{\"result\":true,\"msg\":\"\"}", wc.UploadString("http://127.0.0.1:18000/FaceLock.ashx", json));
-                    }
-                }
-                finally { program.Kill(); }
+                Assert.Equal("{\"result\":true,\"msg\":\"\"}", wc.UploadString("http://127.0.0.1:18000/FaceLock.ashx", json));
+                Assert.Equal("{\"result\":true,\"msg\":\"\"}", wc.UploadString("http://127.0.0.1:18000/FaceLock.ashx", json));
             }
             var rows = TestDb.Rows("SELECT MsyTypeID,MsyTypeName,CreateTime,Content FROM [E1001].dbo.BackMachine WHERE DeviceCode='FL-P1' AND MsgId='m-1'");
             Assert.Equal(1, rows.Rows.Count);

@@ -17,13 +17,13 @@ namespace BLL.Tests
     /// The running program with its clock set to the given hour (TZ) and, when asked, the
     /// health-code stand-in; people, site staff and visits.
     /// </summary>
-    public abstract class JKMProgram : RunningProgram
+    public abstract class JKMProgram : ProgramProcess
     {
         public const string G = "350102199001011111", Y = "350102199001012222", R = "350102199001013333", V1 = "350102199001014444", V2 = "350102199001015555";
         public readonly HealthCodes Health;
         private static bool seeded;
 
-        protected JKMProgram(int hour, bool health) : base(Zone(hour))
+        protected JKMProgram(int hour, bool health) : base(Zone(hour), Folder, 18000)
         {
             lock (typeof(JKMProgram))
             {
@@ -36,7 +36,6 @@ namespace BLL.Tests
                 Health.Yellow[Y] = true;
                 Health.Red[R] = true;
             }
-            WaitFor(18000);
         }
 
         /// <summary>The zone Etc/GMT-k whose clock shows the hour now.</summary>

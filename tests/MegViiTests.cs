@@ -18,11 +18,7 @@ namespace BLL.Tests
 
         public MegViiProgram()
         {
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", 8444)) return; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            WaitFor(8444);
         }
     }
 

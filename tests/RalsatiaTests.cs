@@ -8,9 +8,9 @@ using Xunit;
 namespace BLL.Tests
 {
     /// <summary>Ralsatia terminals talking to the running program over its websocket (WSRalsatiaPort).</summary>
-    public class RalsatiaTests : IClassFixture<RunningProgram>
+    public class RalsatiaTests : IClassFixture<ProgramProcess>
     {
-        public RalsatiaTests(RunningProgram program)
+        public RalsatiaTests(ProgramProcess program)
         {
             program.WaitFor(8445);
         }

@@ -1,38 +1,33 @@
 using System;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
-using DBUtility;
 
 namespace BLL.Tests
 {
     /// <summary>
-    /// The program itself (KSDataSync.exe under mono) on the test databases, with tenant E1001
-    /// registered for mode 4 (Enterprise and the view vv_machines), started once a test class
-    /// uses it and stopped after it.
+    /// The program itself (KSDataSync.exe under mono) on the test databases, started once a test
+    /// class uses it and stopped after it; it answers on its HTTP front when constructed.
     /// </summary>
-    public class RunningProgram : IDisposable
+    public class ProgramProcess : IDisposable
     {
+        public static readonly string Folder = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48");
         private readonly Process process;
 
-        public RunningProgram() : this(null) { }
+        public ProgramProcess() : this(null, Folder, 18000) { }
 
-        /// <summary>With the clock of the time zone tz (e.g. "Etc/GMT-8") when given.</summary>
-        protected RunningProgram(string tz)
+        /// <summary>From the program folder, with the clock of the time zone tz (e.g. "Etc/GMT-8") when given.</summary>
+        protected ProgramProcess(string tz, string folder, int httpPort)
         {
             TestDb.Ensure();
-            DbHelperSQL.ExecuteSql("IF NOT EXISTS(SELECT 1 FROM dbo.Enterprise WHERE DBName='E1001') INSERT INTO dbo.Enterprise(Code,DBName) VALUES('CE1001','E1001')");
-            try { DbHelperSQL.ExecuteSql("CREATE VIEW vv_machines AS SELECT 'E1001' AS db_name, m.* FROM [E1001].dbo.Machines m"); }
-            catch (SqlException) { } // made already
-            string exe = Path.Combine(TestDb.Root, "KSDataSync", "bin", "Debug", "net48", "KSDataSync.exe");
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = TestDb.Root, RedirectStandardOutput = true };
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "KSDataSync.exe") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (tz != null) psi.EnvironmentVariables["TZ"] = tz;
             process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
+            WaitFor(httpPort);
         }
 
         /// <summary>Waits until the program listens on the port.</summary>
