@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
@@ -33,13 +34,12 @@ namespace DAL
         /// </summary>
         public static void GetGongDiEmp(int DeptID, string Kaoqinhao, ref int EmpId, ref string Shenfenzheng, ref string Name)
         {
-            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Shenfenzheng,Name FROM EmpInfo WHERE DeptID=@DeptID AND Kaoqinhao=@Kaoqinhao AND Status=1",
-                new SqlParameter("@DeptID", DeptID), new SqlParameter("@Kaoqinhao", Kaoqinhao ?? "")).Tables[0];
-            if (dt.Rows.Count == 1)
+            DataRow dr = GongDiEmpRow(DeptID, "Kaoqinhao", Kaoqinhao);
+            if (dr != null)
             {
-                EmpId = int.Parse(dt.Rows[0]["EmpId"].ToString());
-                Shenfenzheng = dt.Rows[0]["Shenfenzheng"].ToString();
-                Name = dt.Rows[0]["Name"].ToString();
+                EmpId = Convert.ToInt32(dr["EmpId"]);
+                Shenfenzheng = dr["Shenfenzheng"].ToString();
+                Name = dr["Name"].ToString();
             }
         }
 
@@ -48,13 +48,12 @@ namespace DAL
         /// </summary>
         public static void GetGongDiEmpByName(int DeptID, string Name, ref int EmpId, ref string Shenfenzheng, ref string Kaoqinhao)
         {
-            DataTable dt = DbHelperSQL.Query("SELECT EmpId,Shenfenzheng,Kaoqinhao FROM EmpInfo WHERE DeptID=@DeptID AND Name=@Name AND Status=1",
-                new SqlParameter("@DeptID", DeptID), new SqlParameter("@Name", Name ?? "")).Tables[0];
-            if (dt.Rows.Count == 1)
+            DataRow dr = GongDiEmpRow(DeptID, "Name", Name);
+            if (dr != null)
             {
-                EmpId = int.Parse(dt.Rows[0]["EmpId"].ToString());
-                Shenfenzheng = dt.Rows[0]["Shenfenzheng"].ToString();
-                Kaoqinhao = dt.Rows[0]["Kaoqinhao"].ToString();
+                EmpId = Convert.ToInt32(dr["EmpId"]);
+                Shenfenzheng = dr["Shenfenzheng"].ToString();
+                Kaoqinhao = dr["Kaoqinhao"].ToString();
             }
         }
     }

@@ -35,7 +35,7 @@ namespace DAL
             MobileNo = GongDiCol(dr, "MobileNo");
         }
 
-        /// <summary>The site's one valid employee whose column (Kaoqinhao or Shenfenzheng) has this value.</summary>
+        /// <summary>The site's one valid employee whose column (Kaoqinhao, Shenfenzheng or Name) has this value.</summary>
         private static DataRow GongDiEmpRow(int DeptID, string column, string value)
         {
             DataTable dt = DbHelperSQL.Query("SELECT EmpId,Gonghao,Kaoqinhao,Shenfenzheng,Name,SJCS,ShoujiHaoma AS MobileNo FROM EmpInfo WHERE DeptID=@DeptID AND " + column + "=@v AND Status=1",
