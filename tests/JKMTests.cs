@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using DBUtility;
@@ -141,6 +142,17 @@ namespace BLL.Tests
             Assert.Equal(0, yz.Rows[0]["JKM"]);
             Assert.Equal(1, yz.Rows[1]["JKM"]);
             Assert.Equal("JK01", JKMProgram.Rows("[E1001].dbo.KqJLLS_temp", "JK-F", "BadgeNumber").Rows[0][0]);
+        }
+
+        [Fact]
+        public void ValidFaceInZtModeAsksTheZtServiceAboutThePerson()
+        {
+            TestDb.Device("JK-ZT");
+            Refused(p.Post("sn=JK-ZT&check=ValidFace&jkm=ZT", JKMProgram.Face("JK03")), "黄码禁止通行");
+            JObject r = p.Post("sn=JK-ZT&check=ValidFace&jkm=ZT", JKMProgram.Face("JK01"));
+            Assert.Equal("36.5度绿码请通行", (string)r["displayModContent"]);
+            Assert.True((bool)r["isOpenRelay"]);
+            Assert.Equal(new object[] { 1, 0 }, JKMProgram.Rows(YzList, "JK-ZT", "JKM").Rows.Cast<DataRow>().Select(row => row[0]).ToArray());
         }
 
         [Fact]

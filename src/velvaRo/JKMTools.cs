@@ -2321,10 +2321,7 @@ namespace BLL.velvaRo
 
         public static void VilidZT(JKM_FJM_SFZ jkmSfz, out JKM_FJM_Ret.Root retJKM)
         {
-            retJKM = new JKM_FJM_Ret.Root();
-            retJKM.Response = new JKM_FJM_Ret.Response();
-            retJKM.Response.Data = new JKM_FJM_Ret.Data();
-            retJKM.Response.Data.CheckFlag = "TX";
+            retJKM = E7ZTFJM.PostSfzByCache(jkmSfz);
         }
 
         public static void VilidZQRCode(JKM_FJM_QrCode jkmQrCode, out JKM_FJM_Ret.Root retJKM)
