@@ -46,6 +46,7 @@ namespace BLL
 
                         string sql = $"UPDATE EmpInfo SET Memo=Gonghao, Gonghao='{SqlValue(workerCode)}',Kaoqinhao='{SqlValue(workerCode)}' WHERE EmpId={EmpId} and   DeptID={mac.DeptID}";
                         DBUtility.DbHelperSQL.ExecuteSql(sql);
+                        photopath = workerCode;
                     }
                 }
 

@@ -122,6 +122,10 @@ namespace BLL.Tests
             KqJLUpload.AddJLFjKq(mac, "GP9001", "周八", "data:image/jpeg;base64," + TestDb.Jpeg(), DateTime.Now.AddMinutes(-1), "1", PhotoRoot);
             Assert.Equal(1, Count("SELECT 1 FROM KqJLLS_temp WHERE machine_sn='KQ-FJ' AND BadgeNumber='GP9001'"));
             Assert.Equal(1, Count("SELECT 1 FROM kqphotoes_temp WHERE machine_sn='KQ-FJ' AND badgenumber='GP9001'"));
+
+            int renumbered = TestDb.Employee("", "OLD103", "王五");
+            KqJLUpload.AddJLFjKq(mac, "W103", "王五", "data:image/jpeg;base64," + TestDb.Jpeg(), DateTime.Now.AddMinutes(-1), "1", PhotoRoot);
+            Assert.Equal(1, Count("SELECT 1 FROM KqJLLS_temp t JOIN EmpInfo e ON e.Kaoqinhao=t.BadgeNumber AND e.Gonghao='W103' WHERE t.machine_sn='KQ-FJ' AND t.BadgeNumber='W103' AND e.EmpId=" + renumbered));
         }
     }
 }
