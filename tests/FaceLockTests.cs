@@ -81,7 +81,8 @@ namespace BLL.Tests
         {
             string a = Lock("FL-A"), b = Lock("FL-B");
             int emp = TestDb.Employee(TestDb.Tenant, "FL001", "锁一"), other = TestDb.Employee(TestDb.Tenant, "FL002", "锁二");
-            DbHelperSQL.ExecuteSql("INSERT INTO [E1001].dbo.RsEmpPhoto(EmpID,PhotoPath) VALUES(@e,'/photo/FL001.jpg')", new SqlParameter("@e", emp));
+            DbHelperSQL.ExecuteSql("INSERT INTO [E1001].dbo.RsEmpPhoto(EmpID,PhotoPath) VALUES(@e,'/photo/FL001.jpg'),(@e,'/photo/FL001-old.jpg')", new SqlParameter("@e", emp));
+            DbHelperSQL.ExecuteSql("UPDATE [E1001].dbo.RsEmpPhoto SET ModifyTime=DATEADD(day,-30,GETDATE()) WHERE PhotoPath='/photo/FL001-old.jpg'");
             Command(a, 105, emp);
             Command(b, 105, other);
             Jobs.FaceLockRound();

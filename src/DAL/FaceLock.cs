@@ -20,8 +20,8 @@ namespace DAL.FaceLock
 
         private DataTable Pending(string sn, int devType, int command)
         {
-            return DbHelperSQL.Query("SELECT c.ID,c.CommandNum,c.EmpID,ISNULL(r.PhotoPath,'') AS keyInfo FROM " + db + "MachineOperComm c JOIN " + db + "Machines m ON m.machine_sn=c.machine_sn AND m.Deleted=0 LEFT JOIN " + db
-                + "RsEmpPhoto r ON r.EmpID=c.EmpID WHERE c.machine_sn=@sn AND m.devType=@devType AND c.CommandNum=@cmd AND c.OperSing=0 AND c.EmpID>0 ORDER BY c.ID",
+            return DbHelperSQL.Query("SELECT c.ID,c.CommandNum,c.EmpID,ISNULL((SELECT TOP 1 r.PhotoPath FROM " + db + "RsEmpPhoto r WHERE r.EmpID=c.EmpID ORDER BY r.ModifyTime DESC,r.ID DESC),'') AS keyInfo FROM " + db
+                + "MachineOperComm c JOIN " + db + "Machines m ON m.machine_sn=c.machine_sn AND m.Deleted=0 WHERE c.machine_sn=@sn AND m.devType=@devType AND c.CommandNum=@cmd AND c.OperSing=0 AND c.EmpID>0 ORDER BY c.ID",
                 new SqlParameter("@sn", sn), new SqlParameter("@devType", devType), new SqlParameter("@cmd", command)).Tables[0];
         }
 

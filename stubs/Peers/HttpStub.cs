@@ -48,9 +48,13 @@ namespace Peers
                 }
                 catch (Exception ex)
                 {
-                    ctx.Response.StatusCode = 500;
-                    byte[] b = Encoding.UTF8.GetBytes(ex.Message);
-                    ctx.Response.OutputStream.Write(b, 0, b.Length);
+                    try
+                    {
+                        ctx.Response.StatusCode = 500;
+                        byte[] b = Encoding.UTF8.GetBytes(ex.Message);
+                        ctx.Response.OutputStream.Write(b, 0, b.Length);
+                    }
+                    catch (ObjectDisposedException) { continue; } // the listener has answered it already (411 to a POST without Content-Length)
                 }
                 ctx.Response.Close();
             }
