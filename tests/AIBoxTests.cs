@@ -82,6 +82,26 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void BrinezaAlarmsOfTwoTypesInOneSecondKeepTheirOwnPictures()
+        {
+            foreach (int type in new[] { 4, 7 })
+                Post("Brineza", Box("BZ-4"), new { ChannelId = 1, ChannelName = "c1", IPCAddr = "127.0.0.1", Timestamp = Now, AlarmType = type, DeviceName = "BZ-4", BigImage = new { ImageType = "jpg", Image = Jpeg } });
+            DataTable t = Alarms("BZ-4_" + Now);
+            Assert.NotEqual(t.Rows[0]["AlarmPicture1"], t.Rows[1]["AlarmPicture1"]);
+            AssertFile((string)t.Rows[0]["AlarmPicture1"]);
+            AssertFile((string)t.Rows[1]["AlarmPicture1"]);
+        }
+
+        [Fact]
+        public void ChannelOfAMeltetorBuildOutsideMode2IsRegistered()
+        {
+            string custom = Util.WebCustom;
+            Util.WebCustom = Model.WebCustom.meltetor.ToString();
+            try { Assert.Equal("YS-M_1", AIAlarm.GenMac(TestDb.Device("YS-M"), "1", "c1", "").machine_sn); }
+            finally { Util.WebCustom = custom; }
+        }
+
+        [Fact]
         public void BrinezaFaceAlarmKeepsPanoramaAndFace()
         {
             var image = new { ImageType = "jpg", Image = Jpeg };

@@ -19,7 +19,7 @@ namespace BLL.Tests
         private sealed class Terminal : IDisposable
         {
             private readonly WebSocket ws;
-            private readonly BlockingCollection<string> replies = new BlockingCollection<string>();
+            public readonly BlockingCollection<string> replies = new BlockingCollection<string>();
             public readonly string Sn;
 
             public Terminal(int port, string sn)
@@ -77,6 +77,18 @@ namespace BLL.Tests
                 Assert.Equal("验证成功", (string)scan["body"]["ttsModContent"]);
                 Assert.Equal(1, TestDb.Rows("SELECT 1 FROM [E1001].dbo.KqJLLS_temp WHERE machine_sn=@sn AND BadgeNumber=@k",
                     new SqlParameter("@sn", t.Sn), new SqlParameter("@k", "AV" + port)).Rows.Count);
+            }
+        }
+
+        [Fact]
+        public void FleckAnswersOnlyTheTerminalThatAsked()
+        {
+            using (var a = new Terminal(8440, "AV-FA"))
+            using (var b = new Terminal(8440, "AV-FB"))
+            {
+                Assert.Equal(0, (int)b.Call("register")["errcode"]);
+                string got;
+                Assert.False(a.replies.TryTake(out got, 1000), "the other terminal got " + got);
             }
         }
 

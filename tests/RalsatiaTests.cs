@@ -58,6 +58,14 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void ARecordThatCannotBeSavedIsNotAcknowledged()
+        {
+            TestDb.Device("RS-3");
+            using (var t = new Terminal("RS-3"))
+                Assert.NotEqual(0, (int)t.Ask("uploadRecords", 1, new { Records = new[] { new { PersonName = "孙三", PersonID = "RS003" } } })["result"]);
+        }
+
+        [Fact]
         public void FailedRestartIsMarkedAndThePersonListIsStored()
         {
             TestDb.Device("RS-2");

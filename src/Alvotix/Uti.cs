@@ -23,7 +23,7 @@ namespace BLL.Alvotix
             excute_service_task
         }
 
-        public static char[] WEBSOCKET_ENCRYPT_PASSWORD = "YOUR_AES_KEY_16B".ToCharArray();
+        public static char[] WEBSOCKET_ENCRYPT_PASSWORD = System.Configuration.ConfigurationManager.AppSettings["AlvotixAesKey"].ToCharArray();
         public static string aesCrypto(string sn, string cmd,string timestamp,string nonce)
         {
             string[] arrStr =new string[]{ sn.ToString(), cmd.ToString(),timestamp.ToString(),nonce.ToString()};

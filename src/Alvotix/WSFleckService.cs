@@ -21,12 +21,12 @@ namespace BLL.Alvotix
                 socket.OnOpen = () =>
                 {
                     status = "Open!";
-                    allSockets.Add(socket);
+                    lock (allSockets) allSockets.Add(socket);
                 };
                 socket.OnClose = () =>
                 {
                     status = "Close!";
-                    allSockets.Remove(socket);
+                    lock (allSockets) allSockets.Remove(socket);
                 };
                 socket.OnMessage = message =>
                 {
@@ -45,7 +45,7 @@ namespace BLL.Alvotix
                     {
                     }
 
-                    cmd = ret.cmd;
+                    cmd = ret?.cmd;
 
                     string retJson = "";
                     switch (cmd)
@@ -69,7 +69,7 @@ namespace BLL.Alvotix
                             break;
                     }
                     //服务端响应设备端的公共处理块
-                    allSockets.ToList().ForEach(s => s.Send(retJson));
+                    if (retJson != "") socket.Send(retJson);
 
                   
                     #endregion
@@ -77,6 +77,7 @@ namespace BLL.Alvotix
                 };
 
             });
+            lock (allSockets)
             foreach (var socket in allSockets.ToList())
             {
                 socket.Send("121212");

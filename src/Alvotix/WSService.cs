@@ -29,7 +29,7 @@ namespace BLL.Alvotix
             {
             }
 
-            cmd = ret.cmd;
+            cmd = ret?.cmd;
 
             string retJson = "";
             switch (cmd)

@@ -55,8 +55,8 @@ namespace BLL.BRINEZA
 
                     // The select must return the columns read below. The "3" query reads the real
                     // InSchool column, while the other modes return 0 in its place. FKZYAddress is
-                    // only selected for the meltetor build, so line 88 must stay behind the same
-                    // check.
+                    // only selected in mode "2" of the meltetor build, so reading it below stays
+                    // behind the same checks.
                     switch (siteAndAttendance)
                     {
                         case "1":
@@ -95,7 +95,7 @@ namespace BLL.BRINEZA
                         sysmac.ID = int.Parse(dt.Rows[0]["ID"].ToString());
                         // An empty FKZYAddress leaves the model default in place instead of
                         // failing int.Parse.
-                        if (DBUtility.Util.WebCustom == WebCustom.meltetor.ToString()) { if (dt.Rows[0]["FKZYAddress"].ToString() != "") { sysmac.FKZYAddress = int.Parse(dt.Rows[0]["FKZYAddress"].ToString()); } }
+                        if (siteAndAttendance == "2" && DBUtility.Util.WebCustom == WebCustom.meltetor.ToString()) { if (dt.Rows[0]["FKZYAddress"].ToString() != "") { sysmac.FKZYAddress = int.Parse(dt.Rows[0]["FKZYAddress"].ToString()); } }
                         // A device that has never connected has no CNTTimes, so the current minute
                         // is used as its connection time.
                         if (dt.Rows[0]["CNTTimes"].ToString() == "")
@@ -331,8 +331,8 @@ namespace BLL.BRINEZA
         }
 
         /// <summary>
-        /// This maps the box's alarm codes to display names. ChefHatAlarm and SafetyHelmetAlarm
-        /// share one label, and an unknown code is stored unchanged.
+        /// This maps the box's alarm codes to display names, and an unknown code is stored
+        /// unchanged.
         /// </summary>
         private static string AIAlarmType(string AlarmType)
         {
@@ -340,7 +340,7 @@ namespace BLL.BRINEZA
             switch (AlarmType)
             {
                 case "ChefHatAlarm":
-                    alarm = "安全帽检测预警";
+                    alarm = "厨师帽检测预警";
                     break;
                 case "SafetyHelmetAlarm":
                     alarm = "安全帽检测预警";
@@ -425,9 +425,8 @@ namespace BLL.BRINEZA
                             modelAIAlarm.AlarmPicture1 = path.Replace("\\", "/");
                         }
                     }
-                    // The second snapshot is saved only when the list holds exactly two images, so
-                    // a longer list keeps only the first.
-                    if (model.AlarmPicture.ImageInfoList.Count == 2 && !string.IsNullOrEmpty(model.AlarmPicture.ImageInfoList[1].Data))
+                    // The second snapshot is saved when the list holds two or more images.
+                    if (model.AlarmPicture.ImageInfoList.Count >= 2 && !string.IsNullOrEmpty(model.AlarmPicture.ImageInfoList[1].Data))
                     {
                         string fileName = modelAIAlarm.DataID + "_2.JPEG";
                         string path = "";

@@ -181,9 +181,9 @@ namespace BLL.BRINEZA
                 // The timestamp is in seconds, not ticks, despite the helper's name.
                 modelAlarm.CheckTime = DBUtility.Util.TicksToDateBySeconds(model.Timestamp);
                 modelAlarm.AlarmType = AIAlarmType(model.AlarmType);
-                // DataID is device name plus timestamp, so two alarms from one device in the same
-                // second share one id and one image file, and the second file overwrites the
-                // first.
+                // DataID is device name plus timestamp; the image file name adds the alarm type, so
+                // two alarms of different types from one device in the same second keep their own
+                // files.
                 modelAlarm.DataID = string.Format("{0}_{1}", model.DeviceName, model.Timestamp);
                 modelAlarm.AlarmPicture1 = "";
                 modelAlarm.AlarmPicture2 = "";
@@ -195,7 +195,7 @@ namespace BLL.BRINEZA
                     {
                         // Only the directory differs by display mode; the relative path is stored
                         // with '/' so the web side can use it as a URL.
-                        string fileName = ToFileName(modelAlarm.DataID + "fa.JPEG");
+                        string fileName = ToFileName(modelAlarm.DataID + "_" + model.AlarmType + "fa.JPEG");
                         string relativePath;
                         string currFilePath; //判断文件夹是否存在 
                         //Web显示选项(1-智能化搜索;2-云平台;3-云平台(按设备机身号命名);4-云平台(按客户编号处理);5-云平台(按设备IP命名))
@@ -269,7 +269,7 @@ namespace BLL.BRINEZA
                     {
                         // The panorama gets the "fa" suffix and the face crop below gets "fas", so
                         // both files from one event can sit in the same folder.
-                        fileName = ToFileName(modelAlarm.DataID + "fa.JPEG");
+                        fileName = ToFileName(modelAlarm.DataID + "_" + model.AlarmType + "fa.JPEG");
 
                         //Web显示选项(1-智能化搜索;2-云平台;3-云平台(按设备机身号命名);4-云平台(按客户编号处理);5-云平台(按设备IP命名))
                         if (ShowWeb == "1")
@@ -305,7 +305,7 @@ namespace BLL.BRINEZA
                 {
                     if (!string.IsNullOrEmpty(model.SmallImage.ImageType) && !string.IsNullOrEmpty(model.SmallImage.Image))
                     {
-                        fileName = ToFileName(modelAlarm.DataID + "fas.JPEG");
+                        fileName = ToFileName(modelAlarm.DataID + "_" + model.AlarmType + "fas.JPEG");
 
                         //Web显示选项(1-智能化搜索;2-云平台;3-云平台(按设备机身号命名);4-云平台(按客户编号处理);5-云平台(按设备IP命名))
                         if (ShowWeb == "1")
@@ -450,14 +450,14 @@ namespace BLL.BRINEZA
                     // recognition text, so the same person seen on two channels, or two people on
                     // one channel, never suppress each other.
                     string snspan = string.Format("{0}_{1}_{2}", macZJ.machine_sn, model.video_number.ToString(),model.Description);
-                    // The dictionary is static and shared by every caller without a lock;
-                    // concurrent requests can make ContainsKey and Add race, which the catch below
-                    // absorbs by logging and letting the event continue.
+                    // The dictionary is static and shared by every caller, so the check and the
+                    // update run under its lock.
+                    lock (jlSpanTime)
                     if (jlSpanTime.ContainsKey(snspan))
                     {
                         DateTime lastTime = jlSpanTime[snspan];
-                        // Only a strictly later timestamp is compared and stored; an event that
-                        // arrives out of order or with an equal time is passed through without
+                        // Only a strictly later timestamp is stored; an event with an equal or
+                        // earlier time within 90 seconds is a repeat and is skipped without
                         // touching the cached time.
                         if (dtSpan > lastTime)
                         {
@@ -473,6 +473,10 @@ namespace BLL.BRINEZA
                             // steady stream of sightings 30 seconds apart keeps only one every 90
                             // seconds or more, rather than dropping everything after the first.
                             jlSpanTime[snspan] = dtSpan;//更新缓存时间
+                        }
+                        else if (new TimeSpan(lastTime.Ticks - dtSpan.Ticks).TotalSeconds < 90)
+                        {
+                            return;//跳过
                         }
                     }
                     else

@@ -114,6 +114,8 @@ namespace BLL.Ralsatia
                         }
                         catch (Exception ex)
                         {
+                            rev.result = 1;
+                            rev.errMsg = "识别记录写入失败";
                             LogManage.WriteLog11("识别记录写入异常 ", ex.Message + ex.StackTrace);
                         }
                         finally
@@ -123,8 +125,7 @@ namespace BLL.Ralsatia
                     }
                 }
 
-                rev.errMsg = "Success";
-                rev.result = 0;
+                if (rev.result == 0) rev.errMsg = "Success";
                 retJson = Newtonsoft.Json.JsonConvert.SerializeObject(rev);
             }
             else

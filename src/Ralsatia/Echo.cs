@@ -185,9 +185,9 @@ namespace BLL.Ralsatia
         {
             retStr = "";
             // Reply text is "<random>&HTTP/1.1 200 OK" plus headers, mirroring the request's
-            // random prefix so the device can pair it. Content-Length here counts UTF-16 chars of
+            // random prefix so the device can pair it. Content-Length counts the UTF-8 bytes of
             // retJson.
-            retStr = info.random + "&" + "HTTP/1.1 200 OK\r\nDate:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nContent-Length:" + retJson.Length
+            retStr = info.random + "&" + "HTTP/1.1 200 OK\r\nDate:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nContent-Length:" + Encoding.UTF8.GetByteCount(retJson)
                 + "\r\nContent-Type:application/json;charset=UTF-8\r\n\r\n" + retJson;
             return retStr;
         }
