@@ -16,9 +16,10 @@ namespace BLL
     {
         #region 异步host模式
         /// <summary>
-        /// 连接当前库的变量,临时解决方案
+        /// 连接当前库的变量,临时解决方案（每个线程各一份，多个车场同时收发时互不覆盖）
         /// </summary>
-        string dbNameStr;
+        [ThreadStatic]
+        static string dbNameStr;
         private Socket ServerSocket = null;
         public Dictionary<string, MySession> dic_ClientSocket = new Dictionary<string, MySession>();
         private Dictionary<string, Thread> dic_ClientThread = new Dictionary<string, Thread>();
@@ -121,9 +122,12 @@ namespace BLL
                     ms.TcpSocket = TcpSocket;
                     Thread thread = new Thread(new ParameterizedThreadStart(ReceiveData));
                     thread.IsBackground = true;
-                    thread.Start(ms);
-                    dic_ClientThread.Add(point, thread);
-                    dic_ClientSocket.Add(point, ms);
+                    lock (dic_ClientSocket)
+                    {
+                        thread.Start(ms);
+                        dic_ClientThread.Add(point, thread);
+                        dic_ClientSocket.Add(point, ms);
+                    }
 
                     this.stripaddress = point;
 
@@ -160,9 +164,12 @@ namespace BLL
                         LogManage.WriteLog("JS车牌", "接收数据-ReceiveData1：" + ex.Message + ex.StackTrace);
 
                         string point = sokClient.RemoteEndPoint.ToString();
-                        dic_ClientSocket.Remove(point);
-                        dic_ClientThread[point].Abort();
-                        dic_ClientThread.Remove(point);
+                        lock (dic_ClientSocket)
+                        {
+                            dic_ClientSocket.Remove(point);
+                            sokClient.Close();
+                            dic_ClientThread.Remove(point);
+                        }
                         mySession = null;
                         sokClient = null;
 
@@ -177,6 +184,7 @@ namespace BLL
                     {
                         mySession.AddQueue(buf);
                         dispose(buf, mySession);
+                        mySession.ClearQueue();
                     }
                 }
                 catch (Exception ex)
@@ -417,7 +425,7 @@ namespace BLL
                 }
                 catch (Exception ex)
                 {
-
+                    LogManage.WriteLog("JS车牌", "数据处理-dispose：" + ex.Message + ex.StackTrace);
                 }
                 finally
                 {
@@ -710,14 +718,14 @@ namespace BLL
                         sql = string.Format(@"update {0}EmpInfo set {1} = getdate() where  {2} = '{3}'", dbNameStr, col_updatetime_temp, callSoft_temp, SqlText(iocarDt.Rows[i][callSoft_temp]));
                         DBUtility.DbHelperSQL.ExecuteSql(sql);
 
-                        var hID = LTP.Common.DataCache.GetCache(stripaddress.ToString());
+                        var hID = LTP.Common.DataCache.GetCache(myT.GetIpPort());
                         if (hID != null)
                         {
                             var queueID = (string)hID;
                         }
                         else
                         {
-                            LTP.Common.DataCache.SetCache(stripaddress, ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
+                            LTP.Common.DataCache.SetCache(myT.GetIpPort(), ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
                         }
                         Thread.Sleep(2000); //发送完成休息2秒去了
                     }
@@ -976,14 +984,14 @@ namespace BLL
                         }
 
                       
-                        var hID = LTP.Common.DataCache.GetCache(stripaddress.ToString());
+                        var hID = LTP.Common.DataCache.GetCache(myT.GetIpPort());
                         if (hID != null)
                         {
                             var queueID = (string)hID;                          
                         }
                         else
                         {
-                            LTP.Common.DataCache.SetCache(stripaddress, ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);                                           
+                            LTP.Common.DataCache.SetCache(myT.GetIpPort(), ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);                                           
                         }
                         Thread.Sleep(2000); //发送完成休息2秒去了
                     }

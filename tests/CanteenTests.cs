@@ -57,13 +57,13 @@ namespace BLL.Tests
             return Convert.ToDecimal(DbHelperSQL.GetSingle("SELECT YE+BZYE FROM [E1001].dbo.cyCard WHERE Empid=@e", new SqlParameter("@e", int.Parse(empid))));
         }
 
-        private static JObject Ask(string sn, string api, string payCode, int fen, DateTime at, string tradeId = "")
+        private static JObject Ask(string sn, string api, string payCode, int fen, DateTime at, string tradeId = "", DateTime? signed = null)
         {
-            string ts = Util.GetTimeStamp(at);
+            string ts = Util.GetTimeStamp(at), signTs = Util.GetTimeStamp(signed ?? at);
             return Post(new
             {
                 api, serialno = sn, time = ts, noncestr = "12345678", sign = "", transaction_id = "T" + ts, version = "5.0", wallet_consume_mode = 0,
-                @params = new { pay_code = payCode, amount = fen.ToString(), trade_id = tradeId, consume_mode = 0, like_id = 0, pay_mode = 0, sign_time = ts }
+                @params = new { pay_code = payCode, amount = fen.ToString(), trade_id = tradeId, consume_mode = 0, like_id = 0, pay_mode = 0, sign_time = signTs }
             });
         }
 
@@ -98,15 +98,16 @@ namespace BLL.Tests
                 api = "heartbeat", serialno = sn, transaction_id = "H1", wallet_consume_mode = "0",
                 records = new object[] {
                     new { id = 1, emp_id = "CY002", order_type = 0, consume_money = 500, start_time = ts, out_trade_id = "HB-1", result_code = "1" },
-                    new { id = 2, emp_id = "CY002", order_type = 1, consume_money = 1000, start_time = Util.GetTimeStamp(Noon.AddMinutes(1)), admin_recharge = "", result_code = "0" } }
+                    new { id = 2, emp_id = "CY002", order_type = 1, consume_money = 1000, start_time = Util.GetTimeStamp(Noon.AddMinutes(1)), admin_recharge = "", result_code = "0" },
+                    new { id = 3, emp_id = "CY002", order_type = 1, consume_money = 500, start_time = Util.GetTimeStamp(Noon.AddMinutes(2)), result_code = "0" } }
             };
             for (int i = 0; i < 2; i++)
             {
                 JObject reply = Post(beat);
-                Assert.Equal(new[] { 1, 2 }, reply["records"].Select(r => (int)r["id"]));
-                Assert.Equal(55m, Balance(emp));
+                Assert.Equal(new[] { 1, 2, 3 }, reply["records"].Select(r => (int)r["id"]));
+                Assert.Equal(60m, Balance(emp));
             }
-            Assert.Equal(2, TestDb.Rows("SELECT ID FROM [E1001].dbo.cyBill WHERE Empid=@e", new SqlParameter("@e", int.Parse(emp))).Rows.Count);
+            Assert.Equal(3, TestDb.Rows("SELECT ID FROM [E1001].dbo.cyBill WHERE Empid=@e", new SqlParameter("@e", int.Parse(emp))).Rows.Count);
         }
 
         [Fact]
@@ -116,6 +117,7 @@ namespace BLL.Tests
             Assert.Equal(1000, (int)Ask(sn, "posonline", emp, 100, Noon, "F-1")["result"][0]["consume_money"]);
             Assert.Equal(600, (int)Ask(sn, "posonline", emp, 100, Noon.AddMinutes(1), "F-2")["result"][0]["consume_money"]);
             Assert.Equal(84m, Balance(emp));
+            Assert.Equal(6, BLL.ObmebexCy.cyJYGS.ValidGsText("[如果]([消费次数][大于等于]2){6.5}[否则]{10}"));
         }
 
         [Fact]
@@ -128,6 +130,8 @@ namespace BLL.Tests
             JObject outside = Ask(sn, "posonline", late, 500, DateTime.Today.AddHours(16), "R-3");
             Assert.Equal("1", (string)outside["result_code"]);
             Assert.Equal("未在餐次时间", (string)outside["result_msg"]);
+            JObject signedEarly = Ask(sn, "posonline", late, 500, DateTime.Today.AddHours(11), "R-4", DateTime.Today.AddHours(11).AddSeconds(-2));
+            Assert.Equal(new[] { "1", "未在餐次时间" }, new[] { (string)signedEarly["result_code"], (string)signedEarly["result_msg"] });
             Assert.Equal(3m, Balance(poor));
             Assert.Equal(100m, Balance(late));
         }

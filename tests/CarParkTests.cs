@@ -137,9 +137,26 @@ namespace BLL.Tests
         }
     }
 
-    /// <summary>The car-park tables, in this process.</summary>
+    /// <summary>The car-park tables and TCP server, in this process.</summary>
     public class CarParkTableTests
     {
+        [Fact]
+        public void ServerEmptiesTheSessionBufferOfEachMessageAndClosesAConnectionTheCarParkClosed()
+        {
+            TestDb.Ensure();
+            CpTcpServer server = new CpTcpServer();
+            Assert.True(server.OpenServer(18019));
+            using (var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", 18019) { ReceiveTimeout = 10000 })
+            {
+                byte[] beat = System.Text.Encoding.UTF8.GetBytes("{\"service\":\"heartbeat\",\"parkid\":\"P9-C1001\"}"), reply = new byte[4096];
+                tcp.GetStream().Write(beat, 0, beat.Length);
+                Assert.True(tcp.GetStream().Read(reply, 0, reply.Length) > 0);
+                Assert.True(CarPark.Until(() => server.dic_ClientSocket.Values.Single().m_Buffer.Count == 0, 5));
+                tcp.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+                Assert.Equal(0, tcp.GetStream().Read(reply, 0, reply.Length));
+            }
+        }
+
         [Fact]
         public void PermissionTableCallsAndSnapshotSavedForTheRecord()
         {

@@ -126,7 +126,7 @@ namespace BLL.ObmebexCy
                     mac.DBName);
             }
             rtn = Newtonsoft.Json.JsonConvert.SerializeObject(rtn_infoquerycal);
-            rtn.Replace("\"msg\":null", "\"msg\": []").
+            rtn = rtn.Replace("\"msg\":null", "\"msg\": []").
                 Replace("\"result\":null", "\"result\": {}").
                 Replace("\"detail\":null", "\"detail\": []");
             return rtn;
@@ -327,28 +327,40 @@ namespace BLL.ObmebexCy
                                                 bool resultblnSus = BLL.ObmebexCy.cyBill.onlineCard(model,
                                                     obj.wallet_consume_mode, mac, ref iResutl, ref sMsg, cardInfo, ref modelCa);
                                                 #endregion
-                                                rtn_infoquerycal.result.Add(new Model.ObmebexCy.DevBack.Result_xfkk()
+                                                if (!string.IsNullOrEmpty(sMsg))//账单未记录（sMsg为失败原因），按消费失败回复
                                                 {
-                                                    account_id = param_cal.pay_code,
-                                                    emp_id = cardInfo.Kaoqinhao,
-                                                    emp_fname = cardInfo.Name,
-                                                    consume_money = intLastPay,
-                                                    trade_id = obj.@params.trade_id
-                                                });
-                                                rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = string.Format("工号：{0}", cardInfo.Kaoqinhao) });
-                                                rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = string.Format("姓名：{0}", cardInfo.Name) });
-                                                rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "消费:" + payFee.ToString() + "元" });
-                                                if (obj.wallet_consume_mode == 0)
-                                                {
-                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "余额:" + (cardInfo.YE + cardInfo.BZYE - payFee).ToString() + "元" });
+                                                    rtn_infoquerycal.result_code = "1";
+                                                    rtn_infoquerycal.result_msg = sMsg;
+                                                    rtn_infoquerycal.tts = string.Format("{0}消费失败", cardInfo.Name);
+                                                    rtn_infoquerycal.result.Add(new Model.ObmebexCy.DevBack.Result_xfkk() { account_id = param_cal.pay_code, emp_id = cardInfo.Kaoqinhao, emp_fname = cardInfo.Name, consume_money = fen, trade_id = obj.@params.trade_id });
+                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = sMsg });
+                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "卡余额:" + (cardInfo.YE + cardInfo.BZYE).ToString() + "元" });
                                                 }
-                                                else if (obj.wallet_consume_mode == 1)
+                                                else
                                                 {
-                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "余额:" + (cardInfo.YE - payFee).ToString() + "元" });
-                                                }
-                                                else if (obj.wallet_consume_mode == 2)
-                                                {
-                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "余额:" + (cardInfo.BZYE - payFee).ToString() + "元" });
+                                                    rtn_infoquerycal.result.Add(new Model.ObmebexCy.DevBack.Result_xfkk()
+                                                    {
+                                                        account_id = param_cal.pay_code,
+                                                        emp_id = cardInfo.Kaoqinhao,
+                                                        emp_fname = cardInfo.Name,
+                                                        consume_money = intLastPay,
+                                                        trade_id = obj.@params.trade_id
+                                                    });
+                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = string.Format("工号：{0}", cardInfo.Kaoqinhao) });
+                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = string.Format("姓名：{0}", cardInfo.Name) });
+                                                    rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "消费:" + payFee.ToString() + "元" });
+                                                    if (obj.wallet_consume_mode == 0)
+                                                    {
+                                                        rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "余额:" + (cardInfo.YE + cardInfo.BZYE - payFee).ToString() + "元" });
+                                                    }
+                                                    else if (obj.wallet_consume_mode == 1)
+                                                    {
+                                                        rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "余额:" + (cardInfo.YE - payFee).ToString() + "元" });
+                                                    }
+                                                    else if (obj.wallet_consume_mode == 2)
+                                                    {
+                                                        rtn_infoquerycal.msg.Add(new Model.ObmebexCy.DevBack.Msg_xfkk() { line = "余额:" + (cardInfo.BZYE - payFee).ToString() + "元" });
+                                                    }
                                                 }
                                             }
                                         }
@@ -457,7 +469,7 @@ namespace BLL.ObmebexCy
             rtn_infoquerycal.result[0].sign = DBUtility.Util.GetMD5LowerCode(
                 string.Format("{0}{1}{2}", obj.time, obj.noncestr, mac.smCyFaceFeeRule.admin_pwd));
             rtn = Newtonsoft.Json.JsonConvert.SerializeObject(rtn_infoquerycal);
-            rtn.Replace("\"msg\":null", "\"msg\": []").
+            rtn = rtn.Replace("\"msg\":null", "\"msg\": []").
                 Replace("\"result\":null", "\"result\": {}").
                 Replace("\"detail\":null", "\"detail\": []");
             return rtn;
@@ -465,12 +477,14 @@ namespace BLL.ObmebexCy
 
         #endregion
         #region 计算消费金额最终上限
+        private static readonly object lastFeeLock = new object();
         /// <summary>
         /// 计算消费金额最终上限
         /// </summary>
         public static decimal GetLastFee(string cacheName, decimal fee)
         {
             decimal lastFee = 0;
+            lock (lastFeeLock)
             try
             {
                 //缓存时间是90秒
@@ -781,7 +795,7 @@ namespace BLL.ObmebexCy
             rtn_infoquerycal.result[0].sign = DBUtility.Util.GetMD5LowerCode(
                 string.Format("{0}{1}{2}", obj.time, obj.noncestr, mac.smCyFaceFeeRule.admin_pwd));
             rtn = Newtonsoft.Json.JsonConvert.SerializeObject(rtn_infoquerycal);
-            rtn.Replace("\"msg\":null", "\"msg\": []").
+            rtn = rtn.Replace("\"msg\":null", "\"msg\": []").
                 Replace("\"result\":null", "\"result\": {}").
                 Replace("\"detail\":null", "\"detail\": []");
             return rtn;
@@ -843,7 +857,7 @@ namespace BLL.ObmebexCy
             rtn_infoquerycal.result[0].sign = DBUtility.Util.GetMD5LowerCode(
                 string.Format("{0}{1}{2}", obj.time, obj.noncestr, mac.smCyFaceFeeRule.admin_pwd));
             rtn = Newtonsoft.Json.JsonConvert.SerializeObject(rtn_infoquerycal);
-            rtn.Replace("\"msg\":null", "\"msg\": []").
+            rtn = rtn.Replace("\"msg\":null", "\"msg\": []").
                 Replace("\"result\":null", "\"result\": {}").
                 Replace("\"detail\":null", "\"detail\": []");
             return rtn;
@@ -890,7 +904,7 @@ namespace BLL.ObmebexCy
                     string.Format("{0}{1}{2}", obj.time, obj.noncestr, mac.smCyFaceFeeRule.admin_pwd));
             }
             rtn = Newtonsoft.Json.JsonConvert.SerializeObject(rtn_infoquerycal);
-            rtn.Replace("\"msg\":null", "\"msg\": []").
+            rtn = rtn.Replace("\"msg\":null", "\"msg\": []").
                 Replace("\"result\":null", "\"result\": {}").
                 Replace("\"detail\":null", "\"detail\": []");
             return rtn;

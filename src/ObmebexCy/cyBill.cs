@@ -124,6 +124,7 @@ namespace BLL.ObmebexCy
                         catch (Exception ex)
                         {
                             kk = false;
+                            LogManage.WriteLog(Model.AccessLog.AllLogType.给设备.ToString(), string.Format("记录处理异常，设备-{0}，记录-{1}：{2}", mac.machine_sn, obj.records[i].id, ex.Message), mac.DBName);
                         }
                     }
 
@@ -133,8 +134,9 @@ namespace BLL.ObmebexCy
                 }
                 backstr = JsonConvert.SerializeObject(res);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogManage.WriteLog(Model.AccessLog.AllLogType.给设备.ToString(), string.Format("心跳处理异常，设备-{0}：{1}", obj.serialno, ex.Message), mac.DBName);
             }
             return backstr;
         }
@@ -333,7 +335,7 @@ namespace BLL.ObmebexCy
         /// <param name="czyID"></param>
         private static void GetManageID(Model.LTPCache mac, string cards, ref int czyID)
         {
-            string text = cards.Trim('#');
+            string text = (cards ?? "").Trim('#');
             string[] aStr = text.Split('#');
             //卡号或考勤号+特殊字符，指定充值编辑者。示例：10001#A，充值编辑者为考勤号是10001的人员。
             //备注：特殊字符类型

@@ -121,7 +121,7 @@ namespace BLL.ObmebexCy
                 {
                     return 1;
                 }
-                return int.Parse(result.ToString());
+                return (int)decimal.Parse(result.ToString());
             }
             catch (Exception ex)
             {
@@ -238,6 +238,10 @@ namespace BLL.ObmebexCy
                             }
                         }
                         list2.Add("!( " + tempNew + " )");
+                    }
+                    else
+                    {
+                        list2.Add(strContent);
                     }
                 }
                 for (int i = 1; i <= list2.Count; i++)
