@@ -107,6 +107,21 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void KeyMoveWhoseDeleteTheOldLockRefusesKeepsTheOldKeyActive()
+        {
+            string a = Lock("FL-RA"), b = Lock("FL-RB"), msg = "";
+            int emp = TestDb.Employee(TestDb.Tenant, "FL004", "锁四");
+            Locks.BindLock(a, Cloud.Url, "1", Cloud.Basic, ref msg);
+            Locks.RegKey(a, Cloud.Url, new RegBody { userFlag = emp, keyInfo = "" }, Cloud.Basic, ref msg);
+            // the database knows the key on FL-RA by a code the lock does not have, so the lock refuses its delete
+            DbHelperSQL.ExecuteSql("INSERT INTO [E1001].dbo.MachineEmp(machine_sn,EmpID,Kaoqinhao,IC,isstate,AddTime) VALUES(@sn,@e,'FL004','77',1,DATEADD(day,-1,GETDATE()))", new SqlParameter("@sn", a), new SqlParameter("@e", emp));
+            Command(b, 105, emp);
+            Jobs.FaceLockRound();
+            Assert.Single(cloud.Locks[a].Keys);
+            Assert.Equal(new object[] { "FL-RA:1:77", "FL-RB:1:" + cloud.Locks[b].Keys.Single().KeyCode }, Keys(emp));
+        }
+
+        [Fact]
         public void LockCallsChangeTheKeyAndTheLockInTheCloud()
         {
             string sn = Lock("FL-C"), msg = "";

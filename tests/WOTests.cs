@@ -57,6 +57,25 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void AddPersonCommandForAGuidTheCloudLostRegistersThePersonAgain()
+        {
+            using (WOCloud cloud = Cloud())
+            {
+                Tenant(1, "1");
+                int mac = Device("WO-GONE-00001");
+                int emp = Person("WO6001", "吴六", TestDb.Jpeg());
+                DbHelperSQL.ExecuteSql("UPDATE [E1001].dbo.EmpInfo SET UP_Status_WO=0,UP_GuID_WO='gone',UP_Time_WO=DATEADD(minute,1,GETDATE()) WHERE EmpId=" + emp);
+                int add = Command(mac, "WO-GONE-00001", 105, emp, DateTime.Now);
+                Round(Jobs.WOTask);
+                for (int i = 0; i < 100 && Row("SELECT remark FROM [E1001].dbo.MachineOperComm WHERE ID=" + add)[0] is DBNull; i++) Thread.Sleep(100);
+                Round(Jobs.WOTask);
+                Assert.Equal(new object[] { 1, "人员注册成功，照片注册成功" }, Closed(add));
+                string guid = (string)Row("SELECT UP_GuID_WO FROM [E1001].dbo.EmpInfo WHERE EmpId=" + emp)[0];
+                Assert.Equal(new[] { guid }, cloud.Authorised["WO-GONE-00001"]);
+            }
+        }
+
+        [Fact]
         public void DoorRoundOpensFreshCommandsAndDropsStaleOnes()
         {
             using (WOCloud cloud = Cloud())

@@ -421,7 +421,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("绑定锁异常", te.Message));
+                throw new TimeoutException(string.Format("绑定锁异常：{0}", te.Message));
             }
 
 
@@ -495,7 +495,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("注册锁异常", te.Message));
+                throw new TimeoutException(string.Format("注册锁异常：{0}", te.Message));
             }
 
 
@@ -568,7 +568,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("更新锁异常", te.Message));
+                throw new TimeoutException(string.Format("更新锁异常：{0}", te.Message));
             }
 
         }
@@ -640,7 +640,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("更新租期异常", te.Message));
+                throw new TimeoutException(string.Format("更新租期异常：{0}", te.Message));
             }
 
         }
@@ -727,7 +727,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("删除钥匙异常", te.Message));
+                throw new TimeoutException(string.Format("删除钥匙异常：{0}", te.Message));
             }
 
         }
@@ -800,7 +800,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("更新锁异常", te.Message));
+                throw new TimeoutException(string.Format("更新锁异常：{0}", te.Message));
             }
 
 
@@ -873,7 +873,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("启停钥匙异常", te.Message));
+                throw new TimeoutException(string.Format("启停钥匙异常：{0}", te.Message));
             }
 
         }
@@ -945,7 +945,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("属性设置异常", te.Message));
+                throw new TimeoutException(string.Format("属性设置异常：{0}", te.Message));
             }
 
 
@@ -1020,7 +1020,7 @@ namespace BLL.FaceLock
             catch (Exception te)
             {
                 msg = te.Message;
-                throw new TimeoutException(string.Format("获取动态密码异常", te.Message));
+                throw new TimeoutException(string.Format("获取动态密码异常：{0}", te.Message));
             }
 
 
@@ -1051,7 +1051,7 @@ namespace BLL.FaceLock
             catch (Exception er)
             {
                 ermsg = er.Message;
-                throw new TimeoutException(string.Format("获取{0}token异常："+ermsg, CacheKey));
+                throw new TimeoutException(string.Format("获取{0}token异常：{1}", CacheKey, ermsg));
             }
 
         }

@@ -178,8 +178,11 @@ namespace BLL.FaceLock
 
                     try
                     {
-                        if (!HashCount.ContainsKey(Thread.CurrentThread.GetHashCode())) HashCount.Add(Thread.CurrentThread.GetHashCode(), 0);
-                        HashCount[Thread.CurrentThread.GetHashCode()] = (int)HashCount[Thread.CurrentThread.GetHashCode()] + 1;
+                        lock (HashCount)
+                        {
+                            if (!HashCount.ContainsKey(Thread.CurrentThread.GetHashCode())) HashCount.Add(Thread.CurrentThread.GetHashCode(), 0);
+                            HashCount[Thread.CurrentThread.GetHashCode()] = (int)HashCount[Thread.CurrentThread.GetHashCode()] + 1;
+                        }
                     }
                     catch (Exception)
                     {
@@ -294,9 +297,9 @@ namespace BLL.FaceLock
                                                                 {
                                                                     string mymacSn = macSn;
                                                                     // The key sits on another lock. It is deleted there
-                                                                    // and the old rows are set to isstate -1, then a new
-                                                                    // row is written for this lock with the key code
-                                                                    // just issued.
+                                                                    // and, if the lock service accepts the delete, the old
+                                                                    // rows are set to isstate -1; then a new row is written
+                                                                    // for this lock with the key code just issued.
                                                                     if (mylockemp.Rows[0]["machine_sn"].ToString() != macSn)
                                                                     {
                                                                         mymacSn = mylockemp.Rows[0]["machine_sn"].ToString();
@@ -304,10 +307,10 @@ namespace BLL.FaceLock
                                                                         var delobj = new Model.FaceLock.Delquery() { deleteType = 2, keyCode = int.Parse(mylockemp.Rows[0]["IC"].ToString()) };
                                                                         var delrdata = Locks.DelKey(mymacSn, ip, delobj, BStoken, ref errTxt);
 
-                                                                        BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "删除钥匙编号：" + mylockemp.Rows[0]["IC"].ToString() + "成功");
+                                                                        BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "删除钥匙编号：" + mylockemp.Rows[0]["IC"].ToString() + (string.IsNullOrEmpty(errTxt) ? "成功" : "失败：" + errTxt));
 
                                                                         sql2 = string.Format("update dbo.MachineEmp set isstate=-1,AddTime=getdate() WHERE machine_sn='{0}' AND DeptID={1} and isstate>0 AND (Kaoqinhao ='{2}' or EmpID='{3}') ", Literal(mymacSn), dt.Rows[0]["DeptID"].ToString(), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
-                                                                        DbHelperSQL.ExecuteSql(sql2);
+                                                                        if (string.IsNullOrEmpty(errTxt)) DbHelperSQL.ExecuteSql(sql2);
 
                                                                         sql2 = string.Format("INSERT INTO dbo.MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,DeptID,hasface,comid,EmpID,isstate) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}','{7}',{8},{9},{10})", Literal(macSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Name"]), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Literal(rdata.keyCode), "", Literal(dt.Rows[0]["DeptID"]), "1", dtRegKeys[j].ID, dt.Rows[0]["Empid"].ToString(), 1);
                                                                     }
@@ -352,10 +355,10 @@ namespace BLL.FaceLock
                                                                         var delobj = new Model.FaceLock.Delquery() { deleteType = 2, keyCode = int.Parse(mylockemp.Rows[0]["IC"].ToString()) };
                                                                         var delrdata = Locks.DelKey(mymacSn, ip, delobj, BStoken, ref errTxt);
 
-                                                                        BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "删除钥匙编号：" + mylockemp.Rows[0]["IC"].ToString() + "成功");
+                                                                        BLL.LogManage.WriteLog11(AccessLog.AllLogType.HangUpService.ToString(), "删除钥匙编号：" + mylockemp.Rows[0]["IC"].ToString() + (string.IsNullOrEmpty(errTxt) ? "成功" : "失败：" + errTxt));
 
                                                                         sql2 = string.Format("update " + DBName + ".dbo.MachineEmp set isstate=-1,AddTime=getdate() WHERE machine_sn='{0}' and isstate>0 AND (Kaoqinhao ='{1}' or EmpID='{2}')", Literal(mymacSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
-                                                                        DbHelperSQL.ExecuteSql(sql2);
+                                                                        if (string.IsNullOrEmpty(errTxt)) DbHelperSQL.ExecuteSql(sql2);
 
                                                                         sql2 = string.Format("INSERT INTO [{6}].dbo.MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,hasface,comid,face_template,EmpID,isstate) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{7}',{8},'{9}',{10},{11})", Literal(macSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Name"]), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Literal(rdata.keyCode), "", DBName, "1", dtRegKeys[j].ID, Literal(dtRegKeys[j].keyInfo), dt.Rows[0]["Empid"].ToString(), 1);
 

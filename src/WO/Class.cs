@@ -124,9 +124,8 @@ namespace BLL.WO
 
                 try
                 {
-                    // This first item carries no table, so Beta returns early for it. It still
-                    // sleeps and increments the counter, which means the counter ends one above
-                    // iMaxCount.
+                    // This first item carries no table, so Beta returns early for it, inside its
+                    // try and before the counter, which therefore ends at iMaxCount.
                     ThreadPool.QueueUserWorkItem(new WaitCallback(action.Beta), new TaskSomeState(0));
                     hasWrite = true;
                 }
@@ -260,8 +259,8 @@ namespace BLL.WO
         }
 
         /// <summary>
-        /// This is the work-item body for one tenant row range. It always finishes by sleeping 2
-        /// seconds and bumping the shared counter, even when it returns early.
+        /// This is the work-item body for one tenant row range. It finishes by sleeping 2 seconds
+        /// and bumping the shared counter, except when it returns early (no rows).
         /// </summary>
         public void Beta(object state)
         {
@@ -289,10 +288,13 @@ namespace BLL.WO
                 {
                     // Records how many items each pool thread has run. The key is the thread's
                     // hash code.
-                    if (!HashCount.ContainsKey(System.Threading.Thread.CurrentThread.GetHashCode()))
-                        HashCount.Add(System.Threading.Thread.CurrentThread.GetHashCode(), 0);
+                    lock (HashCount)
+                    {
+                        if (!HashCount.ContainsKey(System.Threading.Thread.CurrentThread.GetHashCode()))
+                            HashCount.Add(System.Threading.Thread.CurrentThread.GetHashCode(), 0);
 
-                    HashCount[System.Threading.Thread.CurrentThread.GetHashCode()] = ((int)HashCount[System.Threading.Thread.CurrentThread.GetHashCode()]) + 1;
+                        HashCount[System.Threading.Thread.CurrentThread.GetHashCode()] = ((int)HashCount[System.Threading.Thread.CurrentThread.GetHashCode()]) + 1;
+                    }
                 }
                 catch (Exception)
                 {
@@ -398,9 +400,9 @@ namespace BLL.WO
                                         }
 
                                     }
-                                    catch (Exception)
+                                    catch (Exception exe3)
                                     {
-
+                                        LogManage.WriteLog(Model.AccessLog.AllLogType.工作组.ToString(), string.Format("启动{0}-{1}WO平台接口服务异常，exe3信息如下:{2}", thiscode, thisdb, exe3.Message + exe3.StackTrace), thisdb);
                                     }
                                     finally
                                     {
@@ -510,10 +512,13 @@ namespace BLL.WO
                 int GroupOrder = myState.GroupOrder;
                 DateTime cur = DateTime.Now;
 
-                if (!HashCount.ContainsKey(System.Threading.Thread.CurrentThread.GetHashCode()))
-                    HashCount.Add(System.Threading.Thread.CurrentThread.GetHashCode(), 0);
+                lock (HashCount)
+                {
+                    if (!HashCount.ContainsKey(System.Threading.Thread.CurrentThread.GetHashCode()))
+                        HashCount.Add(System.Threading.Thread.CurrentThread.GetHashCode(), 0);
 
-                HashCount[System.Threading.Thread.CurrentThread.GetHashCode()] = ((int)HashCount[System.Threading.Thread.CurrentThread.GetHashCode()]) + 1;
+                    HashCount[System.Threading.Thread.CurrentThread.GetHashCode()] = ((int)HashCount[System.Threading.Thread.CurrentThread.GetHashCode()]) + 1;
+                }
 
                 if (dt != null)
                 {

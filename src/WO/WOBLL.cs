@@ -2067,8 +2067,8 @@ namespace BLL.WO
                     {
                         this.Updata(0, comid, "人员未新增到WO平台");
                         // The platform no longer knows this guid. Status goes back to -1 with the
-                        // error count at 0 so the update pass tries the person again. The command
-                        // itself stays pending (0) rather than failed.
+                        // error count at 0 and the guid cleared, so the add pass registers the
+                        // person again. The command itself stays pending (0) rather than failed.
                         this.IniEmpUpStatusAdnGUID(EmpID);
                     }
                     else
@@ -2520,18 +2520,18 @@ namespace BLL.WO
             return i;
         }
         /// <summary>
-        /// The SQL is the same as IniEmpUpStatus. The guid column is not touched here.
+        /// As IniEmpUpStatus, and the guid is cleared so the add pass registers the person anew.
         /// </summary>
         public int IniEmpUpStatusAdnGUID(int EmpID)
         {
             string sql = "";
             if (this.SiteAndAttendance.Equals("1"))
             {
-                sql = string.Format("UPDATE dbo.EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0 WHERE EmpID={0} ", EmpID);
+                sql = string.Format("UPDATE dbo.EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0, UP_GuID_WO='' WHERE EmpID={0} ", EmpID);
             }
             else
             {
-                sql = string.Format("UPDATE  {0}EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0  WHERE EmpID={1} ", this.dbName, EmpID);
+                sql = string.Format("UPDATE  {0}EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0, UP_GuID_WO=''  WHERE EmpID={1} ", this.dbName, EmpID);
             }
             int i = DbHelperSQL.ExecuteSql(sql);
             return i;
