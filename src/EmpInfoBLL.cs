@@ -111,6 +111,7 @@ select SCOPE_IDENTITY()
             }
             catch (Exception ex)
             {
+                LogManage.WriteLog(AllLogType.Jh.ToString(), string.Format("人证比对人员自动新增异常：{0}-{1}，异常信息如下:{2}", cardInfo.idNumber, cardInfo.name, ex.Message), mac.DBName);
             }
         }
 
@@ -132,12 +133,15 @@ select SCOPE_IDENTITY()
             {
                 // Returns -1 when this database has not been loaded yet or the number is unknown.
                 // The result reflects only the last completed GetDBEmpList pass, not the live
-                // table.
-                if (EmpInfo.dicEmpList.ContainsKey(_mac.DBName))
+                // table: the maps are read under the lock that GetDBEmpList holds while it writes them.
+                lock (EmpInfoLoack.objLock)
                 {
-                    Dictionary<string, int> dicEmpListOne = EmpInfo.dicEmpList[_mac.DBName];
-                    if (dicEmpListOne.ContainsKey(Kaoqinhao))
-                        return dicEmpListOne[Kaoqinhao];
+                    if (EmpInfo.dicEmpList.ContainsKey(_mac.DBName))
+                    {
+                        Dictionary<string, int> dicEmpListOne = EmpInfo.dicEmpList[_mac.DBName];
+                        if (dicEmpListOne.ContainsKey(Kaoqinhao))
+                            return dicEmpListOne[Kaoqinhao];
+                    }
                 }
                 return -1;
             }
@@ -229,9 +233,9 @@ select SCOPE_IDENTITY()
                                     int _empId = 0;
                                     string _Kaoqinhao = "";
                                     string _OldKaoqinhao = "";
-                                    // Existing per-database maps are updated in place. Readers
-                                    // calling GetEmpID can see partial updates while this loop
-                                    // runs.
+                                    // Existing per-database maps are updated in place, under
+                                    // EmpInfoLoack.objLock, which GetEmpID also takes, so readers
+                                    // never see a partial update.
                                     Dictionary<string, int> dicEmpListOne = new Dictionary<string, int>();
                                     Dictionary<int, string> dicEmpListEmpIDOne = new Dictionary<int, string>();
 
@@ -249,10 +253,10 @@ select SCOPE_IDENTITY()
                                             _OldKaoqinhao = dicEmpListEmpIDOne[_empId];
 
                                         // When an employee's attendance number changes, the old
-                                        // key is removed first. This keeps dicEmpList and
-                                        // dicEmpListEmpID mirrors of each other, so an old number
-                                        // no longer resolves to this EmpId.
-                                        if (_Kaoqinhao != _OldKaoqinhao)
+                                        // key is removed first while it still maps to this EmpId.
+                                        // This keeps dicEmpList and dicEmpListEmpID mirrors of each
+                                        // other, so an old number no longer resolves to this EmpId.
+                                        if (_Kaoqinhao != _OldKaoqinhao && dicEmpListOne.ContainsKey(_OldKaoqinhao) && dicEmpListOne[_OldKaoqinhao] == _empId)
                                         {
                                             dicEmpListOne.Remove(_OldKaoqinhao);
                                         }
@@ -391,6 +395,7 @@ select SCOPE_IDENTITY()
             }
             catch (Exception ex)
             {
+                LogManage.WriteLog(AllLogType.Jh.ToString(), string.Format("通过卡号{0}获取人员ID异常，异常信息如下:{1}", cardnumber, ex.Message), _mac.DBName);
             }
         }
 
@@ -421,6 +426,7 @@ select SCOPE_IDENTITY()
             }
             catch (Exception ex)
             {
+                LogManage.WriteLog(AllLogType.Jh.ToString(), string.Format("通过考勤号{0}获取人员ID异常，异常信息如下:{1}", Kaoqinhao, ex.Message), _mac.DBName);
             }
         }
 

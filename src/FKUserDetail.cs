@@ -113,14 +113,15 @@ namespace BLL {
                 WebClient wc = new WebClient();
                 byte[] pBuffer = wc.DownloadData(url);
                 using (MemoryStream Mystream = new MemoryStream(pBuffer)) {
-                    Image img = Image.FromStream(Mystream);
-                    if (File.Exists(imgpath))
-                        File.Delete(imgpath);
-                    using (FileStream fs = File.Create(imgpath)) img.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
-                    img.Dispose();
+                    using (Image img = Image.FromStream(Mystream)) {
+                        if (File.Exists(imgpath))
+                            File.Delete(imgpath);
+                        using (FileStream fs = File.Create(imgpath)) img.Save(fs, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    }
                     imgURL = relativedPath;
                 }
             } catch (Exception e) {
+                LogManage.WriteLog(Model.AccessLog.AllLogType.All.ToString(), "访客证件照片下载保存异常:" + url + "," + e.Message);
             }
             return imgURL;
         }
@@ -156,7 +157,8 @@ namespace BLL {
                     }
                 }
 
-            } catch (Exception) {
+            } catch (Exception ex) {
+                LogManage.WriteLog(Model.AccessLog.AllLogType.All.ToString(), "访客照片保存异常:" + imgName + "," + ex.Message);
                 imgURL = "";
             } finally {
 

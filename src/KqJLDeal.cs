@@ -88,11 +88,14 @@ namespace BLL
         {
             string P_KqJLDeal = "";
             string P_KqPhotoesDeal = "";
-            foreach (var item in dicDB.Keys)
+            List<string> keys;
+            lock (KqJLDealAddLoack.objLock) keys = new List<string>(dicDB.Keys);
+            foreach (var item in keys)
             {
                 try
                 {
-                    DBTimeInfo dm = dicDB[item];
+                    DBTimeInfo dm;
+                    lock (KqJLDealAddLoack.objLock) dm = dicDB[item];
                     //非检测到公司的库，要用【】
                     if (SiteAndAttendance == "3" || SiteAndAttendance == "4")
                     {

@@ -151,7 +151,7 @@ namespace BLL
                     if (DBUtility.Util.WebCustom == WebCustom.巨哥.ToString()
                     && mac.inout != 0)//临时，扫描出入
                     {
-                        isGetWhitePeople = ValidHasQJ(mac, model.user_id, dt);
+                        isGetWhitePeople = !ValidHasQJ(mac, model.user_id, dt);
                         if (!isGetWhitePeople)
                             continue;
                     }
@@ -361,7 +361,7 @@ namespace BLL
                                                     "AreaID,machine_sn,flag,everyday,temperature)\r\n                                values" +
                                                 " ('{0}','{1}',0,4,{2},{3},'{4}',0,{5},{6})";
                                             sql = string.Format(sql, SqlValue(model.user_id), SqlValue(model.recog_time), mac.ID, mac.Area,
-                                                mac.machine_sn, DateTime.Now.ToString("yyyyMMdd"), model.temperature);
+                                                mac.machine_sn, dt.ToString("yyyyMMdd"), model.temperature);
                                             DBUtility.DbHelperSQL.ExecuteSql(sql);
                                             b = true;//表示考勤记录已经写入一条
                                         }
@@ -372,7 +372,7 @@ namespace BLL
                                             sql = "insert into [" + mac.DBName + @"].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,flag,everyday,photopath,photoname,temperature)
                                                     values ('{0}','{1}',0,4,{2},{3},'{4}',0,{5},'{6}','{7}',{8})";
                                             sql = string.Format(sql, SqlValue(model.user_id), SqlValue(model.recog_time), mac.ID, mac.Area,
-                                                mac.machine_sn, DateTime.Now.ToString("yyyyMMdd"), photopath, SqlValue(photoname), model.temperature);
+                                                mac.machine_sn, dt.ToString("yyyyMMdd"), photopath, SqlValue(photoname), model.temperature);
                                             LogManage.WriteLog(Model.AccessLog.AllLogType.系统日志.ToString(), sql);
                                             DBUtility.DbHelperSQL.ExecuteSql(sql);
                                             b = true;//表示考勤记录已经写入一条
@@ -633,8 +633,9 @@ namespace BLL
                     KqJiaQinList.DealKqJiaQinList(mac, int.Parse(EmpId), CheckTime, ref EveryDay, ref QJType, ref isLeave);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogManage.WriteLog(Model.AccessLog.AllLogType.All.ToString(), string.Format("【ValidHasQJ】考勤号{0}判断请假异常，异常信息如下：{1}", Kaoqinhao, ex.Message), mac.DBName);
             }
             return isLeave;
         }

@@ -52,7 +52,7 @@ namespace BLL
                 }
                 else
                 {
-                    dicMac.Add(_mac.machine_sn, new MacTimeInfo(_mac, dte, true));
+                    dicMac.Add(_mac.machine_sn, new MacTimeInfo(_mac, DateTime.MinValue, true));
                 }
             }
             catch (Exception)

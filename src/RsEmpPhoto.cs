@@ -58,9 +58,9 @@ namespace BLL
                 sr.Close();
                 resp.Close();
             }
-            catch (Exception Ex)
+            catch (Exception)
             {
-
+                throw;
             }
         }
 

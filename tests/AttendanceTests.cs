@@ -98,6 +98,40 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void MeetingModeFilesALateRecordUnderTheDayItWasTaken()
+        {
+            DateTime dt = DateTime.Now.AddDays(-2);
+            string url = "";
+            foreach (string use in new[] { "0", "5" })
+            {
+                var mac = TestDb.Device("KQ-LATE" + use, devTypeUse: use);
+                KqJLUpload.AddJL(mac, "K7201", "", dt, "3", PhotoRoot, "", ref url);
+                Assert.Equal(int.Parse(dt.ToString("yyyyMMdd")), TestDb.Rows("SELECT everyday FROM [E1001].dbo.KqJLLS_temp WHERE machine_sn=@sn", new SqlParameter("@sn", mac.machine_sn)).Rows[0][0]);
+            }
+        }
+
+        [Fact]
+        public void InOutGateOfTheLeaveCustomDropsOnlyThoseOnLeave()
+        {
+            var mac = TestDb.Device("KQ-QJ", inout: 1);
+            int onLeave = TestDb.Employee(TestDb.Tenant, "K7301", "请假丙");
+            TestDb.Employee(TestDb.Tenant, "K7302", "在岗丁");
+            DBUtility.DbHelperSQL.ExecuteSql("INSERT INTO [E1001].dbo.KqJiaQinList(EmpID,QJType,StartTime,EndTime) VALUES(@e,N'事假',@s,@t)",
+                new SqlParameter("@e", onLeave), new SqlParameter("@s", DateTime.Now.AddHours(-1)), new SqlParameter("@t", DateTime.Now.AddHours(2)));
+            string url = "", custom = DBUtility.Util.WebCustom;
+            DBUtility.Util.WebCustom = WebCustom.巨哥.ToString();
+            try
+            {
+                KqJLUpload.AddJL(mac, "K7301", "", DateTime.Now.AddMinutes(-1), "4", PhotoRoot, "", ref url);
+                KqJLUpload.AddJL(mac, "K7302", "", DateTime.Now.AddMinutes(-1), "4", PhotoRoot, "", ref url);
+            }
+            finally { DBUtility.Util.WebCustom = custom; }
+            var rows = TestDb.Rows("SELECT BadgeNumber FROM [E1001].dbo.KqJLLS_temp WHERE machine_sn='KQ-QJ'");
+            Assert.Equal(1, rows.Rows.Count);
+            Assert.Equal("K7302", rows.Rows[0][0]);
+        }
+
+        [Fact]
         public void RecordOutOfRangeIsLoggedAndStillStoredAndForeignDeviceRecordDropped()
         {
             var mac = TestDb.Device("KQ-OLD");

@@ -75,5 +75,17 @@ namespace BLL.Tests
                 Assert.Equal(mac.CustomCode, p.ECode);
             }
         }
+
+        [Fact]
+        public void PhotoPushThatFailsIsLoggedAsAFailureNotAsAdded()
+        {
+            var mac = TestDb.Device("EMP-RZ2");
+            var card = new Model.EventInfo_IDCardFace { idNumber = "110101199001015678", name = "赵九" };
+            EmpInfo.AddEmpByRZ(card, "cGhvdG8=", mac); // no HR web listens
+            Jobs.FlushLog();
+            var logs = TestDb.Rows("SELECT Message FROM [E1001].dbo.AccessLog WHERE Message LIKE @m", new SqlParameter("@m", "%" + card.idNumber + "%")).Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]).ToArray();
+            Assert.Contains(logs, m => m.StartsWith("人证比对人员自动新增异常"));
+            Assert.DoesNotContain(logs, m => m.StartsWith("人证比对人员自动新增照片添加"));
+        }
     }
 }

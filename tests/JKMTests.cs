@@ -219,6 +219,13 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void ValidFaceFKHLRefusesAnIdCardReadWithoutItsNumber()
+        {
+            TestDb.Device("JK-HL0");
+            Refused(p.Post("sn=JK-HL0&check=ValidFaceFKHL", JKMProgram.Card(null, "无号")), "禁止通行");
+        }
+
+        [Fact]
         public void ValidFaceFKHLBSLetsAnAuditedVisitorIntoItsAreaAndRecordsTheVisit()
         {
             JObject r = p.Post("sn=JKM-BS&check=ValidFaceFKHL_BS", JKMProgram.Card(JKMProgram.V1, "访客丁"));
@@ -246,6 +253,14 @@ namespace BLL.Tests
             Assert.Equal("阴性", (string)r["vaccinate"]);
             Assert.False((bool)p.Post("sn=JK-HS&check=ValidSJFYFaceHS&mode=1", JKMProgram.Face("SD03"))["isOpenRelay"]);
             Assert.Equal("阴性", JKMProgram.Rows(YzList, "JK-HS", "nucleicAcidTest").Rows[0][0]);
+        }
+
+        [Fact]
+        public void ValidSJFYFaceHSRecordsAGreenIdCardUnderTheSiteWorker()
+        {
+            TestDb.Device("JK-HS2");
+            Assert.True((bool)p.Post("sn=JK-HS2&check=ValidSJFYFaceHS&mode=1", JKMProgram.Card(JKMProgram.G, "工地甲"))["isOpenRelay"]);
+            Assert.Equal("SD01", JKMProgram.Rows("KqJLLS_temp", "JK-HS2", "BadgeNumber").Rows[0][0]);
         }
 
         [Fact]

@@ -922,7 +922,7 @@ namespace BLL.velvaRo
                                     ret.isOpenRelay = false;
                                 }
                             }
-                            ret.qrCodeStatus = "00";
+                            if (EJKM != EnumJKM.HM) ret.qrCodeStatus = "00";
                         }
                         else
                         {
@@ -1176,11 +1176,11 @@ namespace BLL.velvaRo
 
                             if (yztype == EnumYzType.身份证)
                             {
-                                myz.Add(yztype, yzTime, "STRANGERBABY", "陌生人", info.temperature, ret.isOpenRelay, info.img);
+                                myz.AddJKM(yztype, yzTime, data.idNumber, data.name, info.temperature, ret.isOpenRelay, info.data.photoPathBase64, EJKM);
                             }
                             else
                             {
-                                myz.AddJKM(yztype, yzTime, data.idNumber, data.name, info.temperature, ret.isOpenRelay, info.img, info.img, ret.isOpenRelay ? 1 : 0, EJKM);
+                                myz.AddJKM(yztype, yzTime, data.idNumber, data.name, info.temperature, ret.isOpenRelay, info.data.photoPathBase64, info.img, ret.isOpenRelay ? 1 : 0, EJKM);
                             }
 
                         }
@@ -1332,12 +1332,12 @@ namespace BLL.velvaRo
                         username = data.name;
                     }
                     ret.name = username;
-                    if (idcard.Length == 15)
+                    if (idcard?.Length == 15)
                     {
                         ret.idCard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 7, 3, "*");
 
                     }
-                    else if (idcard.Length >= 18)
+                    else if (idcard?.Length >= 18)
                     {
                         ret.idCard = DBUtility.Util.ReplaceWithSpecialChar(idcard, 9, 3, "*");
                     }
@@ -2249,7 +2249,7 @@ namespace BLL.velvaRo
                                     {
                                         if (retJKM.healthCode == 1 && retJKM.code == 99)
                                         {
-                                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, kaoqinhao, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
                                             ret.displayModColor = EnumColor.green.ToString();
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
