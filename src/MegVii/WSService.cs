@@ -6,9 +6,9 @@ namespace BLL.MegVii
 {
     public class WSService
     {
-        public static int port = System.Configuration.ConfigurationManager.AppSettings["WSMegViiPort"] == null ? 8444 : int.Parse(System.Configuration.ConfigurationManager.AppSettings["WSMegViiPort"].ToString());
-        public static string WSServiceUrl = System.Configuration.ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : System.Configuration.ConfigurationManager.AppSettings["WSServiceUrl"].ToString();
-        public static void ClientBack(Object obj1)
+        public static int port = System.Configuration.ConfigurationManager.AppSettings["WSMegViiPort"] == null ? 8444 : int.Parse(System.Configuration.ConfigurationManager.AppSettings["WSMegViiPort"]);
+        public static string WSServiceUrl = System.Configuration.ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : System.Configuration.ConfigurationManager.AppSettings["WSServiceUrl"];
+        public static void ClientBack(Object state)
         {
 
         }
@@ -16,8 +16,7 @@ namespace BLL.MegVii
         private static int  GetRandom()
         {
             Random rd = new Random();
-            int num = rd.Next(1000000, 9999999);
-            return num;
+            return rd.Next(1000000, 9999999);
         }
 
         /// <summary>
@@ -96,8 +95,8 @@ namespace BLL.MegVii
 
         #region(废弃) 接收发送数据
      
-        private static Action<Echo> s;
-        private static EventHandler<MessageEventArgs> e;
+        private static Action<Echo> serviceInitializer;
+        private static EventHandler<MessageEventArgs> messageHandler;
 
 
         #endregion
