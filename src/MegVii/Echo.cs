@@ -25,7 +25,7 @@ namespace BLL.MegVii
         protected override void OnMessage(MessageEventArgs e)
 
         {
-            string hand = "";
+            string messageType = "";
             string deviceBack = "";
 
             string deviceReq = "";
@@ -33,29 +33,29 @@ namespace BLL.MegVii
             string sn = ""; 
             if (e.IsPing)
             {
-                hand = "ping";
+                messageType = "ping";
             }
-            string str = e.Data;
+            string message = e.Data;
             if (this.Context.QueryString["sn"] != null)
             {
-                sn = this.Context.QueryString["sn"].ToString().Trim('/');
+                sn = this.Context.QueryString["sn"].Trim('/');
             }
-            if (string.IsNullOrWhiteSpace(sn)||str=="test")
+            if (string.IsNullOrWhiteSpace(sn)||message=="test")
             {
                 return;
             }
             else
             {
-                if (!string.IsNullOrWhiteSpace( str))  LogManage.WriteLogKS("旷视-收到设备", str);
+                if (!string.IsNullOrWhiteSpace( message))  LogManage.WriteLogKS("旷视-收到设备", message);
             }
             Mwebsocket info = new Model.MegVii.Mwebsocket();
-            if (string.IsNullOrWhiteSpace(str))
+            if (string.IsNullOrWhiteSpace(message))
             {
                 return;
             }
-            else if (hand != "ping")
+            else if (messageType != "ping")
             {
-                string[] rets = str.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                string[] rets = message.Split(new string[] { "\r\n" }, StringSplitOptions.None);
                 string line = "";
                 string ran = "";
 
@@ -64,7 +64,7 @@ namespace BLL.MegVii
                     line = rets[i];
                     if (i == 0)
                     {
-                        hand = "random"; //请求随机数
+                        messageType = "random"; //请求随机数
                         ran = line.Substring(0, line.IndexOf("&"));
                         info.random = int.Parse(ran);
                         info.PostMethod = line;
@@ -90,18 +90,18 @@ namespace BLL.MegVii
                         info.Body = line;
                         if (line.IndexOf("password") > 0)
                         {
-                            hand = "login"; //登陆
+                            messageType = "login"; //登陆
                         }
                         else if (line.IndexOf("errors") > 0)
                         {
-                            hand = "result"; //设备返回执行结果
+                            messageType = "result"; //设备返回执行结果
                         }
                         else if (info.random > 0)
                         {
                             string key = string.Format("{0}-{1}", sn, info.random);
                             if (MegViiLock.dicSnComidType.ContainsKey(key))
                             {
-                                hand = "result"; //设备返回执行结果
+                                messageType = "result"; //设备返回执行结果
                             }
                         }
                     }
@@ -112,7 +112,7 @@ namespace BLL.MegVii
                             string key = string.Format("{0}-{1}", sn, info.random);
                             if (MegViiLock.dicSnComidType.ContainsKey(key))
                             {
-                                hand = "result"; //设备返回执行结果
+                                messageType = "result"; //设备返回执行结果
                             }
                         }
                     }
@@ -126,8 +126,7 @@ namespace BLL.MegVii
             string sessionid = "";
             try
             {
-                int random1 = 0;
-                switch (hand)
+                switch (messageType)
                 {
                     case "random":
                         deviceBack = string.Format("{{\"random\":{0}}}", info.random);
@@ -138,9 +137,8 @@ namespace BLL.MegVii
                         this.Send(deviceBackWhole);
                         break;
                     case "login":
-                        random1=  GetRandom(sn, 0);
+                        info.random = GetRandom(sn, 0);
 
-                        info.random = random1;
                         Model.MegVii.Login login2 = JsonConvert.DeserializeObject<Model.MegVii.Login>(info.Body);
 
                         sessionid = DBUtility.Util.GetMD5LowerCode(login2.serial_no);
@@ -178,26 +176,26 @@ namespace BLL.MegVii
                                     MegViiLock.dicSn_PingPong[sn] = DateTime.Now;
                                 }
                             }
-                            if (isHeart) Heartbeat(str, info, sn, ref deviceReq);
+                            if (isHeart) Heartbeat(message, info, sn, ref deviceReq);
                             if (string.IsNullOrWhiteSpace(deviceReq))
                             {
-                                int aa = Convert.ToInt32("A", 16);
-                                byte[] bb = BitConverter.GetBytes(aa);
-                                this.Send(bb);
+                                int pong = Convert.ToInt32("A", 16);
+                                byte[] frame = BitConverter.GetBytes(pong);
+                                this.Send(frame);
                                 if (Util.WriteDebugLog) LogManage.WriteLogKS("旷视-ping", "设备-" + sn + "ping，返回客户端pong :" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                             }
                             else
                             {
-                                byte[] bb = Encoding.UTF8.GetBytes(deviceReq);
-                                this.Send(bb);
+                                byte[] frame = Encoding.UTF8.GetBytes(deviceReq);
+                                this.Send(frame);
                                 if (Util.WriteDebugLog) LogManage.WriteLogKS("旷视-ping", "设备-" + sn + " webApi请求 :" + deviceReq);
                             }
                         }
                         else
                         {
-                            int aa = Convert.ToInt32("A", 16);
-                            byte[] bb = BitConverter.GetBytes(aa);
-                            this.Send(bb);
+                            int pong = Convert.ToInt32("A", 16);
+                            byte[] frame = BitConverter.GetBytes(pong);
+                            this.Send(frame);
                             LogManage.WriteLogKS("旷视-ping", "设备-" + sn + "不存在，设备ping，返回客户端pong :" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         }
 
@@ -208,8 +206,8 @@ namespace BLL.MegVii
                         DealComID(sn, info, ref deviceReq);
                         if (deviceReq != "")
                         {
-                            byte[] bb = Encoding.UTF8.GetBytes(deviceReq);
-                            this.Send(bb);
+                            byte[] frame = Encoding.UTF8.GetBytes(deviceReq);
+                            this.Send(frame);
                             if (Util.WriteDebugLog) LogManage.WriteLogKS("旷视-ping", "设备-" + sn + " webApi请求 :" + deviceReq);
                         }
                         break;
@@ -219,7 +217,7 @@ namespace BLL.MegVii
             }
             catch (System.Exception ex)
             {
-                LogManage.WriteLogKS("旷视-ping", "设备-" + sn + " 请求异常 :" + ex.Message + ex.StackTrace + "  JSON:" + str);
+                LogManage.WriteLogKS("旷视-ping", "设备-" + sn + " 请求异常 :" + ex.Message + ex.StackTrace + "  JSON:" + message);
             }
             finally
             {
@@ -681,7 +679,7 @@ namespace BLL.MegVii
                             com.Log(string.Format("{0}-获取人员信息{1}", mac.machine_sn, retJson), LogType.INFO);
                             LogManage.WriteLogKS("旷视-获取人员信息", string.Format("{0}-获取人员信息{1}", mac.machine_sn, retJson));
                             SetComID(mac, comid, EnuCommandNum._105);
-                            string snSort = GetCommid_sn(comid.ToString(), mac.machine_sn);
+                            GetCommid_sn(comid.ToString(), mac.machine_sn);
                         }
                         else
                         {
@@ -825,8 +823,8 @@ namespace BLL.MegVii
             string retStr = "";
             if (retJson != "")
             {
-                byte[] bb = Encoding.UTF8.GetBytes(retJson);
-                retStr = retUrl + "Host:localhost\r\nContent-Length:" + bb.Length + "\r\nContent-Type:application/json\r\n\r\n" + retJson;
+                byte[] bodyBytes = Encoding.UTF8.GetBytes(retJson);
+                retStr = retUrl + "Host:localhost\r\nContent-Length:" + bodyBytes.Length + "\r\nContent-Type:application/json\r\n\r\n" + retJson;
             }
             else
             {
