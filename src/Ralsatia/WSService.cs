@@ -15,12 +15,12 @@ namespace BLL.Ralsatia
         /// <summary>
         /// 设备端口
         /// </summary>
-        public static int port = ConfigurationManager.AppSettings["WSRalsatiaPort"] == null ? 8445 : int.Parse(ConfigurationManager.AppSettings["WSRalsatiaPort"].ToString());
+        public static int port = ConfigurationManager.AppSettings["WSRalsatiaPort"] == null ? 8445 : int.Parse(ConfigurationManager.AppSettings["WSRalsatiaPort"]);
 
-        public static string WSServiceUrl = ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : ConfigurationManager.AppSettings["WSServiceUrl"].ToString();
+        public static string WSServiceUrl = ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : ConfigurationManager.AppSettings["WSServiceUrl"];
 
 
-        public static void ClientBack(object obj1)
+        public static void ClientBack(object state)
         {
         }
 
@@ -32,8 +32,7 @@ namespace BLL.Ralsatia
         {
             // Returns a value from 1000000 to 9999998, since the upper bound of Next is exclusive.
             Random ro = new Random();
-            int a = ro.Next(1000000, 9999999);  //返回区间[1000000，9999999)之间的整数
-            return a;
+            return ro.Next(1000000, 9999999);  //返回区间[1000000，9999999)之间的整数
         }
 
         /// <summary>
