@@ -58,13 +58,13 @@ namespace BLL.Ralsatia
                 {
                    
                         //解析收到的请求内容
-                        string[] aryFirst = msg.Split(new string[] { "\r\n" }, StringSplitOptions.None);
-                        string strTemp = "";
-                        string strTemp1 = "";
-                        for (int i = 0; i < aryFirst.Length; i++)
+                        string[] lines = msg.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                        string line = "";
+                        string randomText = "";
+                        for (int i = 0; i < lines.Length; i++)
                         {
                             //解析请求内容
-                            strTemp = aryFirst[i];
+                            line = lines[i];
                             // The first line must look like "<number>&<request line>", for example
                             // "1234567&POST /x HTTP/1.1" gives random 1234567. With no "&",
                             // Substring gets -1 and throws; a non-numeric prefix makes int.Parse
@@ -72,36 +72,36 @@ namespace BLL.Ralsatia
                             if (i == 0)
                             {
                                 evetType = "random";
-                                strTemp1 = strTemp.Substring(0, strTemp.IndexOf("&"));
-                                info.random = int.Parse(strTemp1);
-                                info.PostMethod = strTemp;
+                                randomText = line.Substring(0, line.IndexOf("&"));
+                                info.random = int.Parse(randomText);
+                                info.PostMethod = line;
                             }
-                            else if (strTemp.IndexOf("Content-Type") == 0)
+                            else if (line.IndexOf("Content-Type") == 0)
                             {
-                                info.ContentType = strTemp;
+                                info.ContentType = line;
                             }
-                            else if (strTemp.IndexOf("Connection") == 0)
+                            else if (line.IndexOf("Connection") == 0)
                             {
-                                info.Connection = strTemp;
+                                info.Connection = line;
                             }
-                            else if (strTemp.IndexOf("User-Agent") == 0)
+                            else if (line.IndexOf("User-Agent") == 0)
                             {
-                                info.UserAgent = strTemp;
+                                info.UserAgent = line;
                             }
-                            else if (strTemp.IndexOf("Content-Length") == 0)
+                            else if (line.IndexOf("Content-Length") == 0)
                             {
-                                info.ContentLength = strTemp;
+                                info.ContentLength = line;
                             }
-                            else if (strTemp.IndexOf("{") == 0 && strTemp.IndexOf("}") > 0)
+                            else if (line.IndexOf("{") == 0 && line.IndexOf("}") > 0)
                             {
-                                info.Body = strTemp;
+                                info.Body = line;
 
                                 //请求返回
-                                if (strTemp.IndexOf("password") > 0)
+                                if (line.IndexOf("password") > 0)
                                 {
                                     evetType = "login";
                                 }
-                                else if (strTemp.IndexOf("errors") > 0)
+                                else if (line.IndexOf("errors") > 0)
                                 {
                                     evetType = "result";
                                 }
@@ -110,9 +110,9 @@ namespace BLL.Ralsatia
                                     // The key format "<deviceSN>-<random>" must match how entries
                                     // are added to MegViiLock.dicSnComidType, or replies are not
                                     // recognised as results.
-                                    string sn = string.Format("{0}-{1}", deviceSN, info.random);
+                                    string key = string.Format("{0}-{1}", deviceSN, info.random);
 
-                                    if (MegViiLock.dicSnComidType.ContainsKey(sn))
+                                    if (MegViiLock.dicSnComidType.ContainsKey(key))
                                     {
                                         evetType = "result";
                                     }
@@ -120,8 +120,8 @@ namespace BLL.Ralsatia
                             }
                             else if (info.random > 0)
                             {
-                                string sn = string.Format("{0}-{1}", deviceSN, info.random);
-                                if (MegViiLock.dicSnComidType.ContainsKey(sn))
+                                string key = string.Format("{0}-{1}", deviceSN, info.random);
+                                if (MegViiLock.dicSnComidType.ContainsKey(key))
                                 {
                                     evetType = "result";
                                 }
@@ -140,7 +140,7 @@ namespace BLL.Ralsatia
             {
                 return;
             }
-            var deviceId = this.ID;
+            var sessionId = this.ID;
             /*构造响应*/
             string typeName = "";
             try
@@ -157,7 +157,7 @@ namespace BLL.Ralsatia
                         // An empty string encodes to zero bytes, so the ping answer is an empty
                         // binary frame.
                         byte[] retStrBytes = Encoding.UTF8.GetBytes(retStr);
-                        this.Sessions.SendTo(retStrBytes, deviceId);
+                        this.Sessions.SendTo(retStrBytes, sessionId);
                         if (DBUtility.Util.WriteDebugLog)
                         {
                             LogManage.WriteLog11("旷视-ping", "设备-" + deviceSN + " webApi请求 :" + retStr);
@@ -201,8 +201,8 @@ namespace BLL.Ralsatia
             if (retJson != "")
             {
                 // Content-Length counts UTF-8 bytes, so a body of "é" gives 2, not 1.
-                byte[] a = System.Text.Encoding.UTF8.GetBytes(retJson);
-                msg = retUrl + "Host:localhost\r\nContent-Length:" + a.Length
+                byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(retJson);
+                msg = retUrl + "Host:localhost\r\nContent-Length:" + bodyBytes.Length
                     + "\r\nContent-Type:application/json\r\n\r\n" + retJson;
 
             }
@@ -223,8 +223,8 @@ namespace BLL.Ralsatia
         /// </summary>
         public string GetCacheSession_id(string sn, string val)
         {
-            var flag = string.Format("MegViiGetCacheSession_id_{0}", sn);
-            var obj = DataCache.GetCache(flag);
+            var key = string.Format("MegViiGetCacheSession_id_{0}", sn);
+            var obj = DataCache.GetCache(key);
             string newVal = "";
             if (obj != null)
             {
@@ -239,7 +239,7 @@ namespace BLL.Ralsatia
                         if (obj == null && !string.IsNullOrWhiteSpace(val))
                         {
                             newVal = val;
-                            DataCache.SetCache(flag, val, DateTime.Now.AddMinutes(5), TimeSpan.Zero);   // 5分钟不违约
+                            DataCache.SetCache(key, val, DateTime.Now.AddMinutes(5), TimeSpan.Zero);   // 5分钟不违约
                         }
                    
 
