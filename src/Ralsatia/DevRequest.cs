@@ -164,7 +164,7 @@ namespace BLL.Ralsatia
                 //数据库中修改设备信息
                 try
                 {
-                    string strWhere = "";
+                    string sql = "";
                     string edition = string.Format("{0}.{1}.{2}.{3}",
                         root.@params.ProdType, //【ProdType】[string]：设备的产品类型。
                         root.@params.ProdName, //【ProdName】[string]：设备的产品名称。
@@ -172,13 +172,13 @@ namespace BLL.Ralsatia
                         root.@params.DeviceVerDate.Replace("-", ""));
                     if (DBUtility.Util.SiteAndAttendance == "1")
                     {
-                        strWhere = string.Format("UPDATE Machines SET edition='{0}',CNTTimes=getdate() WHERE machine_sn='{1}' and Area='{2}'", SqlText(edition), mac.machine_sn, mac.DeptID);
-                        DBUtility.DbHelperSQL.ExecuteSql(strWhere);
+                        sql = string.Format("UPDATE Machines SET edition='{0}',CNTTimes=getdate() WHERE machine_sn='{1}' and Area='{2}'", SqlText(edition), mac.machine_sn, mac.DeptID);
+                        DBUtility.DbHelperSQL.ExecuteSql(sql);
                     }
                     else
                     {
-                        strWhere = string.Format("UPDATE {0}Machines SET edition='{1}',CNTTimes=getdate() WHERE machine_sn='{2}'", mac.DBNameStr, SqlText(edition), mac.machine_sn);
-                        DBUtility.DbHelperSQL.ExecuteSql(strWhere);
+                        sql = string.Format("UPDATE {0}Machines SET edition='{1}',CNTTimes=getdate() WHERE machine_sn='{2}'", mac.DBNameStr, SqlText(edition), mac.machine_sn);
+                        DBUtility.DbHelperSQL.ExecuteSql(sql);
                     }
 
                 }
@@ -218,47 +218,47 @@ namespace BLL.Ralsatia
                 //获取数据库时间
                 KqJLDeal.AddDBTime(mac);
 
-                DAL.Ralsatia.GetRequest ya = new DAL.Ralsatia.GetRequest(mac);
-                retJson = ya.GetStartdev(mac.machine_sn);
+                DAL.Ralsatia.GetRequest request = new DAL.Ralsatia.GetRequest(mac);
+                retJson = request.GetStartdev(mac.machine_sn);
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetdevTime(mac.machine_sn);
+                    retJson = request.GetdevTime(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDeleteAll(mac.machine_sn);
+                    retJson = request.GetDeleteAll(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDeleteallemps(mac.machine_sn);
+                    retJson = request.GetDeleteallemps(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDeleteempsItem(mac.machine_sn);
+                    retJson = request.GetDeleteempsItem(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetAddempsItemNew(mac.machine_sn);
+                    retJson = request.GetAddempsItemNew(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDevsUser(mac.machine_sn);
+                    retJson = request.GetDevsUser(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDownjl(mac.machine_sn);
+                    retJson = request.GetDownjl(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetOpenDoor(mac.machine_sn);
+                    retJson = request.GetOpenDoor(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDevsInform(mac.machine_sn);
+                    retJson = request.GetDevsInform(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson))
                 {
-                    retJson = ya.GetDeleteAll(mac.machine_sn);
+                    retJson = request.GetDeleteAll(mac.machine_sn);
                 }
                 if (string.IsNullOrWhiteSpace(retJson) || retJson.Length < 5)
                 {
@@ -293,7 +293,7 @@ namespace BLL.Ralsatia
                 if (root.result == 0)
                 {
                     //将数据写入到表MachineEmp里
-                    string strValues = "";
+                    string sql = "";
                     //判断读取是否为空，为空且之前有数据则删除设备存储的考勤机人员
                     if (root.@params != null)
                     {
@@ -307,32 +307,32 @@ namespace BLL.Ralsatia
                                     {
                                         if (DBUtility.Util.SiteAndAttendance == "1")
                                         {
-                                            strValues = string.Format("DELETE {2}MachineEmp WHERE machine_sn='{0}' AND DeptID={1}  ", mac.machine_sn, mac.DeptID, mac.DBNameStr);
-                                            DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                            sql = string.Format("DELETE {2}MachineEmp WHERE machine_sn='{0}' AND DeptID={1}  ", mac.machine_sn, mac.DeptID, mac.DBNameStr);
+                                            DBUtility.DbHelperSQL.ExecuteSql(sql);
                                             //同时更新设备信息
-                                            strValues = string.Format("UPDATE Machines SET usercount='{0}' WHERE machine_sn='{1}' and Area='{2}'", root.@params.PersonIDCount, mac.machine_sn, mac.DeptID);
-                                            DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                            sql = string.Format("UPDATE Machines SET usercount='{0}' WHERE machine_sn='{1}' and Area='{2}'", root.@params.PersonIDCount, mac.machine_sn, mac.DeptID);
+                                            DBUtility.DbHelperSQL.ExecuteSql(sql);
                                         }
                                         else
                                         {
-                                            strValues = string.Format("DELETE {1}MachineEmp WHERE machine_sn='{0}'  ", mac.machine_sn, mac.DBNameStr);
-                                            DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                            sql = string.Format("DELETE {1}MachineEmp WHERE machine_sn='{0}'  ", mac.machine_sn, mac.DBNameStr);
+                                            DBUtility.DbHelperSQL.ExecuteSql(sql);
                                             //同时更新设备信息
-                                            strValues = string.Format("UPDATE {0}Machines SET usercount='{1}' WHERE machine_sn='{2}'", mac.DBNameStr, root.@params.PersonIDCount, mac.machine_sn);
-                                            DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                            sql = string.Format("UPDATE {0}Machines SET usercount='{1}' WHERE machine_sn='{2}'", mac.DBNameStr, root.@params.PersonIDCount, mac.machine_sn);
+                                            DBUtility.DbHelperSQL.ExecuteSql(sql);
                                         }
                                     }
                                     if (DBUtility.Util.SiteAndAttendance == "1")
                                     {
-                                        string str = @"INSERT INTO dbo.MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,DeptID,hasface,comid) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}','{7}',{8})";
-                                        strValues = string.Format(str, mac.machine_sn, SqlText(root.@params.PersonIDs[i]), "", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "未知", "未知", mac.DeptID, -1, root.req_id);
-                                        DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                        string sqlFormat = @"INSERT INTO dbo.MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,DeptID,hasface,comid) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}','{7}',{8})";
+                                        sql = string.Format(sqlFormat, mac.machine_sn, SqlText(root.@params.PersonIDs[i]), "", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "未知", "未知", mac.DeptID, -1, root.req_id);
+                                        DBUtility.DbHelperSQL.ExecuteSql(sql);
                                     }
                                     else
                                     {
-                                        string str = @" INSERT INTO {6}MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,hasface,comid,face_template) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{7}',{8},'{9}')";
-                                        strValues = string.Format(str, mac.machine_sn, SqlText(root.@params.PersonIDs[i]), "", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "未知", "未知", mac.DBNameStr, -1, root.req_id, "");
-                                        DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                        string sqlFormat = @" INSERT INTO {6}MachineEmp(machine_sn,Kaoqinhao,MacEmpName,AddTime,IC,IdCard,hasface,comid,face_template) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{7}',{8},'{9}')";
+                                        sql = string.Format(sqlFormat, mac.machine_sn, SqlText(root.@params.PersonIDs[i]), "", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "未知", "未知", mac.DBNameStr, -1, root.req_id, "");
+                                        DBUtility.DbHelperSQL.ExecuteSql(sql);
                                     }
 
                                 }
@@ -353,19 +353,19 @@ namespace BLL.Ralsatia
                             {
                                 if (DBUtility.Util.SiteAndAttendance == "1")
                                 {
-                                    strValues = string.Format("DELETE {2}MachineEmp WHERE machine_sn='{0}' AND DeptID={1}  ", mac.machine_sn, mac.DeptID, mac.DBNameStr);
-                                    DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                    sql = string.Format("DELETE {2}MachineEmp WHERE machine_sn='{0}' AND DeptID={1}  ", mac.machine_sn, mac.DeptID, mac.DBNameStr);
+                                    DBUtility.DbHelperSQL.ExecuteSql(sql);
                                     //同时更新设备信息
-                                    strValues = string.Format("UPDATE Machines SET usercount='{0}' WHERE machine_sn='{1}' and Area='{2}'", 0, mac.machine_sn, mac.DeptID);
-                                    DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                    sql = string.Format("UPDATE Machines SET usercount='{0}' WHERE machine_sn='{1}' and Area='{2}'", 0, mac.machine_sn, mac.DeptID);
+                                    DBUtility.DbHelperSQL.ExecuteSql(sql);
                                 }
                                 else
                                 {
-                                    strValues = string.Format("DELETE {1}MachineEmp WHERE machine_sn='{0}'  ", mac.machine_sn, mac.DBNameStr);
-                                    DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                    sql = string.Format("DELETE {1}MachineEmp WHERE machine_sn='{0}'  ", mac.machine_sn, mac.DBNameStr);
+                                    DBUtility.DbHelperSQL.ExecuteSql(sql);
                                     //同时更新设备信息
-                                    strValues = string.Format("UPDATE {0}Machines SET usercount='{1}' WHERE machine_sn='{2}'", mac.DBNameStr, 0, mac.machine_sn);
-                                    DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                                    sql = string.Format("UPDATE {0}Machines SET usercount='{1}' WHERE machine_sn='{2}'", mac.DBNameStr, 0, mac.machine_sn);
+                                    DBUtility.DbHelperSQL.ExecuteSql(sql);
                                 }
                             }
                             catch (Exception ex)
@@ -524,13 +524,13 @@ namespace BLL.Ralsatia
             }
         }
         //更新指令状态
-        public static void Updata(int newOperSing, int comid, string mge, Model.LTPCache mac)
+        public static void Updata(int newOperSing, int comid, string remark, Model.LTPCache mac)
         {
             try
             {
-                if (mge == null) mge = "";
-                string strValues = string.Format("UPDATE  {4}MachineOperComm SET OperSing={0},remark='{1}',OperTime='{2}' WHERE  ID={3}", newOperSing, mge.Replace("'", ""), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), comid, mac.DBNameStr);
-                DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                if (remark == null) remark = "";
+                string sql = string.Format("UPDATE  {4}MachineOperComm SET OperSing={0},remark='{1}',OperTime='{2}' WHERE  ID={3}", newOperSing, remark.Replace("'", ""), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), comid, mac.DBNameStr);
+                DBUtility.DbHelperSQL.ExecuteSql(sql);
 
             }
             catch (Exception ex)
@@ -565,8 +565,8 @@ namespace BLL.Ralsatia
                     {
                         Model.Ralsatia.getPersonsById.Persons Per = root.@params.Persons[0];
                         rev.@params = new Model.Ralsatia.getPersonsById_back.Params();
-                        string strPerID = string.Format("{0}|{1}", mac.DBName, Per.PersonID);
-                        Model.Ralsatia.BasePersons person = DAL.cache.GetCacheEmp(strPerID, null);
+                        string empKey = string.Format("{0}|{1}", mac.DBName, Per.PersonID);
+                        Model.Ralsatia.BasePersons person = DAL.cache.GetCacheEmp(empKey, null);
 
                         if (person == null)
                         {
@@ -637,10 +637,10 @@ namespace BLL.Ralsatia
                     else if (root.result == 200 && root.errMsg == "人员不存在")
                     {
                         Updata(root.req_id, "人员不存在", mac);
-                        string comid = DAL.cache.GetCacheEmpComid(deviceId, root.req_id, "");
-                        if (!string.IsNullOrWhiteSpace(comid))
+                        string personId = DAL.cache.GetCacheEmpComid(deviceId, root.req_id, "");
+                        if (!string.IsNullOrWhiteSpace(personId))
                         {
-                            DAL.cache.GetCacheEmpStatus(deviceId, comid, 1);
+                            DAL.cache.GetCacheEmpStatus(deviceId, personId, 1);
                         }
                         root.errMsg = "无有效人员";
                         root.result = 98;
@@ -676,13 +676,13 @@ namespace BLL.Ralsatia
             }
         }
         //更新指令状态
-        public static void Updata(int comid, string mge, Model.LTPCache mac)
+        public static void Updata(int comid, string remark, Model.LTPCache mac)
         {
             try
             {
-                if (mge == null) mge = "";
-                string strValues = string.Format("UPDATE  {3}MachineOperComm SET remark='{0}',OperTime='{1}' WHERE  ID={2}", mge.Replace("'", ""), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), comid, mac.DBNameStr);
-                DBUtility.DbHelperSQL.ExecuteSql(strValues);
+                if (remark == null) remark = "";
+                string sql = string.Format("UPDATE  {3}MachineOperComm SET remark='{0}',OperTime='{1}' WHERE  ID={2}", remark.Replace("'", ""), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), comid, mac.DBNameStr);
+                DBUtility.DbHelperSQL.ExecuteSql(sql);
 
             }
             catch (Exception ex)
