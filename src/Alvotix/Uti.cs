@@ -30,8 +30,7 @@ namespace BLL.Alvotix
             Array.Sort(arrStr, StringComparer.Ordinal);
             byte[] password = Encoding.UTF8.GetBytes(WEBSOCKET_ENCRYPT_PASSWORD); 
             string str = string.Format("[{0}, {1}, {2}, {3}]", arrStr[0], arrStr[1], arrStr[2], arrStr[3]);
-            string sign = DBUtility.Util.AesEncrypt(str, password);
-            return sign;
+            return DBUtility.Util.AesEncrypt(str, password);
         }
 
         /// <summary>
@@ -43,10 +42,9 @@ namespace BLL.Alvotix
             string timestamp= DBUtility.DateTimeUtil.DateTimeToLongTimeStamp(DateTime.Now).ToString();
             string nonce_str=new Random().Next(100000, 999999).ToString();
 
-            string sign = aesCrypto(sn, cmd.ToString(), timestamp, nonce_str);
+            string sign = aesCrypto(sn, cmd, timestamp, nonce_str);
 
-            OpenSecret retOpenSecret = new OpenSecret() { nonce = nonce_str, timestamp = timestamp, sign = sign,sn=sn };
-            return retOpenSecret;
+            return new OpenSecret() { nonce = nonce_str, timestamp = timestamp, sign = sign,sn=sn };
         }
 
         

@@ -64,8 +64,8 @@ namespace BLL.Alvotix
     }
     public class WSService
     {
-        public static int port = ConfigurationManager.AppSettings["WSServicePort"] == null ? 8443 : int.Parse(ConfigurationManager.AppSettings["WSServicePort"].ToString());
-        public static string WSServiceUrl = ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : ConfigurationManager.AppSettings["WSServiceUrl"].ToString();
+        public static int port = ConfigurationManager.AppSettings["WSServicePort"] == null ? 8443 : int.Parse(ConfigurationManager.AppSettings["WSServicePort"]);
+        public static string WSServiceUrl = ConfigurationManager.AppSettings["WSServiceUrl"] == null ? "127.0.0.1" : ConfigurationManager.AppSettings["WSServiceUrl"];
         public static void StartListening()
         {
             try
