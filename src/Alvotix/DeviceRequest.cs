@@ -14,7 +14,6 @@ namespace BLL.Alvotix
          public static string handleRegister(Root ret)
         {
             Model.Alvotix.CallBack.Root retObj = new Model.Alvotix.CallBack.Root();
-            string result = "";
             try
             {
                 Model.LTPCache ltpCache = cache.GetCache(ret.openSecret.sn);
@@ -58,8 +57,7 @@ namespace BLL.Alvotix
             finally
             {
             }
-            result = JsonConvert.SerializeObject(retObj);
-            return result;
+            return JsonConvert.SerializeObject(retObj);
         }
 
 
@@ -71,7 +69,6 @@ namespace BLL.Alvotix
         public static string subscribe_group(Root ret)
         {
             Model.Alvotix.CallBack.Root_Header retObj = new Model.Alvotix.CallBack.Root_Header();
-            string result = "";
             try
             {
                 string tokenId = DBUtility.Util.YFEncode(ret.openSecret.sn);
@@ -107,8 +104,7 @@ namespace BLL.Alvotix
             finally
             {
             }
-            result = JsonConvert.SerializeObject(retObj);
-            return result;
+            return JsonConvert.SerializeObject(retObj);
         }
 
          /// <summary>
@@ -131,15 +127,15 @@ namespace BLL.Alvotix
                     {
                         if(!string.IsNullOrEmpty(ret.body.qrcode))
                         {
-                            string Time = "";
                             string empId = "";
-                            string workCode = "";
-                            string tel = "";
+                            string gonghao = "";
+                            string kaoqinhao = "";
+                            string shenfenzheng = "";
                             string empName = "";
                             bool isVisitor = false; //是否是访客
 
-                            BLL.EmpInfo.GetEmpByCardNum(ltpCache, ret.body.qrcode, ref Time,ref workCode, ref empId, ref tel, ref empName,ref isVisitor);
-                            if(Time!="")//等于空字符串表示未找到
+                            BLL.EmpInfo.GetEmpByCardNum(ltpCache, ret.body.qrcode, ref empId,ref kaoqinhao, ref gonghao, ref shenfenzheng, ref empName,ref isVisitor);
+                            if(empId!="")//等于空字符串表示未找到
                             {
                                 if(isVisitor && ltpCache.EnableFk != "1") //访客禁止开门
                                 {
@@ -165,11 +161,11 @@ namespace BLL.Alvotix
                                         recog_type = 1,
                                         sn = ltpCache.machine_sn,
                                         temperature = "",
-                                        user_id = workCode//note：：用工号作为用户id
+                                        user_id = kaoqinhao//note：：用考勤号作为用户id
                                     };
                                     acceptLogsItems.Add(logsItem);
                                     string uploadMsg = "";
-                                    KqJLUpload.AddJL(ltpCache, acceptLogsItems, int.Parse(Time), empId, empName, siteConfig, serverPicPath, ref uploadMsg); 
+                                    KqJLUpload.AddJL(ltpCache, acceptLogsItems, int.Parse(empId), gonghao, empName, siteConfig, serverPicPath, ref uploadMsg); 
                                     retObj.errcode = (int)Model.Alvotix.CallBack.EnuCode.OK;
                                     retObj.errmsg = Model.Alvotix.CallBack.EnuCode.OK.ToString();
                                     retObj.headers.req_id = ret.headers.req_id;
@@ -251,7 +247,7 @@ namespace BLL.Alvotix
             Model.Alvotix.CallBack.Root_Header retObj = new Model.Alvotix.CallBack.Root_Header();
             Root_Cmd retObj_cmd = new Root_Cmd();
             string result = "";
-            int OperSing = 0;
+            int comid = 0;
             try
             {
                 bool flag = Uti.checkSecret(ret.openSecret, ret.cmd);
@@ -261,19 +257,19 @@ namespace BLL.Alvotix
                     Model.LTPCache ltpCache = cache.GetCache(ret.openSecret.sn);
                     if (ltpCache != null)
                     {
-                        DAL.GetRequest dalPength = new DAL.GetRequest(ltpCache, false);
+                        DAL.GetRequest request = new DAL.GetRequest(ltpCache, false);
                         
                         #region//通知开门
                         string sqlStr = string.Format("SELECT top 1 ID FROM [{0}].dbo.MachineOperComm WHERE machine_sn=@machine_sn AND CommandNum=201 AND OperSing=0", ltpCache.DBName);
                         object obj = DBUtility.DbHelperSQL.GetSingle(sqlStr, new System.Data.SqlClient.SqlParameter("@machine_sn", ltpCache.machine_sn));
                         if (obj != null)
                         {
-                            OperSing = Convert.ToInt32(obj);
+                            comid = Convert.ToInt32(obj);
                             retObj_cmd.cmd = DeviceRequest.CmdEnum.open_door.ToString();
                             retObj_cmd.headers.req_id = ret.headers.req_id;
                             retObj_cmd.openSecret = Uti.getOpenSecret(ltpCache.machine_sn, retObj_cmd.cmd);
 
-                            dalPength.Updata(1, OperSing, "WebSocket执行成功");//websocket改变单据状态
+                            request.Updata(1, comid, "WebSocket执行成功");//websocket改变单据状态
                         }
                         else//通知设备重启
                         {
@@ -281,12 +277,12 @@ namespace BLL.Alvotix
                             obj=DBUtility.DbHelperSQL.GetSingle(sqlStr, new System.Data.SqlClient.SqlParameter("@machine_sn", ltpCache.machine_sn));
                             if (obj != null)
                             {
-                                OperSing = Convert.ToInt32(obj);
+                                comid = Convert.ToInt32(obj);
                                 retObj_cmd.cmd = DeviceRequest.CmdEnum.restart_device.ToString();
                                 retObj_cmd.headers.req_id = ret.headers.req_id;
                                 retObj_cmd.openSecret = Uti.getOpenSecret(ltpCache.machine_sn, retObj_cmd.cmd);
 
-                                dalPength.Updata(1, OperSing, "WebSocket执行成功");//websocket改变单据状态
+                                request.Updata(1, comid, "WebSocket执行成功");//websocket改变单据状态
                             }
                         }
                         #endregion
@@ -313,7 +309,7 @@ namespace BLL.Alvotix
             {
             }
 
-            if(OperSing>0)//如果有要执行的命令
+            if(comid>0)//如果有要执行的命令
             {
                 result = JsonConvert.SerializeObject(retObj_cmd);
             }
