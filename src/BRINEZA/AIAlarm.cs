@@ -195,7 +195,7 @@ namespace BLL.BRINEZA
             {
                 // The existence check keeps each unknown serial to a single row.
                 string sql = "if not exists(select 8 from dbo.Machines_sn where machine_sn=@sn) INSERT INTO dbo.Machines_sn ( machine_sn )VALUES ( @sn )";
-                int flag = DBUtility.DbHelperSQL.ExecuteSql(sql, new SqlParameter("@sn", sn ?? ""));
+                DBUtility.DbHelperSQL.ExecuteSql(sql, new SqlParameter("@sn", sn ?? ""));
             }
             catch (Exception)
             {
@@ -286,7 +286,7 @@ namespace BLL.BRINEZA
                         }
                     }
                     model.EnableFk = dr["EnableFk"].ToString();
-                    // This assignment runs in every mode and overwrites the value set at line 245.
+                    // This assignment runs in every mode and overwrites the value set above.
                     // The mode "2" query supplies 0 for inout.
                     model.inout = int.Parse(dr["inout"].ToString());
                     model.machine_sn = dr["machine_sn"].ToString();
@@ -377,13 +377,13 @@ namespace BLL.BRINEZA
             DAL.YSAI.AIAlarm dbAIAlarm = new DAL.YSAI.AIAlarm();
             // The ip argument is passed as empty, so a channel created from an alert has an empty
             // IP.
-            Model.LTPCache temp = GenMac(macZJ, model.SourceID.ToString(), model.SourceName, "");
-            if (temp != null)
+            Model.LTPCache channel = GenMac(macZJ, model.SourceID.ToString(), model.SourceName, "");
+            if (channel != null)
             {
                 string siteAndAttendance = DAL.cache.GetSiteAndAttendance();
                 Model.YSAI.AIAlarm modelAIAlarm = new Model.YSAI.AIAlarm();
                 modelAIAlarm.DeptID = macZJ.DeptID;
-                modelAIAlarm.MachineID = temp.ID;
+                modelAIAlarm.MachineID = channel.ID;
                 // The box timestamp is in seconds and is turned into the check time.
                 modelAIAlarm.CheckTime = DBUtility.Util.TicksToDateBySeconds(model.TimeStamp);
                 modelAIAlarm.AlarmType = AIAlarmType(model.AlarmType);
