@@ -293,7 +293,6 @@ namespace BLL.BRINEZA
                         if (DBUtility.Util.Base64StringToImage(model.BigImage.Image, currFilePath, SavePhotoPath) != null)
                         {
                             modelAlarm.AlarmPicture1 = relativePath.Replace("\\", "/");
-                            modelAlarm.AlarmPicture1 = modelAlarm.AlarmPicture1;
                         }
                     }
                 }
@@ -331,7 +330,6 @@ namespace BLL.BRINEZA
                             // AlarmPicture2 holds the small face image and AlarmPicture1 holds the
                             // panorama.
                             modelAlarm.AlarmPicture2 = relativePath.Replace("\\", "/");
-                            modelAlarm.AlarmPicture2 = modelAlarm.AlarmPicture2;
                         }
                     }
                 }
