@@ -38,8 +38,8 @@ namespace BLL.BRINEZA
                 {
                     // Url.get is used here as a value, without a library id, unlike the
                     // per-library paths in Person.
-                    string peturl = "http://" + ip + Url.get;
-                    string result = Util.DoGet(peturl, Token, "UTF-8");
+                    string url = "http://" + ip + Url.get;
+                    string result = Util.DoGet(url, Token, "UTF-8");
                     GRoot re = JsonConvert.DeserializeObject<GRoot>(result);
                     if (re.code == 200)
                     {
