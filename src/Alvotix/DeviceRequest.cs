@@ -26,7 +26,7 @@ namespace BLL.Alvotix
                         /* 
                          1: register方法请求后，返回一个token值，这个token值是为了让设备端回复后，服务端能够获取到设备端回复的token值（设备端回复命令可以使用subscribe_group来回复）；
                          */
-                        retObj.errcode = 0;
+                        retObj.errcode = (int)Model.Alvotix.CallBack.EnuCode.OK;
                         retObj.errmsg = Model.Alvotix.CallBack.EnuCode.OK.ToString();
                         retObj.headers.req_id = ret.headers.req_id;
                         retObj.body.token = DBUtility.Util.YFEncode(ret.openSecret.sn); //加密 
@@ -77,7 +77,7 @@ namespace BLL.Alvotix
                     bool flag = Uti.checkSecret(ret.openSecret, ret.cmd);
                     if (flag)
                     {
-                        retObj.errcode = 0;
+                        retObj.errcode = (int)Model.Alvotix.CallBack.EnuCode.OK;
                         retObj.errmsg = Model.Alvotix.CallBack.EnuCode.OK.ToString();
                         retObj.headers.req_id = ret.headers.req_id;
                     }
