@@ -773,13 +773,13 @@ namespace BLL
             string comid = "";
            
            
-            string operateType = "";
+            string commandNum = "";
 
-            string visitor_eTime = "";
-            string visitor_bTime = "";
+            string liZhiRq = "";
+            string ruzhiRq = "";
 
-            string visitor_Start_date = "";
-            string visitor_End_date = "";
+            string cmdStartDate = "";
+            string cmdEndDate = "";
 
             Model.parking.uploadwhitelist uploadwhitelist = null;
             Model.parking.visitor visitor = null;
@@ -798,13 +798,13 @@ namespace BLL
                         comid = row["comid"].ToString();
 
                         isFk = bool.Parse(row["FK"].ToString());
-                        visitor_bTime = row["RuzhiRq"].ToString().Trim();
-                        visitor_eTime = row["LiZhiRq"].ToString().Trim();
+                        ruzhiRq = row["RuzhiRq"].ToString().Trim();
+                        liZhiRq = row["LiZhiRq"].ToString().Trim();
 
-                        visitor_Start_date = row["Start_date"].ToString().Trim();
-                        visitor_End_date = row["End_date"].ToString().Trim();
+                        cmdStartDate = row["Start_date"].ToString().Trim();
+                        cmdEndDate = row["End_date"].ToString().Trim();
 
-                        operateType = row["CommandNum"].ToString();
+                        commandNum = row["CommandNum"].ToString();
 
                         if (isFk)
                         {
@@ -825,25 +825,25 @@ namespace BLL
                             visitor.state = 1;
 
                             //默认本月
-                            if (visitor_Start_date != "")
+                            if (cmdStartDate != "")
                             {
-                                visitor.begin_time = DateTime.Parse(visitor_Start_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.begin_time = DateTime.Parse(cmdStartDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_bTime != "")
+                            else if (ruzhiRq != "")
                             {
-                                visitor.begin_time = DateTime.Parse(visitor_bTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.begin_time = DateTime.Parse(ruzhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
                                 visitor.begin_time = "2020-01-01 00:00:00";
                             }
-                            if (visitor_End_date != "")
+                            if (cmdEndDate != "")
                             {
-                                visitor.end_time = DateTime.Parse(visitor_End_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.end_time = DateTime.Parse(cmdEndDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_eTime != "")
+                            else if (liZhiRq != "")
                             {
-                                visitor.end_time = DateTime.Parse(visitor_eTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.end_time = DateTime.Parse(liZhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
@@ -851,7 +851,7 @@ namespace BLL
                             }
 
 
-                            if (operateType == "101" || operateType == "104")
+                            if (commandNum == "101" || commandNum == "104")
                             {
 
                                 if (DateTime.Parse(visitor.end_time) < DateTime.Now)
@@ -873,7 +873,7 @@ namespace BLL
                                 SendData(stripaddress.ToString(), sendBytes,myT);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员到佳顺车辆系统2：" + cc);
                             }
-                            else if (operateType == "103" || operateType == "105")
+                            else if (commandNum == "103" || commandNum == "105")
                             {
                                 visitor.operate_type = 3;
                                 cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
@@ -899,30 +899,30 @@ namespace BLL
                                 continue;
                             }
                             
-                            string cars = DBUtility.Util.GetMD5LowerCode(uploadwhitelist.parkid + "_" + uploadwhitelist.car_number);
+                            string plateKey = DBUtility.Util.GetMD5LowerCode(uploadwhitelist.parkid + "_" + uploadwhitelist.car_number);
                             uploadwhitelist.car_type = 0;
                             uploadwhitelist.card_type = 1;
 
                             //默认本月
-                            if (visitor_Start_date != "")
+                            if (cmdStartDate != "")
                             {
-                                uploadwhitelist.startdate = DateTime.Parse(visitor_Start_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.startdate = DateTime.Parse(cmdStartDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_bTime != "")
+                            else if (ruzhiRq != "")
                             {
-                                uploadwhitelist.startdate = DateTime.Parse(visitor_bTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.startdate = DateTime.Parse(ruzhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
                                 uploadwhitelist.startdate = "2020-01-01 00:00:00";
                             }
-                            if (visitor_End_date != "")
+                            if (cmdEndDate != "")
                             {
-                                uploadwhitelist.validdate = DateTime.Parse(visitor_End_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.validdate = DateTime.Parse(cmdEndDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_eTime != "")
+                            else if (liZhiRq != "")
                             {
-                                uploadwhitelist.validdate = DateTime.Parse(visitor_eTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.validdate = DateTime.Parse(liZhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
@@ -947,14 +947,14 @@ namespace BLL
 
                             comid = row["comid"].ToString();
                            
-                            if (!CpTcpServerLock.dicComid.ContainsKey(cars))
-                                CpTcpServerLock.dicComid.Add(cars, comid);
+                            if (!CpTcpServerLock.dicComid.ContainsKey(plateKey))
+                                CpTcpServerLock.dicComid.Add(plateKey, comid);
                             else
                             {
-                                CpTcpServerLock.dicComid[cars] = comid;
+                                CpTcpServerLock.dicComid[plateKey] = comid;
                             }
 
-                            if (operateType == "101" || operateType == "104")
+                            if (commandNum == "101" || commandNum == "104")
                             {
                                 uploadwhitelist.operate_type = 3;
                                 cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
@@ -971,7 +971,7 @@ namespace BLL
                                 SendData(stripaddress.ToString(), sendBytes,myT);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员到佳顺车辆系统2：" + cc);
                             }
-                            else if (operateType == "103" || operateType == "105")
+                            else if (commandNum == "103" || commandNum == "105")
                             {
                                 uploadwhitelist.operate_type = 3;
                                 cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
@@ -1052,25 +1052,25 @@ namespace BLL
         /// <summary>
         /// 创建车场属性
         /// </summary>
-        public void CreateUPChepaiCol(string dbNameStr,string tableName,string chepaiNum,ref string col_updatetime,ref string col_status, ref string col_error, ref string col_id,string callSoft)
+        public void CreateUPChepaiCol(string dbNameStr,string tableName,string parkNum,ref string col_updatetime,ref string col_status, ref string col_error, ref string col_id,string callSoft)
         {
             if (callSoft != "" && callSoft.IndexOf("_")<0)
             {
                 callSoft = "_" + callSoft;
             }
-            if (!IsIdentifierText(chepaiNum) || !IsIdentifierText(callSoft))
+            if (!IsIdentifierText(parkNum) || !IsIdentifierText(callSoft))
             {
-                throw new ArgumentException("车场编号包含无效字符：" + chepaiNum);
+                throw new ArgumentException("车场编号包含无效字符：" + parkNum);
             }
             //用于记录逻辑排除的操作（课测，房间不存在，车辆类型不匹配等）
-            col_id = string.Format("UP_ID_{0}{1}", chepaiNum, callSoft);
+            col_id = string.Format("UP_ID_{0}{1}", parkNum, callSoft);
 
             //2：已更新 ， 0：未更新 ， -1：异常
-            col_status = string.Format("UP_Status_{0}{1}", chepaiNum, callSoft);
+            col_status = string.Format("UP_Status_{0}{1}", parkNum, callSoft);
 
-            col_updatetime = string.Format("UP_Time_{0}{1}",chepaiNum, callSoft);
+            col_updatetime = string.Format("UP_Time_{0}{1}",parkNum, callSoft);
 
-            col_error = string.Format("UP_Error_{0}{1}",chepaiNum, callSoft);
+            col_error = string.Format("UP_Error_{0}{1}",parkNum, callSoft);
 
             string sqlStr = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -1251,16 +1251,16 @@ namespace BLL
         /// </summary>
         public static void getCloudSite( string parkid,ref string dbNameStr,ref string retStr)
         {
-            string nodp = DAL.cache.GetSiteAndAttendance();
+            string siteMode = DAL.cache.GetSiteAndAttendance();
             
 
             #region 分库处理
             string sqlItem = string.Empty;
             var key = "eCodeDic";
-            string _endDb = "";
+            string tenantDb = "";
 
-            var parkidNew = parkid.Split('-')[0].ToString();
-            if (nodp == "4")
+            var parkCode = parkid.Split('-')[0];
+            if (siteMode == "4")
             {
                 //从数据字典里面查询
                 if (parkid.Split('-').Length> 1)
@@ -1284,10 +1284,10 @@ namespace BLL
                         LTP.Common.DataCache.SetCache(key, codeNameDic, DateTime.Now.AddHours(3), TimeSpan.Zero);
                     }
 
-                    _endDb = codeNameDic[parkid.Split('-')[1].ToString()];
+                    tenantDb = codeNameDic[parkid.Split('-')[1]];
 
                     //赋值库名给全局变量，用于发送心跳包
-                    dbNameStr = _endDb + ".dbo.";
+                    dbNameStr = tenantDb + ".dbo.";
                 }
                 else
                 {
@@ -1302,9 +1302,9 @@ namespace BLL
             #endregion
 
             #region 查询车场信息
-            DAL.AllCategory def = new DAL.AllCategory(_endDb);
+            DAL.AllCategory def = new DAL.AllCategory(tenantDb);
             List<Model.AllCategory> allCategory = def.GetModelList("ParkType");
-            Model.AllCategory cat = allCategory.Where(c => c.CategoryCode.Equals(parkidNew)).FirstOrDefault();
+            Model.AllCategory cat = allCategory.Where(c => c.CategoryCode.Equals(parkCode)).FirstOrDefault();
 
             #endregion
 
