@@ -244,23 +244,23 @@ namespace BLL
                     }
                     Newtonsoft.Json.Linq.JObject jo = Newtonsoft.Json.Linq.JObject.Parse(strPack);
                     //认证报文
-                    if (((object)jo["service"]).ToString().Replace("\"", "") == "checkKey")
+                    if (jo["service"].ToString().Replace("\"", "") == "checkKey")
                     {
-                        Model.parking.checkKey chepaiDevice_checkKey = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.checkKey>(((object)jo).ToString());
+                        Model.parking.checkKey chepaiDevice_checkKey = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.checkKey>(jo.ToString());
                         getCloudSite(chepaiDevice_checkKey.parkid, ref dbNameStr, ref tempRetStr);
                         byte[] checkKeyStr = System.Text.Encoding.UTF8.GetBytes(tempRetStr);
-                        SendData(stripaddress.ToString(), checkKeyStr, mySession);
+                        SendData(stripaddress, checkKeyStr, mySession);
                     }
                     //添加车辆到指定通道返回
-                    else if (((object)jo["service"]).ToString().Replace("\"", "") == "whitelist_sync")
+                    else if (jo["service"].ToString().Replace("\"", "") == "whitelist_sync")
                     {
                         callback = false;
-                        Model.parking.whitelist_sync chepaiDevice_whitelist_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.whitelist_sync>(((object)jo).ToString());
+                        Model.parking.whitelist_sync chepaiDevice_whitelist_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.whitelist_sync>(jo.ToString());
 
                         //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                         //dbNameStr会影响发送心跳包
                         //dic_ClientSocket 的ip端口
-                        string upTypeParkid = (string)(object)LTP.Common.DataCache.GetCache(mySession.GetIpPort());
+                        string upTypeParkid = (string)LTP.Common.DataCache.GetCache(mySession.GetIpPort());
                         getCloudSite(upTypeParkid, ref dbNameStr, ref tempRetStr);
 
                         if (DBUtility.Util.ChepaiUpType == 2) //新接口标准继续处理
@@ -361,11 +361,11 @@ namespace BLL
                         }
                     }
                     //添加访客
-                    else if (((object)jo["service"]).ToString().Replace("\"", "") == "visitor_sync")
+                    else if (jo["service"].ToString().Replace("\"", "") == "visitor_sync")
                     {
                         if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "客户端visitor_sync回复：" + callback_str);
                         callback = false;
-                        Model.parking.visitor_sync chepaiDevice_visitor_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.visitor_sync>(((object)jo).ToString());
+                        Model.parking.visitor_sync chepaiDevice_visitor_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.visitor_sync>(jo.ToString());
 
                         //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                         //dbNameStr会影响发送心跳包
@@ -389,11 +389,11 @@ namespace BLL
                             }
                         }
                     }
-                    else if (((object)jo["service"]).ToString().Replace("\"", "") == "heartbeat" && !callback)
+                    else if (jo["service"].ToString().Replace("\"", "") == "heartbeat" && !callback)
                     {
                         if (heartbeatTime < DateTime.Now)
                         {
-                            Model.parking.heartbeat chepaiDevice_heartbeat = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.heartbeat>(((object)jo).ToString());
+                            Model.parking.heartbeat chepaiDevice_heartbeat = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.heartbeat>(jo.ToString());
                             LTP.Common.DataCache.SetCache(mySession.GetIpPort(), chepaiDevice_heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
 
                             //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
@@ -401,7 +401,7 @@ namespace BLL
                             //dic_ClientSocket 的ip端口
                             getCloudSite(chepaiDevice_heartbeat.parkid, ref dbNameStr, ref tempRetStr);
                             byte[] heartBeat_r = System.Text.Encoding.UTF8.GetBytes(tempRetStr);
-                            SendData(stripaddress.ToString(), heartBeat_r, mySession);//发送心跳包回复
+                            SendData(stripaddress, heartBeat_r, mySession);//发送心跳包回复
 
                             heartbeatTime = DateTime.Now.AddSeconds(4);
                             Thread thread_a = new Thread(new ParameterizedThreadStart(TheOnStartDeal));
@@ -462,7 +462,7 @@ namespace BLL
                         //dbNameStr会影响发送心跳包
                         //dic_ClientSocket 的ip端口
                         getCloudSite(chepaiDevice_heartbeat.parkid, ref dbNameStr, ref retstr);
-                        Model.parking.retCode retCode = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.retCode>(retstr.ToString());
+                        Model.parking.retCode retCode = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.retCode>(retstr);
                         if (retCode.result_code == 0)
                         {
                             //针对新通讯机制的模式
@@ -586,15 +586,15 @@ namespace BLL
                             if (Array.IndexOf(ParkTypeIDS, ck.parkid) != -1)
                             {
                                 //若记录状态为-1，则先删除卡
-                                if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "-1")
+                                if (iocarDt.Rows[i][col_status_temp].ToString() == "-1")
                                 {
                                     operate_type = "delandadd";
                                 }
-                                else if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "1")
+                                else if (iocarDt.Rows[i][col_status_temp].ToString() == "1")
                                 {
                                     operate_type = "update";
                                 }
-                                else if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "0")
+                                else if (iocarDt.Rows[i][col_status_temp].ToString() == "0")
                                 {
                                     operate_type = "add";
                                 }
@@ -602,7 +602,7 @@ namespace BLL
                             else
                             //不在通道上做删除处理，因为可以用同一个车辆类型，只是指定到哪一个车道
                             {
-                                if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "1")
+                                if (iocarDt.Rows[i][col_status_temp].ToString() == "1")
                                 {
                                     operate_type = "delete";
                                 }
@@ -639,7 +639,7 @@ namespace BLL
                                 .Append("}");
 
                             sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());
-                            SendData(stripaddress.ToString(), sendBytes,myT);//发送
+                            SendData(stripaddress, sendBytes,myT);//发送
                             
                             
                             str = new StringBuilder("");
@@ -713,7 +713,7 @@ namespace BLL
                         }
 
                         sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());
-                        SendData(stripaddress.ToString(), sendBytes,myT);//发送
+                        SendData(stripaddress, sendBytes,myT);//发送
 
                         sql = string.Format(@"update {0}EmpInfo set {1} = getdate() where  {2} = '{3}'", dbNameStr, col_updatetime_temp, callSoft_temp, SqlText(iocarDt.Rows[i][callSoft_temp]));
                         DBUtility.DbHelperSQL.ExecuteSql(sql);
@@ -767,7 +767,7 @@ namespace BLL
                     order by  mp.ID", dbNameStr, SqlText(ck.parkid));
             var iocarDt = DBUtility.DbHelperSQL.Query(sql_xm).Tables[0];
 
-            string cc = "";
+            string json = "";
           
 
             string comid = "";
@@ -860,26 +860,26 @@ namespace BLL
                                     continue;
                                 }
                                 visitor.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员-先删除到佳顺车辆系统1：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,myT);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员-先删除到佳顺车辆系统1：" + json);
 
                                 Thread.Sleep(3000);
 
                                 visitor.operate_type = 1;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员到佳顺车辆系统2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,myT);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员到佳顺车辆系统2：" + json);
                             }
                             else if (commandNum == "103" || commandNum == "105")
                             {
                                 visitor.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统访客人员车牌2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,myT);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统访客人员车牌2：" + json);
                             }
                         }
                         else
@@ -957,27 +957,27 @@ namespace BLL
                             if (commandNum == "101" || commandNum == "104")
                             {
                                 uploadwhitelist.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员-先删除到佳顺车辆系统1：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,myT);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员-先删除到佳顺车辆系统1：" + json);
 
                                 //车辆系统需要停顿几秒删除才删除干净
                                 Thread.Sleep(3000);
 
                                 uploadwhitelist.operate_type = 1;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员到佳顺车辆系统2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,myT);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员到佳顺车辆系统2：" + json);
                             }
                             else if (commandNum == "103" || commandNum == "105")
                             {
                                 uploadwhitelist.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统人员车牌2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,myT);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统人员车牌2：" + json);
                             }
                             #endregion 开始员工标准逻辑
 
