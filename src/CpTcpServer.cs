@@ -141,9 +141,9 @@ namespace BLL
             }
         }
 
-        private void ReceiveData(object sokConnectionparn)
+        private void ReceiveData(object sessionObj)
         {
-            MySession mySession = sokConnectionparn as MySession;
+            MySession mySession = sessionObj as MySession;
             Socket sokClient = mySession.TcpSocket;
             bool Flag_Read = true;
             while (Flag_Read)
@@ -201,9 +201,9 @@ namespace BLL
 
 
         #region 测试SendData
-        public bool SendData(string _endPoint, byte[] _buf, MySession myT)
+        public bool SendData(string _endPoint, byte[] _buf, MySession session)
         {
-            myT.Send(_buf);//发送数据
+            session.Send(_buf);//发送数据
             return true;
         }
         #endregion
@@ -405,8 +405,8 @@ namespace BLL
 
                             heartbeatTime = DateTime.Now.AddSeconds(4);
                             Thread thread_a = new Thread(new ParameterizedThreadStart(TheOnStartDeal));
-                            var pp = new TClientRequest(mySession, chepaiDevice_heartbeat);
-                            thread_a.Start(pp);
+                            var request = new TClientRequest(mySession, chepaiDevice_heartbeat);
+                            thread_a.Start(request);
                         }
                     }
                     else
@@ -434,30 +434,30 @@ namespace BLL
         }
         private class TClientRequest
         {
-            public TClientRequest(MySession _myT, Model.parking.heartbeat _heartbeat)
+            public TClientRequest(MySession _session, Model.parking.heartbeat _heartbeat)
             {
-                myT = _myT;
-                hartbeat = _heartbeat;
+                session = _session;
+                heartbeat = _heartbeat;
             }
-            public MySession myT { get; set; }
-            public Model.parking.heartbeat hartbeat { get; set; }
+            public MySession session { get; set; }
+            public Model.parking.heartbeat heartbeat { get; set; }
         }
-        private void TheOnStartDeal(Object objck)
+        private void TheOnStartDeal(Object requestObj)
         {
             if (!CpTcpServerLock.Processing)
             {
-                bool __lockWasTaken = false;
+                bool lockTaken = false;
                 try
                 {
-                    System.Threading.Monitor.Enter(CpTcpServerLock.objLock, ref __lockWasTaken);
+                    System.Threading.Monitor.Enter(CpTcpServerLock.objLock, ref lockTaken);
                     CpTcpServerLock.Processing = true;
 
                     try
                     {
                         string retstr = "";
                         string sql = "";
-                        var call = (TClientRequest)objck;
-                        Model.parking.heartbeat chepaiDevice_heartbeat = call.hartbeat;
+                        var request = (TClientRequest)requestObj;
+                        Model.parking.heartbeat chepaiDevice_heartbeat = request.heartbeat;
                         //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                         //dbNameStr会影响发送心跳包
                         //dic_ClientSocket 的ip端口
@@ -468,7 +468,7 @@ namespace BLL
                             //针对新通讯机制的模式
                             if (DBUtility.Util.ChepaiUpType == 2)
                             {
-                                StartSendChepai(chepaiDevice_heartbeat, dbNameStr, call.myT);
+                                StartSendChepai(chepaiDevice_heartbeat, dbNameStr, request.session);
                             }
                             else//老模式，要将车辆系统添加一个房间标识
                             {
@@ -502,7 +502,7 @@ namespace BLL
 
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("添加人员到佳顺车辆系统SQL1", sql);
                                 var dt = DBUtility.DbHelperSQL.Query(sql).Tables[0];
-                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status, col_id, col_updatetime, callSoft, call.myT);
+                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status, col_id, col_updatetime, callSoft, request.session);
 
                                 sql = @"select top 10000 e.EmpId,e.Name,e.FK,e.M19,e.{4},e.{3},e.ShoujiHaoma,c.ParkTypeIDS,c.EndDate,e.status,
                                     c.UpdateTime,e.{1}, e.{2} from {0}tb_iocar_emp c
@@ -517,7 +517,7 @@ namespace BLL
                                 dt = DBUtility.DbHelperSQL.Query(sql).Tables[0];
 
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("添加人员到佳顺车辆系统SQL2", sql);
-                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status2, col_id2, col_updatetime2, callSoft2, call.myT);
+                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status2, col_id2, col_updatetime2, callSoft2, request.session);
                             }
                         }
                     }
@@ -533,7 +533,7 @@ namespace BLL
                 }
                 finally
                 {
-                    if (__lockWasTaken) System.Threading.Monitor.Exit(CpTcpServerLock.objLock);
+                    if (lockTaken) System.Threading.Monitor.Exit(CpTcpServerLock.objLock);
                 }
             }
             else
@@ -546,14 +546,14 @@ namespace BLL
         /// <summary>
         /// 发送车辆到通道
         /// </summary>
-        /// <param name="ck">心跳包</param>
+        /// <param name="heartbeat">心跳包</param>
         /// <param name="iocarDt">车辆信息</param>
         /// <param name="col_status_temp">标记状态字段</param>
         /// <param name="col_id_temp">回复记录ID字段</param>
         /// <param name="col_updatetime_temp">通讯时间记录字段</param>
         /// <param name="callSoft_temp">设备ID</param>
-        /// <param name="myT">继续传递新连接标识</param>
-        private void StartSendChepai(Model.parking.heartbeat ck, DataTable iocarDt, string col_status_temp, string col_id_temp, string col_updatetime_temp, string callSoft_temp,MySession myT)
+        /// <param name="session">继续传递新连接标识</param>
+        private void StartSendChepai(Model.parking.heartbeat heartbeat, DataTable iocarDt, string col_status_temp, string col_id_temp, string col_updatetime_temp, string callSoft_temp,MySession session)
         {
             StringBuilder str = new StringBuilder("");
             string sql = "";
@@ -583,7 +583,7 @@ namespace BLL
                         else
                         {
                             //有通道并且为白名单
-                            if (Array.IndexOf(ParkTypeIDS, ck.parkid) != -1)
+                            if (Array.IndexOf(ParkTypeIDS, heartbeat.parkid) != -1)
                             {
                                 //若记录状态为-1，则先删除卡
                                 if (iocarDt.Rows[i][col_status_temp].ToString() == "-1")
@@ -615,7 +615,7 @@ namespace BLL
                             str.Append("{")
                                 //指令类型 ，表示人员增加或删除查询操作 
                                 .Append("\"service\": \"whitelist_sync\",")
-                                .Append("\"parkid\":\"" + ck.parkid + "\",")
+                                .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                                 .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                                 //操作类型： 添加为 1 ，修改为 2 ，删除为 3  查询为4
                                 .Append("\"operate_type\": 3,")
@@ -630,7 +630,7 @@ namespace BLL
                             str.Append("{")
                                 //指令类型 ，表示人员增加或删除查询操作 
                                 .Append("\"service\": \"whitelist_sync\",")
-                                .Append("\"parkid\":\"" + ck.parkid + "\",")
+                                .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                                 .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                                 //操作类型： 添加为 1 ，修改为 2 ，删除为 3  查询为4
                                 .Append("\"operate_type\": 3,")
@@ -639,12 +639,12 @@ namespace BLL
                                 .Append("}");
 
                             sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());
-                            SendData(stripaddress, sendBytes,myT);//发送
+                            SendData(stripaddress, sendBytes,session);//发送
                             
                             
                             str = new StringBuilder("");
                             str.Append("{\"service\":\"whitelist_sync\",")
-                            .Append("\"parkid\":\"" + ck.parkid + "\",")
+                            .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                             .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                             .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\",")
                             .Append("\"car_type\":0,")
@@ -674,7 +674,7 @@ namespace BLL
                         {
                             str = new StringBuilder("");
                             str.Append("{\"service\":\"whitelist_sync\",")
-                            .Append("\"parkid\":\"" + ck.parkid + "\",")
+                            .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                             .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                             .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\",")
                             .Append("\"car_type\":0,")
@@ -713,19 +713,19 @@ namespace BLL
                         }
 
                         sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());
-                        SendData(stripaddress, sendBytes,myT);//发送
+                        SendData(stripaddress, sendBytes,session);//发送
 
                         sql = string.Format(@"update {0}EmpInfo set {1} = getdate() where  {2} = '{3}'", dbNameStr, col_updatetime_temp, callSoft_temp, SqlText(iocarDt.Rows[i][callSoft_temp]));
                         DBUtility.DbHelperSQL.ExecuteSql(sql);
 
-                        var hID = LTP.Common.DataCache.GetCache(myT.GetIpPort());
+                        var hID = LTP.Common.DataCache.GetCache(session.GetIpPort());
                         if (hID != null)
                         {
                             var queueID = (string)hID;
                         }
                         else
                         {
-                            LTP.Common.DataCache.SetCache(myT.GetIpPort(), ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
+                            LTP.Common.DataCache.SetCache(session.GetIpPort(), heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
                         }
                         Thread.Sleep(2000); //发送完成休息2秒去了
                     }
@@ -746,9 +746,9 @@ namespace BLL
         /// <summary>
         /// 新模式，重载StartSendChepai，添加人员车牌
         /// </summary>
-        /// <param name="ck"></param>
+        /// <param name="heartbeat"></param>
         /// <param name="dbNameStr"></param>
-        private void StartSendChepai(Model.parking.heartbeat ck, string dbNameStr,MySession myT)
+        private void StartSendChepai(Model.parking.heartbeat heartbeat, string dbNameStr,MySession session)
         {
             byte[] sendBytes = null;
             string operate_type = "";
@@ -764,7 +764,7 @@ namespace BLL
                     INNER JOIN  {0}AllCategory F ON F.CategoryID=mp.park_id AND F.GroupName='ParkType'
                     left JOIN  {0}EmpInfo ef  ON mp.EmpID=ef.EmpId 
                     WHERE F.deleted=0  and mp.park_code='{1}'  and mp.OperSing=0 and  mp.CommandNum in('101','104','103','105')
-                    order by  mp.ID", dbNameStr, SqlText(ck.parkid));
+                    order by  mp.ID", dbNameStr, SqlText(heartbeat.parkid));
             var iocarDt = DBUtility.DbHelperSQL.Query(sql_xm).Tables[0];
 
             string json = "";
@@ -812,7 +812,7 @@ namespace BLL
                             visitor.service = "visitor_sync";
                             visitor.uuid = comid;
 
-                            visitor.parkid = ck.parkid;
+                            visitor.parkid = heartbeat.parkid;
                             visitor.visitor_id = int.Parse(row["EmpID"].ToString());
                             visitor.car_number = row["Chepai"].ToString().Trim();
                             if (visitor.car_number == "")
@@ -862,7 +862,7 @@ namespace BLL
                                 visitor.operate_type = 3;
                                 json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
                                 sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
-                                SendData(stripaddress, sendBytes,myT);//发送
+                                SendData(stripaddress, sendBytes,session);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员-先删除到佳顺车辆系统1：" + json);
 
                                 Thread.Sleep(3000);
@@ -870,7 +870,7 @@ namespace BLL
                                 visitor.operate_type = 1;
                                 json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
                                 sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
-                                SendData(stripaddress, sendBytes,myT);//发送
+                                SendData(stripaddress, sendBytes,session);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员到佳顺车辆系统2：" + json);
                             }
                             else if (commandNum == "103" || commandNum == "105")
@@ -878,7 +878,7 @@ namespace BLL
                                 visitor.operate_type = 3;
                                 json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
                                 sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
-                                SendData(stripaddress, sendBytes,myT);//发送
+                                SendData(stripaddress, sendBytes,session);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统访客人员车牌2：" + json);
                             }
                         }
@@ -887,7 +887,7 @@ namespace BLL
                             #region 开始员工标准逻辑
                             uploadwhitelist = new Model.parking.uploadwhitelist();
 
-                            uploadwhitelist.parkid = ck.parkid;
+                            uploadwhitelist.parkid = heartbeat.parkid;
 
                             uploadwhitelist.uuid = comid;
                             uploadwhitelist.service = "whitelist_sync";
@@ -959,7 +959,7 @@ namespace BLL
                                 uploadwhitelist.operate_type = 3;
                                 json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
                                 sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
-                                SendData(stripaddress, sendBytes,myT);//发送
+                                SendData(stripaddress, sendBytes,session);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员-先删除到佳顺车辆系统1：" + json);
 
                                 //车辆系统需要停顿几秒删除才删除干净
@@ -968,7 +968,7 @@ namespace BLL
                                 uploadwhitelist.operate_type = 1;
                                 json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
                                 sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
-                                SendData(stripaddress, sendBytes,myT);//发送
+                                SendData(stripaddress, sendBytes,session);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员到佳顺车辆系统2：" + json);
                             }
                             else if (commandNum == "103" || commandNum == "105")
@@ -976,7 +976,7 @@ namespace BLL
                                 uploadwhitelist.operate_type = 3;
                                 json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
                                 sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
-                                SendData(stripaddress, sendBytes,myT);//发送
+                                SendData(stripaddress, sendBytes,session);//发送
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统人员车牌2：" + json);
                             }
                             #endregion 开始员工标准逻辑
@@ -984,14 +984,14 @@ namespace BLL
                         }
 
                       
-                        var hID = LTP.Common.DataCache.GetCache(myT.GetIpPort());
+                        var hID = LTP.Common.DataCache.GetCache(session.GetIpPort());
                         if (hID != null)
                         {
                             var queueID = (string)hID;                          
                         }
                         else
                         {
-                            LTP.Common.DataCache.SetCache(myT.GetIpPort(), ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);                                           
+                            LTP.Common.DataCache.SetCache(session.GetIpPort(), heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);                                           
                         }
                         Thread.Sleep(2000); //发送完成休息2秒去了
                     }
@@ -1150,11 +1150,11 @@ namespace BLL
         public bool StartClientListening(int port)
         {
             bool ret = false;
-            int temps = 0;
+            int attempts = 0;
             while (true)
             {
-                temps++;
-                if (temps > 3)
+                attempts++;
+                if (attempts > 3)
                 {
                     ret = false;
                     break;
