@@ -75,7 +75,7 @@ namespace BLL.ObmebexCy
             {
                 if (obj.records != null && obj.records.Count > 0 && mac.smCyDEVICE != null)
                 {
-                    bool kk = false;
+                    bool handled = false;
                     int czyID = 0;
                     var bada = new heartbeat_records();
                     Model.ObmebexCy.cyCard cardInfo = null;
@@ -84,7 +84,7 @@ namespace BLL.ObmebexCy
 
 
                     DateTime cutDate = new DateTime(2023, 4, 15);
-                    List<Records> heachRecord = new List<Records>();
+                    List<Records> loggedRecords = new List<Records>();
                     Records pushDataModel = new Records();
                     for (int i = 0; i < obj.records.Count; i++)
                     {
@@ -99,12 +99,12 @@ namespace BLL.ObmebexCy
                                 res.records.Add(item); //5.0返回record id
                                 pushDataModel = obj.records[i];
                                 pushDataModel.attime = start_time.ToString("yyyy-MM-dd HH:mm:ss");
-                                heachRecord.Add(pushDataModel);
+                                loggedRecords.Add(pushDataModel);
                                 continue;
                             }
 
-                            kk = onlineCard(obj.records[i], int.Parse(obj.wallet_consume_mode), mac, ref czyID, ref error, ref cardInfo, ref cardNewInfo);
-                            if (kk)
+                            handled = onlineCard(obj.records[i], int.Parse(obj.wallet_consume_mode), mac, ref czyID, ref error, ref cardInfo, ref cardNewInfo);
+                            if (handled)
                             {
                                 var item = new heartbeat_records();
                                 item.id = obj.records[i].id; //5.0返回record id
@@ -112,24 +112,24 @@ namespace BLL.ObmebexCy
 
                                 pushDataModel = obj.records[i];
                                 pushDataModel.attime = start_time.ToString("yyyy-MM-dd HH:mm:ss");
-                                heachRecord.Add(pushDataModel);
+                                loggedRecords.Add(pushDataModel);
                             }
                             else
                             {
                                 pushDataModel = obj.records[i];
                                 pushDataModel.attime = start_time.ToString("yyyy-MM-dd HH:mm:ss");
-                                heachRecord.Add(pushDataModel);
+                                loggedRecords.Add(pushDataModel);
                             }
                         }
                         catch (Exception ex)
                         {
-                            kk = false;
+                            handled = false;
                             LogManage.WriteLog(Model.AccessLog.AllLogType.给设备.ToString(), string.Format("记录处理异常，设备-{0}，记录-{1}：{2}", mac.machine_sn, obj.records[i].id, ex.Message), mac.DBName);
                         }
                     }
 
-                    string jsonStr1 = JsonConvert.SerializeObject(heachRecord);
-                    LogManage.WriteLogAddTitleName(obj.serialno, Model.AccessLog.AllLogType.给设备.ToString(), "heartbeat-records:" + jsonStr1);
+                    string recordsJson = JsonConvert.SerializeObject(loggedRecords);
+                    LogManage.WriteLogAddTitleName(obj.serialno, Model.AccessLog.AllLogType.给设备.ToString(), "heartbeat-records:" + recordsJson);
 
                 }
                 backstr = JsonConvert.SerializeObject(res);
@@ -190,8 +190,8 @@ namespace BLL.ObmebexCy
             int czyID = 0;
             st = 0;
             DateTime jyrq = DBUtility.Util.GetTime(cardataModel.start_time);
-            DateTime jyrqStr = DBUtility.Util.GetTime(cardataModel.start_time);
-            double ts = new System.TimeSpan(DateTime.Now.Ticks - jyrq.Ticks).TotalDays;
+            DateTime jyrqForFee = DBUtility.Util.GetTime(cardataModel.start_time);
+            double ageDays = new System.TimeSpan(DateTime.Now.Ticks - jyrq.Ticks).TotalDays;
             error = "";
             cardNewInfo = null;
             decimal jyFee = cardataModel.consume_money / (decimal)100.00;//分转元，消费金额
@@ -247,7 +247,7 @@ namespace BLL.ObmebexCy
                     }
                     else
                     {
-                        if (ts > 1) //时间超过1天的查看2天
+                        if (ageDays > 1) //时间超过1天的查看2天
                         {
                             if (dalcyBill.HasSameRecOut2Days(cardInfo.Empid, cardataModel.out_trade_id))
                             {
@@ -261,7 +261,7 @@ namespace BLL.ObmebexCy
                 }
                 if (jyFee>0 || (cardataModel.consume_mode == 3 && jyFee == 0))
                 {
-                    string descGongShi1 = "";
+                    string ccXH = "";
                     if (type > 0 && type < 4)
                     {
                         if (st == 0)
@@ -279,7 +279,7 @@ namespace BLL.ObmebexCy
                         {
                             if (type == 1 && cardataModel.consume_mode != 3)
                             {
-                                Infoquery.GetNewFee(cardInfo, mac, jyrqStr, ref jyFee, ref descGongShi1, ref error);
+                                Infoquery.GetNewFee(cardInfo, mac, jyrqForFee, ref jyFee, ref ccXH, ref error);
                             }
                             if (string.IsNullOrEmpty(error))
                             {
@@ -331,11 +331,11 @@ namespace BLL.ObmebexCy
         /// <summary>
         /// 只有带特殊符号的时候需要传czyID,其余情况都传0
         /// </summary>
-        /// <param name="cards"></param>
+        /// <param name="adminRecharge"></param>
         /// <param name="czyID"></param>
-        private static void GetManageID(Model.LTPCache mac, string cards, ref int czyID)
+        private static void GetManageID(Model.LTPCache mac, string adminRecharge, ref int czyID)
         {
-            string text = (cards ?? "").Trim('#');
+            string text = (adminRecharge ?? "").Trim('#');
             string[] aStr = text.Split('#');
             //卡号或考勤号+特殊字符，指定充值编辑者。示例：10001#A，充值编辑者为考勤号是10001的人员。
             //备注：特殊字符类型
@@ -346,9 +346,9 @@ namespace BLL.ObmebexCy
                 if (aStr[1] == "A")
                 {
                     //按照考勤号
-                    string cardnum = aStr[0];
+                    string kaoqinhao = aStr[0];
                     string empID = "";
-                    EmpInfo.GetEmpByKaoqinhaoCache(mac, cardnum, ref empID);
+                    EmpInfo.GetEmpByKaoqinhaoCache(mac, kaoqinhao, ref empID);
                     if (empID != "")
                     {
                         czyID = int.Parse(empID);
