@@ -261,10 +261,10 @@ namespace BLL.ObmebexCy
                                         {
                                             #region 重复多次消费的收费计算
                                             decimal cflastPayfee = 0;
-                                            decimal repeatFaceCount = (decimal)mac.smCyFaceFeeRule.repeat_face_time;
-                                            if (repeatFaceCount == 0)
-                                                repeatFaceCount = 5;
-                                            decimal repeatCount = 90 / (decimal)(repeatFaceCount);
+                                            decimal repeatFaceSeconds = mac.smCyFaceFeeRule.repeat_face_time;
+                                            if (repeatFaceSeconds == 0)
+                                                repeatFaceSeconds = 5;
+                                            decimal repeatCount = 90 / repeatFaceSeconds;
                                             repeatCount += 1;//以90秒为时间范围的餐次数
 
                                             decimal cishu = 0;
@@ -488,15 +488,15 @@ namespace BLL.ObmebexCy
             try
             {
                 //缓存时间是90秒
-                object mInstanceStaticKey = LTP.Common.DataCache.GetCache(cacheName);
-                if (mInstanceStaticKey == null)
+                object cachedFee = LTP.Common.DataCache.GetCache(cacheName);
+                if (cachedFee == null)
                 {
                     lastFee = fee;
                     LTP.Common.DataCache.SetCache(cacheName, fee, DateTime.Now.AddSeconds(90), TimeSpan.Zero);//缓存窗口重置
                 }
                 else
                 {
-                    lastFee = (decimal)mInstanceStaticKey;
+                    lastFee = (decimal)cachedFee;
                     lastFee = fee + lastFee;
                     LTP.Common.DataCache.SetCache(cacheName, lastFee, DateTime.Now.AddSeconds(90), TimeSpan.Zero);//缓存窗口重置
                 }
@@ -613,11 +613,11 @@ namespace BLL.ObmebexCy
                         }
                         if (!string.IsNullOrEmpty(gsBlongs))//二次以上消费的金额计算公式
                         {
-                            int sl = cyJYGS.GetXFCount(cardInfo.CardName, ccModel.XH, jyrq, mac.DBNameStr);
-                            if (sl >= 1)
+                            int xfCount = cyJYGS.GetXFCount(cardInfo.CardName, ccModel.XH, jyrq, mac.DBNameStr);
+                            if (xfCount >= 1)
                             {
                                 zngsBlong = true;
-                                decimal secondPay = cyJYGS.GetResult(gsBlongs, sl + 1, cardInfo.CardName,
+                                decimal secondPay = cyJYGS.GetResult(gsBlongs, xfCount + 1, cardInfo.CardName,
                                     ccModel.XH, jyrq);
                                 if (secondPay == -99)
                                 {
