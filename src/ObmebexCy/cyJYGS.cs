@@ -53,14 +53,14 @@ namespace BLL.ObmebexCy
 
 
         const string KeyWord_Count = "[消费次数]";
-        public static decimal GetResult(string rContext, int xfCount, string cardName, string cc, DateTime rq)
+        public static decimal GetResult(string formula, int xfCount, string cardName, string cc, DateTime rq)
         {
             try
             {
-                string rContext1 = rContext;
-                CompareDay(ref rContext1);
-                ReplaceInAndNotIn(ref rContext1);
-                string strNewGS = GetReplaceKeyWord(rContext1);
+                string formulaText = formula;
+                CompareDay(ref formulaText);
+                ReplaceInAndNotIn(ref formulaText);
+                string strNewGS = GetReplaceKeyWord(formulaText);
                 ReplaceFieldNameInGS(xfCount, ref strNewGS);
                 object result = CustomEval.eval(strNewGS);
                 if (result == null)
@@ -78,7 +78,7 @@ namespace BLL.ObmebexCy
         }
 
         //查询某时间段内消费次数
-        public static int GetXFCount(string cardName, string cc, DateTime rq, string ThisDBName)
+        public static int GetXFCount(string cardName, string cc, DateTime rq, string dbNameStr)
         {
             int rs = 0;
 
@@ -87,7 +87,7 @@ namespace BLL.ObmebexCy
                 string strSql = string.Format(@"SELECT COUNT(*) FROM {0}cyBill1Days a
                 INNER JOIN {0}cyDEVICE b ON a.jh=b.JH
                 WHERE CardName=@CardName AND cc=@cc AND CONVERT(VARCHAR(10),a.rq,120)=@rq",
-                             ThisDBName);
+                             dbNameStr);
                 SqlParameter[] parameters = {
                     new SqlParameter("@CardName", cardName ?? ""),
                     new SqlParameter("@cc", cc ?? ""),
@@ -106,15 +106,15 @@ namespace BLL.ObmebexCy
             return rs;
         }
 
-        public static int ValidGsText(string rContext)
+        public static int ValidGsText(string formula)
         {
             try
             {
-                string rContext1 = rContext;
+                string formulaText = formula;
                 int xfCount = 2;
-                CompareDay(ref rContext1);
-                ReplaceInAndNotIn(ref rContext1);
-                string strNewGS = GetReplaceKeyWord(rContext1);
+                CompareDay(ref formulaText);
+                ReplaceInAndNotIn(ref formulaText);
+                string strNewGS = GetReplaceKeyWord(formulaText);
                 ReplaceFieldNameInGS(xfCount, ref strNewGS);
                 object result = CustomEval.eval(strNewGS);
                 if (result == null)
@@ -148,10 +148,10 @@ namespace BLL.ObmebexCy
         private static void ReplaceInAndNotIn(ref string gongshi)
         {
             string tempStr = "";
-            int sNum = 0;
+            int removedCount = 0;
             List<int> nPos = new List<int>();
-            List<string> list1 = new List<string>();
-            List<string> list2 = new List<string>();
+            List<string> segments = new List<string>();
+            List<string> replacements = new List<string>();
             int pos = 0;
             int length = 0;
             while (true)
@@ -178,9 +178,9 @@ namespace BLL.ObmebexCy
                 else
                 {
                     tempStr = tempStr.Remove(pos, 1);
-                    nPos.Add(pos + sNum);
+                    nPos.Add(pos + removedCount);
                 }
-                sNum++;
+                removedCount++;
             }
             if (nPos.Count % 2 == 0 && nPos.Count > 0)
             {
@@ -199,7 +199,7 @@ namespace BLL.ObmebexCy
                     posNum = posi2 - posi1 + 1;
                     tempNew = "";
                     strContent = gongshi.Substring(posi1, posNum);
-                    list1.Add(strContent);
+                    segments.Add(strContent);
                     if (strContent.IndexOf("]包含(") >= 0)
                     {
                         tempNew = "1=2 ";
@@ -218,7 +218,7 @@ namespace BLL.ObmebexCy
                                 tempNew += " OR " + tempInOut + " = " + aString[j];
                             }
                         }
-                        list2.Add("( " + tempNew + " )");
+                        replacements.Add("( " + tempNew + " )");
                     }
                     else if (strContent.IndexOf("]不包含(") >= 0)
                     {
@@ -237,19 +237,19 @@ namespace BLL.ObmebexCy
                                 tempNew += " OR " + tempInOut + " = " + aString[j];
                             }
                         }
-                        list2.Add("!( " + tempNew + " )");
+                        replacements.Add("!( " + tempNew + " )");
                     }
                     else
                     {
-                        list2.Add(strContent);
+                        replacements.Add(strContent);
                     }
                 }
-                for (int i = 1; i <= list2.Count; i++)
+                for (int i = 1; i <= replacements.Count; i++)
                 {
                     posi1 = nPos[i * 2 - 2];
                     posi2 = nPos[i * 2 - 1];
                     posNum = posi2 - posi1 + 1;
-                    gongshi = gongshi.Replace(list1[i - 1], list2[i - 1]);
+                    gongshi = gongshi.Replace(segments[i - 1], replacements[i - 1]);
                 }
             }
         }
@@ -318,11 +318,11 @@ namespace BLL.ObmebexCy
         {
             try
             {
-                Type Ts = obj.GetType();
-                object Tobj = Ts.GetProperty(FieldName).GetValue(obj, null);
-                string Ttxt = System.Convert.ToString(Tobj);
-                if (String.IsNullOrEmpty(Ttxt)) return null;
-                return Ttxt;
+                Type type = obj.GetType();
+                object value = type.GetProperty(FieldName).GetValue(obj, null);
+                string text = System.Convert.ToString(value);
+                if (String.IsNullOrEmpty(text)) return null;
+                return text;
             }
             catch
             {
