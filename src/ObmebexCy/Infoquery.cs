@@ -321,11 +321,11 @@ namespace BLL.ObmebexCy
                                                 model.ver = obj.version;
                                                 model.wallet_consume_mode = obj.wallet_consume_mode;
 
-                                                Model.ObmebexCy.cyCard modelCa = null;
-                                                int iResutl = 0;
+                                                Model.ObmebexCy.cyCard cardNewInfo = null;
+                                                int saveStatus = 0;
                                                 string sMsg = "";
-                                                bool resultblnSus = BLL.ObmebexCy.cyBill.onlineCard(model,
-                                                    obj.wallet_consume_mode, mac, ref iResutl, ref sMsg, cardInfo, ref modelCa);
+                                                bool handled = BLL.ObmebexCy.cyBill.onlineCard(model,
+                                                    obj.wallet_consume_mode, mac, ref saveStatus, ref sMsg, cardInfo, ref cardNewInfo);
                                                 #endregion
                                                 if (!string.IsNullOrEmpty(sMsg))//账单未记录（sMsg为失败原因），按消费失败回复
                                                 {
