@@ -141,9 +141,9 @@ namespace BLL
             }
         }
 
-        private void ReceiveData(object sokConnectionparn)
+        private void ReceiveData(object sessionObj)
         {
-            MySession mySession = sokConnectionparn as MySession;
+            MySession mySession = sessionObj as MySession;
             Socket sokClient = mySession.TcpSocket;
             bool Flag_Read = true;
             while (Flag_Read)
@@ -201,9 +201,9 @@ namespace BLL
 
 
         #region 测试SendData
-        public bool SendData(string _endPoint, byte[] _buf, MySession myT)
+        public bool SendData(string _endPoint, byte[] _buf, MySession session)
         {
-            myT.Send(_buf);//发送数据
+            session.Send(_buf);//发送数据
             return true;
         }
         #endregion
@@ -244,23 +244,23 @@ namespace BLL
                     }
                     Newtonsoft.Json.Linq.JObject jo = Newtonsoft.Json.Linq.JObject.Parse(strPack);
                     //认证报文
-                    if (((object)jo["service"]).ToString().Replace("\"", "") == "checkKey")
+                    if (jo["service"].ToString().Replace("\"", "") == "checkKey")
                     {
-                        Model.parking.checkKey chepaiDevice_checkKey = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.checkKey>(((object)jo).ToString());
+                        Model.parking.checkKey chepaiDevice_checkKey = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.checkKey>(jo.ToString());
                         getCloudSite(chepaiDevice_checkKey.parkid, ref dbNameStr, ref tempRetStr);
                         byte[] checkKeyStr = System.Text.Encoding.UTF8.GetBytes(tempRetStr);
-                        SendData(stripaddress.ToString(), checkKeyStr, mySession);
+                        SendData(stripaddress, checkKeyStr, mySession);
                     }
                     //添加车辆到指定通道返回
-                    else if (((object)jo["service"]).ToString().Replace("\"", "") == "whitelist_sync")
+                    else if (jo["service"].ToString().Replace("\"", "") == "whitelist_sync")
                     {
                         callback = false;
-                        Model.parking.whitelist_sync chepaiDevice_whitelist_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.whitelist_sync>(((object)jo).ToString());
+                        Model.parking.whitelist_sync chepaiDevice_whitelist_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.whitelist_sync>(jo.ToString());
 
                         //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                         //dbNameStr会影响发送心跳包
                         //dic_ClientSocket 的ip端口
-                        string upTypeParkid = (string)(object)LTP.Common.DataCache.GetCache(mySession.GetIpPort());
+                        string upTypeParkid = (string)LTP.Common.DataCache.GetCache(mySession.GetIpPort());
                         getCloudSite(upTypeParkid, ref dbNameStr, ref tempRetStr);
 
                         if (DBUtility.Util.ChepaiUpType == 2) //新接口标准继续处理
@@ -361,11 +361,11 @@ namespace BLL
                         }
                     }
                     //添加访客
-                    else if (((object)jo["service"]).ToString().Replace("\"", "") == "visitor_sync")
+                    else if (jo["service"].ToString().Replace("\"", "") == "visitor_sync")
                     {
                         if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "客户端visitor_sync回复：" + callback_str);
                         callback = false;
-                        Model.parking.visitor_sync chepaiDevice_visitor_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.visitor_sync>(((object)jo).ToString());
+                        Model.parking.visitor_sync chepaiDevice_visitor_sync = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.visitor_sync>(jo.ToString());
 
                         //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                         //dbNameStr会影响发送心跳包
@@ -389,11 +389,11 @@ namespace BLL
                             }
                         }
                     }
-                    else if (((object)jo["service"]).ToString().Replace("\"", "") == "heartbeat" && !callback)
+                    else if (jo["service"].ToString().Replace("\"", "") == "heartbeat" && !callback)
                     {
                         if (heartbeatTime < DateTime.Now)
                         {
-                            Model.parking.heartbeat chepaiDevice_heartbeat = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.heartbeat>(((object)jo).ToString());
+                            Model.parking.heartbeat chepaiDevice_heartbeat = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.heartbeat>(jo.ToString());
                             LTP.Common.DataCache.SetCache(mySession.GetIpPort(), chepaiDevice_heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
 
                             //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
@@ -401,12 +401,12 @@ namespace BLL
                             //dic_ClientSocket 的ip端口
                             getCloudSite(chepaiDevice_heartbeat.parkid, ref dbNameStr, ref tempRetStr);
                             byte[] heartBeat_r = System.Text.Encoding.UTF8.GetBytes(tempRetStr);
-                            SendData(stripaddress.ToString(), heartBeat_r, mySession);//发送心跳包回复
+                            SendData(stripaddress, heartBeat_r, mySession);//发送心跳包回复
 
                             heartbeatTime = DateTime.Now.AddSeconds(4);
                             Thread thread_a = new Thread(new ParameterizedThreadStart(TheOnStartDeal));
-                            var pp = new TClientRequest(mySession, chepaiDevice_heartbeat);
-                            thread_a.Start(pp);
+                            var request = new TClientRequest(mySession, chepaiDevice_heartbeat);
+                            thread_a.Start(request);
                         }
                     }
                     else
@@ -434,41 +434,41 @@ namespace BLL
         }
         private class TClientRequest
         {
-            public TClientRequest(MySession _myT, Model.parking.heartbeat _heartbeat)
+            public TClientRequest(MySession _session, Model.parking.heartbeat _heartbeat)
             {
-                myT = _myT;
-                hartbeat = _heartbeat;
+                session = _session;
+                heartbeat = _heartbeat;
             }
-            public MySession myT { get; set; }
-            public Model.parking.heartbeat hartbeat { get; set; }
+            public MySession session { get; set; }
+            public Model.parking.heartbeat heartbeat { get; set; }
         }
-        private void TheOnStartDeal(Object objck)
+        private void TheOnStartDeal(Object requestObj)
         {
             if (!CpTcpServerLock.Processing)
             {
-                bool __lockWasTaken = false;
+                bool lockTaken = false;
                 try
                 {
-                    System.Threading.Monitor.Enter(CpTcpServerLock.objLock, ref __lockWasTaken);
+                    System.Threading.Monitor.Enter(CpTcpServerLock.objLock, ref lockTaken);
                     CpTcpServerLock.Processing = true;
 
                     try
                     {
                         string retstr = "";
                         string sql = "";
-                        var call = (TClientRequest)objck;
-                        Model.parking.heartbeat chepaiDevice_heartbeat = call.hartbeat;
+                        var request = (TClientRequest)requestObj;
+                        Model.parking.heartbeat chepaiDevice_heartbeat = request.heartbeat;
                         //dbNameStr的很关键，添加卡或者删除卡都先判断下parkid是否为新模式的辅助码，如果是则要切换数据库
                         //dbNameStr会影响发送心跳包
                         //dic_ClientSocket 的ip端口
                         getCloudSite(chepaiDevice_heartbeat.parkid, ref dbNameStr, ref retstr);
-                        Model.parking.retCode retCode = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.retCode>(retstr.ToString());
+                        Model.parking.retCode retCode = Newtonsoft.Json.JsonConvert.DeserializeObject<Model.parking.retCode>(retstr);
                         if (retCode.result_code == 0)
                         {
                             //针对新通讯机制的模式
                             if (DBUtility.Util.ChepaiUpType == 2)
                             {
-                                StartSendChepai(chepaiDevice_heartbeat, dbNameStr, call.myT);
+                                StartSendChepai(chepaiDevice_heartbeat, dbNameStr, request.session);
                             }
                             else//老模式，要将车辆系统添加一个房间标识
                             {
@@ -502,7 +502,7 @@ namespace BLL
 
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("添加人员到佳顺车辆系统SQL1", sql);
                                 var dt = DBUtility.DbHelperSQL.Query(sql).Tables[0];
-                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status, col_id, col_updatetime, callSoft, call.myT);
+                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status, col_id, col_updatetime, callSoft, request.session);
 
                                 sql = @"select top 10000 e.EmpId,e.Name,e.FK,e.M19,e.{4},e.{3},e.ShoujiHaoma,c.ParkTypeIDS,c.EndDate,e.status,
                                     c.UpdateTime,e.{1}, e.{2} from {0}tb_iocar_emp c
@@ -517,7 +517,7 @@ namespace BLL
                                 dt = DBUtility.DbHelperSQL.Query(sql).Tables[0];
 
                                 if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("添加人员到佳顺车辆系统SQL2", sql);
-                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status2, col_id2, col_updatetime2, callSoft2, call.myT);
+                                StartSendChepai(chepaiDevice_heartbeat, dt, col_status2, col_id2, col_updatetime2, callSoft2, request.session);
                             }
                         }
                     }
@@ -533,7 +533,7 @@ namespace BLL
                 }
                 finally
                 {
-                    if (__lockWasTaken) System.Threading.Monitor.Exit(CpTcpServerLock.objLock);
+                    if (lockTaken) System.Threading.Monitor.Exit(CpTcpServerLock.objLock);
                 }
             }
             else
@@ -546,14 +546,14 @@ namespace BLL
         /// <summary>
         /// 发送车辆到通道
         /// </summary>
-        /// <param name="ck">心跳包</param>
+        /// <param name="heartbeat">心跳包</param>
         /// <param name="iocarDt">车辆信息</param>
         /// <param name="col_status_temp">标记状态字段</param>
         /// <param name="col_id_temp">回复记录ID字段</param>
         /// <param name="col_updatetime_temp">通讯时间记录字段</param>
         /// <param name="callSoft_temp">设备ID</param>
-        /// <param name="myT">继续传递新连接标识</param>
-        private void StartSendChepai(Model.parking.heartbeat ck, DataTable iocarDt, string col_status_temp, string col_id_temp, string col_updatetime_temp, string callSoft_temp,MySession myT)
+        /// <param name="session">继续传递新连接标识</param>
+        private void StartSendChepai(Model.parking.heartbeat heartbeat, DataTable iocarDt, string col_status_temp, string col_id_temp, string col_updatetime_temp, string callSoft_temp,MySession session)
         {
             StringBuilder str = new StringBuilder("");
             string sql = "";
@@ -583,18 +583,18 @@ namespace BLL
                         else
                         {
                             //有通道并且为白名单
-                            if (Array.IndexOf(ParkTypeIDS, ck.parkid) != -1)
+                            if (Array.IndexOf(ParkTypeIDS, heartbeat.parkid) != -1)
                             {
                                 //若记录状态为-1，则先删除卡
-                                if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "-1")
+                                if (iocarDt.Rows[i][col_status_temp].ToString() == "-1")
                                 {
                                     operate_type = "delandadd";
                                 }
-                                else if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "1")
+                                else if (iocarDt.Rows[i][col_status_temp].ToString() == "1")
                                 {
                                     operate_type = "update";
                                 }
-                                else if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "0")
+                                else if (iocarDt.Rows[i][col_status_temp].ToString() == "0")
                                 {
                                     operate_type = "add";
                                 }
@@ -602,7 +602,7 @@ namespace BLL
                             else
                             //不在通道上做删除处理，因为可以用同一个车辆类型，只是指定到哪一个车道
                             {
-                                if (((object)iocarDt.Rows[i][col_status_temp]).ToString() == "1")
+                                if (iocarDt.Rows[i][col_status_temp].ToString() == "1")
                                 {
                                     operate_type = "delete";
                                 }
@@ -615,7 +615,7 @@ namespace BLL
                             str.Append("{")
                                 //指令类型 ，表示人员增加或删除查询操作 
                                 .Append("\"service\": \"whitelist_sync\",")
-                                .Append("\"parkid\":\"" + ck.parkid + "\",")
+                                .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                                 .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                                 //操作类型： 添加为 1 ，修改为 2 ，删除为 3  查询为4
                                 .Append("\"operate_type\": 3,")
@@ -630,7 +630,7 @@ namespace BLL
                             str.Append("{")
                                 //指令类型 ，表示人员增加或删除查询操作 
                                 .Append("\"service\": \"whitelist_sync\",")
-                                .Append("\"parkid\":\"" + ck.parkid + "\",")
+                                .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                                 .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                                 //操作类型： 添加为 1 ，修改为 2 ，删除为 3  查询为4
                                 .Append("\"operate_type\": 3,")
@@ -639,12 +639,12 @@ namespace BLL
                                 .Append("}");
 
                             sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());
-                            SendData(stripaddress.ToString(), sendBytes,myT);//发送
+                            SendData(stripaddress, sendBytes,session);//发送
                             
                             
                             str = new StringBuilder("");
                             str.Append("{\"service\":\"whitelist_sync\",")
-                            .Append("\"parkid\":\"" + ck.parkid + "\",")
+                            .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                             .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                             .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\",")
                             .Append("\"car_type\":0,")
@@ -674,7 +674,7 @@ namespace BLL
                         {
                             str = new StringBuilder("");
                             str.Append("{\"service\":\"whitelist_sync\",")
-                            .Append("\"parkid\":\"" + ck.parkid + "\",")
+                            .Append("\"parkid\":\"" + heartbeat.parkid + "\",")
                             .Append("\"card_id\":\"" + iocarDt.Rows[i][col_id_temp].ToString() + "\",")
                             .Append("\"car_number\":\"" + iocarDt.Rows[i][callSoft_temp].ToString() + "\",")
                             .Append("\"car_type\":0,")
@@ -713,19 +713,19 @@ namespace BLL
                         }
 
                         sendBytes = System.Text.Encoding.UTF8.GetBytes(str.ToString());
-                        SendData(stripaddress.ToString(), sendBytes,myT);//发送
+                        SendData(stripaddress, sendBytes,session);//发送
 
                         sql = string.Format(@"update {0}EmpInfo set {1} = getdate() where  {2} = '{3}'", dbNameStr, col_updatetime_temp, callSoft_temp, SqlText(iocarDt.Rows[i][callSoft_temp]));
                         DBUtility.DbHelperSQL.ExecuteSql(sql);
 
-                        var hID = LTP.Common.DataCache.GetCache(myT.GetIpPort());
+                        var hID = LTP.Common.DataCache.GetCache(session.GetIpPort());
                         if (hID != null)
                         {
                             var queueID = (string)hID;
                         }
                         else
                         {
-                            LTP.Common.DataCache.SetCache(myT.GetIpPort(), ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
+                            LTP.Common.DataCache.SetCache(session.GetIpPort(), heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);
                         }
                         Thread.Sleep(2000); //发送完成休息2秒去了
                     }
@@ -746,9 +746,9 @@ namespace BLL
         /// <summary>
         /// 新模式，重载StartSendChepai，添加人员车牌
         /// </summary>
-        /// <param name="ck"></param>
+        /// <param name="heartbeat"></param>
         /// <param name="dbNameStr"></param>
-        private void StartSendChepai(Model.parking.heartbeat ck, string dbNameStr,MySession myT)
+        private void StartSendChepai(Model.parking.heartbeat heartbeat, string dbNameStr,MySession session)
         {
             byte[] sendBytes = null;
             string operate_type = "";
@@ -764,22 +764,22 @@ namespace BLL
                     INNER JOIN  {0}AllCategory F ON F.CategoryID=mp.park_id AND F.GroupName='ParkType'
                     left JOIN  {0}EmpInfo ef  ON mp.EmpID=ef.EmpId 
                     WHERE F.deleted=0  and mp.park_code='{1}'  and mp.OperSing=0 and  mp.CommandNum in('101','104','103','105')
-                    order by  mp.ID", dbNameStr, SqlText(ck.parkid));
+                    order by  mp.ID", dbNameStr, SqlText(heartbeat.parkid));
             var iocarDt = DBUtility.DbHelperSQL.Query(sql_xm).Tables[0];
 
-            string cc = "";
+            string json = "";
           
 
             string comid = "";
            
            
-            string operateType = "";
+            string commandNum = "";
 
-            string visitor_eTime = "";
-            string visitor_bTime = "";
+            string liZhiRq = "";
+            string ruzhiRq = "";
 
-            string visitor_Start_date = "";
-            string visitor_End_date = "";
+            string cmdStartDate = "";
+            string cmdEndDate = "";
 
             Model.parking.uploadwhitelist uploadwhitelist = null;
             Model.parking.visitor visitor = null;
@@ -798,13 +798,13 @@ namespace BLL
                         comid = row["comid"].ToString();
 
                         isFk = bool.Parse(row["FK"].ToString());
-                        visitor_bTime = row["RuzhiRq"].ToString().Trim();
-                        visitor_eTime = row["LiZhiRq"].ToString().Trim();
+                        ruzhiRq = row["RuzhiRq"].ToString().Trim();
+                        liZhiRq = row["LiZhiRq"].ToString().Trim();
 
-                        visitor_Start_date = row["Start_date"].ToString().Trim();
-                        visitor_End_date = row["End_date"].ToString().Trim();
+                        cmdStartDate = row["Start_date"].ToString().Trim();
+                        cmdEndDate = row["End_date"].ToString().Trim();
 
-                        operateType = row["CommandNum"].ToString();
+                        commandNum = row["CommandNum"].ToString();
 
                         if (isFk)
                         {
@@ -812,7 +812,7 @@ namespace BLL
                             visitor.service = "visitor_sync";
                             visitor.uuid = comid;
 
-                            visitor.parkid = ck.parkid;
+                            visitor.parkid = heartbeat.parkid;
                             visitor.visitor_id = int.Parse(row["EmpID"].ToString());
                             visitor.car_number = row["Chepai"].ToString().Trim();
                             if (visitor.car_number == "")
@@ -825,25 +825,25 @@ namespace BLL
                             visitor.state = 1;
 
                             //默认本月
-                            if (visitor_Start_date != "")
+                            if (cmdStartDate != "")
                             {
-                                visitor.begin_time = DateTime.Parse(visitor_Start_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.begin_time = DateTime.Parse(cmdStartDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_bTime != "")
+                            else if (ruzhiRq != "")
                             {
-                                visitor.begin_time = DateTime.Parse(visitor_bTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.begin_time = DateTime.Parse(ruzhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
                                 visitor.begin_time = "2020-01-01 00:00:00";
                             }
-                            if (visitor_End_date != "")
+                            if (cmdEndDate != "")
                             {
-                                visitor.end_time = DateTime.Parse(visitor_End_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.end_time = DateTime.Parse(cmdEndDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_eTime != "")
+                            else if (liZhiRq != "")
                             {
-                                visitor.end_time = DateTime.Parse(visitor_eTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                visitor.end_time = DateTime.Parse(liZhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
@@ -851,7 +851,7 @@ namespace BLL
                             }
 
 
-                            if (operateType == "101" || operateType == "104")
+                            if (commandNum == "101" || commandNum == "104")
                             {
 
                                 if (DateTime.Parse(visitor.end_time) < DateTime.Now)
@@ -860,26 +860,26 @@ namespace BLL
                                     continue;
                                 }
                                 visitor.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员-先删除到佳顺车辆系统1：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,session);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员-先删除到佳顺车辆系统1：" + json);
 
                                 Thread.Sleep(3000);
 
                                 visitor.operate_type = 1;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员到佳顺车辆系统2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,session);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加访客人员到佳顺车辆系统2：" + json);
                             }
-                            else if (operateType == "103" || operateType == "105")
+                            else if (commandNum == "103" || commandNum == "105")
                             {
                                 visitor.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统访客人员车牌2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(visitor);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,session);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统访客人员车牌2：" + json);
                             }
                         }
                         else
@@ -887,7 +887,7 @@ namespace BLL
                             #region 开始员工标准逻辑
                             uploadwhitelist = new Model.parking.uploadwhitelist();
 
-                            uploadwhitelist.parkid = ck.parkid;
+                            uploadwhitelist.parkid = heartbeat.parkid;
 
                             uploadwhitelist.uuid = comid;
                             uploadwhitelist.service = "whitelist_sync";
@@ -899,30 +899,30 @@ namespace BLL
                                 continue;
                             }
                             
-                            string cars = DBUtility.Util.GetMD5LowerCode(uploadwhitelist.parkid + "_" + uploadwhitelist.car_number);
+                            string plateKey = DBUtility.Util.GetMD5LowerCode(uploadwhitelist.parkid + "_" + uploadwhitelist.car_number);
                             uploadwhitelist.car_type = 0;
                             uploadwhitelist.card_type = 1;
 
                             //默认本月
-                            if (visitor_Start_date != "")
+                            if (cmdStartDate != "")
                             {
-                                uploadwhitelist.startdate = DateTime.Parse(visitor_Start_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.startdate = DateTime.Parse(cmdStartDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_bTime != "")
+                            else if (ruzhiRq != "")
                             {
-                                uploadwhitelist.startdate = DateTime.Parse(visitor_bTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.startdate = DateTime.Parse(ruzhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
                                 uploadwhitelist.startdate = "2020-01-01 00:00:00";
                             }
-                            if (visitor_End_date != "")
+                            if (cmdEndDate != "")
                             {
-                                uploadwhitelist.validdate = DateTime.Parse(visitor_End_date).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.validdate = DateTime.Parse(cmdEndDate).ToString("yyyy-MM-dd HH:mm:ss");
                             }
-                            else if (visitor_eTime != "")
+                            else if (liZhiRq != "")
                             {
-                                uploadwhitelist.validdate = DateTime.Parse(visitor_eTime).ToString("yyyy-MM-dd HH:mm:ss");
+                                uploadwhitelist.validdate = DateTime.Parse(liZhiRq).ToString("yyyy-MM-dd HH:mm:ss");
                             }
                             else
                             {
@@ -947,51 +947,51 @@ namespace BLL
 
                             comid = row["comid"].ToString();
                            
-                            if (!CpTcpServerLock.dicComid.ContainsKey(cars))
-                                CpTcpServerLock.dicComid.Add(cars, comid);
+                            if (!CpTcpServerLock.dicComid.ContainsKey(plateKey))
+                                CpTcpServerLock.dicComid.Add(plateKey, comid);
                             else
                             {
-                                CpTcpServerLock.dicComid[cars] = comid;
+                                CpTcpServerLock.dicComid[plateKey] = comid;
                             }
 
-                            if (operateType == "101" || operateType == "104")
+                            if (commandNum == "101" || commandNum == "104")
                             {
                                 uploadwhitelist.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员-先删除到佳顺车辆系统1：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,session);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员-先删除到佳顺车辆系统1：" + json);
 
                                 //车辆系统需要停顿几秒删除才删除干净
                                 Thread.Sleep(3000);
 
                                 uploadwhitelist.operate_type = 1;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员到佳顺车辆系统2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,session);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "添加人员到佳顺车辆系统2：" + json);
                             }
-                            else if (operateType == "103" || operateType == "105")
+                            else if (commandNum == "103" || commandNum == "105")
                             {
                                 uploadwhitelist.operate_type = 3;
-                                cc = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
-                                sendBytes = System.Text.Encoding.UTF8.GetBytes(cc.ToString());
-                                SendData(stripaddress.ToString(), sendBytes,myT);//发送
-                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统人员车牌2：" + cc);
+                                json = Newtonsoft.Json.JsonConvert.SerializeObject(uploadwhitelist);
+                                sendBytes = System.Text.Encoding.UTF8.GetBytes(json);
+                                SendData(stripaddress, sendBytes,session);//发送
+                                if (DBUtility.Util.WriteDebugLog) LogManage.WriteLog11("JS车牌", "删除佳顺车辆系统人员车牌2：" + json);
                             }
                             #endregion 开始员工标准逻辑
 
                         }
 
                       
-                        var hID = LTP.Common.DataCache.GetCache(myT.GetIpPort());
+                        var hID = LTP.Common.DataCache.GetCache(session.GetIpPort());
                         if (hID != null)
                         {
                             var queueID = (string)hID;                          
                         }
                         else
                         {
-                            LTP.Common.DataCache.SetCache(myT.GetIpPort(), ck.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);                                           
+                            LTP.Common.DataCache.SetCache(session.GetIpPort(), heartbeat.parkid, DateTime.Now.AddHours(3), TimeSpan.Zero);                                           
                         }
                         Thread.Sleep(2000); //发送完成休息2秒去了
                     }
@@ -1052,25 +1052,25 @@ namespace BLL
         /// <summary>
         /// 创建车场属性
         /// </summary>
-        public void CreateUPChepaiCol(string dbNameStr,string tableName,string chepaiNum,ref string col_updatetime,ref string col_status, ref string col_error, ref string col_id,string callSoft)
+        public void CreateUPChepaiCol(string dbNameStr,string tableName,string parkNum,ref string col_updatetime,ref string col_status, ref string col_error, ref string col_id,string callSoft)
         {
             if (callSoft != "" && callSoft.IndexOf("_")<0)
             {
                 callSoft = "_" + callSoft;
             }
-            if (!IsIdentifierText(chepaiNum) || !IsIdentifierText(callSoft))
+            if (!IsIdentifierText(parkNum) || !IsIdentifierText(callSoft))
             {
-                throw new ArgumentException("车场编号包含无效字符：" + chepaiNum);
+                throw new ArgumentException("车场编号包含无效字符：" + parkNum);
             }
             //用于记录逻辑排除的操作（课测，房间不存在，车辆类型不匹配等）
-            col_id = string.Format("UP_ID_{0}{1}", chepaiNum, callSoft);
+            col_id = string.Format("UP_ID_{0}{1}", parkNum, callSoft);
 
             //2：已更新 ， 0：未更新 ， -1：异常
-            col_status = string.Format("UP_Status_{0}{1}", chepaiNum, callSoft);
+            col_status = string.Format("UP_Status_{0}{1}", parkNum, callSoft);
 
-            col_updatetime = string.Format("UP_Time_{0}{1}",chepaiNum, callSoft);
+            col_updatetime = string.Format("UP_Time_{0}{1}",parkNum, callSoft);
 
-            col_error = string.Format("UP_Error_{0}{1}",chepaiNum, callSoft);
+            col_error = string.Format("UP_Error_{0}{1}",parkNum, callSoft);
 
             string sqlStr = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -1150,11 +1150,11 @@ namespace BLL
         public bool StartClientListening(int port)
         {
             bool ret = false;
-            int temps = 0;
+            int attempts = 0;
             while (true)
             {
-                temps++;
-                if (temps > 3)
+                attempts++;
+                if (attempts > 3)
                 {
                     ret = false;
                     break;
@@ -1251,16 +1251,16 @@ namespace BLL
         /// </summary>
         public static void getCloudSite( string parkid,ref string dbNameStr,ref string retStr)
         {
-            string nodp = DAL.cache.GetSiteAndAttendance();
+            string siteMode = DAL.cache.GetSiteAndAttendance();
             
 
             #region 分库处理
             string sqlItem = string.Empty;
             var key = "eCodeDic";
-            string _endDb = "";
+            string tenantDb = "";
 
-            var parkidNew = parkid.Split('-')[0].ToString();
-            if (nodp == "4")
+            var parkCode = parkid.Split('-')[0];
+            if (siteMode == "4")
             {
                 //从数据字典里面查询
                 if (parkid.Split('-').Length> 1)
@@ -1284,10 +1284,10 @@ namespace BLL
                         LTP.Common.DataCache.SetCache(key, codeNameDic, DateTime.Now.AddHours(3), TimeSpan.Zero);
                     }
 
-                    _endDb = codeNameDic[parkid.Split('-')[1].ToString()];
+                    tenantDb = codeNameDic[parkid.Split('-')[1]];
 
                     //赋值库名给全局变量，用于发送心跳包
-                    dbNameStr = _endDb + ".dbo.";
+                    dbNameStr = tenantDb + ".dbo.";
                 }
                 else
                 {
@@ -1302,9 +1302,9 @@ namespace BLL
             #endregion
 
             #region 查询车场信息
-            DAL.AllCategory def = new DAL.AllCategory(_endDb);
+            DAL.AllCategory def = new DAL.AllCategory(tenantDb);
             List<Model.AllCategory> allCategory = def.GetModelList("ParkType");
-            Model.AllCategory cat = allCategory.Where(c => c.CategoryCode.Equals(parkidNew)).FirstOrDefault();
+            Model.AllCategory cat = allCategory.Where(c => c.CategoryCode.Equals(parkCode)).FirstOrDefault();
 
             #endregion
 
