@@ -2003,36 +2003,36 @@ namespace BLL.WO
         /// </summary> 
         public void GetAddempsItem(string sn, string name, string iccard, int EmpID, string error, int UP_Status_WO, DataRow dr)
         {
-            string face_template = "";
-            string uid = "";
+            string personGuid = "";
+            string empName = "";
             string url1 = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            uid = dr["name"].ToString();
-            face_template = dr["personGuid"].ToString().Trim();
+            empName = dr["name"].ToString();
+            personGuid = dr["personGuid"].ToString().Trim();
             url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
-                    this.yf_AppId, sn, face_template, 1);
+                    this.yf_AppId, sn, personGuid, 1);
             try
             {
                 // There are three cases when the person has no guid and status is not 1. If an
                 // error is recorded, the command fails with it (-100). If not, the command goes
                 // back to pending (0) for a later run.
-                if (face_template == "" && error != "" && UP_Status_WO != 1)
+                if (personGuid == "" && error != "" && UP_Status_WO != 1)
                 {
                     this.Updata(-100, comid, "人员未新增到WO平台" + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, uid), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, empName), dbNameDesc);
                     return;
                 }
                 else
-                    if (face_template == "" && error == "" && UP_Status_WO != 1)
+                    if (personGuid == "" && error == "" && UP_Status_WO != 1)
                     {
                         this.Updata(0, comid, "人员未新增到WO平台");
                         return;
                     }
 
                 //检测WO是否已经有照片
-                WOBLL.EmpQueryObj.Root eqRet = this.PushEmpQueryCache(uid, face_template);
+                WOBLL.EmpQueryObj.Root eqRet = this.PushEmpQueryCache(empName, personGuid);
                 bool hasPhoto = false;
                 // A face counts as present only when the first face has a URL. The device
                 // authorisation goes ahead either way, and the remark records which case applied.
@@ -2059,7 +2059,7 @@ namespace BLL.WO
                         this.Updata(1, comid, "人员注册成功，但是WO平台无照片"); //通知回传状态
                     }
 
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}上传指定用户{2}成功", sn, name, uid), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}上传指定用户{2}成功", sn, name, empName), dbNameDesc);
                 }
                 else
                 {
@@ -2074,14 +2074,14 @@ namespace BLL.WO
                     else
                     {
                         this.Updata(-100, comid, ret.msg + (error == "" ? "" : ",人员新增错误:" + error));
-                        LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，URL:{3},错误信息如下:{4}", sn, name, uid, url1, ret.msg), dbNameDesc);
+                        LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，URL:{3},错误信息如下:{4}", sn, name, empName, url1, ret.msg), dbNameDesc);
                     }
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}异常，URL:{3},错误信息如下:{4}", sn, name, uid, url1, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}异常，URL:{3},错误信息如下:{4}", sn, name, empName, url1, ex.Message), dbNameDesc);
             }
             finally
             {
@@ -2136,22 +2136,22 @@ namespace BLL.WO
         /// </summary> 
         public void GetDeleteempsItem(string sn, string name, int EmpID, string error, DataRow dr)
         {
-            string face_template = "";
-            string uid = "";
+            string personGuid = "";
+            string empName = "";
             string url1 = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            uid = dr["name"].ToString();
-            face_template = dr["personGuid"].ToString();
+            empName = dr["name"].ToString();
+            personGuid = dr["personGuid"].ToString();
             url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
-                    this.yf_AppId, sn, face_template, 1);
+                    this.yf_AppId, sn, personGuid, 1);
             try
             {
-                if (face_template == "" && error != "")
+                if (personGuid == "" && error != "")
                 {
                     this.Updata(-100, comid, "人员未新增到WO平台" + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, uid), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, empName), dbNameDesc);
                     return;
                 }
                 result = this.PostData(url1, "DELETE", body, this.token);
@@ -2159,18 +2159,18 @@ namespace BLL.WO
                 if (ret.result == 1)
                 {
                     this.Updata(1, comid, "指令执行成功");
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}删除指定用户{2}成功, {3}", sn, name, uid, url1), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}删除指定用户{2}成功, {3}", sn, name, empName, url1), dbNameDesc);
                 }
                 else
                 {
                     this.Updata(-100, comid, ret.msg + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，信息如下:{3}, {4}", sn, name, uid, ret.msg, url1), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，信息如下:{3}, {4}", sn, name, empName, ret.msg, url1), dbNameDesc);
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}异常，信息如下:{3}", sn, name, uid, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}异常，信息如下:{3}", sn, name, empName, ex.Message), dbNameDesc);
             }
             finally
             {
