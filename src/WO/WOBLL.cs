@@ -2091,7 +2091,7 @@ namespace BLL.WO
         /// <summary> 
         /// 重采记录
         /// </summary> 
-        public void GetDownjl(string sn, string error, DataRow dr)
+        public void GetDownjl(string sn, string name, DataRow dr)
         {
             string url1 = "";
             string body = "";
