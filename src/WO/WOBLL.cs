@@ -2224,12 +2224,12 @@ namespace BLL.WO
             string sql = "";
             string Idcard = "";
             string ic = "";
-            string face_template = "";
+            string idCardNo = "";
             int deptId = 0;
-            int index = 30;
+            int pageLength = 30;
             int comid = int.Parse(dr["comid"].ToString());
             bool isSuccess = true;
-            string isFilureMsg = "";
+            string failureMsg = "";
             Model.GetDevsUser _GetDevsUser = new Model.GetDevsUser();
             int area = 0;
             if (this.SiteAndAttendance.Equals("1"))
@@ -2256,7 +2256,7 @@ namespace BLL.WO
                 try
                 {
                     url1 = string.Format(Util.WOUrl + "/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
-                        this.yf_AppId, sn, i, index);
+                        this.yf_AppId, sn, i, pageLength);
                     result = this.GetData(url1, this.token);
                     WOBLL.DevEmpInfo.Root ret = JsonConvert.DeserializeObject<WOBLL.DevEmpInfo.Root>(result);
                     if (ret.result == 1 && ret.data != null)
@@ -2270,7 +2270,7 @@ namespace BLL.WO
                             else total = total + ret.data.content.Count;
                             for (int c = 0; c < ret.data.content.Count; c++)
                             {
-                                face_template = "";
+                                idCardNo = "";
                                 sql = "";
                                 Idcard = "";
                                 ic = "";
@@ -2289,11 +2289,11 @@ namespace BLL.WO
                                     // Mode "1" looks the person up by area and guid. The other
                                     // modes look up by database and guid. Each lookup fills the
                                     // ref values.
-                                    DAL.cache.GetGongDiEmpWO(area, personGuid, ref deptId, ref face_template, ref ic, ref uid);
+                                    DAL.cache.GetGongDiEmpWO(area, personGuid, ref deptId, ref idCardNo, ref ic, ref uid);
                                 }
                                 else
                                 {
-                                    DAL.cache.GetBSEmpWO(this.dbName, personGuid, ref face_template, ref ic, ref uid);
+                                    DAL.cache.GetBSEmpWO(this.dbName, personGuid, ref idCardNo, ref ic, ref uid);
                                 }
                                 if (uid == "")
                                 {
@@ -2326,9 +2326,9 @@ namespace BLL.WO
                                 {
                                     _GetDevsUser.hasface = "0";
                                 }
-                                // The Idcard column receives the value the lookup wrote into
-                                // face_template, not the ID card number read from the platform.
-                                _GetDevsUser.Idcard = face_template;
+                                // The Idcard column receives the ID card number the local lookup
+                                // found (Shenfenzheng), not one read from the platform.
+                                _GetDevsUser.Idcard = idCardNo;
                                 _GetDevsUser.ic = ic;
 
                                 if (this.SiteAndAttendance.Equals("1"))
@@ -2355,14 +2355,14 @@ namespace BLL.WO
                     else
                     {
                         isSuccess = false;
-                        isFilureMsg = ret.msg;
+                        failureMsg = ret.msg;
                         LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("获取设备{0}-{1}授权用户失败，信息如下:{2}", sn, name, ret.msg), dbNameDesc);
                     }
                 }
                 catch (Exception e)
                 {
                     isSuccess = false;
-                    isFilureMsg = "指令执行异常";
+                    failureMsg = "指令执行异常";
                     LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("获取设备{0}-{1}授权用户异常，信息如下:{2}", sn, name, e.Message), dbNameDesc);
                     break;
                 }
@@ -2379,8 +2379,8 @@ namespace BLL.WO
             }
             else
             {
-                this.Updata(-100, comid, isFilureMsg);
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除全部用户失败，信息如下:{2}", sn, name, isFilureMsg), dbNameDesc);
+                this.Updata(-100, comid, failureMsg);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除全部用户失败，信息如下:{2}", sn, name, failureMsg), dbNameDesc);
             }
 
         }
