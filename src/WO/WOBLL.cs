@@ -2437,11 +2437,11 @@ namespace BLL.WO
                 sn = da.Rows[i]["machine_sn"].ToString();
                 name = da.Rows[i]["MachineAlias"].ToString();
                 comid = int.Parse(da.Rows[i]["comid"].ToString());
-                string gwzl = "";
+                string url = "";
                 string body = "{\"type\":1}";
                 string retData = "";
 
-                gwzl = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/interactive",
+                url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/interactive",
                     this.yf_AppId, sn);
                 try
                 {
@@ -2454,7 +2454,7 @@ namespace BLL.WO
                         this.Updata(-100, comid, "开门指令已超时60秒");
                         continue;
                     }
-                    retData = this.PostData(gwzl, "POST", body, this.token);
+                    retData = this.PostData(url, "POST", body, this.token);
                     ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(retData);
                     if (ret.result == 1)
                     {
@@ -2481,21 +2481,21 @@ namespace BLL.WO
         /// <summary> 
         /// 上传更新状态
         /// </summary> 
-        public int Updata(int newOperSing, int comid, string mge)
+        public int Updata(int newOperSing, int comid, string remark)
         {
             // Quotes are removed from the remark, not escaped. The time comes from this machine's
             // clock, not the database's.
-            if (mge == null) mge = "";
+            if (remark == null) remark = "";
             string sql = "";
             if (this.SiteAndAttendance.Equals("1"))
             {
                 sql = string.Format("UPDATE  dbo.MachineOperComm SET OperSing={0},remark='{1}',OperTime='{3}' WHERE  ID={2}",
-                newOperSing, mge.Replace("'", ""), comid, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                newOperSing, remark.Replace("'", ""), comid, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             }
             else
             {
                 sql = string.Format("UPDATE  {3}MachineOperComm SET OperSing={0},remark='{1}',OperTime='{4}' WHERE ID={2}",
-                    newOperSing, mge.Replace("'", ""), comid, this.dbName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    newOperSing, remark.Replace("'", ""), comid, this.dbName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             }
             int i = DbHelperSQL.ExecuteSql(sql);
             return i;
