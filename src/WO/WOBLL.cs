@@ -2497,8 +2497,7 @@ namespace BLL.WO
                 sql = string.Format("UPDATE  {3}MachineOperComm SET OperSing={0},remark='{1}',OperTime='{4}' WHERE ID={2}",
                     newOperSing, remark.Replace("'", ""), comid, this.dbName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             }
-            int i = DbHelperSQL.ExecuteSql(sql);
-            return i;
+            return DbHelperSQL.ExecuteSql(sql);
         }
         /// <summary>
         /// This puts the person back to status -1 with the error count at 0 so the sync passes pick
@@ -2516,8 +2515,7 @@ namespace BLL.WO
             {
                 sql = string.Format("UPDATE  {0}EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0 WHERE EmpID={1} ", this.dbName, EmpID);
             }
-            int i = DbHelperSQL.ExecuteSql(sql);
-            return i;
+            return DbHelperSQL.ExecuteSql(sql);
         }
         /// <summary>
         /// As IniEmpUpStatus, and the guid is cleared so the add pass registers the person anew.
@@ -2533,8 +2531,7 @@ namespace BLL.WO
             {
                 sql = string.Format("UPDATE  {0}EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0, UP_GuID_WO=''  WHERE EmpID={1} ", this.dbName, EmpID);
             }
-            int i = DbHelperSQL.ExecuteSql(sql);
-            return i;
+            return DbHelperSQL.ExecuteSql(sql);
         }
         #endregion
 
