@@ -2585,9 +2585,9 @@ namespace BLL.WO
         /// </summary>
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -2610,10 +2610,10 @@ namespace BLL.WO
         }
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status, ref string wo_guid)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
-            wo_guid = string.Format("UP_GuID_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
+            wo_guid = string.Format("UP_GuID_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -2639,11 +2639,11 @@ namespace BLL.WO
         /// </summary>
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status, ref string wo_guid, ref string errortimes)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
-            wo_guid = string.Format("UP_GuID_{0}", face);
-            errortimes = string.Format("UP_Times_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
+            wo_guid = string.Format("UP_GuID_{0}", platform);
+            errortimes = string.Format("UP_Times_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -2674,12 +2674,12 @@ namespace BLL.WO
         /// </summary>
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status, ref string wo_error, ref string wo_guid, ref string errortimes)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
-            wo_guid = string.Format("UP_GuID_{0}", face);
-            errortimes = string.Format("UP_Times_{0}", face);
-            wo_error = string.Format("UP_Error_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
+            wo_guid = string.Format("UP_GuID_{0}", platform);
+            errortimes = string.Format("UP_Times_{0}", platform);
+            wo_error = string.Format("UP_Error_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
