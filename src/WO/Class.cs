@@ -37,17 +37,17 @@ namespace BLL.WO
         /// <summary>
         /// 获取云账套远程访问地址
         /// </summary>
-        /// <param name="bol">是否刷新缓存</param>
+        /// <param name="refresh">是否刷新缓存</param>
         /// <returns></returns>
-        public System.Data.DataTable GetAllMac(bool bol)
+        public System.Data.DataTable GetAllMac(bool refresh)
         {
             // The tenant list is cached for 5 minutes with an absolute expiry, so a newly
             // activated tenant can wait up to that long before it is synced.
             string cachekey = "YunModel_MacHS";
             System.Data.DataTable dt = new System.Data.DataTable();
             object objModel = LTP.Common.DataCache.GetCache(cachekey);
-            // Passing bol = true skips the cache and forces a fresh query.
-            if (objModel != null && !bol)
+            // Passing refresh = true skips the cache and forces a fresh query.
+            if (objModel != null && !refresh)
             {
                 dt = ((System.Data.DataTable)objModel);
             }

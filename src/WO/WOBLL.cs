@@ -1691,7 +1691,7 @@ namespace BLL.WO
         /// <summary> 
         /// 获取设备
         /// </summary> 
-        public List<Model.LTPCache> GetAllMac(bool bol)
+        public List<Model.LTPCache> GetAllMac(bool refresh)
         {
             //设备特有的缓存标识
             string key = "LTPCacheName_MacHS";
@@ -1703,7 +1703,7 @@ namespace BLL.WO
             }
             List<Model.LTPCache> listLTPCache = new List<Model.LTPCache>();
             object obj = LTP.Common.DataCache.GetCache(key);
-            if (obj != null && !bol)
+            if (obj != null && !refresh)
             {
                 listLTPCache = (List<Model.LTPCache>)obj;
             }
@@ -1792,7 +1792,7 @@ namespace BLL.WO
                         }
                     }
 
-                    // The device list is cached for five minutes per database. Pass bol=true to
+                    // The device list is cached for five minutes per database. Pass refresh=true to
                     // reload it before then.
                     LTP.Common.DataCache.SetCache(key, listLTPCache, DateTime.Now.AddMinutes(5), TimeSpan.Zero);
 
