@@ -399,7 +399,7 @@ namespace BLL.WO
         /// </summary> 
         public bool PushDevicDisable(string name, string tag)
         {
-            bool isEnable = false;
+            bool isDisabled = false;
             try
             {
                 string url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/disable", this.yf_AppId, name);
@@ -408,7 +408,7 @@ namespace BLL.WO
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(r);
                 if (ret.result == 1)
                 {
-                    isEnable = true;
+                    isDisabled = true;
                     LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}禁用成功", name, tag), dbNameDesc);
                 }
                 else
@@ -423,7 +423,7 @@ namespace BLL.WO
             finally
             {
             }
-            return isEnable;
+            return isDisabled;
         }
 
         /// <summary> 
