@@ -327,7 +327,7 @@ namespace BLL.WO
                 for (int i = 0; i < da.Rows.Count; i++)
                 {
                     sn = da.Rows[i]["machine_sn"].ToString();
-                    url = string.Format(Util.WOUrl + "/v1/{0}/device/onlineState?deviceKeys={1}", this.yf_AppId, sn.ToString());
+                    url = string.Format(Util.WOUrl + "/v1/{0}/device/onlineState?deviceKeys={1}", this.yf_AppId, sn);
                     try
                     {
                         r = this.GetData(url, this.token);
@@ -513,7 +513,7 @@ namespace BLL.WO
                 httpWebRequest.Accept = "text/html, application/xhtml+xml, */*";
                 httpWebRequest.ContentType = "application/json";
                 byte[] bytes = encoding.GetBytes(_body);
-                httpWebRequest.ContentLength = (long)bytes.Length;
+                httpWebRequest.ContentLength = bytes.Length;
                 httpWebRequest.GetRequestStream().Write(bytes, 0, bytes.Length);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8))
