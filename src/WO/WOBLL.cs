@@ -2564,11 +2564,11 @@ namespace BLL.WO
                 try
                 {
                     string sql = string.Format("select [ParaValue] from {0}[SysParam] where SysType=5 and paraname= 'Mac_HSUpload'", dbName == "" ? "" : string.Format("[{0}].dbo.", dbName));
-                    object _isOpen = DBUtility.DbHelperSQL.GetSingle(sql);
+                    object paraValue = DBUtility.DbHelperSQL.GetSingle(sql);
                     // Only the text "1" turns the switch on, and a missing row means off. The
                     // value is cached for five minutes per database, so a change takes up to that
                     // long to apply.
-                    if (_isOpen == null) isOpen = false; else { isOpen = (_isOpen.ToString() == "1") ? true : false; };
+                    if (paraValue == null) isOpen = false; else { isOpen = (paraValue.ToString() == "1") ? true : false; };
                     DataCache.SetCache(key, isOpen, DateTime.Now.AddMinutes(5), TimeSpan.Zero);
                 }
                 catch (Exception)
