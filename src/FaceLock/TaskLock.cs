@@ -53,20 +53,20 @@ namespace BLL.FaceLock
         /// </summary>
         public void SetTask(string ip, string deptid, string BStoken, string SiteAndAttendance)
         {
-            List<LTPCache> dttest = new List<LTPCache>();
+            List<LTPCache> lockList = new List<LTPCache>();
             // The cache may be empty or expired, so it is rebuilt once and read again before use.
             object objCache = LTP.Common.DataCache.GetCache("Face_Locks");
-            dttest = (List<LTPCache>)objCache;
-            if (dttest == null)
+            lockList = (List<LTPCache>)objCache;
+            if (lockList == null)
             {
                 Locks.Setcache();
                 objCache = LTP.Common.DataCache.GetCache("Face_Locks");
-                dttest = (List<LTPCache>)objCache;
+                lockList = (List<LTPCache>)objCache;
             }
 
             // Only a default; it is replaced by the task count before anything depends on it.
             int NeedCnt = 5;
-            int TotalCnt = dttest.Count;
+            int TotalCnt = lockList.Count;
 
             int GroupOrder = FaceLockLk.GroupOrder;
 
@@ -105,7 +105,7 @@ namespace BLL.FaceLock
                     for (int i = 0; i < NeedCnt; i++)
                     {
                         singleTask = TL[i];
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(ymac.Beta), new TaskSomeState(singleTask.Order, dttest, singleTask.RowStart, singleTask.RowEnd, GroupOrder));
+                        ThreadPool.QueueUserWorkItem(new WaitCallback(ymac.Beta), new TaskSomeState(singleTask.Order, lockList, singleTask.RowStart, singleTask.RowEnd, GroupOrder));
                     }
                     // Blocks without a timeout until the last counted work item sets the event.
                     eventX.WaitOne(-1, true);
@@ -163,17 +163,17 @@ namespace BLL.FaceLock
             {
                 try
                 {
-                    TaskSomeState obj = (TaskSomeState)state;
+                    TaskSomeState taskState = (TaskSomeState)state;
                     // A state without a row list returns here, before the completion counter, so
                     // it never counts toward iMaxCount.
-                    if (obj == null) return;
-                    if (obj.dt == null) return;
-                    System.Collections.Generic.List<Model.LTPCache> dttest = obj.dt;
-                    int RowStart = obj.RowStart;
-                    int RowEnd = obj.RowEnd;
+                    if (taskState == null) return;
+                    if (taskState.dt == null) return;
+                    System.Collections.Generic.List<Model.LTPCache> lockList = taskState.dt;
+                    int RowStart = taskState.RowStart;
+                    int RowEnd = taskState.RowEnd;
 
                     //按组序号
-                    int GroupOrder = obj.GroupOrder;
+                    int GroupOrder = taskState.GroupOrder;
                     DateTime dtStart = DateTime.Now;
 
                     try
@@ -188,18 +188,18 @@ namespace BLL.FaceLock
                     {
                         return;
                     }
-                    if (dttest != null)
+                    if (lockList != null)
                     {
                         string DBName = "";
                         string macSn = "";
                         Model.LTPCache macLocal = null;
 
-                        // RowEnd is inclusive, so the loop reads dttest[RowEnd].
-                        if (RowEnd <= dttest.Count)
+                        // RowEnd is inclusive, so the loop reads lockList[RowEnd].
+                        if (RowEnd <= lockList.Count)
                         {
                             for (int i = RowStart; i <= RowEnd; i++)
                             {
-                                macLocal = dttest[i];
+                                macLocal = lockList[i];
 
                                 DBName = macLocal.DBName.ToString().Trim();
                                 macSn = macLocal.machine_sn.ToString().Trim();
