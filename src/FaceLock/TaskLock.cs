@@ -206,7 +206,7 @@ namespace BLL.FaceLock
 
                                 string strMacMain = "";
                                 string sql2 = "";
-                                string mycaption = "";
+                                string keySql = "";
                                 DataTable dt = null;
                                 string errTxt = "";
                                 // Site mode "1" uses the tables of the current database. Any other
@@ -236,7 +236,7 @@ namespace BLL.FaceLock
                                 {
                                     //去绑定锁
                                     errTxt = "";
-                                    var blocks = Locks.BindLock(macSn, ip, TaskLock.BDeptId, BStoken, ref errTxt);
+                                    var bindResult = Locks.BindLock(macSn, ip, TaskLock.BDeptId, BStoken, ref errTxt);
 
                                     // An empty error text is the only success signal from the lock
                                     // service calls here.
@@ -290,9 +290,9 @@ namespace BLL.FaceLock
                                                                 // Finds the employee's oldest active key on any
                                                                 // undeleted face lock in the same department, to
                                                                 // decide between moving and refreshing the key.
-                                                                mycaption = string.Format("SELECT a.machine_sn,a.IC FROM dbo.MachineEmp a INNER JOIN dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND DeptID={0} AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime", dt.Rows[0]["DeptID"].ToString(), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
+                                                                keySql = string.Format("SELECT a.machine_sn,a.IC FROM dbo.MachineEmp a INNER JOIN dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND DeptID={0} AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime", dt.Rows[0]["DeptID"].ToString(), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
 
-                                                                var mylockemp = DbHelperSQL.Query(mycaption).Tables[0];
+                                                                var mylockemp = DbHelperSQL.Query(keySql).Tables[0];
                                                                 if (mylockemp.Rows.Count > 0)
                                                                 {
                                                                     string mymacSn = macSn;
@@ -338,10 +338,10 @@ namespace BLL.FaceLock
                                                             dt = DbHelperSQL.Query(sql2).Tables[0];
                                                             if (dt.Rows.Count > 0)
                                                             {
-                                                                mycaption = "SELECT a.machine_sn,a.IC FROM " + DBName + ".dbo.MachineEmp a INNER JOIN " + DBName + ".dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime";
+                                                                keySql = "SELECT a.machine_sn,a.IC FROM " + DBName + ".dbo.MachineEmp a INNER JOIN " + DBName + ".dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime";
                                                                 // Only placeholders {1} and {2} appear in the
                                                                 // template, so macSn is passed but not used.
-                                                                var sql3 = string.Format(mycaption, Literal(macSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
+                                                                var sql3 = string.Format(keySql, Literal(macSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
 
 
                                                                 var mylockemp = DbHelperSQL.Query(sql3).Tables[0];
