@@ -201,8 +201,8 @@ namespace BLL.FaceLock
                             {
                                 macLocal = lockList[i];
 
-                                DBName = macLocal.DBName.ToString().Trim();
-                                macSn = macLocal.machine_sn.ToString().Trim();
+                                DBName = macLocal.DBName.Trim();
+                                macSn = macLocal.machine_sn.Trim();
 
                                 string strMacMain = "";
                                 string sql2 = "";
