@@ -688,11 +688,11 @@ namespace BLL.FaceLock
 
                 string url = Model.FaceLock.Url.Keys(ip, sn) + "?";
 
-                var properties = body.GetType();
+                var bodyType = body.GetType();
 
-                System.Reflection.PropertyInfo[] property = properties.GetProperties();
+                System.Reflection.PropertyInfo[] properties = bodyType.GetProperties();
 
-                foreach (System.Reflection.PropertyInfo pi in property)
+                foreach (System.Reflection.PropertyInfo pi in properties)
                 {
                     if (!string.IsNullOrEmpty(pi.GetValue(body).ToString()) && pi.GetValue(body).ToString() != "0")
                     {
