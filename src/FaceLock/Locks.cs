@@ -66,7 +66,7 @@ namespace BLL.FaceLock
             try
             {
                 string sql = "if not exists(select 8 from dbo.Machines_sn where machine_sn=@sn) INSERT INTO dbo.Machines_sn ( machine_sn )VALUES ( @sn )";
-                int i = DBUtility.DbHelperSQL.ExecuteSql(sql, new SqlParameter("@sn", sn ?? ""));
+                DBUtility.DbHelperSQL.ExecuteSql(sql, new SqlParameter("@sn", sn ?? ""));
             }
             catch (Exception)
             {
@@ -296,7 +296,7 @@ namespace BLL.FaceLock
                     {
                         new SqlParameter("@MsyTypeID", mb.msgType),
                         new SqlParameter("@MsyTypeName", typeName ?? ""),
-                        new SqlParameter("@DeviceCode", Convert.ToString(mb.deviceCode)),
+                        new SqlParameter("@DeviceCode", mb.deviceCode),
                         new SqlParameter("@CreateTime", Convert.ToString(mb.createTime)),
                         new SqlParameter("@Content", JSON ?? ""),
                         new SqlParameter("@MsgId", (object)mb.msgid ?? DBNull.Value)
