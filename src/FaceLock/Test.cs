@@ -44,27 +44,27 @@ namespace BLL.FaceLock
             }
 
 
-            string random_str=null;
+            string message=null;
             string from_corpid=null;
             try
             {
                 byte[] bytes = new PKCS7Encoder().decode(original);
 
-                byte[] random_string_network_bytes = Arrays.CopyOfRange(bytes, 16, 20);
+                byte[] lengthBytes = Arrays.CopyOfRange(bytes, 16, 20);
 
-                int random_string_hbo_bytes = recoverNetworkBytesOrder(random_string_network_bytes);
+                int messageLength = recoverNetworkBytesOrder(lengthBytes);
 
 
-                random_str = Encoding.UTF8.GetString(Arrays.CopyOfRange(bytes, 20, 20 + random_string_hbo_bytes));
+                message = Encoding.UTF8.GetString(Arrays.CopyOfRange(bytes, 20, 20 + messageLength));
 
-                from_corpid = Encoding.UTF8.GetString(Arrays.CopyOfRange(bytes, 20 + random_string_hbo_bytes,
+                from_corpid = Encoding.UTF8.GetString(Arrays.CopyOfRange(bytes, 20 + messageLength,
                         bytes.Length));
             }
             catch (Exception e)
             {
                 return null;
             }
-            return random_str;
+            return message;
         }
 
         public int recoverNetworkBytesOrder(byte[] orderBytes)
