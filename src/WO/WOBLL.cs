@@ -2005,13 +2005,13 @@ namespace BLL.WO
         {
             string personGuid = "";
             string empName = "";
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
             empName = dr["name"].ToString();
             personGuid = dr["personGuid"].ToString().Trim();
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
                     this.yf_AppId, sn, personGuid, 1);
             try
             {
@@ -2046,7 +2046,7 @@ namespace BLL.WO
                         }
                     }
                 }
-                result = this.PostData(url1, "PUT", body, this.token);
+                result = this.PostData(url, "PUT", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
@@ -2074,14 +2074,14 @@ namespace BLL.WO
                     else
                     {
                         this.Updata(-100, comid, ret.msg + (error == "" ? "" : ",人员新增错误:" + error));
-                        LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，URL:{3},错误信息如下:{4}", sn, name, empName, url1, ret.msg), dbNameDesc);
+                        LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，URL:{3},错误信息如下:{4}", sn, name, empName, url, ret.msg), dbNameDesc);
                     }
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}异常，URL:{3},错误信息如下:{4}", sn, name, empName, url1, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}异常，URL:{3},错误信息如下:{4}", sn, name, empName, url, ex.Message), dbNameDesc);
             }
             finally
             {
@@ -2093,11 +2093,11 @@ namespace BLL.WO
         /// </summary> 
         public void GetDownjl(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/recognition/retry", this.yf_AppId);
+            url = string.Format(Util.WOUrl + "/v1/{0}/recognition/retry", this.yf_AppId);
             try
             {
                 System.Collections.Generic.Dictionary<string, string> br = new System.Collections.Generic.Dictionary<string, string>();
@@ -2107,9 +2107,9 @@ namespace BLL.WO
                 br.Add("endTime", dr["endtime"].ToString());
                 string bodyBr = string.Format("{{\"deviceKey\":\"{0}\",\"recognitionType\":\"{1}\",\"startTime\":\"{2}\",\"endTime\":\"{3}\"}}", sn, 1, dr["start"].ToString()
                      , dr["endtime"].ToString());
-                string text = this.PostData(url1, "POST", bodyBr, this.token);
+                string text = this.PostData(url, "POST", bodyBr, this.token);
                 ReturnObj ret = JsonConvert.DeserializeObject<ReturnObj>(text);
-                LogManage.WriteLog11(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0} 令牌-{1} \r\n URL:{2}  \r\n JSON: {3}", sn, "***", url1, bodyBr));
+                LogManage.WriteLog11(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0} 令牌-{1} \r\n URL:{2}  \r\n JSON: {3}", sn, "***", url, bodyBr));
                 if (ret.result == 1)
                 {
                     this.Updata(1, comid, "重采记录指令已通知WO平台"); //通知回传状态
@@ -2118,13 +2118,13 @@ namespace BLL.WO
                 else
                 {
                     this.Updata(-100, comid, ret.msg);
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台失败，URL:{1},错误信息如下:{2}", sn, url1, ret.msg), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台失败，URL:{1},错误信息如下:{2}", sn, url, ret.msg), dbNameDesc);
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台异常，URL:{1},错误信息如下:{2}", sn, url1, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台异常，URL:{1},错误信息如下:{2}", sn, url, ex.Message), dbNameDesc);
             }
             finally
             {
@@ -2138,13 +2138,13 @@ namespace BLL.WO
         {
             string personGuid = "";
             string empName = "";
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
             empName = dr["name"].ToString();
             personGuid = dr["personGuid"].ToString();
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
                     this.yf_AppId, sn, personGuid, 1);
             try
             {
@@ -2154,17 +2154,17 @@ namespace BLL.WO
                     LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, empName), dbNameDesc);
                     return;
                 }
-                result = this.PostData(url1, "DELETE", body, this.token);
+                result = this.PostData(url, "DELETE", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
                     this.Updata(1, comid, "指令执行成功");
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}删除指定用户{2}成功, {3}", sn, name, empName, url1), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}删除指定用户{2}成功, {3}", sn, name, empName, url), dbNameDesc);
                 }
                 else
                 {
                     this.Updata(-100, comid, ret.msg + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，信息如下:{3}, {4}", sn, name, empName, ret.msg, url1), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，信息如下:{3}, {4}", sn, name, empName, ret.msg, url), dbNameDesc);
                 }
             }
             catch (Exception ex)
@@ -2182,15 +2182,15 @@ namespace BLL.WO
         /// </summary> 
         public void GetDeleteallemps(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/type/1"
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/type/1"
                 , this.yf_AppId, sn);
             try
             {
-                result = this.PostData(url1, "DELETE", body, this.token);
+                result = this.PostData(url, "DELETE", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
@@ -2218,7 +2218,7 @@ namespace BLL.WO
         /// </summary> 
         public void GetDevEmps(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string result = "";
             string uid = "";
             string sql = "";
@@ -2255,9 +2255,9 @@ namespace BLL.WO
             {
                 try
                 {
-                    url1 = string.Format(Util.WOUrl + "/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
+                    url = string.Format(Util.WOUrl + "/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
                         this.yf_AppId, sn, i, pageLength);
-                    result = this.GetData(url1, this.token);
+                    result = this.GetData(url, this.token);
                     WOBLL.DevEmpInfo.Root ret = JsonConvert.DeserializeObject<WOBLL.DevEmpInfo.Root>(result);
                     if (ret.result == 1 && ret.data != null)
                     {
@@ -2390,15 +2390,15 @@ namespace BLL.WO
         /// </summary> 
         public void GetStartdev(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/restart"
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/restart"
                 , this.yf_AppId, sn);
             try
             {
-                result = this.PostData(url1, "PUT", body, this.token);
+                result = this.PostData(url, "PUT", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
