@@ -1596,9 +1596,9 @@ namespace BLL.WO
         /// <summary> 
         /// 执行所有的指令
         /// </summary> 
-        public void SendMacCommand(object obj)
+        public void SendMacCommand(object commands)
         {
-            DataTable da = (DataTable)obj;
+            DataTable da = (DataTable)commands;
             // These are declared outside the loop, so the log in the catch shows the last row's
             // values that were read before the failure.
             string sn = "";
