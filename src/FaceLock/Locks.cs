@@ -133,16 +133,16 @@ namespace BLL.FaceLock
 
 
 
-            var Dt1 = DBUtility.DbHelperSQL.Query(Sql).Tables[0];
+            var macTable = DBUtility.DbHelperSQL.Query(Sql).Tables[0];
 
             DataRow dr = null;
             DataRow[] drr = null;
-            if (Dt1.Rows.Count > 0)
+            if (macTable.Rows.Count > 0)
             {
                 Model.LTPCache model = new Model.LTPCache();
-                for (int i = 0; i < Dt1.Rows.Count; i++)
+                for (int i = 0; i < macTable.Rows.Count; i++)
                 {
-                    dr = Dt1.Rows[i];
+                    dr = macTable.Rows[i];
                     model = new Model.LTPCache();
                     model.Area = dr["Area"].ToString();
                     model.AreaName = dr["AreaName"].ToString();
