@@ -62,19 +62,19 @@ namespace BLL.WO
             // placed unquoted, such as IDs, are not handled here.
             return value == null ? "" : value.Replace("'", "''");
         }
-        private void PushDevicStausUpdate(string rID, int succes, string col_status, string col_updatetime)
+        private void PushDevicStausUpdate(string rID, int status, string col_status, string col_updatetime)
         {
             // rID is inserted without quotes and must be numeric text. Column names come from
             // CreateUPCol.
-            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate() where ID={3} ", col_status, succes, col_updatetime, rID, dbName);
+            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate() where ID={3} ", col_status, status, col_updatetime, rID, dbName);
             DBUtility.DbHelperSQL.ExecuteSql(sql);
         }
-        private void PushDevicStausUpdateAndTime(string rID, int succes, string col_status, string col_updatetime)
+        private void PushDevicStausUpdateAndTime(string rID, int status, string col_status, string col_updatetime)
         {
             // ModifyTime is set one hour ahead while the status goes to 0. The device then matches
             // PushDevicUpdate's filter (status 0 or 1 and ModifyTime later than UP_Time_WO), so
             // enabling is retried through the update path.
-            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate(),ModifyTime=DATEADD(HOUR,1,getdate()) where ID={3} ", col_status, succes, col_updatetime, rID, dbName);
+            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate(),ModifyTime=DATEADD(HOUR,1,getdate()) where ID={3} ", col_status, status, col_updatetime, rID, dbName);
             DBUtility.DbHelperSQL.ExecuteSql(sql);
         }
         private void PushCNTTimes(string rSn)
@@ -569,17 +569,17 @@ namespace BLL.WO
         /// Success resets the error counter to 0. Status -1 increments it instead. The queries stop
         /// retrying at 3.
         /// </summary>
-        private void PushEmpStausUpdate(string rID, int succes, string col_status, string col_updatetime, string errortimes)
+        private void PushEmpStausUpdate(string rID, int status, string col_status, string col_updatetime, string errortimes)
         {
             string sql = "";
             try
             {
                 sql = string.Format(" update {4}EmpInfo set {0}={1},{2}=getdate(),{5}=0 where EmpId={3} "
-            , col_status, succes, col_updatetime, rID, dbName, errortimes);
-                if (succes == -1)
+            , col_status, status, col_updatetime, rID, dbName, errortimes);
+                if (status == -1)
                 {
                     sql = string.Format(" update {4}EmpInfo set {0}={1},{2}=getdate(),{5}={5}+1 where EmpId={3} "
-               , col_status, succes, col_updatetime, rID, dbName, errortimes);
+               , col_status, status, col_updatetime, rID, dbName, errortimes);
                 }
                 DBUtility.DbHelperSQL.ExecuteSql(sql);
             }
@@ -602,17 +602,17 @@ namespace BLL.WO
                 LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("PushEmpStausUpdate1 异常，Sql:{0}信息如下:{1}", sql, ex.Message), dbNameDesc);
             }
         }
-        private void PushEmpStausUpdate(string rID, int succes, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string errortimes)
+        private void PushEmpStausUpdate(string rID, int status, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string errortimes)
         {
             string sql = "";
             try
             {
                 sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}=0 where EmpId={5} "
-            , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
-                if (succes == -1)
+            , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
+                if (status == -1)
                 {
                     sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}={7}+1 where EmpId={5} "
-              , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
+              , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
                 }
                 DBUtility.DbHelperSQL.ExecuteSql(sql);
             }
@@ -624,17 +624,17 @@ namespace BLL.WO
         /// <summary>
         /// This overload also writes the error text, which goes into a varchar(150) column.
         /// </summary>
-        private void PushEmpStausUpdate(string rID, int succes, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string wo_error, string wo_error_value, string errortimes)
+        private void PushEmpStausUpdate(string rID, int status, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string wo_error, string wo_error_value, string errortimes)
         {
             string sql = "";
             try
             {
                 sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}=0,{8}='{9}' where EmpId={5} "
-            , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
-                if (succes == -1)
+            , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
+                if (status == -1)
                 {
                     sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}={7}+1,{8}='{9}' where EmpId={5} "
-             , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
+             , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
                 }
                 DBUtility.DbHelperSQL.ExecuteSql(sql);
             }
