@@ -66,7 +66,7 @@ namespace BLL.FaceLock
             try
             {
                 string sql = "if not exists(select 8 from dbo.Machines_sn where machine_sn=@sn) INSERT INTO dbo.Machines_sn ( machine_sn )VALUES ( @sn )";
-                int i = DBUtility.DbHelperSQL.ExecuteSql(sql, new SqlParameter("@sn", sn ?? ""));
+                DBUtility.DbHelperSQL.ExecuteSql(sql, new SqlParameter("@sn", sn ?? ""));
             }
             catch (Exception)
             {
@@ -133,16 +133,16 @@ namespace BLL.FaceLock
 
 
 
-            var Dt1 = DBUtility.DbHelperSQL.Query(Sql).Tables[0];
+            var macTable = DBUtility.DbHelperSQL.Query(Sql).Tables[0];
 
             DataRow dr = null;
             DataRow[] drr = null;
-            if (Dt1.Rows.Count > 0)
+            if (macTable.Rows.Count > 0)
             {
                 Model.LTPCache model = new Model.LTPCache();
-                for (int i = 0; i < Dt1.Rows.Count; i++)
+                for (int i = 0; i < macTable.Rows.Count; i++)
                 {
-                    dr = Dt1.Rows[i];
+                    dr = macTable.Rows[i];
                     model = new Model.LTPCache();
                     model.Area = dr["Area"].ToString();
                     model.AreaName = dr["AreaName"].ToString();
@@ -296,7 +296,7 @@ namespace BLL.FaceLock
                     {
                         new SqlParameter("@MsyTypeID", mb.msgType),
                         new SqlParameter("@MsyTypeName", typeName ?? ""),
-                        new SqlParameter("@DeviceCode", Convert.ToString(mb.deviceCode)),
+                        new SqlParameter("@DeviceCode", mb.deviceCode),
                         new SqlParameter("@CreateTime", Convert.ToString(mb.createTime)),
                         new SqlParameter("@Content", JSON ?? ""),
                         new SqlParameter("@MsgId", (object)mb.msgid ?? DBNull.Value)
@@ -688,11 +688,11 @@ namespace BLL.FaceLock
 
                 string url = Model.FaceLock.Url.Keys(ip, sn) + "?";
 
-                var properties = body.GetType();
+                var bodyType = body.GetType();
 
-                System.Reflection.PropertyInfo[] property = properties.GetProperties();
+                System.Reflection.PropertyInfo[] properties = bodyType.GetProperties();
 
-                foreach (System.Reflection.PropertyInfo pi in property)
+                foreach (System.Reflection.PropertyInfo pi in properties)
                 {
                     if (!string.IsNullOrEmpty(pi.GetValue(body).ToString()) && pi.GetValue(body).ToString() != "0")
                     {

@@ -53,20 +53,20 @@ namespace BLL.FaceLock
         /// </summary>
         public void SetTask(string ip, string deptid, string BStoken, string SiteAndAttendance)
         {
-            List<LTPCache> dttest = new List<LTPCache>();
+            List<LTPCache> lockList = new List<LTPCache>();
             // The cache may be empty or expired, so it is rebuilt once and read again before use.
             object objCache = LTP.Common.DataCache.GetCache("Face_Locks");
-            dttest = (List<LTPCache>)objCache;
-            if (dttest == null)
+            lockList = (List<LTPCache>)objCache;
+            if (lockList == null)
             {
                 Locks.Setcache();
                 objCache = LTP.Common.DataCache.GetCache("Face_Locks");
-                dttest = (List<LTPCache>)objCache;
+                lockList = (List<LTPCache>)objCache;
             }
 
             // Only a default; it is replaced by the task count before anything depends on it.
             int NeedCnt = 5;
-            int TotalCnt = dttest.Count;
+            int TotalCnt = lockList.Count;
 
             int GroupOrder = FaceLockLk.GroupOrder;
 
@@ -105,7 +105,7 @@ namespace BLL.FaceLock
                     for (int i = 0; i < NeedCnt; i++)
                     {
                         singleTask = TL[i];
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(ymac.Beta), new TaskSomeState(singleTask.Order, dttest, singleTask.RowStart, singleTask.RowEnd, GroupOrder));
+                        ThreadPool.QueueUserWorkItem(new WaitCallback(ymac.Beta), new TaskSomeState(singleTask.Order, lockList, singleTask.RowStart, singleTask.RowEnd, GroupOrder));
                     }
                     // Blocks without a timeout until the last counted work item sets the event.
                     eventX.WaitOne(-1, true);
@@ -163,17 +163,17 @@ namespace BLL.FaceLock
             {
                 try
                 {
-                    TaskSomeState obj = (TaskSomeState)state;
+                    TaskSomeState taskState = (TaskSomeState)state;
                     // A state without a row list returns here, before the completion counter, so
                     // it never counts toward iMaxCount.
-                    if (obj == null) return;
-                    if (obj.dt == null) return;
-                    System.Collections.Generic.List<Model.LTPCache> dttest = obj.dt;
-                    int RowStart = obj.RowStart;
-                    int RowEnd = obj.RowEnd;
+                    if (taskState == null) return;
+                    if (taskState.dt == null) return;
+                    System.Collections.Generic.List<Model.LTPCache> lockList = taskState.dt;
+                    int RowStart = taskState.RowStart;
+                    int RowEnd = taskState.RowEnd;
 
                     //按组序号
-                    int GroupOrder = obj.GroupOrder;
+                    int GroupOrder = taskState.GroupOrder;
                     DateTime dtStart = DateTime.Now;
 
                     try
@@ -188,25 +188,25 @@ namespace BLL.FaceLock
                     {
                         return;
                     }
-                    if (dttest != null)
+                    if (lockList != null)
                     {
                         string DBName = "";
                         string macSn = "";
                         Model.LTPCache macLocal = null;
 
-                        // RowEnd is inclusive, so the loop reads dttest[RowEnd].
-                        if (RowEnd <= dttest.Count)
+                        // RowEnd is inclusive, so the loop reads lockList[RowEnd].
+                        if (RowEnd <= lockList.Count)
                         {
                             for (int i = RowStart; i <= RowEnd; i++)
                             {
-                                macLocal = dttest[i];
+                                macLocal = lockList[i];
 
-                                DBName = macLocal.DBName.ToString().Trim();
-                                macSn = macLocal.machine_sn.ToString().Trim();
+                                DBName = macLocal.DBName.Trim();
+                                macSn = macLocal.machine_sn.Trim();
 
                                 string strMacMain = "";
                                 string sql2 = "";
-                                string mycaption = "";
+                                string keySql = "";
                                 DataTable dt = null;
                                 string errTxt = "";
                                 // Site mode "1" uses the tables of the current database. Any other
@@ -236,7 +236,7 @@ namespace BLL.FaceLock
                                 {
                                     //去绑定锁
                                     errTxt = "";
-                                    var blocks = Locks.BindLock(macSn, ip, TaskLock.BDeptId, BStoken, ref errTxt);
+                                    var bindResult = Locks.BindLock(macSn, ip, TaskLock.BDeptId, BStoken, ref errTxt);
 
                                     // An empty error text is the only success signal from the lock
                                     // service calls here.
@@ -290,9 +290,9 @@ namespace BLL.FaceLock
                                                                 // Finds the employee's oldest active key on any
                                                                 // undeleted face lock in the same department, to
                                                                 // decide between moving and refreshing the key.
-                                                                mycaption = string.Format("SELECT a.machine_sn,a.IC FROM dbo.MachineEmp a INNER JOIN dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND DeptID={0} AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime", dt.Rows[0]["DeptID"].ToString(), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
+                                                                keySql = string.Format("SELECT a.machine_sn,a.IC FROM dbo.MachineEmp a INNER JOIN dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND DeptID={0} AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime", dt.Rows[0]["DeptID"].ToString(), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
 
-                                                                var mylockemp = DbHelperSQL.Query(mycaption).Tables[0];
+                                                                var mylockemp = DbHelperSQL.Query(keySql).Tables[0];
                                                                 if (mylockemp.Rows.Count > 0)
                                                                 {
                                                                     string mymacSn = macSn;
@@ -338,10 +338,10 @@ namespace BLL.FaceLock
                                                             dt = DbHelperSQL.Query(sql2).Tables[0];
                                                             if (dt.Rows.Count > 0)
                                                             {
-                                                                mycaption = "SELECT a.machine_sn,a.IC FROM " + DBName + ".dbo.MachineEmp a INNER JOIN " + DBName + ".dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime";
+                                                                keySql = "SELECT a.machine_sn,a.IC FROM " + DBName + ".dbo.MachineEmp a INNER JOIN " + DBName + ".dbo.Machines b ON a.machine_sn=b.machine_sn WHERE b.devType=94 and b.Deleted=0 and a.isstate>0 AND (Kaoqinhao ='{1}' or EmpID='{2}') order by AddTime";
                                                                 // Only placeholders {1} and {2} appear in the
                                                                 // template, so macSn is passed but not used.
-                                                                var sql3 = string.Format(mycaption, Literal(macSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
+                                                                var sql3 = string.Format(keySql, Literal(macSn), Literal(dt.Rows[0]["Kaoqinhao"]), Literal(dt.Rows[0]["Empid"]));
 
 
                                                                 var mylockemp = DbHelperSQL.Query(sql3).Tables[0];

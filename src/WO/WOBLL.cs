@@ -62,19 +62,19 @@ namespace BLL.WO
             // placed unquoted, such as IDs, are not handled here.
             return value == null ? "" : value.Replace("'", "''");
         }
-        private void PushDevicStausUpdate(string rID, int succes, string col_status, string col_updatetime)
+        private void PushDevicStausUpdate(string rID, int status, string col_status, string col_updatetime)
         {
             // rID is inserted without quotes and must be numeric text. Column names come from
             // CreateUPCol.
-            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate() where ID={3} ", col_status, succes, col_updatetime, rID, dbName);
+            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate() where ID={3} ", col_status, status, col_updatetime, rID, dbName);
             DBUtility.DbHelperSQL.ExecuteSql(sql);
         }
-        private void PushDevicStausUpdateAndTime(string rID, int succes, string col_status, string col_updatetime)
+        private void PushDevicStausUpdateAndTime(string rID, int status, string col_status, string col_updatetime)
         {
             // ModifyTime is set one hour ahead while the status goes to 0. The device then matches
             // PushDevicUpdate's filter (status 0 or 1 and ModifyTime later than UP_Time_WO), so
             // enabling is retried through the update path.
-            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate(),ModifyTime=DATEADD(HOUR,1,getdate()) where ID={3} ", col_status, succes, col_updatetime, rID, dbName);
+            string sql = string.Format(" update {4}Machines set {0}={1},{2}=getdate(),ModifyTime=DATEADD(HOUR,1,getdate()) where ID={3} ", col_status, status, col_updatetime, rID, dbName);
             DBUtility.DbHelperSQL.ExecuteSql(sql);
         }
         private void PushCNTTimes(string rSn)
@@ -327,7 +327,7 @@ namespace BLL.WO
                 for (int i = 0; i < da.Rows.Count; i++)
                 {
                     sn = da.Rows[i]["machine_sn"].ToString();
-                    url = string.Format(Util.WOUrl + "/v1/{0}/device/onlineState?deviceKeys={1}", this.yf_AppId, sn.ToString());
+                    url = string.Format(Util.WOUrl + "/v1/{0}/device/onlineState?deviceKeys={1}", this.yf_AppId, sn);
                     try
                     {
                         r = this.GetData(url, this.token);
@@ -399,7 +399,7 @@ namespace BLL.WO
         /// </summary> 
         public bool PushDevicDisable(string name, string tag)
         {
-            bool isEnable = false;
+            bool isDisabled = false;
             try
             {
                 string url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/disable", this.yf_AppId, name);
@@ -408,7 +408,7 @@ namespace BLL.WO
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(r);
                 if (ret.result == 1)
                 {
-                    isEnable = true;
+                    isDisabled = true;
                     LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}禁用成功", name, tag), dbNameDesc);
                 }
                 else
@@ -423,7 +423,7 @@ namespace BLL.WO
             finally
             {
             }
-            return isEnable;
+            return isDisabled;
         }
 
         /// <summary> 
@@ -513,7 +513,7 @@ namespace BLL.WO
                 httpWebRequest.Accept = "text/html, application/xhtml+xml, */*";
                 httpWebRequest.ContentType = "application/json";
                 byte[] bytes = encoding.GetBytes(_body);
-                httpWebRequest.ContentLength = (long)bytes.Length;
+                httpWebRequest.ContentLength = bytes.Length;
                 httpWebRequest.GetRequestStream().Write(bytes, 0, bytes.Length);
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8))
@@ -569,17 +569,17 @@ namespace BLL.WO
         /// Success resets the error counter to 0. Status -1 increments it instead. The queries stop
         /// retrying at 3.
         /// </summary>
-        private void PushEmpStausUpdate(string rID, int succes, string col_status, string col_updatetime, string errortimes)
+        private void PushEmpStausUpdate(string rID, int status, string col_status, string col_updatetime, string errortimes)
         {
             string sql = "";
             try
             {
                 sql = string.Format(" update {4}EmpInfo set {0}={1},{2}=getdate(),{5}=0 where EmpId={3} "
-            , col_status, succes, col_updatetime, rID, dbName, errortimes);
-                if (succes == -1)
+            , col_status, status, col_updatetime, rID, dbName, errortimes);
+                if (status == -1)
                 {
                     sql = string.Format(" update {4}EmpInfo set {0}={1},{2}=getdate(),{5}={5}+1 where EmpId={3} "
-               , col_status, succes, col_updatetime, rID, dbName, errortimes);
+               , col_status, status, col_updatetime, rID, dbName, errortimes);
                 }
                 DBUtility.DbHelperSQL.ExecuteSql(sql);
             }
@@ -602,17 +602,17 @@ namespace BLL.WO
                 LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("PushEmpStausUpdate1 异常，Sql:{0}信息如下:{1}", sql, ex.Message), dbNameDesc);
             }
         }
-        private void PushEmpStausUpdate(string rID, int succes, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string errortimes)
+        private void PushEmpStausUpdate(string rID, int status, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string errortimes)
         {
             string sql = "";
             try
             {
                 sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}=0 where EmpId={5} "
-            , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
-                if (succes == -1)
+            , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
+                if (status == -1)
                 {
                     sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}={7}+1 where EmpId={5} "
-              , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
+              , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes);
                 }
                 DBUtility.DbHelperSQL.ExecuteSql(sql);
             }
@@ -624,17 +624,17 @@ namespace BLL.WO
         /// <summary>
         /// This overload also writes the error text, which goes into a varchar(150) column.
         /// </summary>
-        private void PushEmpStausUpdate(string rID, int succes, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string wo_error, string wo_error_value, string errortimes)
+        private void PushEmpStausUpdate(string rID, int status, string col_status, string col_updatetime, string wo_guid, string wo_guid_value, string wo_error, string wo_error_value, string errortimes)
         {
             string sql = "";
             try
             {
                 sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}=0,{8}='{9}' where EmpId={5} "
-            , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
-                if (succes == -1)
+            , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
+                if (status == -1)
                 {
                     sql = string.Format(" update {6}EmpInfo set {0}={1},{2}=getdate(),{3}='{4}',{7}={7}+1,{8}='{9}' where EmpId={5} "
-             , col_status, succes, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
+             , col_status, status, col_updatetime, wo_guid, EscapeSql(wo_guid_value), rID, dbName, errortimes, wo_error, EscapeSql(wo_error_value));
                 }
                 DBUtility.DbHelperSQL.ExecuteSql(sql);
             }
@@ -1596,9 +1596,9 @@ namespace BLL.WO
         /// <summary> 
         /// 执行所有的指令
         /// </summary> 
-        public void SendMacCommand(object obj)
+        public void SendMacCommand(object commands)
         {
-            DataTable da = (DataTable)obj;
+            DataTable da = (DataTable)commands;
             // These are declared outside the loop, so the log in the catch shows the last row's
             // values that were read before the failure.
             string sn = "";
@@ -1691,7 +1691,7 @@ namespace BLL.WO
         /// <summary> 
         /// 获取设备
         /// </summary> 
-        public List<Model.LTPCache> GetAllMac(bool bol)
+        public List<Model.LTPCache> GetAllMac(bool refresh)
         {
             //设备特有的缓存标识
             string key = "LTPCacheName_MacHS";
@@ -1703,7 +1703,7 @@ namespace BLL.WO
             }
             List<Model.LTPCache> listLTPCache = new List<Model.LTPCache>();
             object obj = LTP.Common.DataCache.GetCache(key);
-            if (obj != null && !bol)
+            if (obj != null && !refresh)
             {
                 listLTPCache = (List<Model.LTPCache>)obj;
             }
@@ -1792,7 +1792,7 @@ namespace BLL.WO
                         }
                     }
 
-                    // The device list is cached for five minutes per database. Pass bol=true to
+                    // The device list is cached for five minutes per database. Pass refresh=true to
                     // reload it before then.
                     LTP.Common.DataCache.SetCache(key, listLTPCache, DateTime.Now.AddMinutes(5), TimeSpan.Zero);
 
@@ -2003,36 +2003,36 @@ namespace BLL.WO
         /// </summary> 
         public void GetAddempsItem(string sn, string name, string iccard, int EmpID, string error, int UP_Status_WO, DataRow dr)
         {
-            string face_template = "";
-            string uid = "";
-            string url1 = "";
+            string personGuid = "";
+            string empName = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            uid = dr["name"].ToString();
-            face_template = dr["personGuid"].ToString().Trim();
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
-                    this.yf_AppId, sn, face_template, 1);
+            empName = dr["name"].ToString();
+            personGuid = dr["personGuid"].ToString().Trim();
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
+                    this.yf_AppId, sn, personGuid, 1);
             try
             {
                 // There are three cases when the person has no guid and status is not 1. If an
                 // error is recorded, the command fails with it (-100). If not, the command goes
                 // back to pending (0) for a later run.
-                if (face_template == "" && error != "" && UP_Status_WO != 1)
+                if (personGuid == "" && error != "" && UP_Status_WO != 1)
                 {
                     this.Updata(-100, comid, "人员未新增到WO平台" + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, uid), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, empName), dbNameDesc);
                     return;
                 }
                 else
-                    if (face_template == "" && error == "" && UP_Status_WO != 1)
+                    if (personGuid == "" && error == "" && UP_Status_WO != 1)
                     {
                         this.Updata(0, comid, "人员未新增到WO平台");
                         return;
                     }
 
                 //检测WO是否已经有照片
-                WOBLL.EmpQueryObj.Root eqRet = this.PushEmpQueryCache(uid, face_template);
+                WOBLL.EmpQueryObj.Root eqRet = this.PushEmpQueryCache(empName, personGuid);
                 bool hasPhoto = false;
                 // A face counts as present only when the first face has a URL. The device
                 // authorisation goes ahead either way, and the remark records which case applied.
@@ -2046,7 +2046,7 @@ namespace BLL.WO
                         }
                     }
                 }
-                result = this.PostData(url1, "PUT", body, this.token);
+                result = this.PostData(url, "PUT", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
@@ -2059,7 +2059,7 @@ namespace BLL.WO
                         this.Updata(1, comid, "人员注册成功，但是WO平台无照片"); //通知回传状态
                     }
 
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}上传指定用户{2}成功", sn, name, uid), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}上传指定用户{2}成功", sn, name, empName), dbNameDesc);
                 }
                 else
                 {
@@ -2074,14 +2074,14 @@ namespace BLL.WO
                     else
                     {
                         this.Updata(-100, comid, ret.msg + (error == "" ? "" : ",人员新增错误:" + error));
-                        LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，URL:{3},错误信息如下:{4}", sn, name, uid, url1, ret.msg), dbNameDesc);
+                        LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}失败，URL:{3},错误信息如下:{4}", sn, name, empName, url, ret.msg), dbNameDesc);
                     }
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}异常，URL:{3},错误信息如下:{4}", sn, name, uid, url1, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}上传指定用户{2}异常，URL:{3},错误信息如下:{4}", sn, name, empName, url, ex.Message), dbNameDesc);
             }
             finally
             {
@@ -2091,13 +2091,13 @@ namespace BLL.WO
         /// <summary> 
         /// 重采记录
         /// </summary> 
-        public void GetDownjl(string sn, string error, DataRow dr)
+        public void GetDownjl(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/recognition/retry", this.yf_AppId);
+            url = string.Format(Util.WOUrl + "/v1/{0}/recognition/retry", this.yf_AppId);
             try
             {
                 System.Collections.Generic.Dictionary<string, string> br = new System.Collections.Generic.Dictionary<string, string>();
@@ -2107,9 +2107,9 @@ namespace BLL.WO
                 br.Add("endTime", dr["endtime"].ToString());
                 string bodyBr = string.Format("{{\"deviceKey\":\"{0}\",\"recognitionType\":\"{1}\",\"startTime\":\"{2}\",\"endTime\":\"{3}\"}}", sn, 1, dr["start"].ToString()
                      , dr["endtime"].ToString());
-                string text = this.PostData(url1, "POST", bodyBr, this.token);
+                string text = this.PostData(url, "POST", bodyBr, this.token);
                 ReturnObj ret = JsonConvert.DeserializeObject<ReturnObj>(text);
-                LogManage.WriteLog11(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0} 令牌-{1} \r\n URL:{2}  \r\n JSON: {3}", sn, "***", url1, bodyBr));
+                LogManage.WriteLog11(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0} 令牌-{1} \r\n URL:{2}  \r\n JSON: {3}", sn, "***", url, bodyBr));
                 if (ret.result == 1)
                 {
                     this.Updata(1, comid, "重采记录指令已通知WO平台"); //通知回传状态
@@ -2118,13 +2118,13 @@ namespace BLL.WO
                 else
                 {
                     this.Updata(-100, comid, ret.msg);
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台失败，URL:{1},错误信息如下:{2}", sn, url1, ret.msg), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台失败，URL:{1},错误信息如下:{2}", sn, url, ret.msg), dbNameDesc);
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台异常，URL:{1},错误信息如下:{2}", sn, url1, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-重采记录指令通知WO平台异常，URL:{1},错误信息如下:{2}", sn, url, ex.Message), dbNameDesc);
             }
             finally
             {
@@ -2136,41 +2136,41 @@ namespace BLL.WO
         /// </summary> 
         public void GetDeleteempsItem(string sn, string name, int EmpID, string error, DataRow dr)
         {
-            string face_template = "";
-            string uid = "";
-            string url1 = "";
+            string personGuid = "";
+            string empName = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            uid = dr["name"].ToString();
-            face_template = dr["personGuid"].ToString();
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
-                    this.yf_AppId, sn, face_template, 1);
+            empName = dr["name"].ToString();
+            personGuid = dr["personGuid"].ToString();
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/{2}/type/{3}",
+                    this.yf_AppId, sn, personGuid, 1);
             try
             {
-                if (face_template == "" && error != "")
+                if (personGuid == "" && error != "")
                 {
                     this.Updata(-100, comid, "人员未新增到WO平台" + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, uid), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，原因如下:人员未新增到WO平台", sn, name, empName), dbNameDesc);
                     return;
                 }
-                result = this.PostData(url1, "DELETE", body, this.token);
+                result = this.PostData(url, "DELETE", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
                     this.Updata(1, comid, "指令执行成功");
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}删除指定用户{2}成功, {3}", sn, name, uid, url1), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("设备{0}-{1}删除指定用户{2}成功, {3}", sn, name, empName, url), dbNameDesc);
                 }
                 else
                 {
                     this.Updata(-100, comid, ret.msg + (error == "" ? "" : ",人员新增错误:" + error));
-                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，信息如下:{3}, {4}", sn, name, uid, ret.msg, url1), dbNameDesc);
+                    LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}失败，信息如下:{3}, {4}", sn, name, empName, ret.msg, url), dbNameDesc);
                 }
             }
             catch (Exception ex)
             {
                 this.Updata(-100, comid, "指令执行异常");
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}异常，信息如下:{3}", sn, name, uid, ex.Message), dbNameDesc);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除指定用户{2}异常，信息如下:{3}", sn, name, empName, ex.Message), dbNameDesc);
             }
             finally
             {
@@ -2182,15 +2182,15 @@ namespace BLL.WO
         /// </summary> 
         public void GetDeleteallemps(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/type/1"
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/person/type/1"
                 , this.yf_AppId, sn);
             try
             {
-                result = this.PostData(url1, "DELETE", body, this.token);
+                result = this.PostData(url, "DELETE", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
@@ -2218,18 +2218,18 @@ namespace BLL.WO
         /// </summary> 
         public void GetDevEmps(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string result = "";
             string uid = "";
             string sql = "";
             string Idcard = "";
             string ic = "";
-            string face_template = "";
+            string idCardNo = "";
             int deptId = 0;
-            int index = 30;
+            int pageLength = 30;
             int comid = int.Parse(dr["comid"].ToString());
             bool isSuccess = true;
-            string isFilureMsg = "";
+            string failureMsg = "";
             Model.GetDevsUser _GetDevsUser = new Model.GetDevsUser();
             int area = 0;
             if (this.SiteAndAttendance.Equals("1"))
@@ -2255,9 +2255,9 @@ namespace BLL.WO
             {
                 try
                 {
-                    url1 = string.Format(Util.WOUrl + "/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
-                        this.yf_AppId, sn, i, index);
-                    result = this.GetData(url1, this.token);
+                    url = string.Format(Util.WOUrl + "/v1/{0}/person/authorization?deviceKey={1}&index={2}&length={3}",
+                        this.yf_AppId, sn, i, pageLength);
+                    result = this.GetData(url, this.token);
                     WOBLL.DevEmpInfo.Root ret = JsonConvert.DeserializeObject<WOBLL.DevEmpInfo.Root>(result);
                     if (ret.result == 1 && ret.data != null)
                     {
@@ -2270,7 +2270,7 @@ namespace BLL.WO
                             else total = total + ret.data.content.Count;
                             for (int c = 0; c < ret.data.content.Count; c++)
                             {
-                                face_template = "";
+                                idCardNo = "";
                                 sql = "";
                                 Idcard = "";
                                 ic = "";
@@ -2289,11 +2289,11 @@ namespace BLL.WO
                                     // Mode "1" looks the person up by area and guid. The other
                                     // modes look up by database and guid. Each lookup fills the
                                     // ref values.
-                                    DAL.cache.GetGongDiEmpWO(area, personGuid, ref deptId, ref face_template, ref ic, ref uid);
+                                    DAL.cache.GetGongDiEmpWO(area, personGuid, ref deptId, ref idCardNo, ref ic, ref uid);
                                 }
                                 else
                                 {
-                                    DAL.cache.GetBSEmpWO(this.dbName, personGuid, ref face_template, ref ic, ref uid);
+                                    DAL.cache.GetBSEmpWO(this.dbName, personGuid, ref idCardNo, ref ic, ref uid);
                                 }
                                 if (uid == "")
                                 {
@@ -2326,9 +2326,9 @@ namespace BLL.WO
                                 {
                                     _GetDevsUser.hasface = "0";
                                 }
-                                // The Idcard column receives the value the lookup wrote into
-                                // face_template, not the ID card number read from the platform.
-                                _GetDevsUser.Idcard = face_template;
+                                // The Idcard column receives the ID card number the local lookup
+                                // found (Shenfenzheng), not one read from the platform.
+                                _GetDevsUser.Idcard = idCardNo;
                                 _GetDevsUser.ic = ic;
 
                                 if (this.SiteAndAttendance.Equals("1"))
@@ -2355,14 +2355,14 @@ namespace BLL.WO
                     else
                     {
                         isSuccess = false;
-                        isFilureMsg = ret.msg;
+                        failureMsg = ret.msg;
                         LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("获取设备{0}-{1}授权用户失败，信息如下:{2}", sn, name, ret.msg), dbNameDesc);
                     }
                 }
                 catch (Exception e)
                 {
                     isSuccess = false;
-                    isFilureMsg = "指令执行异常";
+                    failureMsg = "指令执行异常";
                     LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("获取设备{0}-{1}授权用户异常，信息如下:{2}", sn, name, e.Message), dbNameDesc);
                     break;
                 }
@@ -2379,8 +2379,8 @@ namespace BLL.WO
             }
             else
             {
-                this.Updata(-100, comid, isFilureMsg);
-                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除全部用户失败，信息如下:{2}", sn, name, isFilureMsg), dbNameDesc);
+                this.Updata(-100, comid, failureMsg);
+                LogManage.WriteLog(Model.AccessLog.AllLogType.WO.ToString(), string.Format("新增设备{0}-{1}删除全部用户失败，信息如下:{2}", sn, name, failureMsg), dbNameDesc);
             }
 
         }
@@ -2390,15 +2390,15 @@ namespace BLL.WO
         /// </summary> 
         public void GetStartdev(string sn, string name, DataRow dr)
         {
-            string url1 = "";
+            string url = "";
             string body = "";
             string result = "";
             int comid = int.Parse(dr["comid"].ToString());
-            url1 = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/restart"
+            url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/restart"
                 , this.yf_AppId, sn);
             try
             {
-                result = this.PostData(url1, "PUT", body, this.token);
+                result = this.PostData(url, "PUT", body, this.token);
                 ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(result);
                 if (ret.result == 1)
                 {
@@ -2437,11 +2437,11 @@ namespace BLL.WO
                 sn = da.Rows[i]["machine_sn"].ToString();
                 name = da.Rows[i]["MachineAlias"].ToString();
                 comid = int.Parse(da.Rows[i]["comid"].ToString());
-                string gwzl = "";
+                string url = "";
                 string body = "{\"type\":1}";
                 string retData = "";
 
-                gwzl = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/interactive",
+                url = string.Format(Util.WOUrl + "/v1/{0}/device/{1}/interactive",
                     this.yf_AppId, sn);
                 try
                 {
@@ -2454,7 +2454,7 @@ namespace BLL.WO
                         this.Updata(-100, comid, "开门指令已超时60秒");
                         continue;
                     }
-                    retData = this.PostData(gwzl, "POST", body, this.token);
+                    retData = this.PostData(url, "POST", body, this.token);
                     ReturnObjInfo<MacData> ret = JsonConvert.DeserializeObject<ReturnObjInfo<MacData>>(retData);
                     if (ret.result == 1)
                     {
@@ -2481,24 +2481,23 @@ namespace BLL.WO
         /// <summary> 
         /// 上传更新状态
         /// </summary> 
-        public int Updata(int newOperSing, int comid, string mge)
+        public int Updata(int newOperSing, int comid, string remark)
         {
             // Quotes are removed from the remark, not escaped. The time comes from this machine's
             // clock, not the database's.
-            if (mge == null) mge = "";
+            if (remark == null) remark = "";
             string sql = "";
             if (this.SiteAndAttendance.Equals("1"))
             {
                 sql = string.Format("UPDATE  dbo.MachineOperComm SET OperSing={0},remark='{1}',OperTime='{3}' WHERE  ID={2}",
-                newOperSing, mge.Replace("'", ""), comid, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                newOperSing, remark.Replace("'", ""), comid, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             }
             else
             {
                 sql = string.Format("UPDATE  {3}MachineOperComm SET OperSing={0},remark='{1}',OperTime='{4}' WHERE ID={2}",
-                    newOperSing, mge.Replace("'", ""), comid, this.dbName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                    newOperSing, remark.Replace("'", ""), comid, this.dbName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             }
-            int i = DbHelperSQL.ExecuteSql(sql);
-            return i;
+            return DbHelperSQL.ExecuteSql(sql);
         }
         /// <summary>
         /// This puts the person back to status -1 with the error count at 0 so the sync passes pick
@@ -2516,8 +2515,7 @@ namespace BLL.WO
             {
                 sql = string.Format("UPDATE  {0}EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0 WHERE EmpID={1} ", this.dbName, EmpID);
             }
-            int i = DbHelperSQL.ExecuteSql(sql);
-            return i;
+            return DbHelperSQL.ExecuteSql(sql);
         }
         /// <summary>
         /// As IniEmpUpStatus, and the guid is cleared so the add pass registers the person anew.
@@ -2533,8 +2531,7 @@ namespace BLL.WO
             {
                 sql = string.Format("UPDATE  {0}EmpInfo SET UP_Status_WO=-1, UP_Times_WO=0, UP_GuID_WO=''  WHERE EmpID={1} ", this.dbName, EmpID);
             }
-            int i = DbHelperSQL.ExecuteSql(sql);
-            return i;
+            return DbHelperSQL.ExecuteSql(sql);
         }
         #endregion
 
@@ -2567,11 +2564,11 @@ namespace BLL.WO
                 try
                 {
                     string sql = string.Format("select [ParaValue] from {0}[SysParam] where SysType=5 and paraname= 'Mac_HSUpload'", dbName == "" ? "" : string.Format("[{0}].dbo.", dbName));
-                    object _isOpen = DBUtility.DbHelperSQL.GetSingle(sql);
+                    object paraValue = DBUtility.DbHelperSQL.GetSingle(sql);
                     // Only the text "1" turns the switch on, and a missing row means off. The
                     // value is cached for five minutes per database, so a change takes up to that
                     // long to apply.
-                    if (_isOpen == null) isOpen = false; else { isOpen = (_isOpen.ToString() == "1") ? true : false; };
+                    if (paraValue == null) isOpen = false; else { isOpen = (paraValue.ToString() == "1") ? true : false; };
                     DataCache.SetCache(key, isOpen, DateTime.Now.AddMinutes(5), TimeSpan.Zero);
                 }
                 catch (Exception)
@@ -2588,9 +2585,9 @@ namespace BLL.WO
         /// </summary>
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -2613,10 +2610,10 @@ namespace BLL.WO
         }
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status, ref string wo_guid)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
-            wo_guid = string.Format("UP_GuID_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
+            wo_guid = string.Format("UP_GuID_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -2642,11 +2639,11 @@ namespace BLL.WO
         /// </summary>
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status, ref string wo_guid, ref string errortimes)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
-            wo_guid = string.Format("UP_GuID_{0}", face);
-            errortimes = string.Format("UP_Times_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
+            wo_guid = string.Format("UP_GuID_{0}", platform);
+            errortimes = string.Format("UP_Times_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
@@ -2677,12 +2674,12 @@ namespace BLL.WO
         /// </summary>
         public void CreateUPCol(string tableName, string dbName, ref string col_updatetime, ref string col_status, ref string wo_error, ref string wo_guid, ref string errortimes)
         {
-            string face = "WO";
-            col_status = string.Format("UP_Status_{0}", face);
-            col_updatetime = string.Format("UP_Time_{0}", face);
-            wo_guid = string.Format("UP_GuID_{0}", face);
-            errortimes = string.Format("UP_Times_{0}", face);
-            wo_error = string.Format("UP_Error_{0}", face);
+            string platform = "WO";
+            col_status = string.Format("UP_Status_{0}", platform);
+            col_updatetime = string.Format("UP_Time_{0}", platform);
+            wo_guid = string.Format("UP_GuID_{0}", platform);
+            errortimes = string.Format("UP_Times_{0}", platform);
+            wo_error = string.Format("UP_Error_{0}", platform);
             //设备状态
             string col = string.Format(@"IF NOT EXISTS (select * from {2}syscolumns where id=(select id from {2}sysobjects where name='{0}') and name= '{1}' )
             begin
