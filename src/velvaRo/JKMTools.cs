@@ -31,7 +31,7 @@ namespace BLL.velvaRo
             bool IsNJRY = false;
             DateTime yzTime = DateTime.Now;
 
-            string jkm_jl_id = "";
+            string imagUrl = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -82,7 +82,7 @@ namespace BLL.velvaRo
                                     jkmSFZ.userMobile = mac.machine_sn;
                                     VilidZT(jkmSFZ, out retJKM);
                                 }
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -199,7 +199,7 @@ namespace BLL.velvaRo
                                 ret.displayModColor = EnumColor.green.ToString();
                                 if (empid!="")
                                 {
-                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                     EJKM = EnumJKM.LM;
                                     ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                     ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -711,7 +711,7 @@ namespace BLL.velvaRo
             string username = "";
             bool IsNJRY = false;
             DateTime yzTime = DateTime.Now;
-            string jkm_jl_id = "";
+            string imagUrl = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -762,7 +762,7 @@ namespace BLL.velvaRo
                                     jkmSFZ.userMobile = mac.machine_sn;
                                     VilidZT(jkmSFZ, out retJKM);
                                 }
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -878,7 +878,7 @@ namespace BLL.velvaRo
                                 ret.displayModColor = EnumColor.green.ToString();
                                 if (empid != "")
                                 {
-                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                     EJKM = EnumJKM.LM;
                                     ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                     ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -999,7 +999,7 @@ namespace BLL.velvaRo
                 string username = "";
                 bool IsNJRY = false;
                 DateTime yzTime = DateTime.Now;
-                string jkm_jl_id = "";
+                string imagUrl = "";
 
 
 
@@ -1041,7 +1041,7 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                     if (healthInfo.qrCodeStatus != "00")
                                     {
                                         ret.displayModColor = EnumColor.red.ToString();
@@ -1145,7 +1145,7 @@ namespace BLL.velvaRo
                                     ret.displayModColor = EnumColor.green.ToString();
                                     if (empid != "")
                                     {
-                                        KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                        KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                         EJKM = EnumJKM.LM;
                                         ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                         ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1204,7 +1204,7 @@ namespace BLL.velvaRo
             string username = "";
             bool IsNJRY = false;
             DateTime yzTime = DateTime.Now;
-            string jkm_jl_id = "";
+            string imagUrl = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -1266,7 +1266,7 @@ namespace BLL.velvaRo
                                 }
 
 
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -1402,7 +1402,7 @@ namespace BLL.velvaRo
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 ret.displayModColor = EnumColor.green.ToString();
-                                KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 EJKM = EnumJKM.LM;
                                 ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                 ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1483,7 +1483,7 @@ namespace BLL.velvaRo
             DateTime dtStart = DateTime.Parse(dtAcc.ToString("yyyy-MM-dd") + " 07:00");
             DateTime dtEnd = DateTime.Parse(dtAcc.ToString("yyyy-MM-dd")+" 21:00");
 
-            string jkm_jl_id = "";
+            string imagUrl = "";
             string machineAreaID = "";
             if (info.eventType == 5)
             {
@@ -1534,7 +1534,7 @@ namespace BLL.velvaRo
                             jkmSFZ.userName = username;
                             jkmSFZ.userIdCard = idcard;
                             jkmSFZ.checkTemperature = info.temperature;
-                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
 
                             ret.displayModColor = EnumColor.green.ToString();
                             ret.ttsModContent = string.Format("{0},请通行", username);
@@ -1785,7 +1785,7 @@ namespace BLL.velvaRo
                 string MobileNo = "";
                 string SJCS = "";
                 DateTime yzTime = DateTime.Now;
-                string jkm_jl_id = "";
+                string imagUrl = "";
                 if (info.eventType == 5)
                 {
                     if (info.data == null)
@@ -1847,7 +1847,7 @@ namespace BLL.velvaRo
                                             jkmSFZ.userMobile = mac.machine_sn;
                                             VilidZT(jkmSFZ, out retJKM);
                                         }
-                                        KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                        KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                         if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                         {
                                             ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -1974,7 +1974,7 @@ namespace BLL.velvaRo
                                         ret.displayModColor = EnumColor.green.ToString();
                                         if (empid != "")
                                         {
-                                            KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                             EJKM = EnumJKM.LM;
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2063,7 +2063,7 @@ namespace BLL.velvaRo
                     string SJCS = "";
                     Model.MachineYzList modelAdd = new Model.MachineYzList();
                     DateTime yzTime = DateTime.Now;
-                    string jkm_jl_id = "";
+                    string imagUrl = "";
                     if (info.eventType == 5)
                     {
                         if (info.data == null)
@@ -2135,7 +2135,7 @@ namespace BLL.velvaRo
                                         {
                                             if (flag && retJKM.healthCode == 1 && retJKM.code == 99)
                                             {
-                                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                                 ret.displayModColor = EnumColor.green.ToString();
                                                 ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                                 ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2249,7 +2249,7 @@ namespace BLL.velvaRo
                                     {
                                         if (retJKM.healthCode == 1 && retJKM.code == 99)
                                         {
-                                            KqJLUpload.AddJL(mac, kaoqinhao, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, kaoqinhao, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                             ret.displayModColor = EnumColor.green.ToString();
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
