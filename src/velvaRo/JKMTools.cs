@@ -48,10 +48,10 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
@@ -184,11 +184,11 @@ namespace BLL.velvaRo
 
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
@@ -334,10 +334,10 @@ namespace BLL.velvaRo
                         {
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
@@ -455,11 +455,11 @@ namespace BLL.velvaRo
 
                                 if (interType == 1)
                                 {
-                                    int jdtype = 0;
-                                    DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                                    int siteEmpId = 0;
+                                    DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                                    if (jdtype > 0)
-                                        empid = jdtype.ToString();
+                                    if (siteEmpId > 0)
+                                        empid = siteEmpId.ToString();
                                 }
                                 else
                                 {
@@ -728,10 +728,10 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)//采集工地员工
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
@@ -852,11 +852,11 @@ namespace BLL.velvaRo
 
                         if (interType == 1)
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
@@ -1019,10 +1019,10 @@ namespace BLL.velvaRo
                         {
                             if (interType == 1)//采集工地员工
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
@@ -1116,11 +1116,11 @@ namespace BLL.velvaRo
 
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
@@ -1221,10 +1221,10 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)//采集工地员工
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
@@ -1379,10 +1379,10 @@ namespace BLL.velvaRo
                             int wlfkid = 0;
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
 
                             }
                             else
@@ -1500,10 +1500,10 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)//采集工地员工
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
@@ -1800,10 +1800,10 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username, out SJCS, out MobileNo);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out siteEmpId, out idcard, out username, out SJCS, out MobileNo);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 if (SJCS == "")
@@ -1935,10 +1935,10 @@ namespace BLL.velvaRo
                             jkmSFZ.userIdCard = idcard;
                             jkmSFZ.checkTemperature = info.temperature;
 
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                             if (SJCS == "")
                             {
                                 ret.displayModColor = EnumColor.yellow.ToString();
@@ -2078,11 +2078,11 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username, out SJCS, out MobileNo);
-                                if (jdtype > 0)
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out siteEmpId, out idcard, out username, out SJCS, out MobileNo);
+                                if (siteEmpId > 0)
                                 {
-                                    empid = jdtype.ToString();
+                                    empid = siteEmpId.ToString();
                                     ret.name = username;
                                     ret.idCard = idcard;
                                     jkmSFZ = new JKM_JDD(idcard, username, mac.machine_sn, info.img);
@@ -2206,13 +2206,13 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                int jdtype = 0;
+                                int siteEmpId = 0;
                                 ret.name = username;
                                 ret.idCard = idcard;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
-                                if (jdtype > 0)
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
+                                if (siteEmpId > 0)
                                 {
-                                    empid = jdtype.ToString();
+                                    empid = siteEmpId.ToString();
                                     jkmSFZ = new JKM_JDD(data.idNumber, data.name, mac.machine_sn, info.data.photoPathBase64);
                                     E794.SM4ExecuteByCache(jkmSFZ, false, out flag, out ReMsg, out retJKM);
                                     if (flag)
