@@ -28,7 +28,7 @@ namespace BLL.velvaRo
             string kaoqinhao = "";
             string idcard = "";
             string username = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             DateTime yzTime = DateTime.Now;
 
             string imagUrl = "";
@@ -55,7 +55,7 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -192,7 +192,7 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -313,7 +313,7 @@ namespace BLL.velvaRo
                 string kaoqinhao = "";
                 string idcard = "";
                 string username = "";
-                bool IsNJRY = false;
+                bool isVisitor = false;
                 DateTime yzTime = DateTime.Now;
 
                 if (bakinfo.@event.eventType == 5)
@@ -341,7 +341,7 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                             }
                             idcard = info.idNumber;
                             if (!string.IsNullOrEmpty(empid))
@@ -463,7 +463,7 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                    EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                                 }
                                 if (!string.IsNullOrEmpty(empid))
                                 {
@@ -709,7 +709,7 @@ namespace BLL.velvaRo
             string kaoqinhao = "";
             string idcard = "";
             string username = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             DateTime yzTime = DateTime.Now;
             string imagUrl = "";
             if (info.eventType == 5)
@@ -735,7 +735,7 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -860,7 +860,7 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -997,7 +997,7 @@ namespace BLL.velvaRo
                 string kaoqinhao = "";
                 string idcard = "";
                 string username = "";
-                bool IsNJRY = false;
+                bool isVisitor = false;
                 DateTime yzTime = DateTime.Now;
                 string imagUrl = "";
 
@@ -1026,7 +1026,7 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -1124,7 +1124,7 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -1202,7 +1202,7 @@ namespace BLL.velvaRo
             string kaoqinhao = "";
             string idcard = "";
             string username = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             DateTime yzTime = DateTime.Now;
             string imagUrl = "";
             if (info.eventType == 5)
@@ -1228,7 +1228,7 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -1376,7 +1376,7 @@ namespace BLL.velvaRo
                         {
                             ret.displayModColor = EnumColor.green.ToString();
 
-                            int wlfkid = 0;
+                            int fkId = 0;
                             if (interType == 1)
                             {
                                 int siteEmpId = 0;
@@ -1387,15 +1387,15 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
 
                                 //说明不在员工列表之间查看1遍历访客列表
                                 if (string.IsNullOrEmpty(empid))
                                 {
-                                    DAL.HL.FKJKM.GetFkInfo(data.idNumber, out wlfkid, out username);
-                                    if (wlfkid > 0)
+                                    DAL.HL.FKJKM.GetFkInfo(data.idNumber, out fkId, out username);
+                                    if (fkId > 0)
                                     {
-                                        IsNJRY = true;
+                                        isVisitor = true;
                                     }
                                 }
                             }
@@ -1409,7 +1409,7 @@ namespace BLL.velvaRo
                                 ret.isOpenRelay = true;
                                 ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
                             }
-                            else if (wlfkid > 0)
+                            else if (fkId > 0)
                             {
                                 EJKM = EnumJKM.LM;
                                 ret.ttsModContent = string.Format("{0},访客绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1476,7 +1476,7 @@ namespace BLL.velvaRo
             string username = "";
             string auditState = "";
             string fkState = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             bool isAuth = false;
             DateTime dtAcc = DateTime.Now;
 
@@ -1484,7 +1484,7 @@ namespace BLL.velvaRo
             DateTime dtEnd = DateTime.Parse(dtAcc.ToString("yyyy-MM-dd")+" 21:00");
 
             string imagUrl = "";
-            string machineAreaID = "";
+            string fkAreaName = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -1507,9 +1507,9 @@ namespace BLL.velvaRo
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
-                        if (IsNJRY)
+                        if (isVisitor)
                         {
                             ret.displayModColor = EnumColor.red.ToString();
                             ret.ttsModContent = "内部人员通道";
@@ -1627,7 +1627,7 @@ namespace BLL.velvaRo
                         {
                             ret.displayModColor = EnumColor.green.ToString();
 
-                            int IsNJFKID = 0;
+                            int fkId = 0;
 
                             //访客权限排除
                             string machineAreaName = DAL.HL.FKJKM.GetAreaNameParent(mac.machine_sn);
@@ -1640,11 +1640,11 @@ namespace BLL.velvaRo
                                 return;
                             }
 
-                            DAL.HL.FKJKM.GetFkInfo_BS(dtAcc, data.name, data.idNumber, machineAreaName, out IsNJFKID, out username, out kaoqinhao, out empid, out auditState, out isAuth, out machineAreaID, out fkState);
+                            DAL.HL.FKJKM.GetFkInfo_BS(dtAcc, data.name, data.idNumber, machineAreaName, out fkId, out username, out kaoqinhao, out empid, out auditState, out isAuth, out fkAreaName, out fkState);
 
-                            if (IsNJFKID > 0)
+                            if (fkId > 0)
                             {
-                                IsNJRY = true;
+                                isVisitor = true;
                                 //设备登记的禁止访客进入
                                 if (mac.EnableFk != "1")
                                 {
@@ -1663,7 +1663,7 @@ namespace BLL.velvaRo
                                     ret.isOpenRelay = false;
                                     return;
                                 }
-                                if (machineAreaName != "" && machineAreaID != "" && machineAreaName == machineAreaID)
+                                if (machineAreaName != "" && fkAreaName != "" && machineAreaName == fkAreaName)
                                 {
                                     if (auditState != "1")
                                     {
@@ -1688,7 +1688,7 @@ namespace BLL.velvaRo
 
                                     //添加人员记录:人员类型，临时人员，访客
                                     Model.FKEmpInOut access = new Model.FKEmpInOut();
-                                    access.EmpID = IsNJFKID;
+                                    access.EmpID = fkId;
                                     access.Checktime = dtAcc;
                                     access.Kaoqinhao = kaoqinhao;
                                     access.inout = mac.inout;
