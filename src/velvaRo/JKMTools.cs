@@ -653,7 +653,7 @@ namespace BLL.velvaRo
                 myz.modelAddHs = modelAdd;
 
                 EnumJKM EJKM = EnumJKM.EJKM_NULL;
-                DateTime yzTime1 = DateTime.Now;
+                DateTime yzTime = DateTime.Now;
 
 
                 if (!string.IsNullOrEmpty(info.QRdata) && info.QRdata.IndexOf("FJQRJKM") >= 0)//福建厅的健康码
@@ -670,7 +670,7 @@ namespace BLL.velvaRo
                         ret.isOpenRelay = false;
                         EJKM = EnumJKM.HM;
                         ret.qrCodeStatus = "01";
-                        myz.AddJKM(EnumYzType.二维码, yzTime1, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
+                        myz.AddJKM(EnumYzType.二维码, yzTime, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
                     }
                     else
                     {
@@ -680,7 +680,7 @@ namespace BLL.velvaRo
                         ret.isOpenRelay = true;
                         EJKM = EnumJKM.LM;
                         ret.qrCodeStatus = "00";
-                        myz.AddJKM(EnumYzType.二维码, yzTime1, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
+                        myz.AddJKM(EnumYzType.二维码, yzTime, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
                     }
 
                 }
@@ -2039,9 +2039,9 @@ namespace BLL.velvaRo
         public static void ValidSJFYFaceHS(LTPCache mac, JKMType JKMTType, int interType, string HRServerPhotoPath, BackInfo bakinfo, EventInfo info, ref EventBackInfoJKM ret)
         {
             JKM_JDD jkmSFZ = null;
-            E7SM4JDD E794 = new E7SM4JDD();
+            E7SM4JDD jdd = new E7SM4JDD();
             JKM_JDD_Ret retJKM = null;
-            bool flag = false;
+            bool hasReply = false;
             string ReMsg = "";
             MachineYzList myz = new MachineYzList(mac, interType.ToString(), HRServerPhotoPath);
             EnumJKM EJKM = EnumJKM.EJKM_NULL;
@@ -2086,8 +2086,8 @@ namespace BLL.velvaRo
                                     ret.name = username;
                                     ret.idCard = idcard;
                                     jkmSFZ = new JKM_JDD(idcard, username, mac.machine_sn, info.img);
-                                    E794.SM4ExecuteByCache(jkmSFZ, false, out flag, out ReMsg, out retJKM);
-                                    if (flag)
+                                    jdd.SM4ExecuteByCache(jkmSFZ, false, out hasReply, out ReMsg, out retJKM);
+                                    if (hasReply)
                                     {
                                         modelAdd = new Model.MachineYzList();
                                         modelAdd.vaccineStatus = retJKM.hsjcjgmc;
@@ -2133,7 +2133,7 @@ namespace BLL.velvaRo
                                         }
                                         else
                                         {
-                                            if (flag && retJKM.healthCode == 1 && retJKM.code == 99)
+                                            if (hasReply && retJKM.healthCode == 1 && retJKM.code == 99)
                                             {
                                                 KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                                 ret.displayModColor = EnumColor.green.ToString();
@@ -2214,8 +2214,8 @@ namespace BLL.velvaRo
                                 {
                                     empid = siteEmpId.ToString();
                                     jkmSFZ = new JKM_JDD(data.idNumber, data.name, mac.machine_sn, info.data.photoPathBase64);
-                                    E794.SM4ExecuteByCache(jkmSFZ, false, out flag, out ReMsg, out retJKM);
-                                    if (flag)
+                                    jdd.SM4ExecuteByCache(jkmSFZ, false, out hasReply, out ReMsg, out retJKM);
+                                    if (hasReply)
                                     {
                                         modelAdd = new Model.MachineYzList();
                                         modelAdd.vaccineStatus = retJKM.hsjcjgmc;
@@ -2245,7 +2245,7 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    if (flag)
+                                    if (hasReply)
                                     {
                                         if (retJKM.healthCode == 1 && retJKM.code == 99)
                                         {
