@@ -574,7 +574,7 @@ namespace BLL.velvaRo
                     if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag != "TX")
                     {
                         ret.displayModColor = EnumColor.yellow.ToString();
-                        ret.ttsModContent = string.Format("黄码禁止通行", new object[0]);
+                        ret.ttsModContent = "黄码禁止通行";
                         ret.displayModContent = "黄码禁止通行";
                         ret.imgBase64 = JKMImage.GetCache("huangma_1.png");
                         ret.isOpenRelay = false;
@@ -582,7 +582,7 @@ namespace BLL.velvaRo
                     }
                     else if (!(retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX"))
                     {
-                        ret.ttsModContent = string.Format("健康码检验失败", new object[0]);
+                        ret.ttsModContent = "健康码检验失败";
                         ret.displayModContent = "健康码检验失败";
                         ret.isOpenRelay = false;
                         ret.imgBase64 = JKMImage.GetCache("hongma_1.png");
@@ -596,15 +596,15 @@ namespace BLL.velvaRo
                 if (!string.IsNullOrEmpty(info.QRdata) && info.QRdata.IndexOf("MZTJKM_") >= 0)//民政部的健康码
                 {
                     ret.displayModColor = EnumColor.yellow.ToString();
-                    ret.ttsModContent = string.Format("请用福建健康码", new object[0]);
-                    ret.displayModContent = string.Format("请用福建健康码", new object[0]);
+                    ret.ttsModContent = "请用福建健康码";
+                    ret.displayModContent = "请用福建健康码";
                     ret.isOpenRelay = false;
                 }
                 else
                 {
                     ret.displayModColor = EnumColor.red.ToString();
-                    ret.ttsModContent = string.Format("未读数到二维码数据", new object[0]);
-                    ret.displayModContent = string.Format("未读数到二维码数据", new object[0]);
+                    ret.ttsModContent = "未读数到二维码数据";
+                    ret.displayModContent = "未读数到二维码数据";
                     ret.isOpenRelay = false;
                 }
             }
@@ -687,8 +687,8 @@ namespace BLL.velvaRo
                 else
                 {
                     ret.displayModColor = EnumColor.red.ToString();
-                    ret.ttsModContent = string.Format("未读数到二维码数据", new object[0]);
-                    ret.displayModContent = string.Format("未读数到二维码数据", new object[0]);
+                    ret.ttsModContent = "未读数到二维码数据";
+                    ret.displayModContent = "未读数到二维码数据";
                     ret.isOpenRelay = false;
                 }
 
@@ -1772,7 +1772,7 @@ namespace BLL.velvaRo
             if (interType != 1)
             {
                 ret.displayModColor = EnumColor.red.ToString();
-                ret.ttsModContent = string.Format("仅限工地模式", new object[0]);
+                ret.ttsModContent = "仅限工地模式";
                 ret.displayModContent = "仅限工地模式";
                 ret.isOpenRelay = false;
             }
@@ -2049,7 +2049,7 @@ namespace BLL.velvaRo
                 if (interType != 1)
                 {
                     ret.displayModColor = EnumColor.red.ToString();
-                    ret.ttsModContent = string.Format("仅限工地模式", new object[0]);
+                    ret.ttsModContent = "仅限工地模式";
                     ret.displayModContent = "仅限工地模式";
                     ret.isOpenRelay = false;
                 }
@@ -2151,8 +2151,8 @@ namespace BLL.velvaRo
                                             else
                                             {
                                                 ret.displayModColor = EnumColor.red.ToString();
-                                                ret.ttsModContent = string.Format("校验失败,禁止通行", new object[0]);
-                                                ret.displayModContent = string.Format("校验失败禁止通行", new object[0]);
+                                                ret.ttsModContent = "校验失败,禁止通行";
+                                                ret.displayModContent = "校验失败禁止通行";
                                                 ret.isOpenRelay = false;
                                                 LogManage.WriteLog(Model.AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
                                             }
@@ -2303,8 +2303,8 @@ namespace BLL.velvaRo
                                     else
                                     {
                                         ret.displayModColor = EnumColor.red.ToString();
-                                        ret.ttsModContent = string.Format("校验失败,禁止通行", new object[0]);
-                                        ret.displayModContent = string.Format("校验失败禁止通行", new object[0]);
+                                        ret.ttsModContent = "校验失败,禁止通行";
+                                        ret.displayModContent = "校验失败禁止通行";
                                         ret.isOpenRelay = false;
                                         LogManage.WriteLog(Model.AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
                                     }
