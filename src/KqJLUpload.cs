@@ -27,26 +27,26 @@ namespace BLL
             {
                 List<AcceptLogsItem> list = new List<AcceptLogsItem>();
                 string imagUrl = "";
-                string photopath = "";
-                string photoname = "";
-                string Shenfenzheng = "";
+                string kaoqinhao = "";
+                string idNumber = "";
+                string name = "";
                 int EmpId = 0;
                 DAL.EmpInfo empIo = new DAL.EmpInfo();
-                DAL.cache.GetGongDiEmp(mac.DeptID, workerCode, ref EmpId, ref photoname, ref Shenfenzheng);
+                DAL.cache.GetGongDiEmp(mac.DeptID, workerCode, ref EmpId, ref idNumber, ref name);
                 //没匹配到工牌号，根据姓名匹配一个人
                 if (EmpId > 0)
-                    photopath = workerCode;
+                    kaoqinhao = workerCode;
                 else
                 {
-                    DAL.cache.GetGongDiEmpByName(mac.DeptID, workerName, ref EmpId, ref photoname, ref photopath);
+                    DAL.cache.GetGongDiEmpByName(mac.DeptID, workerName, ref EmpId, ref idNumber, ref kaoqinhao);
                     if (EmpId > 0)
                     {
                         //更新员工的工号和卡号为新的工牌号
-                        Shenfenzheng = workerName;
+                        name = workerName;
 
                         string sql = $"UPDATE EmpInfo SET Memo=Gonghao, Gonghao='{SqlValue(workerCode)}',Kaoqinhao='{SqlValue(workerCode)}' WHERE EmpId={EmpId} and   DeptID={mac.DeptID}";
                         DBUtility.DbHelperSQL.ExecuteSql(sql);
-                        photopath = workerCode;
+                        kaoqinhao = workerCode;
                     }
                 }
 
@@ -60,9 +60,9 @@ namespace BLL
                         recog_type = 1,
                         sn = mac.machine_sn,
                         temperature = "0",
-                        user_id = photopath
+                        user_id = kaoqinhao
                     });
-                    AddJL(mac, list, EmpId, photopath, Shenfenzheng, SiteAndAttendance, HRServerPhotoPath, ref imagUrl);
+                    AddJL(mac, list, EmpId, kaoqinhao, name, SiteAndAttendance, HRServerPhotoPath, ref imagUrl);
                 }
             }
             catch (Exception)
@@ -129,14 +129,13 @@ namespace BLL
                 string photoname = "";
                 int EmpId = -1;
                 decimal decTemperature = -1.0m;
-                bool b = false;//是否请假
+                bool jlWritten = false;//考勤记录是否已写入
                 bool isGetWhitePeople = false;//当前人员是否为白名单人员
                 string sql = "";
                 string sqlTemperature = "";
                 for (int i = 0; i < list.Count; i++)
                 {
-                    AcceptLogsItem model = new AcceptLogsItem();
-                    model = list[i];//识别结果，一条记录
+                    AcceptLogsItem model = list[i];//识别结果，一条记录
                     if (string.IsNullOrWhiteSpace(model.photoes) && !string.IsNullOrWhiteSpace(model.photos))
                         model.photoes = model.photos;
 
@@ -146,7 +145,7 @@ namespace BLL
                     }
                     DateTime dt = DateTime.Parse(model.recog_time);//识别时间
 
-                    b = false;
+                    jlWritten = false;
                     isGetWhitePeople = false;
                     if (DBUtility.Util.WebCustom == WebCustom.巨哥.ToString()
                     && mac.inout != 0)//临时，扫描出入
@@ -355,7 +354,7 @@ namespace BLL
                                         DBUtility.DbHelperSQL.ExecuteSql(sql);
                                         break;
                                     case "5":
-                                        if (!b)
+                                        if (!jlWritten)
                                         {
                                             sql = "insert into [" + mac.DBName + "].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID," +
                                                     "AreaID,machine_sn,flag,everyday,temperature)\r\n                                values" +
@@ -363,11 +362,11 @@ namespace BLL
                                             sql = string.Format(sql, SqlValue(model.user_id), SqlValue(model.recog_time), mac.ID, mac.Area,
                                                 mac.machine_sn, dt.ToString("yyyyMMdd"), model.temperature);
                                             DBUtility.DbHelperSQL.ExecuteSql(sql);
-                                            b = true;//表示考勤记录已经写入一条
+                                            jlWritten = true;//表示考勤记录已经写入一条
                                         }
                                         break;
                                     case "0":
-                                        if (!b)
+                                        if (!jlWritten)
                                         {
                                             sql = "insert into [" + mac.DBName + @"].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,flag,everyday,photopath,photoname,temperature)
                                                     values ('{0}','{1}',0,4,{2},{3},'{4}',0,{5},'{6}','{7}',{8})";
@@ -375,7 +374,7 @@ namespace BLL
                                                 mac.machine_sn, dt.ToString("yyyyMMdd"), photopath, SqlValue(photoname), model.temperature);
                                             LogManage.WriteLog(Model.AccessLog.AllLogType.系统日志.ToString(), sql);
                                             DBUtility.DbHelperSQL.ExecuteSql(sql);
-                                            b = true;//表示考勤记录已经写入一条
+                                            jlWritten = true;//表示考勤记录已经写入一条
                                         }
                                         if (mac.InSchool == 1)
                                         {
@@ -434,7 +433,7 @@ namespace BLL
                                         sql = string.Format(sql, SqlValue(model.recog_time), photopath, SqlValue(photoname), dt.ToString("yyyyMMdd"),
                                         mac.ID, SqlValue(model.user_id), model.temperature, mac.inout);
                                         DBUtility.DbHelperSQL.ExecuteSql(sql);
-                                        b = true;
+                                        jlWritten = true;
                                     }
                                     else
                                     {
@@ -449,7 +448,7 @@ namespace BLL
                             }
                             if (model.user_id.IndexOf("FK") >= 0)//访客模块
                             {
-                                if (!b)//处理没有照片时，照片保存失败了也不影响主流程继续
+                                if (!jlWritten)//处理没有照片时，照片保存失败了也不影响主流程继续
                                 {
                                     sql = "IF NOT exists(SELECT 8 FROM [" + mac.DBName + @"].dbo.[FKEmpInOut] WHERE Kaoqinhao='{5}' AND Checktime='{0}')
                                              begin
@@ -459,7 +458,7 @@ namespace BLL
                                     sql = string.Format(sql, SqlValue(model.recog_time), "", "", dt.ToString("yyyyMMdd"),
                                       mac.ID, SqlValue(model.user_id), model.temperature, mac.inout);
                                     DBUtility.DbHelperSQL.ExecuteSql(sql);
-                                    b = true;
+                                    jlWritten = true;
                                 }
                             }
                             else
@@ -617,20 +616,20 @@ namespace BLL
         static bool ValidHasQJ(LTPCache mac, string Kaoqinhao, DateTime CheckTime)
         {
             bool isLeave = false;//有值表示业务上需要忽略的记录
-            bool isWhiteUser = false;//是否为白名单用户
+            bool isVisitor = false;//是否为访客
             string EmpId = "";
-            string Name = "";
+            string Gonghao = "";
             string Shenfenzheng = "";
-            string DepartMentName = "";
-            string EveryDay = "";
-            string QJType = "";
+            string Name = "";
+            string ttsModContent = "";
+            string displayModContent = "";
 
             try
             {
-                EmpInfo.GetEmpByKaoqinhao(mac, Kaoqinhao, ref EmpId, ref Name, ref Shenfenzheng, ref DepartMentName, ref isWhiteUser);
+                EmpInfo.GetEmpByKaoqinhao(mac, Kaoqinhao, ref EmpId, ref Gonghao, ref Shenfenzheng, ref Name, ref isVisitor);
                 if (!string.IsNullOrEmpty(EmpId))
                 {
-                    KqJiaQinList.DealKqJiaQinList(mac, int.Parse(EmpId), CheckTime, ref EveryDay, ref QJType, ref isLeave);
+                    KqJiaQinList.DealKqJiaQinList(mac, int.Parse(EmpId), CheckTime, ref ttsModContent, ref displayModContent, ref isLeave);
                 }
             }
             catch (Exception ex)
