@@ -90,16 +90,16 @@ select SCOPE_IDENTITY()
                 parameters[4].Value = (object)cardInfo.address ?? "";
 
                 int _EmpId = 0;
-                var _o = DbHelperSQL.GetSingle(sqlstr.ToString(), parameters);
+                var newId = DbHelperSQL.GetSingle(sqlstr, parameters);
                 // A null result means the person already existed. In that case nothing is logged
                 // and no photo is added.
-                if (_o == null)
+                if (newId == null)
                 {
                     _EmpId = 0;
                 }
                 else
                 {
-                    _EmpId = Convert.ToInt32(_o);
+                    _EmpId = Convert.ToInt32(newId);
 
                     LogManage.WriteLog(AllLogType.Jh.ToString(), string.Format("人证比对人员自动新增：{0}-{1}", cardInfo.idNumber, cardInfo.name), mac.DBName);
                     // The photo is attached to the new EmpId only after the insert has returned
@@ -159,7 +159,6 @@ select SCOPE_IDENTITY()
         {
             // Keeps the largest time seen per database. An older value never moves the incremental
             // start point back.
-            DateTime UpdateTimeMax = UpdateTime;
             if (EmpInfo.dicUpdateTime.ContainsKey(_mac.DBName))
             {
                 if (EmpInfo.dicUpdateTime[_mac.DBName] < UpdateTime)
@@ -375,18 +374,17 @@ select SCOPE_IDENTITY()
             // EmpID holds after the lookup is cached, including the caller's initial value when no
             // single row matched. A person who becomes valid within that window is not seen until
             // the entry expires.
-            string _PhotoCacheKey = string.Format("GetEmpByCardNumCache_{0}_{1}", cardnumber, _mac.DBName);//key值
-            cyCardClass _cyCardClass = null;
+            string cacheKey = string.Format("GetEmpByCardNumCache_{0}_{1}", cardnumber, _mac.DBName);//key值
             try
             {
-                object colValue = DataCache.GetCache(_PhotoCacheKey);
+                object colValue = DataCache.GetCache(cacheKey);
                 if (colValue == null)
                 {
                     string Kaoqinhao = ""; string Gonghao = ""; string Shenfenzheng = ""; string Name = ""; bool FK = false;
                     GetEmpByCardNum(_mac, cardnumber, ref EmpID, ref Kaoqinhao, ref Gonghao, ref Shenfenzheng, ref Name, ref FK);
                     // Absolute expiry with TimeSpan.Zero sliding, so reads do not extend the
                     // entry's life.
-                    DataCache.SetCache(_PhotoCacheKey, EmpID, DateTime.Now.AddMinutes(20), TimeSpan.Zero);
+                    DataCache.SetCache(cacheKey, EmpID, DateTime.Now.AddMinutes(20), TimeSpan.Zero);
                 }
                 else
                 {
@@ -408,16 +406,15 @@ select SCOPE_IDENTITY()
         public static void GetEmpByKaoqinhaoCache(LTPCache _mac, string Kaoqinhao, ref string EmpID)
         {
             // Same caching rule as the card lookup, keyed by attendance number and database.
-            string _PhotoCacheKey = string.Format("GetEmpByKaoqinhaoCache_{0}_{1}", Kaoqinhao, _mac.DBName);//key值
-            cyCardClass _cyCardClass = null;
+            string cacheKey = string.Format("GetEmpByKaoqinhaoCache_{0}_{1}", Kaoqinhao, _mac.DBName);//key值
             try
             {
-                object colValue = DataCache.GetCache(_PhotoCacheKey);
+                object colValue = DataCache.GetCache(cacheKey);
                 if (colValue == null)
                 {
                     string Gonghao = ""; string Shenfenzheng = ""; string Name = ""; bool FK = false;
                     GetEmpByKaoqinhao(_mac, Kaoqinhao, ref EmpID, ref Gonghao, ref Shenfenzheng, ref Name, ref FK);
-                    DataCache.SetCache(_PhotoCacheKey, EmpID, DateTime.Now.AddMinutes(20), TimeSpan.Zero);
+                    DataCache.SetCache(cacheKey, EmpID, DateTime.Now.AddMinutes(20), TimeSpan.Zero);
                 }
                 else
                 {
