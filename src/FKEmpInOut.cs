@@ -13,9 +13,9 @@ namespace BLL
         public static void AddJL(Model.LTPCache mac, Model.FKEmpInOut info, string Shenfenzheng, string Name, string photoes, string SiteAndAttendance, string HRServerPhotoPath)
         {
             DAL.FKEmpInOut dal = new DAL.FKEmpInOut(mac);
-            string cd = "";
-            string cf = "";
-            string cp = "";
+            string photoDir = "";
+            string photoName = "";
+            string photoFile = "";
             //判断客户
             switch (SiteAndAttendance)
             {
@@ -34,23 +34,23 @@ namespace BLL
                 {
                     // Mode "4" adds a CustomCode folder per customer under the photo root, e.g.
                     // root\C01\20240105.
-                    cd = HRServerPhotoPath.TrimEnd('\\') + "\\" + mac.CustomCode + "\\" + info.Checktime.ToString("yyyyMMdd");
+                    photoDir = HRServerPhotoPath.TrimEnd('\\') + "\\" + mac.CustomCode + "\\" + info.Checktime.ToString("yyyyMMdd");
                 }
                 else
                 {
-                    cd = HRServerPhotoPath.TrimEnd('\\') + "\\" + info.Checktime.ToString("yyyyMMdd");
+                    photoDir = HRServerPhotoPath.TrimEnd('\\') + "\\" + info.Checktime.ToString("yyyyMMdd");
                 }
                 // The name is DBName-timestamp-FK plus Kaoqinhao, e.g.
                 // db1-20240105083000123-FK1001.JPEG. The milliseconds keep names from the same
                 // person apart.
-                cf = mac.DBName + "-" + info.Checktime.ToString("yyyyMMddHHmmssfff") + "-FK" + info.Kaoqinhao + ".JPEG";
-                cp = cd + "\\" + cf;
+                photoName = mac.DBName + "-" + info.Checktime.ToString("yyyyMMddHHmmssfff") + "-FK" + info.Kaoqinhao + ".JPEG";
+                photoFile = photoDir + "\\" + photoName;
                 // A null return means the image was not saved, so the record is stored with empty
                 // photo fields.
-                if (DBUtility.Util.Base64StringToImage(photoes, cd, cp) != null)
+                if (DBUtility.Util.Base64StringToImage(photoes, photoDir, photoFile) != null)
                 {
-                    info.Photopath = cd;
-                    info.Photoname = cf;
+                    info.Photopath = photoDir;
+                    info.Photoname = photoName;
                 }
                 else
                 {
