@@ -98,41 +98,41 @@ namespace BLL
 
         }
 
-        public static void UpdateIp(Model.LTPCache ma, string personCount, string fireware, string ip)
+        public static void UpdateIp(Model.LTPCache mac, string personCount, string firmware, string ip)
         {
             try
             {
-                string sqlCNTtime = "";
+                string sqlMachineInfo = "";
                 string SiteAndAttendance = DBUtility.Util.SiteAndAttendance;
                 switch (SiteAndAttendance)
                 {
                     case "1":
                         if (!string.IsNullOrWhiteSpace(ip))
                         {
-                            sqlCNTtime = string.Format("UPDATE Machines SET usercount={0},edition='{3}',IP='{4}' WHERE machine_sn='{1}' and Area='{2}'", personCount, ma.machine_sn, ma.DeptID, fireware, ip);
+                            sqlMachineInfo = string.Format("UPDATE Machines SET usercount={0},edition='{3}',IP='{4}' WHERE machine_sn='{1}' and Area='{2}'", personCount, mac.machine_sn, mac.DeptID, firmware, ip);
                         }
                         else
                         {
-                            sqlCNTtime = string.Format("UPDATE Machines SET usercount={0},edition='{3}' WHERE machine_sn='{1}' and Area='{2}'", personCount, ma.machine_sn, ma.DeptID, fireware);
+                            sqlMachineInfo = string.Format("UPDATE Machines SET usercount={0},edition='{3}' WHERE machine_sn='{1}' and Area='{2}'", personCount, mac.machine_sn, mac.DeptID, firmware);
                         }
                         break;
                     default:
                         if (!string.IsNullOrWhiteSpace(ip))
                         {
-                            sqlCNTtime = string.Format("UPDATE [{2}].dbo.Machines SET usercount={0},edition='{3}',IP='{4}' WHERE machine_sn='{1}'", personCount, ma.machine_sn, ma.DBName, fireware, ip);
+                            sqlMachineInfo = string.Format("UPDATE [{2}].dbo.Machines SET usercount={0},edition='{3}',IP='{4}' WHERE machine_sn='{1}'", personCount, mac.machine_sn, mac.DBName, firmware, ip);
                         }
                         else
                         {
-                            sqlCNTtime = string.Format("UPDATE [{2}].dbo.Machines SET usercount={0},edition='{3}' WHERE machine_sn='{1}'", personCount, ma.machine_sn, ma.DBName, fireware);
+                            sqlMachineInfo = string.Format("UPDATE [{2}].dbo.Machines SET usercount={0},edition='{3}' WHERE machine_sn='{1}'", personCount, mac.machine_sn, mac.DBName, firmware);
                         }
                         break;
                 }
-                DBUtility.DbHelperSQL.ExecuteSql(sqlCNTtime);
+                DBUtility.DbHelperSQL.ExecuteSql(sqlMachineInfo);
             }
             catch (Exception ex)
             {
                 LogManage.WriteLog(Model.AccessLog.AllLogType.Module.ToString()
-                       , string.Format("【UpdateIp】设备：{0}更新设备IP异常，异常信息如下：{1}", ma.machine_sn, ex.Message + ex.StackTrace));
+                       , string.Format("【UpdateIp】设备：{0}更新设备IP异常，异常信息如下：{1}", mac.machine_sn, ex.Message + ex.StackTrace));
             }
 
         }
