@@ -40,10 +40,10 @@ namespace BLL
             string result = string.Empty;
             try
             { 
-                string s = string.Format("{{\"empid\":\"{0}\",\"facebase64\":\"{1}\"}}"
+                string body = string.Format("{{\"empid\":\"{0}\",\"facebase64\":\"{1}\"}}"
                 , EmpID
                 , base64);
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(s);
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(body);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("{0}/Api/EmpImageAdd.ashx?apikey={1}&ecode={2}", DBUtility.Util.BSUrl,DBUtility.Util.GetMD5LowerCode("API_SECRET_PLACEHOLDER"), eCode)));
                 req.Method = "POST";
                 req.ContentType = "application/json";
