@@ -39,7 +39,6 @@ namespace BLL {
             var path = "";
             var imgurl = "";
             var imgName = "";
-            var imgUrl = "";
             var model = new Model.FKUserDetail();
             var dal = new DAL.FKUserDetail();
             var iCount = listLog.Count;
@@ -151,8 +150,8 @@ namespace BLL {
                     if (!IsFileInFolder(savePath, imgpath)) {
                         return imgURL;
                     }
-                    bool bol = DBUtility.Util.Base64GenImagePath_Save(image, savePath, imgpath);
-                    if ((bool)bol) {
+                    bool saved = DBUtility.Util.Base64GenImagePath_Save(image, savePath, imgpath);
+                    if (saved) {
                         imgURL = relativedPath;
                     }
                 }

@@ -93,8 +93,8 @@ namespace BLL
                     }
                     imgpath = savePath + "\\" + guid + ".jpg";
                     relativedPath = relativedPath + "/" + guid + ".jpg";
-                    bool bol = DBUtility.Util.Base64GenImagePath_Save(image, savePath, imgpath);
-                    if ((bool)bol)
+                    bool saved = DBUtility.Util.Base64GenImagePath_Save(image, savePath, imgpath);
+                    if (saved)
                     {
                         imgURL = relativedPath;
                     }
