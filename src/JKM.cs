@@ -57,8 +57,7 @@ namespace BLL
             builder.AppendFormat("AppID={0}", "YOUR_APP_ID");
             builder.AppendFormat("&timestamp={0}", DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             string signsource = builder.ToString();
-            string ret = DBUtility.Util.GetMD5LowerCode(signsource);
-            return ret;
+            return DBUtility.Util.GetMD5LowerCode(signsource);
         }
         #endregion
 
@@ -74,8 +73,7 @@ namespace BLL
             dto.method = JKMEnumMethod.GenJKMToken.ToString();
             string jsondto = JsonConvert.SerializeObject(dto);
             string ret = GenHttpJson(jsondto);
-            var model = JsonConvert.DeserializeObject<RetToken>(ret);
-            return model;
+            return JsonConvert.DeserializeObject<RetToken>(ret);
         }
         /// <summary>
         /// 根据身份证生成健康码
