@@ -272,9 +272,8 @@ namespace BLL.velvaRo
         {
             // A null value throws ArgumentNullException here, which in the Post methods becomes
             // the -99 error reply.
-            byte[] floatb = Encoding.UTF8.GetBytes(targetValue);
-            string targetb = Convert.ToBase64String(floatb);
-            return targetb;
+            byte[] bytes = Encoding.UTF8.GetBytes(targetValue);
+            return Convert.ToBase64String(bytes);
         }
 
         /// <summary>
@@ -284,19 +283,17 @@ namespace BLL.velvaRo
         /// <returns></returns>
         public static string Base64Decrypt(string targetValue)
         {
-            byte[] floatb;
+            byte[] bytes;
             // Throws FormatException on input that is not valid Base64.
-            floatb = Convert.FromBase64String(targetValue);
-            string origine = Encoding.UTF8.GetString(floatb);
-            return origine;
+            bytes = Convert.FromBase64String(targetValue);
+            return Encoding.UTF8.GetString(bytes);
         }
 
         private static string GenPsd()
         {
             // Example: authNo "A", secretkey "B" and ivkey "C" are hashed as the string "A|B|C".
             string psdBase = string.Format("{0}|{1}|{2}", authNo, secretkey, ivkey);
-            string md5code = DBUtility.Util.GetMD5LowerCode(psdBase);
-            return md5code;
+            return DBUtility.Util.GetMD5LowerCode(psdBase);
 
         }
 
