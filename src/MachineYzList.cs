@@ -91,7 +91,7 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int Add(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name, int intJKM,
+        public int Add(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name, int intJKM,
              string temperature, bool AllowOpen, string EmpPhotoNow)
         {
             if (Shenfenzheng == "")
@@ -100,7 +100,7 @@ namespace BLL
                 Name = "***";
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -120,7 +120,7 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int Add(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int Add(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto)
         {
             int EmpID = -100;
@@ -142,7 +142,7 @@ namespace BLL
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -156,11 +156,11 @@ namespace BLL
                 AllowOpen = AllowOpen,
                 CompareResult = -1,
             };
-            if (eun == EnumYzType.身份证联网黑名单 || eun == EnumYzType.身份证联网)
+            if (yzType == EnumYzType.身份证联网黑名单 || yzType == EnumYzType.身份证联网)
             {
                 model.EmpPhotoNow = SavePhoto(CheckTime, EmpPhoto);
             }
-            else if (eun == EnumYzType.IC卡)
+            else if (yzType == EnumYzType.IC卡)
             {
                 model.EmpPhoto = SavePhoto(CheckTime, EmpPhoto);
             }
@@ -170,7 +170,7 @@ namespace BLL
         /// <summary>
         /// 添加新的比较记录
         /// </summary>
-        public int Add(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int Add(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto, string EmpPhotoNow, int CompareResult)
         {
             int EmpID = -100;
@@ -192,7 +192,7 @@ namespace BLL
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -214,7 +214,7 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int AddJKM(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int AddJKM(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto, EnumJKM intJKM)
         {
             int EmpID = -100;
@@ -236,7 +236,7 @@ namespace BLL
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -251,11 +251,11 @@ namespace BLL
                 EmpID = EmpID,
             };
 
-            if (eun == EnumYzType.身份证联网黑名单 || eun == EnumYzType.身份证联网 || eun == EnumYzType.双光谱人证一体机)
+            if (yzType == EnumYzType.身份证联网黑名单 || yzType == EnumYzType.身份证联网 || yzType == EnumYzType.双光谱人证一体机)
             {
                 model.EmpPhotoNow = SavePhoto(CheckTime, EmpPhoto);
             }
-            else if (eun == EnumYzType.IC卡)
+            else if (yzType == EnumYzType.IC卡)
             {
                 model.EmpPhoto = SavePhoto(CheckTime, EmpPhoto);
             }
@@ -266,7 +266,7 @@ namespace BLL
         /// <summary>
         /// 添加新的比较记录
         /// </summary>
-        public int AddJKM(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int AddJKM(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto, string EmpPhotoNow, int CompareResult, EnumJKM intJKM)
         {
             int EmpID = -100;
@@ -288,7 +288,7 @@ namespace BLL
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -310,12 +310,12 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int AddBlack(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name, string temperature,
+        public int AddBlack(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name, string temperature,
             bool AllowOpen, string EmpPhoto, bool IsBlack)
         {
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -330,11 +330,11 @@ namespace BLL
                 CompareResult = -1,
             };
 
-            if (eun == EnumYzType.身份证联网黑名单 || eun == EnumYzType.身份证联网)
+            if (yzType == EnumYzType.身份证联网黑名单 || yzType == EnumYzType.身份证联网)
             {
                 model.EmpPhotoNow = SavePhoto(CheckTime, EmpPhoto);
             }
-            else if (eun == EnumYzType.IC卡)
+            else if (yzType == EnumYzType.IC卡)
             {
                 model.EmpPhoto = SavePhoto(CheckTime, EmpPhoto);
             }
@@ -345,12 +345,12 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int AddBlack(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name, string temperature, bool AllowOpen, string EmpPhoto,
+        public int AddBlack(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name, string temperature, bool AllowOpen, string EmpPhoto,
           string EmpPhotoNow, int CompareResult, bool IsBlack)
         {
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
