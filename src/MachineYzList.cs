@@ -126,18 +126,18 @@ namespace BLL
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
@@ -176,18 +176,18 @@ namespace BLL
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
@@ -220,18 +220,18 @@ namespace BLL
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
@@ -272,18 +272,18 @@ namespace BLL
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
