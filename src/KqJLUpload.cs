@@ -223,11 +223,11 @@ namespace BLL
 
 
                     string imagePath;
-                    string Guid = System.Guid.NewGuid().ToString();
-                    string Status = "4";
+                    string guid = System.Guid.NewGuid().ToString();
+                    string nerifyCode = "4";
                     if (string.IsNullOrEmpty(model.photoes))
                     {
-                        Status = "2";
+                        nerifyCode = "2";
                     }
 
                     if (SiteAndAttendance == "1")
@@ -236,7 +236,7 @@ namespace BLL
                         if (model.photoes != "" && SiteAndAttendance == "1")//工地考勤
                         {
                             imagePath = DBUtility.Util.Base64GenImagePath_Watermark(Shenfenzheng, Name, model.photoes,
-                                        Guid, model.recog_time, mac.inout.ToString());
+                                        guid, model.recog_time, mac.inout.ToString());
                             if (imagePath != "") model.photoes = imagePath;
                         }
                     }
@@ -245,7 +245,7 @@ namespace BLL
                         if (model.photoes != "" && DBUtility.Util.Watermark)
                         {
                             imagePath = DBUtility.Util.Base64GenImagePath_Watermark(model.user_id, "", model.photoes,
-                                        Guid, model.recog_time, mac.inout.ToString());
+                                        guid, model.recog_time, mac.inout.ToString());
                             if (imagePath != "") model.photoes = imagePath;
                         }
                     }
@@ -293,7 +293,7 @@ namespace BLL
                                     values ('{0}','{1}',0,'{9}',{2},{3},'{4}','{5}','{6}',{7},{3},'{8}','{10}')
                                     end";
                             sql = string.Format(sql, SqlValue(model.user_id), SqlValue(model.recog_time), mac.ID, mac.Area, mac.machine_sn,
-                                "", "0", mac.inout, mac.devTypeUse, Status, model.temperature);
+                                "", "0", mac.inout, mac.devTypeUse, nerifyCode, model.temperature);
                             DBUtility.DbHelperSQL.ExecuteSql(sql);
                             if (model.healthInfo != null)
                             {
@@ -466,7 +466,7 @@ namespace BLL
                                 sql = @"insert into[" + mac.DBName + @"].dbo.[KqJLLS_temp] (BadgeNumber,CheckTime,CheckType,NerifyCode,MachineID,AreaID,machine_sn,temperature, Photopath, Photoname)
                                 values ('{0}','{1}',0,'{8}',{2},{3},'{4}',{5},'{6}','{7}')";
                                 sql = string.Format(sql, SqlValue(model.user_id), SqlValue(model.recog_time), mac.ID, mac.Area,
-                                mac.machine_sn, model.temperature, photopath, SqlValue(photoname), Status);
+                                mac.machine_sn, model.temperature, photopath, SqlValue(photoname), nerifyCode);
                                 DBUtility.DbHelperSQL.ExecuteSql(sql);
                             }
 
