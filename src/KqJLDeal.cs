@@ -29,7 +29,7 @@ namespace BLL
     }
     public static class KqJLDeal
     {
-        private static int min = ConfigurationManager.AppSettings["KqJLDealTime"] == null ? 5 : int.Parse(ConfigurationManager.AppSettings["KqJLDealTime"].ToString());
+        private static int intervalMinutes = ConfigurationManager.AppSettings["KqJLDealTime"] == null ? 5 : int.Parse(ConfigurationManager.AppSettings["KqJLDealTime"]);
         private static string SiteAndAttendance = cache.GetSiteAndAttendance();
         public static Dictionary<string, DBTimeInfo> dicDB = new Dictionary<string, DBTimeInfo>();
         /// <summary>
@@ -51,7 +51,7 @@ namespace BLL
                             //如果db内的datetime加上设定分钟数小于需要更新的dte
                             //那么需要设置update=true
                             DBTimeInfo dm = dicDB[_mac.DBName];
-                            if (dm.dte.AddMinutes(min) < dte)
+                            if (dm.dte.AddMinutes(intervalMinutes) < dte)
                             {
                                 dicDB[_mac.DBName].update = true;
                             }

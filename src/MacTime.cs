@@ -23,7 +23,7 @@ namespace BLL
     {
         public static Dictionary<string, MacTimeInfo> dicMac = new Dictionary<string, MacTimeInfo>();
 
-        private static int min = System.Configuration.ConfigurationManager.AppSettings["MacTime"] == null ? 5 : int.Parse(System.Configuration.ConfigurationManager.AppSettings["MacTime"].ToString());
+        private static int intervalMinutes = System.Configuration.ConfigurationManager.AppSettings["MacTime"] == null ? 5 : int.Parse(System.Configuration.ConfigurationManager.AppSettings["MacTime"]);
 
         public static void AddMacTime(Model.LTPCache _mac)
         {
@@ -40,7 +40,7 @@ namespace BLL
                 {
                     //时间越界5分钟则重新更新数据库
                     var model = dicMac[_mac.machine_sn];
-                    if (model.dte.AddMinutes(min) < dte)
+                    if (model.dte.AddMinutes(intervalMinutes) < dte)
                     {
                         dicMac[_mac.machine_sn].update = true;
                         dicMac[_mac.machine_sn].mac = _mac;
