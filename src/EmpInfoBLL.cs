@@ -188,16 +188,16 @@ select SCOPE_IDENTITY()
 
                     try
                     {
-                        bool falge = false;
+                        bool refreshing = false;
 
                         if (EmpInfo.dicLoack.ContainsKey(_mac.DBName))
                         {
-                            falge = EmpInfo.dicLoack[_mac.DBName];
+                            refreshing = EmpInfo.dicLoack[_mac.DBName];
                         }
                         else
                         {
-                            falge = false;
-                            EmpInfo.dicLoack.Add(_mac.DBName, falge);
+                            refreshing = false;
+                            EmpInfo.dicLoack.Add(_mac.DBName, refreshing);
                         }
 
                         // A per-database flag marks a refresh in progress. It is reset after the
