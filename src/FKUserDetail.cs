@@ -11,10 +11,10 @@ using System.Net;
 
 namespace BLL {
     public static class FKUserDetail {
-        public static List<Model.FKUserDetail> listLog = new List<Model.FKUserDetail>();
+        public static List<Model.FKUserDetail> listDetail = new List<Model.FKUserDetail>();
         public static void WriteData(string ip, string idNumber, string name, string photoPath, string img, string dbName, Model.LTPCache mac) {
             try {
-                var detail = listLog.Where(c => c.Shenfenzheng.Equals(idNumber)).FirstOrDefault();
+                var detail = listDetail.Where(c => c.Shenfenzheng.Equals(idNumber)).FirstOrDefault();
                 if (detail == null) {
                     var newModel = new Model.FKUserDetail();
                     newModel.Shenfenzheng = idNumber;
@@ -27,7 +27,7 @@ namespace BLL {
                         dbName = string.Format("[{0}].dbo.", dbName.Replace("]", "]]"));
                     }
                     newModel.dbName = dbName;
-                    listLog.Add(newModel);
+                    listDetail.Add(newModel);
                 }
             } catch (Exception ex) {
                 LogManage.WriteLog(Model.AccessLog.AllLogType.All.ToString(), "AI人脸识别照片采集异常:" + ex.Message + ex.StackTrace);
@@ -41,13 +41,13 @@ namespace BLL {
             var imgName = "";
             var model = new Model.FKUserDetail();
             var dal = new DAL.FKUserDetail();
-            var iCount = listLog.Count;
+            var iCount = listDetail.Count;
             while (iCount - 1 >= 0) {
                 try {
                     var dtn = DateTime.Now;
                     path = "";
                     imgurl = "";
-                    model = listLog[iCount - 1];
+                    model = listDetail[iCount - 1];
                     model.AddTime = dtn;
                     model.Remark = "自动采集";
                     model.IsBlack = false;
@@ -69,8 +69,8 @@ namespace BLL {
                     LogManage.WriteLog(Model.AccessLog.AllLogType.All.ToString(), "AI人脸识别照片采集写入异常1:" + ex.Message + ex.StackTrace);
                 } finally {
                     try {
-                        if (listLog.Count > 0) {
-                            listLog.Remove(listLog[iCount - 1]);
+                        if (listDetail.Count > 0) {
+                            listDetail.Remove(listDetail[iCount - 1]);
                         }
                     } catch (Exception ex) {
                         LogManage.WriteLog(Model.AccessLog.AllLogType.All.ToString(), "AI人脸识别照片采集写入异常2:" + ex.Message + ex.StackTrace);
