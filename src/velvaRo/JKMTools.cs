@@ -39,7 +39,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客禁止通行");
+                        ret.ttsModContent = "访客禁止通行";
                         ret.displayModContent = "访客禁止通行";
                         ret.isOpenRelay = false;
                         myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -123,7 +123,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -325,7 +325,7 @@ namespace BLL.velvaRo
                         if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                         {//员工市面登记陌生人
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("访客禁止通行");
+                            ret.ttsModContent = "访客禁止通行";
                             ret.displayModContent = "访客禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -402,7 +402,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -719,7 +719,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客禁止通行");
+                        ret.ttsModContent = "访客禁止通行";
                         ret.displayModContent = "访客禁止通行";
                         ret.isOpenRelay = false;
                         myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -802,7 +802,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -928,7 +928,7 @@ namespace BLL.velvaRo
                         {
                             EJKM = EnumJKM.LM;
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             ret.qrCodeStatus = "00";
@@ -1010,7 +1010,7 @@ namespace BLL.velvaRo
                         if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                         {//员工市面登记陌生人
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("访客禁止通行");
+                            ret.ttsModContent = "访客禁止通行";
                             ret.displayModContent = "访客禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1069,7 +1069,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1167,7 +1167,7 @@ namespace BLL.velvaRo
                             {
                                 EJKM = EnumJKM.LM;
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 ret.qrCodeStatus = "00";
@@ -1212,7 +1212,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客禁止通行");
+                        ret.ttsModContent = "访客禁止通行";
                         ret.displayModContent = "访客禁止通行";
                         ret.isOpenRelay = false;
                         myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1307,7 +1307,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1420,7 +1420,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("陌生人禁止进出");
+                                ret.ttsModContent = "陌生人禁止进出";
                                 ret.displayModContent = "陌生人禁止进出";
                                 ret.isOpenRelay = false;
                             }
@@ -1492,7 +1492,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客请刷身份证");
+                        ret.ttsModContent = "访客请刷身份证";
                         ret.displayModContent = "访客请刷身份证";
                         ret.isOpenRelay = false;
                     }
@@ -1546,7 +1546,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("非法用户,禁止通行-callbackHealthFJM-{0}:{1}", mac.machine_sn, body));
@@ -1668,16 +1668,16 @@ namespace BLL.velvaRo
                                     if (auditState != "1")
                                     {
                                         EJKM = EnumJKM.LM;
-                                        ret.ttsModContent = string.Format("访客未审核禁止通行");
-                                        ret.displayModContent = string.Format("访客未审核通过");
+                                        ret.ttsModContent = "访客未审核禁止通行";
+                                        ret.displayModContent = "访客未审核通过";
                                         ret.isOpenRelay = false;
                                         return;
                                     }
                                     if (!isAuth)
                                     {
                                         EJKM = EnumJKM.LM;
-                                        ret.ttsModContent = string.Format("未发放访客卡禁止通行");
-                                        ret.displayModContent = string.Format("请到保安处进行访客确认");
+                                        ret.ttsModContent = "未发放访客卡禁止通行";
+                                        ret.displayModContent = "请到保安处进行访客确认";
                                         ret.isOpenRelay = false;
                                         return;
                                     }
@@ -1703,7 +1703,7 @@ namespace BLL.velvaRo
                                 else
                                 {
                                     ret.displayModColor = EnumColor.red.ToString();
-                                    ret.ttsModContent = string.Format("无权限进出该厂区");
+                                    ret.ttsModContent = "无权限进出该厂区";
                                     ret.displayModContent = "无权限进出该厂区";
                                     ret.isOpenRelay = false;
                                     return;
@@ -1716,13 +1716,13 @@ namespace BLL.velvaRo
 
                                 if (fkState == "4")
                                 {
-                                    ret.ttsModContent = string.Format("身份证登记有误");
+                                    ret.ttsModContent = "身份证登记有误";
                                     ret.displayModContent = "身份证登记有误";
                                     LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("身份证登记有误-{0}:{1},body:{2} ", data.name, data.idNumber, body));
                                 }
                                 else
                                 {
-                                    ret.ttsModContent = string.Format("陌生人禁止进出");
+                                    ret.ttsModContent = "陌生人禁止进出";
                                     ret.displayModContent = "陌生人禁止进出";
                                 }
                             }
@@ -1793,7 +1793,7 @@ namespace BLL.velvaRo
                         if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                         {//员工市面登记陌生人
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("访客禁止通行");
+                            ret.ttsModContent = "访客禁止通行";
                             ret.displayModContent = "访客禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1888,7 +1888,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -2071,7 +2071,7 @@ namespace BLL.velvaRo
                             if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                             {//员工市面登记陌生人
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("访客禁止通行");
+                                ret.ttsModContent = "访客禁止通行";
                                 ret.displayModContent = "访客禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -2163,7 +2163,7 @@ namespace BLL.velvaRo
                                 else
                                 {
                                     ret.displayModColor = EnumColor.red.ToString();
-                                    ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                    ret.ttsModContent = "非法用户,禁止通行";
                                     ret.displayModContent = "非法用户,禁止通行";
                                     ret.isOpenRelay = false;
                                     myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -2286,7 +2286,7 @@ namespace BLL.velvaRo
                                             {
                                                 EJKM = EnumJKM.EJKM_NULL;
                                                 ret.displayModColor = EnumColor.green.ToString();
-                                                ret.ttsModContent = string.Format("健康码校验失败请重试");
+                                                ret.ttsModContent = "健康码校验失败请重试";
                                                 ret.displayModContent = "健康码校验失败请重试";
                                                 ret.isOpenRelay = false;
                                                 ret.qrCodeStatus = "00";
