@@ -83,11 +83,11 @@ select SCOPE_IDENTITY()
                     new SqlParameter("@address", SqlDbType.VarChar)
                     };
                 // Missing card fields are stored as empty strings, not NULL.
-                parameters[0].Value = (object)cardInfo.idNumber ?? "";
-                parameters[1].Value = (object)cardInfo.name ?? "";
-                parameters[2].Value = (object)cardInfo.sex ?? "";
-                parameters[3].Value = (object)cardInfo.nation ?? "";
-                parameters[4].Value = (object)cardInfo.address ?? "";
+                parameters[0].Value = cardInfo.idNumber ?? "";
+                parameters[1].Value = cardInfo.name ?? "";
+                parameters[2].Value = cardInfo.sex ?? "";
+                parameters[3].Value = cardInfo.nation ?? "";
+                parameters[4].Value = cardInfo.address ?? "";
 
                 int _EmpId = 0;
                 var newId = DbHelperSQL.GetSingle(sqlstr, parameters);
