@@ -13,7 +13,7 @@ namespace BLL
     public class JKM
     {
         private static string rootUrl = ConfigurationManager.AppSettings["JKMRootUrl"] ?? "http://jkm-api.example";
-        private  static string E7HRJKMUrl = ConfigurationManager.AppSettings["E7HRJKMUrl"] == null ? "http://hr-portal.example/Api/JKMToken.ashx" : ConfigurationManager.AppSettings["E7HRJKMUrl"].ToString();
+        private  static string E7HRJKMUrl = ConfigurationManager.AppSettings["E7HRJKMUrl"] == null ? "http://hr-portal.example/Api/JKMToken.ashx" : ConfigurationManager.AppSettings["E7HRJKMUrl"];
         #region  基本函数
         /// <summary>
         /// 用Json的方式调

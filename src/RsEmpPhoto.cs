@@ -25,7 +25,7 @@ namespace BLL
             return dal.AddPhoto(model, dbName);
         }
 
-        private static string E7HRJKMUrl = ConfigurationManager.AppSettings["E7HRJKMUrl"] == null ? "http://hr.example/Api/E7HRJKM.ashx" : ConfigurationManager.AppSettings["E7HRJKMUrl"].ToString();
+        private static string E7HRJKMUrl = ConfigurationManager.AppSettings["E7HRJKMUrl"] == null ? "http://hr.example/Api/E7HRJKM.ashx" : ConfigurationManager.AppSettings["E7HRJKMUrl"];
 
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace BLL.velvaRo
         /// An absent HealthZTUrl setting becomes an empty string, so request URLs then hold only
         /// the relative path and the request fails inside GenHttpJson.
         /// </summary>
-        public static string HealthZTUrl = ConfigurationManager.AppSettings["HealthZTUrl"] == null ? "" : ConfigurationManager.AppSettings["HealthZTUrl"].ToString();// 行程码对接
+        public static string HealthZTUrl = ConfigurationManager.AppSettings["HealthZTUrl"] == null ? "" : ConfigurationManager.AppSettings["HealthZTUrl"];// 行程码对接
 
         /// <summary>
         /// Appended to HealthZTUrl in PostQrCode, so HealthZTUrl must not end in a slash or the
