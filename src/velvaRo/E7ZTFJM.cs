@@ -314,7 +314,7 @@ namespace BLL.velvaRo
                 // also affect every other HTTP client in it.
                 ServicePointManager.DefaultConnectionLimit = 50;
 
-                byte[] b = System.Text.Encoding.UTF8.GetBytes(body);
+                byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(body);
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
@@ -334,9 +334,9 @@ namespace BLL.velvaRo
 
                 // Set from the byte count rather than the string length, because Chinese
                 // characters take several UTF-8 bytes.
-                request.ContentLength = b.Length;
+                request.ContentLength = bodyBytes.Length;
                 Stream writer = request.GetRequestStream();
-                writer.Write(b, 0, b.Length);
+                writer.Write(bodyBytes, 0, bodyBytes.Length);
                 writer.Close();
 
                 response = (HttpWebResponse)request.GetResponse();
