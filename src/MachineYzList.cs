@@ -91,7 +91,7 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int Add(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name, int intJKM,
+        public int Add(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name, int intJKM,
              string temperature, bool AllowOpen, string EmpPhotoNow)
         {
             if (Shenfenzheng == "")
@@ -100,7 +100,7 @@ namespace BLL
                 Name = "***";
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -120,33 +120,33 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int Add(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int Add(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto)
         {
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
-                JKM = -1,
+                JKM = (int)EnumJKM.EJKM_NULL,
                 temperature = string.IsNullOrEmpty(temperature) ? -1 : decimal.Parse(temperature),
                 EmpID = EmpID,
                 DeptID = mac.DeptID,
@@ -156,11 +156,11 @@ namespace BLL
                 AllowOpen = AllowOpen,
                 CompareResult = -1,
             };
-            if (eun == EnumYzType.身份证联网黑名单 || eun == EnumYzType.身份证联网)
+            if (yzType == EnumYzType.身份证联网黑名单 || yzType == EnumYzType.身份证联网)
             {
                 model.EmpPhotoNow = SavePhoto(CheckTime, EmpPhoto);
             }
-            else if (eun == EnumYzType.IC卡)
+            else if (yzType == EnumYzType.IC卡)
             {
                 model.EmpPhoto = SavePhoto(CheckTime, EmpPhoto);
             }
@@ -170,33 +170,33 @@ namespace BLL
         /// <summary>
         /// 添加新的比较记录
         /// </summary>
-        public int Add(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int Add(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto, string EmpPhotoNow, int CompareResult)
         {
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
-                JKM = -1,
+                JKM = (int)EnumJKM.EJKM_NULL,
                 temperature = string.IsNullOrEmpty(temperature) ? -1 : decimal.Parse(temperature),
                 EmpID = EmpID,
                 DeptID = mac.DeptID,
@@ -214,29 +214,29 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int AddJKM(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int AddJKM(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto, EnumJKM intJKM)
         {
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -251,11 +251,11 @@ namespace BLL
                 EmpID = EmpID,
             };
 
-            if (eun == EnumYzType.身份证联网黑名单 || eun == EnumYzType.身份证联网 || eun == EnumYzType.双光谱人证一体机)
+            if (yzType == EnumYzType.身份证联网黑名单 || yzType == EnumYzType.身份证联网 || yzType == EnumYzType.双光谱人证一体机)
             {
                 model.EmpPhotoNow = SavePhoto(CheckTime, EmpPhoto);
             }
-            else if (eun == EnumYzType.IC卡)
+            else if (yzType == EnumYzType.IC卡)
             {
                 model.EmpPhoto = SavePhoto(CheckTime, EmpPhoto);
             }
@@ -266,29 +266,29 @@ namespace BLL
         /// <summary>
         /// 添加新的比较记录
         /// </summary>
-        public int AddJKM(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name,
+        public int AddJKM(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name,
             string temperature, bool AllowOpen, string EmpPhoto, string EmpPhotoNow, int CompareResult, EnumJKM intJKM)
         {
             int EmpID = -100;
             if (Shenfenzheng.IndexOf('+') > 0)
             {
-                string[] empid = Shenfenzheng.Split('+');
-                if (empid.Length == 2)
+                string[] parts = Shenfenzheng.Split('+');
+                if (parts.Length == 2)
                 {
-                    string str2 = empid[1];
-                    if (str2 == "")
+                    string empIdText = parts[1];
+                    if (empIdText == "")
                     {
                     }
                     else
                     {
-                        int.TryParse(str2, out EmpID);
+                        int.TryParse(empIdText, out EmpID);
                     }
-                    Shenfenzheng = empid[0];
+                    Shenfenzheng = parts[0];
                 }
             }
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
@@ -310,16 +310,16 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int AddBlack(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name, string temperature,
+        public int AddBlack(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name, string temperature,
             bool AllowOpen, string EmpPhoto, bool IsBlack)
         {
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
-                JKM = -1,
+                JKM = (int)EnumJKM.EJKM_NULL,
                 temperature = string.IsNullOrEmpty(temperature) ? -1 : decimal.Parse(temperature),
                 IsBlack = IsBlack,
                 DeptID = mac.DeptID,
@@ -330,11 +330,11 @@ namespace BLL
                 CompareResult = -1,
             };
 
-            if (eun == EnumYzType.身份证联网黑名单 || eun == EnumYzType.身份证联网)
+            if (yzType == EnumYzType.身份证联网黑名单 || yzType == EnumYzType.身份证联网)
             {
                 model.EmpPhotoNow = SavePhoto(CheckTime, EmpPhoto);
             }
-            else if (eun == EnumYzType.IC卡)
+            else if (yzType == EnumYzType.IC卡)
             {
                 model.EmpPhoto = SavePhoto(CheckTime, EmpPhoto);
             }
@@ -345,16 +345,16 @@ namespace BLL
         /// <summary>
         /// 添加记录
         /// </summary>
-        public int AddBlack(EnumYzType eun, DateTime CheckTime, string Shenfenzheng, string Name, string temperature, bool AllowOpen, string EmpPhoto,
+        public int AddBlack(EnumYzType yzType, DateTime CheckTime, string Shenfenzheng, string Name, string temperature, bool AllowOpen, string EmpPhoto,
           string EmpPhotoNow, int CompareResult, bool IsBlack)
         {
             Model.MachineYzList model = new Model.MachineYzList
             {
-                YzType = (int)eun,
+                YzType = (int)yzType,
                 CheckTime = CheckTime,
                 Shenfenzheng = Shenfenzheng,
                 Name = Name,
-                JKM = -1,
+                JKM = (int)EnumJKM.EJKM_NULL,
                 temperature = string.IsNullOrEmpty(temperature) ? -1 : decimal.Parse(temperature),
                 IsBlack = IsBlack,
                 DeptID = mac.DeptID,

@@ -20,7 +20,7 @@ namespace BLL.velvaRo
         /// An absent HealthZTUrl setting becomes an empty string, so request URLs then hold only
         /// the relative path and the request fails inside GenHttpJson.
         /// </summary>
-        public static string HealthZTUrl = ConfigurationManager.AppSettings["HealthZTUrl"] == null ? "" : ConfigurationManager.AppSettings["HealthZTUrl"].ToString();// 行程码对接
+        public static string HealthZTUrl = ConfigurationManager.AppSettings["HealthZTUrl"] == null ? "" : ConfigurationManager.AppSettings["HealthZTUrl"];// 行程码对接
 
         /// <summary>
         /// Appended to HealthZTUrl in PostQrCode, so HealthZTUrl must not end in a slash or the
@@ -272,9 +272,8 @@ namespace BLL.velvaRo
         {
             // A null value throws ArgumentNullException here, which in the Post methods becomes
             // the -99 error reply.
-            byte[] floatb = Encoding.UTF8.GetBytes(targetValue);
-            string targetb = Convert.ToBase64String(floatb);
-            return targetb;
+            byte[] bytes = Encoding.UTF8.GetBytes(targetValue);
+            return Convert.ToBase64String(bytes);
         }
 
         /// <summary>
@@ -284,19 +283,17 @@ namespace BLL.velvaRo
         /// <returns></returns>
         public static string Base64Decrypt(string targetValue)
         {
-            byte[] floatb;
+            byte[] bytes;
             // Throws FormatException on input that is not valid Base64.
-            floatb = Convert.FromBase64String(targetValue);
-            string origine = Encoding.UTF8.GetString(floatb);
-            return origine;
+            bytes = Convert.FromBase64String(targetValue);
+            return Encoding.UTF8.GetString(bytes);
         }
 
         private static string GenPsd()
         {
             // Example: authNo "A", secretkey "B" and ivkey "C" are hashed as the string "A|B|C".
             string psdBase = string.Format("{0}|{1}|{2}", authNo, secretkey, ivkey);
-            string md5code = DBUtility.Util.GetMD5LowerCode(psdBase);
-            return md5code;
+            return DBUtility.Util.GetMD5LowerCode(psdBase);
 
         }
 
@@ -317,7 +314,7 @@ namespace BLL.velvaRo
                 // also affect every other HTTP client in it.
                 ServicePointManager.DefaultConnectionLimit = 50;
 
-                byte[] b = System.Text.Encoding.UTF8.GetBytes(body);
+                byte[] bodyBytes = System.Text.Encoding.UTF8.GetBytes(body);
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
@@ -337,9 +334,9 @@ namespace BLL.velvaRo
 
                 // Set from the byte count rather than the string length, because Chinese
                 // characters take several UTF-8 bytes.
-                request.ContentLength = b.Length;
+                request.ContentLength = bodyBytes.Length;
                 Stream writer = request.GetRequestStream();
-                writer.Write(b, 0, b.Length);
+                writer.Write(bodyBytes, 0, bodyBytes.Length);
                 writer.Close();
 
                 response = (HttpWebResponse)request.GetResponse();

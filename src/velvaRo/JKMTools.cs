@@ -28,10 +28,10 @@ namespace BLL.velvaRo
             string kaoqinhao = "";
             string idcard = "";
             string username = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             DateTime yzTime = DateTime.Now;
 
-            string jkm_jl_id = "";
+            string imagUrl = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -39,7 +39,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客禁止通行");
+                        ret.ttsModContent = "访客禁止通行";
                         ret.displayModContent = "访客禁止通行";
                         ret.isOpenRelay = false;
                         myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -48,14 +48,14 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -82,7 +82,7 @@ namespace BLL.velvaRo
                                     jkmSFZ.userMobile = mac.machine_sn;
                                     VilidZT(jkmSFZ, out retJKM);
                                 }
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -123,7 +123,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -184,22 +184,22 @@ namespace BLL.velvaRo
 
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 ret.displayModColor = EnumColor.green.ToString();
                                 if (empid!="")
                                 {
-                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                     EJKM = EnumJKM.LM;
                                     ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                     ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -313,7 +313,7 @@ namespace BLL.velvaRo
                 string kaoqinhao = "";
                 string idcard = "";
                 string username = "";
-                bool IsNJRY = false;
+                bool isVisitor = false;
                 DateTime yzTime = DateTime.Now;
 
                 if (bakinfo.@event.eventType == 5)
@@ -325,7 +325,7 @@ namespace BLL.velvaRo
                         if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                         {//员工市面登记陌生人
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("访客禁止通行");
+                            ret.ttsModContent = "访客禁止通行";
                             ret.displayModContent = "访客禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -334,14 +334,14 @@ namespace BLL.velvaRo
                         {
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
-                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                             }
                             idcard = info.idNumber;
                             if (!string.IsNullOrEmpty(empid))
@@ -402,7 +402,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -455,15 +455,15 @@ namespace BLL.velvaRo
 
                                 if (interType == 1)
                                 {
-                                    int jdtype = 0;
-                                    DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                                    int siteEmpId = 0;
+                                    DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                                    if (jdtype > 0)
-                                        empid = jdtype.ToString();
+                                    if (siteEmpId > 0)
+                                        empid = siteEmpId.ToString();
                                 }
                                 else
                                 {
-                                    EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                    EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                                 }
                                 if (!string.IsNullOrEmpty(empid))
                                 {
@@ -574,7 +574,7 @@ namespace BLL.velvaRo
                     if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag != "TX")
                     {
                         ret.displayModColor = EnumColor.yellow.ToString();
-                        ret.ttsModContent = string.Format("黄码禁止通行", new object[0]);
+                        ret.ttsModContent = "黄码禁止通行";
                         ret.displayModContent = "黄码禁止通行";
                         ret.imgBase64 = JKMImage.GetCache("huangma_1.png");
                         ret.isOpenRelay = false;
@@ -582,7 +582,7 @@ namespace BLL.velvaRo
                     }
                     else if (!(retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX"))
                     {
-                        ret.ttsModContent = string.Format("健康码检验失败", new object[0]);
+                        ret.ttsModContent = "健康码检验失败";
                         ret.displayModContent = "健康码检验失败";
                         ret.isOpenRelay = false;
                         ret.imgBase64 = JKMImage.GetCache("hongma_1.png");
@@ -596,15 +596,15 @@ namespace BLL.velvaRo
                 if (!string.IsNullOrEmpty(info.QRdata) && info.QRdata.IndexOf("MZTJKM_") >= 0)//民政部的健康码
                 {
                     ret.displayModColor = EnumColor.yellow.ToString();
-                    ret.ttsModContent = string.Format("请用福建健康码", new object[0]);
-                    ret.displayModContent = string.Format("请用福建健康码", new object[0]);
+                    ret.ttsModContent = "请用福建健康码";
+                    ret.displayModContent = "请用福建健康码";
                     ret.isOpenRelay = false;
                 }
                 else
                 {
                     ret.displayModColor = EnumColor.red.ToString();
-                    ret.ttsModContent = string.Format("未读数到二维码数据", new object[0]);
-                    ret.displayModContent = string.Format("未读数到二维码数据", new object[0]);
+                    ret.ttsModContent = "未读数到二维码数据";
+                    ret.displayModContent = "未读数到二维码数据";
                     ret.isOpenRelay = false;
                 }
             }
@@ -653,7 +653,7 @@ namespace BLL.velvaRo
                 myz.modelAddHs = modelAdd;
 
                 EnumJKM EJKM = EnumJKM.EJKM_NULL;
-                DateTime yzTime1 = DateTime.Now;
+                DateTime yzTime = DateTime.Now;
 
 
                 if (!string.IsNullOrEmpty(info.QRdata) && info.QRdata.IndexOf("FJQRJKM") >= 0)//福建厅的健康码
@@ -670,7 +670,7 @@ namespace BLL.velvaRo
                         ret.isOpenRelay = false;
                         EJKM = EnumJKM.HM;
                         ret.qrCodeStatus = "01";
-                        myz.AddJKM(EnumYzType.二维码, yzTime1, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
+                        myz.AddJKM(EnumYzType.二维码, yzTime, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
                     }
                     else
                     {
@@ -680,15 +680,15 @@ namespace BLL.velvaRo
                         ret.isOpenRelay = true;
                         EJKM = EnumJKM.LM;
                         ret.qrCodeStatus = "00";
-                        myz.AddJKM(EnumYzType.二维码, yzTime1, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
+                        myz.AddJKM(EnumYzType.二维码, yzTime, healthInfo.idCard, healthInfo.name, info.temperature, ret.isOpenRelay, info.img, EJKM);
                     }
 
                 }
                 else
                 {
                     ret.displayModColor = EnumColor.red.ToString();
-                    ret.ttsModContent = string.Format("未读数到二维码数据", new object[0]);
-                    ret.displayModContent = string.Format("未读数到二维码数据", new object[0]);
+                    ret.ttsModContent = "未读数到二维码数据";
+                    ret.displayModContent = "未读数到二维码数据";
                     ret.isOpenRelay = false;
                 }
 
@@ -709,9 +709,9 @@ namespace BLL.velvaRo
             string kaoqinhao = "";
             string idcard = "";
             string username = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             DateTime yzTime = DateTime.Now;
-            string jkm_jl_id = "";
+            string imagUrl = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -719,7 +719,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客禁止通行");
+                        ret.ttsModContent = "访客禁止通行";
                         ret.displayModContent = "访客禁止通行";
                         ret.isOpenRelay = false;
                         myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -728,14 +728,14 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)//采集工地员工
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -762,7 +762,7 @@ namespace BLL.velvaRo
                                     jkmSFZ.userMobile = mac.machine_sn;
                                     VilidZT(jkmSFZ, out retJKM);
                                 }
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -802,7 +802,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -852,15 +852,15 @@ namespace BLL.velvaRo
 
                         if (interType == 1)
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -878,7 +878,7 @@ namespace BLL.velvaRo
                                 ret.displayModColor = EnumColor.green.ToString();
                                 if (empid != "")
                                 {
-                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                     EJKM = EnumJKM.LM;
                                     ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                     ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -928,7 +928,7 @@ namespace BLL.velvaRo
                         {
                             EJKM = EnumJKM.LM;
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             ret.qrCodeStatus = "00";
@@ -997,9 +997,9 @@ namespace BLL.velvaRo
                 string kaoqinhao = "";
                 string idcard = "";
                 string username = "";
-                bool IsNJRY = false;
+                bool isVisitor = false;
                 DateTime yzTime = DateTime.Now;
-                string jkm_jl_id = "";
+                string imagUrl = "";
 
 
 
@@ -1010,7 +1010,7 @@ namespace BLL.velvaRo
                         if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                         {//员工市面登记陌生人
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("访客禁止通行");
+                            ret.ttsModContent = "访客禁止通行";
                             ret.displayModContent = "访客禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1019,14 +1019,14 @@ namespace BLL.velvaRo
                         {
                             if (interType == 1)//采集工地员工
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
-                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -1041,7 +1041,7 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                    KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                     if (healthInfo.qrCodeStatus != "00")
                                     {
                                         ret.displayModColor = EnumColor.red.ToString();
@@ -1069,7 +1069,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1116,15 +1116,15 @@ namespace BLL.velvaRo
 
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
 
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
@@ -1145,7 +1145,7 @@ namespace BLL.velvaRo
                                     ret.displayModColor = EnumColor.green.ToString();
                                     if (empid != "")
                                     {
-                                        KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                        KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                         EJKM = EnumJKM.LM;
                                         ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                         ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1167,7 +1167,7 @@ namespace BLL.velvaRo
                             {
                                 EJKM = EnumJKM.LM;
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 ret.qrCodeStatus = "00";
@@ -1202,9 +1202,9 @@ namespace BLL.velvaRo
             string kaoqinhao = "";
             string idcard = "";
             string username = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             DateTime yzTime = DateTime.Now;
-            string jkm_jl_id = "";
+            string imagUrl = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -1212,7 +1212,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客禁止通行");
+                        ret.ttsModContent = "访客禁止通行";
                         ret.displayModContent = "访客禁止通行";
                         ret.isOpenRelay = false;
                         myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1221,14 +1221,14 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)//采集工地员工
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
                         if (!string.IsNullOrEmpty(empid))
                         {
@@ -1266,7 +1266,7 @@ namespace BLL.velvaRo
                                 }
 
 
-                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                 {
                                     ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -1307,7 +1307,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1376,40 +1376,40 @@ namespace BLL.velvaRo
                         {
                             ret.displayModColor = EnumColor.green.ToString();
 
-                            int wlfkid = 0;
+                            int fkId = 0;
                             if (interType == 1)
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username);
-                                if (jdtype > 0)
-                                    empid = jdtype.ToString();
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username);
+                                if (siteEmpId > 0)
+                                    empid = siteEmpId.ToString();
 
                             }
                             else
                             {
-                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref IsNJRY);
+                                EmpInfo.GetEmpByShenfenzheng(mac, data.idNumber, ref empid, ref kaoqinhao, ref kaoqinhao, ref username, ref isVisitor);
 
                                 //说明不在员工列表之间查看1遍历访客列表
                                 if (string.IsNullOrEmpty(empid))
                                 {
-                                    DAL.HL.FKJKM.GetFkInfo(data.idNumber, out wlfkid, out username);
-                                    if (wlfkid > 0)
+                                    DAL.HL.FKJKM.GetFkInfo(data.idNumber, out fkId, out username);
+                                    if (fkId > 0)
                                     {
-                                        IsNJRY = true;
+                                        isVisitor = true;
                                     }
                                 }
                             }
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 ret.displayModColor = EnumColor.green.ToString();
-                                KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                 EJKM = EnumJKM.LM;
                                 ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                 ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                 ret.isOpenRelay = true;
                                 ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
                             }
-                            else if (wlfkid > 0)
+                            else if (fkId > 0)
                             {
                                 EJKM = EnumJKM.LM;
                                 ret.ttsModContent = string.Format("{0},访客绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -1420,7 +1420,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("陌生人禁止进出");
+                                ret.ttsModContent = "陌生人禁止进出";
                                 ret.displayModContent = "陌生人禁止进出";
                                 ret.isOpenRelay = false;
                             }
@@ -1476,15 +1476,15 @@ namespace BLL.velvaRo
             string username = "";
             string auditState = "";
             string fkState = "";
-            bool IsNJRY = false;
+            bool isVisitor = false;
             bool isAuth = false;
             DateTime dtAcc = DateTime.Now;
 
             DateTime dtStart = DateTime.Parse(dtAcc.ToString("yyyy-MM-dd") + " 07:00");
             DateTime dtEnd = DateTime.Parse(dtAcc.ToString("yyyy-MM-dd")+" 21:00");
 
-            string jkm_jl_id = "";
-            string machineAreaID = "";
+            string imagUrl = "";
+            string fkAreaName = "";
             if (info.eventType == 5)
             {
                 if (info.data == null)
@@ -1492,7 +1492,7 @@ namespace BLL.velvaRo
                     if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                     {//员工市面登记陌生人
                         ret.displayModColor = EnumColor.red.ToString();
-                        ret.ttsModContent = string.Format("访客请刷身份证");
+                        ret.ttsModContent = "访客请刷身份证";
                         ret.displayModContent = "访客请刷身份证";
                         ret.isOpenRelay = false;
                     }
@@ -1500,16 +1500,16 @@ namespace BLL.velvaRo
                     {
                         if (interType == 1)//采集工地员工
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref jdtype, ref idcard, ref username);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, ref siteEmpId, ref idcard, ref username);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                         }
                         else
                         {
-                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref IsNJRY);
+                            EmpInfo.GetEmpByKaoqinhao(mac, info.personId, ref empid, ref kaoqinhao, ref idcard, ref username, ref isVisitor);
                         }
-                        if (IsNJRY)
+                        if (isVisitor)
                         {
                             ret.displayModColor = EnumColor.red.ToString();
                             ret.ttsModContent = "内部人员通道";
@@ -1534,7 +1534,7 @@ namespace BLL.velvaRo
                             jkmSFZ.userName = username;
                             jkmSFZ.userIdCard = idcard;
                             jkmSFZ.checkTemperature = info.temperature;
-                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                            KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
 
                             ret.displayModColor = EnumColor.green.ToString();
                             ret.ttsModContent = string.Format("{0},请通行", username);
@@ -1546,7 +1546,7 @@ namespace BLL.velvaRo
                         else
                         {
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("非法用户,禁止通行");
+                            ret.ttsModContent = "非法用户,禁止通行";
                             ret.displayModContent = "非法用户,禁止通行";
                             ret.isOpenRelay = false;
                             LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("非法用户,禁止通行-callbackHealthFJM-{0}:{1}", mac.machine_sn, body));
@@ -1627,7 +1627,7 @@ namespace BLL.velvaRo
                         {
                             ret.displayModColor = EnumColor.green.ToString();
 
-                            int IsNJFKID = 0;
+                            int fkId = 0;
 
                             //访客权限排除
                             string machineAreaName = DAL.HL.FKJKM.GetAreaNameParent(mac.machine_sn);
@@ -1640,11 +1640,11 @@ namespace BLL.velvaRo
                                 return;
                             }
 
-                            DAL.HL.FKJKM.GetFkInfo_BS(dtAcc, data.name, data.idNumber, machineAreaName, out IsNJFKID, out username, out kaoqinhao, out empid, out auditState, out isAuth, out machineAreaID, out fkState);
+                            DAL.HL.FKJKM.GetFkInfo_BS(dtAcc, data.name, data.idNumber, machineAreaName, out fkId, out username, out kaoqinhao, out empid, out auditState, out isAuth, out fkAreaName, out fkState);
 
-                            if (IsNJFKID > 0)
+                            if (fkId > 0)
                             {
-                                IsNJRY = true;
+                                isVisitor = true;
                                 //设备登记的禁止访客进入
                                 if (mac.EnableFk != "1")
                                 {
@@ -1663,21 +1663,21 @@ namespace BLL.velvaRo
                                     ret.isOpenRelay = false;
                                     return;
                                 }
-                                if (machineAreaName != "" && machineAreaID != "" && machineAreaName == machineAreaID)
+                                if (machineAreaName != "" && fkAreaName != "" && machineAreaName == fkAreaName)
                                 {
                                     if (auditState != "1")
                                     {
                                         EJKM = EnumJKM.LM;
-                                        ret.ttsModContent = string.Format("访客未审核禁止通行");
-                                        ret.displayModContent = string.Format("访客未审核通过");
+                                        ret.ttsModContent = "访客未审核禁止通行";
+                                        ret.displayModContent = "访客未审核通过";
                                         ret.isOpenRelay = false;
                                         return;
                                     }
                                     if (!isAuth)
                                     {
                                         EJKM = EnumJKM.LM;
-                                        ret.ttsModContent = string.Format("未发放访客卡禁止通行");
-                                        ret.displayModContent = string.Format("请到保安处进行访客确认");
+                                        ret.ttsModContent = "未发放访客卡禁止通行";
+                                        ret.displayModContent = "请到保安处进行访客确认";
                                         ret.isOpenRelay = false;
                                         return;
                                     }
@@ -1688,7 +1688,7 @@ namespace BLL.velvaRo
 
                                     //添加人员记录:人员类型，临时人员，访客
                                     Model.FKEmpInOut access = new Model.FKEmpInOut();
-                                    access.EmpID = IsNJFKID;
+                                    access.EmpID = fkId;
                                     access.Checktime = dtAcc;
                                     access.Kaoqinhao = kaoqinhao;
                                     access.inout = mac.inout;
@@ -1703,7 +1703,7 @@ namespace BLL.velvaRo
                                 else
                                 {
                                     ret.displayModColor = EnumColor.red.ToString();
-                                    ret.ttsModContent = string.Format("无权限进出该厂区");
+                                    ret.ttsModContent = "无权限进出该厂区";
                                     ret.displayModContent = "无权限进出该厂区";
                                     ret.isOpenRelay = false;
                                     return;
@@ -1716,13 +1716,13 @@ namespace BLL.velvaRo
 
                                 if (fkState == "4")
                                 {
-                                    ret.ttsModContent = string.Format("身份证登记有误");
+                                    ret.ttsModContent = "身份证登记有误";
                                     ret.displayModContent = "身份证登记有误";
                                     LogManage.WriteLog11(Model.AccessLog.AllLogType.健康码日志.ToString(), string.Format("身份证登记有误-{0}:{1},body:{2} ", data.name, data.idNumber, body));
                                 }
                                 else
                                 {
-                                    ret.ttsModContent = string.Format("陌生人禁止进出");
+                                    ret.ttsModContent = "陌生人禁止进出";
                                     ret.displayModContent = "陌生人禁止进出";
                                 }
                             }
@@ -1772,7 +1772,7 @@ namespace BLL.velvaRo
             if (interType != 1)
             {
                 ret.displayModColor = EnumColor.red.ToString();
-                ret.ttsModContent = string.Format("仅限工地模式", new object[0]);
+                ret.ttsModContent = "仅限工地模式";
                 ret.displayModContent = "仅限工地模式";
                 ret.isOpenRelay = false;
             }
@@ -1785,7 +1785,7 @@ namespace BLL.velvaRo
                 string MobileNo = "";
                 string SJCS = "";
                 DateTime yzTime = DateTime.Now;
-                string jkm_jl_id = "";
+                string imagUrl = "";
                 if (info.eventType == 5)
                 {
                     if (info.data == null)
@@ -1793,17 +1793,17 @@ namespace BLL.velvaRo
                         if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                         {//员工市面登记陌生人
                             ret.displayModColor = EnumColor.red.ToString();
-                            ret.ttsModContent = string.Format("访客禁止通行");
+                            ret.ttsModContent = "访客禁止通行";
                             ret.displayModContent = "访客禁止通行";
                             ret.isOpenRelay = false;
                             myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
                         }
                         else
                         {
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username, out SJCS, out MobileNo);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out siteEmpId, out idcard, out username, out SJCS, out MobileNo);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                             if (!string.IsNullOrEmpty(empid))
                             {
                                 if (SJCS == "")
@@ -1847,7 +1847,7 @@ namespace BLL.velvaRo
                                             jkmSFZ.userMobile = mac.machine_sn;
                                             VilidZT(jkmSFZ, out retJKM);
                                         }
-                                        KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                        KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                         if (retJKM != null && retJKM.Response.Data != null && retJKM.Response.Data.CheckFlag == "TX") //绿码
                                         {
                                             ret.imgBase64 = JKMImage.GetCache("lvma_1.png");
@@ -1888,7 +1888,7 @@ namespace BLL.velvaRo
                             else
                             {
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                ret.ttsModContent = "非法用户,禁止通行";
                                 ret.displayModContent = "非法用户,禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -1935,10 +1935,10 @@ namespace BLL.velvaRo
                             jkmSFZ.userIdCard = idcard;
                             jkmSFZ.checkTemperature = info.temperature;
 
-                            int jdtype = 0;
-                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
-                            if (jdtype > 0)
-                                empid = jdtype.ToString();
+                            int siteEmpId = 0;
+                            DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
+                            if (siteEmpId > 0)
+                                empid = siteEmpId.ToString();
                             if (SJCS == "")
                             {
                                 ret.displayModColor = EnumColor.yellow.ToString();
@@ -1974,7 +1974,7 @@ namespace BLL.velvaRo
                                         ret.displayModColor = EnumColor.green.ToString();
                                         if (empid != "")
                                         {
-                                            KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, int.Parse(empid), idcard, username, kaoqinhao, yztype == EnumYzType.身份证 ? info.data.photoPathBase64 : info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                             EJKM = EnumJKM.LM;
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2039,9 +2039,9 @@ namespace BLL.velvaRo
         public static void ValidSJFYFaceHS(LTPCache mac, JKMType JKMTType, int interType, string HRServerPhotoPath, BackInfo bakinfo, EventInfo info, ref EventBackInfoJKM ret)
         {
             JKM_JDD jkmSFZ = null;
-            E7SM4JDD E794 = new E7SM4JDD();
+            E7SM4JDD jdd = new E7SM4JDD();
             JKM_JDD_Ret retJKM = null;
-            bool flag = false;
+            bool hasReply = false;
             string ReMsg = "";
             MachineYzList myz = new MachineYzList(mac, interType.ToString(), HRServerPhotoPath);
             EnumJKM EJKM = EnumJKM.EJKM_NULL;
@@ -2049,7 +2049,7 @@ namespace BLL.velvaRo
                 if (interType != 1)
                 {
                     ret.displayModColor = EnumColor.red.ToString();
-                    ret.ttsModContent = string.Format("仅限工地模式", new object[0]);
+                    ret.ttsModContent = "仅限工地模式";
                     ret.displayModContent = "仅限工地模式";
                     ret.isOpenRelay = false;
                 }
@@ -2063,7 +2063,7 @@ namespace BLL.velvaRo
                     string SJCS = "";
                     Model.MachineYzList modelAdd = new Model.MachineYzList();
                     DateTime yzTime = DateTime.Now;
-                    string jkm_jl_id = "";
+                    string imagUrl = "";
                     if (info.eventType == 5)
                     {
                         if (info.data == null)
@@ -2071,23 +2071,23 @@ namespace BLL.velvaRo
                             if (info.personId == "STRANGERBABY" || string.IsNullOrEmpty(info.personId))
                             {//员工市面登记陌生人
                                 ret.displayModColor = EnumColor.red.ToString();
-                                ret.ttsModContent = string.Format("访客禁止通行");
+                                ret.ttsModContent = "访客禁止通行";
                                 ret.displayModContent = "访客禁止通行";
                                 ret.isOpenRelay = false;
                                 myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
                             }
                             else
                             {
-                                int jdtype = 0;
-                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out jdtype, out idcard, out username, out SJCS, out MobileNo);
-                                if (jdtype > 0)
+                                int siteEmpId = 0;
+                                DAL.cache.GetGongDiEmp(mac.DeptID, info.personId, out siteEmpId, out idcard, out username, out SJCS, out MobileNo);
+                                if (siteEmpId > 0)
                                 {
-                                    empid = jdtype.ToString();
+                                    empid = siteEmpId.ToString();
                                     ret.name = username;
                                     ret.idCard = idcard;
                                     jkmSFZ = new JKM_JDD(idcard, username, mac.machine_sn, info.img);
-                                    E794.SM4ExecuteByCache(jkmSFZ, false, out flag, out ReMsg, out retJKM);
-                                    if (flag)
+                                    jdd.SM4ExecuteByCache(jkmSFZ, false, out hasReply, out ReMsg, out retJKM);
+                                    if (hasReply)
                                     {
                                         modelAdd = new Model.MachineYzList();
                                         modelAdd.vaccineStatus = retJKM.hsjcjgmc;
@@ -2133,9 +2133,9 @@ namespace BLL.velvaRo
                                         }
                                         else
                                         {
-                                            if (flag && retJKM.healthCode == 1 && retJKM.code == 99)
+                                            if (hasReply && retJKM.healthCode == 1 && retJKM.code == 99)
                                             {
-                                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                                KqJLUpload.AddJL(mac, info.personId, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                                 ret.displayModColor = EnumColor.green.ToString();
                                                 ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                                 ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2151,8 +2151,8 @@ namespace BLL.velvaRo
                                             else
                                             {
                                                 ret.displayModColor = EnumColor.red.ToString();
-                                                ret.ttsModContent = string.Format("校验失败,禁止通行", new object[0]);
-                                                ret.displayModContent = string.Format("校验失败禁止通行", new object[0]);
+                                                ret.ttsModContent = "校验失败,禁止通行";
+                                                ret.displayModContent = "校验失败禁止通行";
                                                 ret.isOpenRelay = false;
                                                 LogManage.WriteLog(Model.AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
                                             }
@@ -2163,7 +2163,7 @@ namespace BLL.velvaRo
                                 else
                                 {
                                     ret.displayModColor = EnumColor.red.ToString();
-                                    ret.ttsModContent = string.Format("非法用户,禁止通行");
+                                    ret.ttsModContent = "非法用户,禁止通行";
                                     ret.displayModContent = "非法用户,禁止通行";
                                     ret.isOpenRelay = false;
                                     myz.Add(EnumYzType.人脸识别, yzTime, "STRANGERBABY", EnumYzMethod.陌生人.ToString(), info.temperature, ret.isOpenRelay, info.img);
@@ -2206,16 +2206,16 @@ namespace BLL.velvaRo
                             }
                             else
                             {
-                                int jdtype = 0;
+                                int siteEmpId = 0;
                                 ret.name = username;
                                 ret.idCard = idcard;
-                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out jdtype, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
-                                if (jdtype > 0)
+                                DAL.cache.GetGongDiEmpByShenFenzheng(mac.DeptID, idcard, out siteEmpId, out empid, out kaoqinhao, out username, out SJCS, out MobileNo);
+                                if (siteEmpId > 0)
                                 {
-                                    empid = jdtype.ToString();
+                                    empid = siteEmpId.ToString();
                                     jkmSFZ = new JKM_JDD(data.idNumber, data.name, mac.machine_sn, info.data.photoPathBase64);
-                                    E794.SM4ExecuteByCache(jkmSFZ, false, out flag, out ReMsg, out retJKM);
-                                    if (flag)
+                                    jdd.SM4ExecuteByCache(jkmSFZ, false, out hasReply, out ReMsg, out retJKM);
+                                    if (hasReply)
                                     {
                                         modelAdd = new Model.MachineYzList();
                                         modelAdd.vaccineStatus = retJKM.hsjcjgmc;
@@ -2245,11 +2245,11 @@ namespace BLL.velvaRo
                                 }
                                 else
                                 {
-                                    if (flag)
+                                    if (hasReply)
                                     {
                                         if (retJKM.healthCode == 1 && retJKM.code == 99)
                                         {
-                                            KqJLUpload.AddJL(mac, kaoqinhao, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref jkm_jl_id);
+                                            KqJLUpload.AddJL(mac, kaoqinhao, info.img, DateTime.Now, interType.ToString(), HRServerPhotoPath, info.temperature, ref imagUrl);
                                             ret.displayModColor = EnumColor.green.ToString();
                                             ret.ttsModContent = string.Format("{0},绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
                                             ret.displayModContent = string.Format("{0}绿码请通行", (string.IsNullOrEmpty(info.temperature) ? "" : string.Concat(info.temperature, "度")));
@@ -2286,7 +2286,7 @@ namespace BLL.velvaRo
                                             {
                                                 EJKM = EnumJKM.EJKM_NULL;
                                                 ret.displayModColor = EnumColor.green.ToString();
-                                                ret.ttsModContent = string.Format("健康码校验失败请重试");
+                                                ret.ttsModContent = "健康码校验失败请重试";
                                                 ret.displayModContent = "健康码校验失败请重试";
                                                 ret.isOpenRelay = false;
                                                 ret.qrCodeStatus = "00";
@@ -2303,8 +2303,8 @@ namespace BLL.velvaRo
                                     else
                                     {
                                         ret.displayModColor = EnumColor.red.ToString();
-                                        ret.ttsModContent = string.Format("校验失败,禁止通行", new object[0]);
-                                        ret.displayModContent = string.Format("校验失败禁止通行", new object[0]);
+                                        ret.ttsModContent = "校验失败,禁止通行";
+                                        ret.displayModContent = "校验失败禁止通行";
                                         ret.isOpenRelay = false;
                                         LogManage.WriteLog(Model.AccessLog.AllLogType.健康码日志.ToString(), "健康码请求失败:" + ReMsg);
                                     }
